@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace Lorbenia.Core.Insight;
+
+/// <summary>One picker the report offers: ?param= and its <code>value → label</code> options,
+/// the first one the default. The value rides in the query.</summary>
+public sealed record Picker(string Param, string Label, (string Value, string Label)[] Options);
+
+/// <summary>One report as pure data: which endpoint it calls, what it displays, and the optional
+/// knobs the core view understands (search box, category chips, or a per-report view).
+/// A report is described, not programmed.</summary>
+public sealed record ReportSpec(
+    string Id,
+    string Title,
+    string Hint,
+    string Path)
+{
+    public Wid[] Widgets { get; init; } = [];
+    public Viz[] Visuals { get; init; } = [];
+    public Tab[] Tables { get; init; } = [];
+    public Picker[] Choices { get; init; } = [];
+    public string? Plugin { get; init; }
+    public bool Search { get; init; }
+    public bool Categories { get; init; }
+    public string StoreParam { get; init; } = "store";
+    public string CategoryParam { get; init; } = "category";
+    public bool Ranged { get; init; } = true;
+    public bool Stored { get; init; } = true;
+    public Func<JsonObject, JsonObject> Prep { get; init; } = row => row;
+
+    /// <summary>The query string this report sends: whichever of range, store, pickers, search and
+    /// category the report uses, in that order.</summary>
+    public string Query(DateSpan span, string store,
+        IReadOnlyDictionary<string, string> picks, string search, string category)
+    {
+        var parts = new List<string>();
+        if (Ranged) parts.Add(span.Query);
+        if (Stored && store.Length > 0) parts.Add($"{StoreParam}={Uri.EscapeDataString(store)}");
+        foreach (var pick in Choices)
+        {
+            var value = picks.GetValueOrDefault(pick.Param, pick.Options[0].Value);
+            if (value.Length > 0)
+                parts.Add($"{pick.Param}={Uri.EscapeDataString(value)}");
+        }
+        if (Search && search.Trim().Length > 0) parts.Add($"search={Uri.EscapeDataString(search.Trim())}");
+        if (Categories && category.Length > 0) parts.Add($"{CategoryParam}={Uri.EscapeDataString(category)}");
+        return string.Join("&", parts);
+    }
+
+    /// <summary>Every user-facing string a tab passes through, so each one can be run through the
+    /// translator once.</summary>
+    public IEnumerable<string> Labels() =>
+        new[] { Title, Hint }
+            .Concat(Widgets.Select(w => w.Label))
+            .Concat(Visuals.Select(v => v.Title))
+            .Concat(Visuals.OfType<Bars>().SelectMany(b => b.Series.Select(s => s.Label)))
+            .Concat(Visuals.OfType<Lines>().SelectMany(l => l.Series.Select(s => s.Label)))
+            .Concat(Tables.SelectMany(t => t.Cols.Select(c => c.Label).Concat(t.Title is null ? [] : [t.Title])))
+            .Concat(Choices.SelectMany(c => c.Options.Select(o => o.Label).Append(c.Label)));
+}

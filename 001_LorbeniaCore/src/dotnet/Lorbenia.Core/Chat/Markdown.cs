@@ -1,0 +1,2 @@
+namespace Lorbenia.Core.Chat;
+public enum Block { Heading, Paragraph, Item, Code, Quote }

@@ -1,0 +1,3 @@
+namespace Lorbenia.Core.Chat;
+
+public enum Picked { Refused, Image, Video, Audio, File }

@@ -1,0 +1,3 @@
+namespace Lorbenia.Core.Chat;
+
+public enum VoiceVerdict { Ok, Empty, Short, Long, Big }

@@ -1,0 +1,3 @@
+namespace Lorbenia.Core.Shell;
+
+public enum ScanSource { Keyboard, Serial }

@@ -1,0 +1,15 @@
+namespace Lorbenia.Core.Pos;
+
+// A grocery scale sends kilograms; a unit measured in grams, gr or g keeps
+// the gram and is not divided by a thousand.
+public static class Weighing
+{
+    static readonly string[] Grams = ["g", "gr", "gram", "grams"];
+
+    public static bool ByGram(string unit) => Grams.Contains(unit.Trim(), StringComparer.OrdinalIgnoreCase);
+
+    public static double Qty(double kg, string unit) =>
+        ByGram(unit) ? Math.Round(kg * 1000, MidpointRounding.AwayFromZero) : Math.Round(kg * 1000, MidpointRounding.AwayFromZero) / 1000;
+
+    public static string UnitLabel(string unit) => ByGram(unit) ? "g" : "kg";
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Lorbenia.Driver.Views;
+
+public partial class QueueView : UserControl
+{
+    public QueueView()
+    {
+        InitializeComponent();
+    }
+}

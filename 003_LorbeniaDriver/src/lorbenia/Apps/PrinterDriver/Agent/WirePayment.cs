@@ -1,0 +1,3 @@
+namespace Lorbenia.Driver.Agent;
+
+public sealed record WirePayment(string Method = "", long Amount = 0);

@@ -1,0 +1,3 @@
+namespace Lorbenia.Desktop.ViewModels;
+
+public sealed record InsightRow(string Title, string Detail, int Tone);

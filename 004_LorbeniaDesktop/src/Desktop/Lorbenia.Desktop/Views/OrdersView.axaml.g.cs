@@ -1,0 +1,24 @@
+#pragma warning disable 1591
+namespace Lorbenia.Desktop.Views {
+    
+    
+    /// <summary>
+    /// OrdersView
+    /// </summary>
+    public partial class OrdersView : global::Avalonia.Controls.UserControl
+    {
+        
+        private partial class XamlClosure_32
+        {
+            
+            public static object Build_5(global::System.IServiceProvider p)
+            {
+                global::Avalonia.Controls.TextBlock obj = new global::Avalonia.Controls.TextBlock();
+                ((global::Avalonia.StyledElement)obj).Classes.Add("caption");
+                obj.Bind(global::Avalonia.Controls.TextBlock.TextProperty, new global::Avalonia.Data.Binding());
+                obj.TextWrapping = global::Avalonia.Media.TextWrapping.Wrap;
+                return obj;
+            }
+        }
+    }
+}

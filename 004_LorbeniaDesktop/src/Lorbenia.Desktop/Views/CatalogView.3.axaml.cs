@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Lorbenia.Desktop.Views;
+
+public partial class CatalogView : UserControl
+{
+}

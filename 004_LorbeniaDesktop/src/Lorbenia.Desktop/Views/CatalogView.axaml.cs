@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Lorbenia.Desktop.Views
+{
+    public partial class CatalogView : UserControl
+    {
+        public CatalogView()
+        {
+            InitializeComponent();
+        }
+    }
+}

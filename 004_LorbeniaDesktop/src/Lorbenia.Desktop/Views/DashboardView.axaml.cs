@@ -1,0 +1,72 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Lorbenia.Desktop.Controls;
+using Lorbenia.Desktop.Infrastructure;
+
+namespace Lorbenia.Desktop.Views
+{
+    public partial class DashboardView : UserControl
+    {
+        private partial class XamlClosure_19
+        {
+            public static object Build_1(IServiceProvider _)
+            {
+                var border = new Border { VerticalAlignment = VerticalAlignment.Center };
+                border.Classes.Add("chip");
+                border.BindClass("success", new ReflectionBinding("IsSuccess") { Converter = Conv.IsSuccess }, null);
+                border.BindClass("danger", new ReflectionBinding("IsSuccess") { Converter = Conv.IsDanger }, null);
+
+                var text = new TextBlock();
+                border.Child = text;
+                text.Bind(TextBlock.TextProperty, new ReflectionBinding("ResponseStatus"));
+                return border;
+            }
+
+            public static object Build_2(IServiceProvider _)
+            {
+                return new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 18
+                };
+            }
+
+            public static object Build_3(IServiceProvider _)
+            {
+                var panel = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8
+                };
+
+                var dot = new Dot
+                {
+                    Width = 10,
+                    Height = 10
+                };
+                panel.Children.Add(dot);
+                dot.Bind(Dot.ToneProperty, new ReflectionBinding("MethodTone"));
+                dot.VerticalAlignment = VerticalAlignment.Center;
+
+                var caption = new TextBlock();
+                panel.Children.Add(caption);
+                caption.Classes.Add("caption");
+                caption.Bind(TextBlock.TextProperty, new ReflectionBinding("Method"));
+                return panel;
+            }
+
+            public static object Build_4(IServiceProvider _)
+            {
+                return new UniformGrid
+                {
+                    Columns = 4,
+                    ColumnSpacing = 12,
+                    VerticalAlignment = VerticalAlignment.Top
+                };
+            }
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using WpfKey = Avalonia.Input.Key;
+using Lorbenia.Desktop.ViewModels;
+
+namespace Lorbenia.Desktop.Views;
+
+public partial class DevicesView : UserControl
+{
+    public DevicesView()
+    {
+        InitializeComponent();
+    }
+
+    private DevicesViewModel? Vm => DataContext as DevicesViewModel;
+
+    private void OnProbePress(object? sender, PointerPressedEventArgs e)
+        => ProbeArea.Focus(NavigationMethod.Pointer);   // give the probe keyboard focus
+
+    private void OnProbeText(object? sender, TextInputEventArgs e)
+    {
+        var vm = Vm;
+        if (vm is not null && !string.IsNullOrEmpty(e.Text))
+        {
+            vm.ProbeText(e.Text);
+            e.Handled = true;
+        }
+    }
+
+    private void OnProbeKey(object? sender, KeyEventArgs e)
+    {
+        var vm = Vm;
+        if (vm is null) return;
+
+        switch (e.Key)
+        {
+            case WpfKey.Enter:
+                vm.ProbeEnter();
+                e.Handled = true;
+                break;
+            case WpfKey.Tab:
+                vm.ProbeControl('\t');
+                vm.ProbeEnter();
+                e.Handled = true;
+                break;
+            default:
+                if (e.KeyModifiers == KeyModifiers.Control
+                    && e.Key >= WpfKey.A && e.Key <= WpfKey.Z)   // Ctrl+A..Z
+                {
+                    vm.ProbeControl((char)(e.Key - WpfKey.A + 1));
+                    e.Handled = true;
+                }
+                break;
+        }
+        if (e.Key == WpfKey.Escape)        // hard rescan from a clean state
+        {
+            vm.ProbeResetCommand.Execute(null);
+            e.Handled = true;
+        }
+    }
+}

@@ -1,0 +1,273 @@
+using System;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Lorbenia.Core.Chat;
+using Lorbenia.Desktop.Infrastructure;
+
+namespace Lorbenia.Desktop.Views;
+
+public partial class ThreadView : UserControl
+{
+    public ThreadView()
+    {
+        InitializeComponent();
+    }
+
+    private partial class XamlClosure_81
+    {
+        public static object Build_3(IServiceProvider serviceProvider)
+        {
+            var root = new Panel();
+
+            var systemNote = new TextBlock
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                TextAlignment = TextAlignment.Center,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(12, 8, 12, 8)
+            };
+            systemNote.Classes.Add("caption");
+            systemNote.Bind(Visual.IsVisibleProperty, Bound("IsSystem"));
+            systemNote.Bind(TextBlock.TextProperty, Bound("Text"));
+            root.Children.Add(systemNote);
+
+            var message = new StackPanel();
+            message.Classes.Add("msg");
+            message.BindClass("mine", Bound("IsMine"), null);
+            message.Bind(Visual.IsVisibleProperty, Bound("!IsSystem"));
+            message.Bind(Layoutable.MarginProperty, Bound("BubbleMargin"));
+            root.Children.Add(message);
+
+            var stamp = new TextBlock();
+            stamp.Classes.Add("caption");
+            stamp.Classes.Add("stamp");
+            stamp.Bind(TextBlock.TextProperty, Bound("TimeText"));
+            stamp.Bind(Visual.IsVisibleProperty, Bound("ShowTime"));
+            message.Children.Add(stamp);
+
+            var sender = new TextBlock { Margin = new Thickness(10, 0, 0, 0) };
+            sender.Classes.Add("caption");
+            sender.Bind(TextBlock.TextProperty, Bound("SenderName"));
+            sender.Bind(Visual.IsVisibleProperty, Bound("ShowSender"));
+            message.Children.Add(sender);
+
+            var bubble = new Border();
+            bubble.Classes.Add("bubble");
+            bubble.BindClass("tail", Bound("HasTail"), null);
+            bubble.BindClass("failed", Bound("IsFailed"), null);
+            bubble.Bind(ToolTip.TipProperty, Bound("TimeText"));
+            message.Children.Add(bubble);
+
+            var content = new StackPanel { Spacing = 8 };
+            bubble.Child = content;
+
+            var imageButton = new Button
+            {
+                Padding = new Thickness(0),
+                MinHeight = 0,
+                HorizontalContentAlignment = HorizontalAlignment.Left
+            };
+            imageButton.Classes.Add("ghost");
+            imageButton.Bind(Visual.IsVisibleProperty, Bound("HasImage"));
+            imageButton.Bind(Button.CommandProperty, ViewCommand("OpenAttachmentCommand"));
+            imageButton.Bind(Button.CommandParameterProperty, new Binding());
+            content.Children.Add(imageButton);
+
+            var imageFrame = new Border
+            {
+                CornerRadius = new CornerRadius(12),
+                ClipToBounds = true
+            };
+            imageButton.Content = imageFrame;
+
+            var image = new Image
+            {
+                MaxWidth = 260,
+                MaxHeight = 220,
+                Stretch = Stretch.Uniform
+            };
+            image.Bind(Image.SourceProperty, Bound("Image"));
+            imageFrame.Child = image;
+
+            var file = new Border();
+            file.Classes.Add("attach");
+            file.Bind(Visual.IsVisibleProperty, Bound("HasFile"));
+            content.Children.Add(file);
+
+            var fileGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+            file.Child = fileGrid;
+
+            var fileIcon = new PathIcon
+            {
+                Width = 18,
+                Height = 18,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            fileIcon.Bind(PathIcon.DataProperty, Bound("FileIcon"));
+            fileIcon.Bind(TemplatedControl.ForegroundProperty, fileIcon.GetResourceObservable("BkMuted"));
+            fileGrid.Children.Add(fileIcon);
+
+            var fileInfo = new StackPanel
+            {
+                Margin = new Thickness(10, 0, 10, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(fileInfo, 1);
+            fileGrid.Children.Add(fileInfo);
+
+            var fileName = new TextBlock
+            {
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                MaxWidth = 140
+            };
+            fileName.Classes.Add("strong");
+            fileName.Bind(TextBlock.TextProperty, Bound("FileName"));
+            fileInfo.Children.Add(fileName);
+
+            var fileSize = new TextBlock();
+            fileSize.Classes.Add("caption");
+            fileSize.Bind(TextBlock.TextProperty, Bound("FileSize"));
+            fileInfo.Children.Add(fileSize);
+
+            var openButton = new Button
+            {
+                MinHeight = 32,
+                Padding = new Thickness(12, 0, 12, 0),
+                FontSize = 12
+            };
+            Grid.SetColumn(openButton, 2);
+            openButton.Classes.Add("secondary");
+            Assign(openButton, ContentControl.ContentProperty, new T("chat.file.open").ProvideValue(serviceProvider));
+            openButton.Bind(InputElement.IsEnabledProperty, Bound("!IsBusy"));
+            openButton.Bind(Button.CommandProperty, ViewCommand("OpenAttachmentCommand"));
+            openButton.Bind(Button.CommandParameterProperty, new Binding());
+            fileGrid.Children.Add(openButton);
+
+            var voice = new Border();
+            voice.Classes.Add("attach");
+            voice.Bind(Visual.IsVisibleProperty, Bound("HasVoice"));
+            content.Children.Add(voice);
+
+            var voiceGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+            voice.Child = voiceGrid;
+
+            var playButton = new Button();
+            playButton.Classes.Add("secondary");
+            playButton.Classes.Add("icon");
+            playButton.Bind(InputElement.IsEnabledProperty, Bound("!IsBusy"));
+            playButton.Bind(Button.CommandProperty, ViewCommand("PlayVoiceCommand"));
+            playButton.Bind(Button.CommandParameterProperty, new Binding());
+            Assign(playButton, ToolTip.TipProperty, new T("chat.voice.play").ProvideValue(serviceProvider));
+            Assign(playButton, AutomationProperties.NameProperty, new T("chat.voice.play").ProvideValue(serviceProvider));
+            voiceGrid.Children.Add(playButton);
+
+            var playIcon = new PathIcon { Width = 14, Height = 14 };
+            playIcon.Bind(PathIcon.DataProperty, Bound("PlayIcon"));
+            playButton.Content = playIcon;
+
+            var progress = new ProgressBar
+            {
+                Minimum = 0,
+                Maximum = 1,
+                Height = 4,
+                MinWidth = 110,
+                Margin = new Thickness(10, 0, 10, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(progress, 1);
+            progress.Bind(RangeBase.ValueProperty, Bound("VoiceProgress"));
+            voiceGrid.Children.Add(progress);
+
+            var duration = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(duration, 2);
+            duration.Classes.Add("caption");
+            duration.Bind(TextBlock.TextProperty, Bound("VoiceDuration"));
+            voiceGrid.Children.Add(duration);
+
+            var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            text.Bind(TextBlock.TextProperty, Bound("Text"));
+            text.Bind(Visual.IsVisibleProperty, Bound("HasText"));
+            content.Children.Add(text);
+
+            var suggestions = new ItemsControl
+            {
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_4(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<Suggestion>((_, _) => (Control)Build_5(serviceProvider))
+            };
+            suggestions.Bind(ItemsControl.ItemsSourceProperty, Bound("Suggestions"));
+            suggestions.Bind(Visual.IsVisibleProperty, Bound("HasSuggestions"));
+            content.Children.Add(suggestions);
+
+            var articles = new ItemsControl
+            {
+                ItemTemplate = new FuncDataTemplate<Article>((_, _) => (Control)Build_6(serviceProvider))
+            };
+            articles.Bind(ItemsControl.ItemsSourceProperty, Bound("Articles"));
+            articles.Bind(Visual.IsVisibleProperty, Bound("HasArticles"));
+            content.Children.Add(articles);
+
+            var quickReplies = new ItemsControl
+            {
+                Margin = new Thickness(0, 6, 0, 0),
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_8(serviceProvider))
+            };
+            quickReplies.Bind(ItemsControl.ItemsSourceProperty, Bound("QuickReplies"));
+            quickReplies.Bind(Visual.IsVisibleProperty, Bound("HasQuickReplies"));
+            message.Children.Add(quickReplies);
+
+            var errorRow = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0, 2, 6, 0)
+            };
+            errorRow.Bind(Visual.IsVisibleProperty, Bound("HasError"));
+            message.Children.Add(errorRow);
+
+            var errorText = new TextBlock();
+            errorText.Classes.Add("caption");
+            errorText.Bind(TextBlock.TextProperty, Bound("ErrorText"));
+            errorRow.Children.Add(errorText);
+
+            var retryButton = new Button
+            {
+                MinHeight = 0,
+                Padding = new Thickness(0),
+                FontSize = 12
+            };
+            retryButton.Classes.Add("link");
+            retryButton.Bind(Visual.IsVisibleProperty, Bound("CanRetry"));
+            Assign(retryButton, ContentControl.ContentProperty, new T("chat.retry").ProvideValue(serviceProvider));
+            retryButton.Bind(Button.CommandProperty, ViewCommand("RetryCommand"));
+            retryButton.Bind(Button.CommandParameterProperty, new Binding());
+            errorRow.Children.Add(retryButton);
+
+            return root;
+        }
+
+        private static Binding Bound(string path) => new Binding(path);
+
+        private static Binding ViewCommand(string command) => new Binding("DataContext." + command)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        };
+
+        private static void Assign(AvaloniaObject target, AvaloniaProperty property, object? value)
+        {
+            if (value is BindingBase binding)
+                target.Bind(property, binding);
+            else
+                target.SetValue(property, value);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
+
+namespace Lorbenia.Desktop.Views;
+
+public partial class CatalogManageView : UserControl
+{
+    public CatalogManageView() { InitializeComponent(); }
+}

@@ -1,0 +1,19 @@
+using Avalonia.Controls.ApplicationLifetimes;
+using Lorbenia.Core.Domain;
+using Lorbenia.Desktop.ViewModels.Pos;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Lorbenia.Core.Services;
+using Lorbenia.Desktop.Services;
+using Avalonia;
+using Avalonia.Threading;
+
+namespace Lorbenia.Desktop.Views.Pos;
+
+public partial class OrderPanel : UserControl
+{
+    public OrderPanel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace Lorbenia.Desktop.Views;
+
+public partial class FailedSalesView : UserControl
+{
+    public FailedSalesView() => InitializeComponent();
+}
