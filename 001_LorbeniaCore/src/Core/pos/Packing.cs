@@ -1,4 +1,3 @@
-using Lorbenia.Core.Cloud;
 
 namespace Lorbenia.Core.Pos;
 

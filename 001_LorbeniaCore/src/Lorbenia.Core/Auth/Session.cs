@@ -83,16 +83,15 @@ public sealed partial class Session : ObservableObject
         return new Binding(
             Token: Json.Str(body, "device_token"),
             DeviceId: Json.Str(body, "device_id"),
-            Id: Json.Str(terminal, "id"),
-            Name: Json.Str(terminal, "name"),
+            TerminalId: Json.Str(terminal, "id"),
+            TerminalName: Json.Str(terminal, "name"),
             TerminalCode: Json.Str(terminal, "code"),
             StoreId: storeId.Length > 0 ? storeId : Json.Str(store, "id"),
             StoreName: Json.Str(store, "name"),
             TenantId: Json.Str(tenant, "id"),
             TenantName: Json.Str(tenant, "name"),
             BusinessType: Json.Str(tenant, "business_type"),
-            Mode: role,
-            PosMode: "",
+            Role: role,
             StoreCode: code is { Length: > 0 } ? code : Json.Str(terminal, "store_code"));
     }
 
@@ -227,7 +226,7 @@ public sealed partial class Session : ObservableObject
             Id: Json.Str(user, "id"),
             Name: Json.Str(user, "name"),
             Role: Json.Str(user, "role"),
-            AvatarUrl: Json.Str(user, "avatar_url"));
+            Avatar: Json.Str(user, "avatar_url"));
         try
         {
             var ctx = await api.Get("/auth/native/context", token);
@@ -236,7 +235,7 @@ public sealed partial class Session : ObservableObject
             Context = new TxContext(
                 // Blank from the server means "IDR / UTC".
                 Currency: currency.Length > 0 ? currency : "IDR",
-                TimeZone: timeZone.Length > 0 ? timeZone : "UTC",
+                Timezone: timeZone.Length > 0 ? timeZone : "UTC",
                 StoreName: Json.Str(ctx, "store_name"),
                 TenantName: Json.Str(ctx, "tenant_name"),
                 BusinessType: Json.Str(ctx, "business_type"));

@@ -7,7 +7,7 @@ namespace Lorbenia.Core.Insight;
 
 /// <summary>One picker the report offers: ?param= and its <code>value → label</code> options,
 /// the first one the default. The value rides in the query.</summary>
-public sealed record Picker(string Param, string Label, (string Value, string Label)[] Options);
+public sealed record Picker(string Param, string Label, params (string Value, string Label)[] Options);
 
 /// <summary>One report as pure data: which endpoint it calls, what it displays, and the optional
 /// knobs the core view understands (search box, category chips, or a per-report view).

@@ -67,7 +67,31 @@ public sealed class ApiClient : IDisposable
         }
     }
 
-    private async Task<JsonObject> Send(HttpMethod method, string path, JsonObject? body, bool retry, CancellationToken token)
+    /// <summary>Posts a file as multipart form data, with the same headers, errors and refresh as any call.</summary>
+    public Task<JsonObject> Upload(string path, IDictionary<string, string> fields, string fileName, Stream file,
+        CancellationToken token = default)
+    {
+        long start = file.CanSeek ? file.Position : 0;
+        return Send(HttpMethod.Post, path, () =>
+        {
+            if (file.CanSeek) file.Position = start; // a retried call sends the whole file again
+            var form = new MultipartFormDataContent();
+            foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
+            form.Add(new StreamContent(file), "file", fileName);
+            return form;
+        }, null, retry: true, token);
+    }
+
+    /// <summary>Streams a successful reply's body into <paramref name="into"/>.</summary>
+    public Task Download(string path, Stream into, CancellationToken token = default)
+        => Send(HttpMethod.Get, path, null, into, retry: true, token);
+
+    private Task<JsonObject> Send(HttpMethod method, string path, JsonObject? body, bool retry, CancellationToken token)
+        => Send(method, path, body is null ? null : () => new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
+            null, retry, token);
+
+    private async Task<JsonObject> Send(HttpMethod method, string path, Func<HttpContent>? content, Stream? into, bool retry,
+        CancellationToken token)
     {
         using var request = new HttpRequestMessage(method, path.TrimStart('/'));
         if (AccessToken.Length > 0)
@@ -78,9 +102,9 @@ public sealed class ApiClient : IDisposable
         {
             request.Headers.Add("X-Lorbenia-Device-Token", DeviceToken);
         }
-        if (body is not null)
+        if (content is not null)
         {
-            request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
+            request.Content = content();
         }
 
         HttpResponseMessage response;
@@ -104,6 +128,11 @@ public sealed class ApiClient : IDisposable
 
         using (response)
         {
+            if (into is not null && response.IsSuccessStatusCode)
+            {
+                await response.Content.CopyToAsync(into, token);
+                return new JsonObject();
+            }
             var text = await response.Content.ReadAsStringAsync(token);
             JsonObject? parsed = null;
             try { parsed = JsonNode.Parse(text) as JsonObject; }
@@ -125,7 +154,7 @@ public sealed class ApiClient : IDisposable
             {
                 if (await Refresh(token))
                 {
-                    return await Send(method, path, body, retry: false, token);
+                    return await Send(method, path, content, into, retry: false, token);
                 }
                 SessionExpired?.Invoke();
             }

@@ -19,6 +19,11 @@ public sealed record Catalog
         = new Dictionary<string, IReadOnlyList<BarcodeRow>>();
 
     public IReadOnlyList<CatalogBatch> Batches { get; init; } = Array.Empty<CatalogBatch>();
+
+    /// <summary>The serial numbers in stock per product id; a product whose roster was cut off is in <see cref="SerialsTruncated"/>.</summary>
+    public IReadOnlyDictionary<string, IReadOnlyList<CatalogSerial>> Serials { get; init; }
+        = new Dictionary<string, IReadOnlyList<CatalogSerial>>();
+    public IReadOnlyList<string> SerialsTruncated { get; init; } = Array.Empty<string>();
     public IReadOnlyList<Promo> Promotions { get; init; } = Array.Empty<Promo>();
     public IReadOnlyList<PosTable> Tables { get; init; } = Array.Empty<PosTable>();
     public IReadOnlyList<ModifierGroup> ModifierGroups { get; init; } = Array.Empty<ModifierGroup>();

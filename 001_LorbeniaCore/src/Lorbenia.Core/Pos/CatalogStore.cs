@@ -37,8 +37,7 @@ public sealed class CatalogStore
             // not ring a single sale. With nothing cached, the failure still throws.
             var stale = this.db.Get<Catalog>(Key(storeId));
             if (stale is null) throw;
-            var cat = stale with { };
-            cat.Source = "cache";
+            var cat = stale with { Source = "cache" };
             this.Current = cat;
             return cat;
         }
@@ -141,6 +140,8 @@ public sealed class CatalogStore
             Units = Json.Obj(pull, "units").ToDictionary(e => e.Key, e => (IReadOnlyList<PackUnit>)Read<PackUnit>(e.Value).Select(u => u with { ProductId = e.Key }).ToList()),
             Barcodes = Json.Obj(pull, "barcodes").ToDictionary(e => e.Key, e => (IReadOnlyList<BarcodeRow>)Read<BarcodeRow>(e.Value).Select(b => b with { ProductId = e.Key }).ToList()),
             Batches = Json.Obj(pull, "batches").SelectMany(e => Read<CatalogBatch>(e.Value)).ToList(),
+            Serials = Json.Obj(pull, "serials").ToDictionary(e => e.Key, e => (IReadOnlyList<CatalogSerial>)Read<CatalogSerial>(e.Value)),
+            SerialsTruncated = Read<string>(pull["serials_truncated"]),
             Promotions = !proFault || cached is null ? Read<Promo>(proArr?["promotions"]) : cached.Promotions,
             Tables = !tablesFault || cached is null ? Read<PosTable>(tables?["tables"]) : cached.Tables,
             ModifierGroups = Read<ModifierGroup>(pull["modifier_groups"]),

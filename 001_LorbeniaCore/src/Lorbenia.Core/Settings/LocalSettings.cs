@@ -250,3 +250,10 @@ public sealed class LocalSettings : ObservableObject
             System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture) * 100m);
     }
 }
+
+/// <summary>A group of options, as settings.json lists them.</summary>
+public sealed record SettingCategory(string Id, string Label, SettingField[] Fields);
+
+/// <summary>One option: a select (value/label pairs), a toggle or free text.</summary>
+public sealed record SettingField(string Id, string Label, string Default, string Type, string Description,
+    string[][] Options, int MaxLength);

@@ -35,7 +35,8 @@ public sealed record ReceiptLine(
     long Discount,
     string Note,
     IReadOnlyList<ReceiptMod>? Mods = null,
-    bool Packed = false);
+    bool Packed = false,
+    IReadOnlyList<string>? Serials = null);
 
 /// <summary>Pembayaran pada riwayat penjualan.</summary>
 public sealed record ReceiptPayment(string Method, long Amount);
@@ -70,4 +71,6 @@ public sealed record Receipt(
     string SaleId = "",
     long Service = 0,
     long Rounding = 0,
-    string ServiceLabel = "");
+    string ServiceLabel = "",
+    string IssuedAt = "",
+    string EInvoiceUrl = "");

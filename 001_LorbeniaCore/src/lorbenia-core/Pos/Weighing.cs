@@ -6,6 +6,11 @@ public static class Weighing
 {
     static readonly string[] Grams = ["g", "gr", "gram", "grams"];
 
+    static readonly string[] Kilos = ["kg", "kgs", "kilo", "kilogram", "kilograms"];
+
+    /// <summary>A unit a scale can weigh in: kilograms or grams.</summary>
+    public static bool IsWeight(string unit) => ByGram(unit) || Kilos.Contains(unit.Trim(), StringComparer.OrdinalIgnoreCase);
+
     public static bool ByGram(string unit) => Grams.Contains(unit.Trim(), StringComparer.OrdinalIgnoreCase);
 
     public static double Qty(double kg, string unit) =>

@@ -116,9 +116,9 @@ public static class CartEngine
         try
         {
             return Pricing.PriceCart(
-                [new LineInput(subtotal, 1, 0, cat.Tax)],
+                [new LineInput(subtotal, 1, 0, cat.Tax)], null, 0L, 0L, 0L, null, 0L,
                 service: cat.Cashier.Service("dine_in", false, cat.Tax),
-                rounding: cat.Cashier.Rounding()).Total;
+                rounding: cat.Cashier.Rounding(cash: true)).Total;
         }
         catch (PricingError)
         {
@@ -132,7 +132,7 @@ public static class CartEngine
     /// the list draws.</summary>
     public static Priced TableLines(Catalog cat, HeldOrder held, TimeZoneInfo zone) =>
         PriceLines(cat, held.Lines, held.Discount, 0L, zone, null,
-            cat.Cashier.Service(held.OrderType, false, cat.Tax), cat.Cashier.Rounding());
+            cat.Cashier.Service(held.OrderType, false, cat.Tax), cat.Cashier.Rounding(cash: true));
 
     /// <summary>A catalog line as the cart holds it: flat, already packed with the
     /// unit's own factor, its sell unit pinned. One line per
