@@ -36,6 +36,7 @@ public static class AppLink
 
     public static bool Register(string exe, string scheme = Scheme)
     {
+        if (!OperatingSystem.IsWindows()) return false; // the scheme lives in the Windows registry
         try
         {
             var command = $"\"{exe}\" \"%1\"";
@@ -51,6 +52,7 @@ public static class AppLink
 
     public static void Remove(string scheme = Scheme)
     {
+        if (!OperatingSystem.IsWindows()) return;
         try { Registry.CurrentUser.DeleteSubKeyTree($"Software\\Classes\\{scheme}", false); }
         catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
     }

@@ -33,11 +33,11 @@ public sealed class DeviceStore(string? root = null)
         if (!System.IO.File.Exists(File)) return null;
         try
         {
-            var bound = JsonSerializer.Deserialize<Binding>(
-                ProtectedData.Unprotect(
-                    System.IO.File.ReadAllBytes(File),
-                    null,
-                    DataProtectionScope.CurrentUser));
+            var stored = System.IO.File.ReadAllBytes(File);
+            // DPAPI is Windows only; elsewhere the file is kept as written.
+            var bound = JsonSerializer.Deserialize<Binding>(OperatingSystem.IsWindows()
+                ? ProtectedData.Unprotect(stored, null, DataProtectionScope.CurrentUser)
+                : stored);
             return bound?.Origin == Endpoint.Origin ? bound : null;
         }
         catch (Exception ex) when (
@@ -50,10 +50,9 @@ public sealed class DeviceStore(string? root = null)
     public void Save(Binding binding)
     {
         Directory.CreateDirectory(directory);
-        var bytes = ProtectedData.Protect(
-            JsonSerializer.SerializeToUtf8Bytes(binding with { Origin = Endpoint.Origin }),
-            null,
-            DataProtectionScope.CurrentUser);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(binding with { Origin = Endpoint.Origin });
+        if (OperatingSystem.IsWindows())
+            bytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
         // write-then-rename: a crash mid-write must not leave a torn file
         // in place of the previous binding.
         System.IO.File.WriteAllBytes(File + ".tmp", bytes);
