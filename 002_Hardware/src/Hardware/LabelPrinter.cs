@@ -93,6 +93,12 @@ public static class LabelRenderer
 
     static string Quote(string s) => EscPos.Ascii(s).Replace("\"", "'", StringComparison.Ordinal);
 
+    /// <summary>Labels as a list for the receipt printer: name and copies, then code and price.</summary>
+    public static IReadOnlyList<ReportRow> Plain(IEnumerable<LabelItem> items) =>
+        items.Where(i => i.Copies > 0)
+            .SelectMany(i => new ReportRow[] { new(i.Name, "x" + i.Copies, Bold: true), new(i.Code, i.Price), new("", Rule: true) })
+            .ToList();
+
     public static Task Print(LabelConfig c, byte[] data, CancellationToken ct = default)
         => (PrinterConfig.Transport(new PrinterConfig(c.Kind, c.Target, 0, 9600, true, true, true)) ??
             throw new HardwareException("Label printer is not configured"))

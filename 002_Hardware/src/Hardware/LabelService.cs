@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Lorbenia.Inventory;
 
 namespace Lorbenia.Hardware;
 

@@ -72,3 +72,16 @@ public sealed record LabelTemplate(
         };
     }
 }
+
+/// <summary>One piece of a label template, in millimetres from the label's top left. <c>Type</c> is one of
+/// <see cref="LabelTemplate.Types"/>; <c>Size</c> is the text height, <c>Format</c> the barcode symbology.</summary>
+public sealed record LabelElement(
+    string Type,
+    double X,
+    double Y,
+    double W,
+    double H,
+    double Size = 3,
+    string Text = "",
+    string Align = "left",
+    string Format = "code128");

@@ -23,6 +23,8 @@ public sealed record PrinterConfig(string Kind = "none", string Target = "", int
 
     public static int Effective(int device, int tenant) => PaperOf(device > 0 ? device : tenant);
 
+    public ITransport? Transport() => Transport(this);
+
     public static ITransport? Transport(PrinterConfig c)
     {
         if (c.Target.Length == 0) return null;
@@ -78,7 +80,7 @@ public static class PrinterProbe
     /* Windows spooler: PrinterInfo2 → PRINTER_STATUS_* bits. */
     public static PrinterState Spooler(string name)
     {
-        if (!OpenPrinter(name, out nint h, 0)) return PrinterState.Offline;
+        if (!OperatingSystem.IsWindows() || !OpenPrinter(name, out nint h, 0)) return PrinterState.Offline;
         try
         {
             GetPrinter(h, 2, 0, 0, out int need);
@@ -98,7 +100,7 @@ public static class PrinterProbe
     /* Live check per printer kind: spooler status, serial port
        presence, network printer status query (2 s cap).  Unknown when no
        printer is configured. */
-    public static async Task<PrinterState> Check(PrinterConfig c, bool escpos, CancellationToken ct = default)
+    public static async Task<PrinterState> Check(PrinterConfig c, bool otherJobProgressed, CancellationToken ct = default)
     {
         if (c.Kind == "none" || c.Target.Length == 0) return PrinterState.Unknown;
         switch (c.Kind)
@@ -115,7 +117,7 @@ public static class PrinterProbe
                     using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     limit.CancelAfter(TimeSpan.FromSeconds(2));
                     await client.ConnectAsync(host, port, limit.Token);
-                    if (!escpos) return PrinterState.Ready;
+                    if (!otherJobProgressed) return PrinterState.Ready;
                     var stream = client.GetStream();
                     byte[] query = [0x10, 0x04, 0x01, 0x10, 0x04, 0x04];
                     await stream.WriteAsync(query, limit.Token);
@@ -210,6 +212,9 @@ public sealed class ReceiptPrinter
     public Task Report(string title, string subtitle, IReadOnlyList<ReportRow> rows,
         CancellationToken ct = default) =>
         Send(() => ReceiptRenderer.Report(title, subtitle, rows, config.Width, config.Cut), ct);
+
+    /* Bytes rendered elsewhere (a designed receipt bitmap). */
+    public Task Raw(Func<byte[]> data, CancellationToken ct = default) => Send(data, ct);
 
     /* Drawer kick on its own. */
     public Task OpenDrawer(CancellationToken ct = default) => Send(ReceiptRenderer.Kick, ct);

@@ -303,3 +303,9 @@ public static class PwgRaster
         }
     }
 }
+
+/// <summary>A paper width in mm and the dots of its print head.</summary>
+public sealed record RasterPaper(int Paper, int Dots, int Limit);
+
+/// <summary>A raster that cannot be printed; the message is the reason code.</summary>
+public sealed class RasterException(string reason) : Exception(reason);
