@@ -55,4 +55,6 @@ public static class Localization
     }
 }
 
+public enum Kind { Paragraph, Heading, Bullet, Number }
+
 public sealed record Block(Kind Kind, string Text, int Level = 0, int Index = 0);

@@ -2,6 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using Lorbenia.Installer.Infrastructure;
 using Lorbenia.Installer.ViewModels;
 
