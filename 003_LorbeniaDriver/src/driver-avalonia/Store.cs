@@ -100,6 +100,21 @@ public static class Log
 {
     private static readonly object gate = new();
 
+    /// <summary>Appends one line to today's file. A log that cannot be written is not a failure.</summary>
+    public static void Write(string area, string message)
+    {
+        try
+        {
+            lock (gate)
+            {
+                Directory.CreateDirectory(Store.Logs);
+                File.AppendAllText(Path.Combine(Store.Logs, $"driver-{DateTime.Now:yyyyMMdd}.log"),
+                    $"{DateTime.Now:HH:mm:ss} [{area}] {message}{Environment.NewLine}");
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
     /// <summary>
     /// Deletes log files older than <paramref name="days"/>. A failure is traced
     /// and whatever is left waits for the next start.

@@ -24,21 +24,17 @@ public sealed class AgentApi(Settings settings, ServerLink link, PrintService pr
         if (path == "/v1/templates" && method == "GET") return Reply(200, new { templates = settings.Templates.Select(t => new { id = t.Id, name = t.Name }) }, headers);
         if (path == "/v1/templates" && method == "POST")
         {
-            var template = Body<LabelTemplate>(request);
-            settings.Templates.RemoveAll(t => t.Id == template.Id);
-            settings.Templates.Add(template);
-            await settings.Save(ct);
+            settings.SaveTemplate(Body<LabelTemplate>(request));
             return Reply(200, new { ok = true }, headers);
         }
         if (path.StartsWith("/v1/templates/", StringComparison.Ordinal) && method == "DELETE")
         {
-            settings.Templates.RemoveAll(t => t.Id == path["/v1/templates/".Length..]);
-            await settings.Save(ct);
+            settings.DeleteTemplate(path["/v1/templates/".Length..]);
             return Reply(200, new { deleted = true }, headers);
         }
         if (path == "/v1/printers" && method == "GET") return Reply(200, await Printers(), headers);
         if (path.StartsWith("/v1/printers/", StringComparison.Ordinal) && method == "POST" && path.EndsWith("/test", StringComparison.Ordinal))
-            return Result(await print.Submit(new WirePrintRequest(null, Kind: "test", Function: Body<TestRequest>(request).Function), link.Origin, ct), headers);
+            return Result(await print.Submit(new WirePrintRequest(null, Kind: "test", Function: path.Split('/')[3]), link.Origin, ct), headers);
         if (path == "/v1/scale" && method == "GET") return Reply(200, await Weigh(ct), headers);
         if (path == "/v1/scanner" && method == "GET") return Scanner(headers);
         return Reply(404, new { error = "not_found" }, headers);
@@ -120,6 +116,4 @@ public sealed class AgentApi(Settings settings, ServerLink link, PrintService pr
         var reply = new Dictionary<string, string>(headers) { ["Content-Type"] = "text/event-stream", ["Cache-Control"] = "no-store" };
         return new AgentResponse(200, null, reply, Feed);
     }
-
-    private sealed record TestRequest(string Function = "receipt");
 }

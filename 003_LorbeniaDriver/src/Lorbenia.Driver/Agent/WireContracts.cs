@@ -8,4 +8,8 @@ public sealed record LabelRequest(string? Id = null, string? Template = null, IR
 
 public sealed record PrintResult(string Id, string Status, string Reason = "", IReadOnlyList<string>? Warnings = null);
 
+/// <summary>One print request of the web app: its kind names which of the typed requests it carries.</summary>
+public sealed record WirePrintRequest(string? Id = null, string Kind = "receipt", string Function = "receipt",
+    ReceiptRequest? Receipt = null, KitchenRequest? Kitchen = null, LabelRequest? Label = null);
+
 public sealed record DisplayRequest(string Line1 = "", string Line2 = "");

@@ -136,7 +136,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private void OpenLogs()
     {
         Directory.CreateDirectory(Store.Logs);
-        Process.Start(new ProcessStartInfo("explorer.exe", $"\"{Store.Logs}\"") { UseShellExecute = true });
+        if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo("explorer.exe", $"\"{Store.Logs}\"") { UseShellExecute = true });
     }
 
     [RelayCommand]

@@ -62,7 +62,7 @@ public sealed partial class App : Application
             if (!Program.Autostart || !Hub.Link.Paired)
                 Show();
 
-            new Thread(() =>
+            if (OperatingSystem.IsWindows()) new Thread(() =>
             {
                 while (Program.Wake.WaitOne()) Restore();
             }) { IsBackground = true }.Start();

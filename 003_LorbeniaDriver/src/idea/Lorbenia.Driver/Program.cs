@@ -18,10 +18,11 @@ public static class Program
         VelopackApp.Build().OnBeforeUninstallFastCallback(_ => Startup.Enabled = false).Run();
         var tag = Core.Net.Endpoint.IsDevelopment ? "debug" : "release";
         using var mutex = new Mutex(true, "Local\\LorbeniaDriver-" + tag, out var first);
-        Wake = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\LorbeniaDriverWake-" + tag);
+        if (OperatingSystem.IsWindows())
+            Wake = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\LorbeniaDriverWake-" + tag);
         if (!first)
         {
-            Wake.Set();
+            Wake?.Set();
             return;
         }
         Store.Migrate();

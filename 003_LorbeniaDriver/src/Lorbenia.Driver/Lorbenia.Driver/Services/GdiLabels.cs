@@ -11,6 +11,7 @@ public static class GdiLabels
 {
     public static Task Print(GdiJob job, string printer) => Task.Run(() =>
     {
+        if (!OperatingSystem.IsWindows()) throw new PermanentFailure("driver_needs_windows_printer");
         LabelTemplate t = job.Template.Normalize();
         List<LabelItem[]> rows = LabelDesign.Rows(t, job.Items).ToList();
         if (rows.Count == 0) return;

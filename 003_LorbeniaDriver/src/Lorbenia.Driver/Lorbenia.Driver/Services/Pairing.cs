@@ -25,7 +25,7 @@ public sealed class PairingStore
         try
         {
             byte[] cipher = File.ReadAllBytes(FilePath);
-            byte[] plain = ProtectedData.Unprotect(cipher, null, DataProtectionScope.CurrentUser);
+            byte[] plain = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(cipher, null, DataProtectionScope.CurrentUser) : cipher;
             Pairing pairing = JsonSerializer.Deserialize<Pairing>(plain, Store.Json);
             return pairing?.Origin == Core.Net.Endpoint.Origin ? pairing : null;
         }
@@ -41,7 +41,7 @@ public sealed class PairingStore
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
         byte[] plain = JsonSerializer.SerializeToUtf8Bytes(pairing with { Origin = Core.Net.Endpoint.Origin }, Store.Json);
-        byte[] cipher = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
+        byte[] cipher = OperatingSystem.IsWindows() ? ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser) : plain;
         File.WriteAllBytes(FilePath + ".tmp", cipher);
         File.Move(FilePath + ".tmp", FilePath, overwrite: true);
     }

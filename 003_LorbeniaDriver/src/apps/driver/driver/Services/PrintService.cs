@@ -240,7 +240,7 @@ public sealed class PrintService : IJobSink
                 return new PrintResult("", "printed", "");
             }
             catch (Exception ex) when (ex is HardwareException or InvalidOperationException
-                or System.ComponentModel.Win32Exception)
+                or System.ComponentModel.Win32Exception or PermanentFailure)
             {
                 Log.Write("print", $"label test: {ex.Message}");
                 return Fail(ex.Message);
@@ -248,6 +248,25 @@ public sealed class PrintService : IJobSink
         }
         return await Direct(config, ReceiptRenderer.Test(PaperFor(config), config.Target), ct);
     }
+
+    /// <summary>The agent's one print route, handed to the typed request of its kind.</summary>
+    public Task<PrintResult> Submit(WirePrintRequest request, string origin, CancellationToken ct = default)
+    {
+        Log.Write("print", $"{request.Kind} {request.Id} for {origin}");
+        return request.Kind switch
+        {
+            "receipt" when request.Receipt is { } r => Receipt(r with { Id = r.Id ?? request.Id }, ct),
+            "kitchen" when request.Kitchen is { } k => Kitchen(k with { Id = k.Id ?? request.Id }, ct),
+            "label" when request.Label is { } l => Label(l with { Id = l.Id ?? request.Id }, ct),
+            "drawer" => Drawer(ct),
+            "test" => Test(request.Function, ct),
+            _ => Task.FromResult(Fail("invalid")),
+        };
+    }
+
+    /// <summary>The queue as the agent lists it, without the documents.</summary>
+    public Task<IReadOnlyList<object>> Jobs(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<object>>(
+        [.. Queue.All.Select(j => new { j.Id, j.Function, j.Kind, j.State, j.Reason, j.Attempts, j.Created, j.Done, j.Warnings })]);
 
     /// <summary>Maps a wire receipt onto the renderer's receipt model.</summary>
     public static Receipt Map(WireReceipt w)
