@@ -1,0 +1,94 @@
+using System.Text.Json;
+using Lorbenia.Core.Settings;
+
+namespace Lorbenia.Api;
+
+/// <summary>Everything the stand-in knows, in memory. Lock <see cref="Gate"/> around changes.</summary>
+public sealed class State
+{
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+
+    public object Gate { get; } = new();
+    public Tenant Tenant { get; set; } = new();
+    public List<Store> Stores { get; set; } = [];
+    public List<Terminal> Terminals { get; set; } = [];
+    public User Owner { get; set; } = new();
+    public List<User> Operators { get; set; } = [];
+    public List<Product> Products { get; set; } = [];
+    /// <summary>Printer drivers paired with a store's driver code.</summary>
+    public List<Driver> Drivers { get; set; } = [];
+
+    public static State Load(string file) => JsonSerializer.Deserialize<State>(File.ReadAllText(file), Json)!;
+
+    /// <summary>How the tenant writes money, for clients that format it themselves.</summary>
+    public object Money() => new
+    {
+        currency = Tenant.Currency, symbol = Tenant.Symbol, decimals = LocalSettings.Decimals(Tenant.Currency),
+        thousands = ".", @decimal = ",", position = "before", suffix = "",
+    };
+}
+
+public sealed class Tenant
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string BusinessType { get; set; } = "";
+    public string Currency { get; set; } = "IDR";
+    public string Symbol { get; set; } = "Rp";
+    /// <summary>The printer driver add-on is switched on for this tenant.</summary>
+    public bool DriverActive { get; set; } = true;
+}
+
+public sealed class Store
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Code { get; set; } = "";
+    /// <summary>The code a printer driver pairs with.</summary>
+    public string DriverCode { get; set; } = "";
+}
+
+public sealed class Terminal
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string StoreId { get; set; } = "";
+    public string PairingCode { get; set; } = "";
+    public bool Enabled { get; set; } = true;
+}
+
+public sealed class User
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Role { get; set; } = "";
+    public string Email { get; set; } = "";
+    public string Password { get; set; } = "";
+    public string Pin { get; set; } = "";
+    public string Badge { get; set; } = "";
+}
+
+public sealed class Product
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    /// <summary>The barcode printed on labels.</summary>
+    public string Code { get; set; } = "";
+    /// <summary>Minor units (hundredths).</summary>
+    public long Price { get; set; }
+    public string Unit { get; set; } = "pcs";
+    public double Stock { get; set; }
+}
+
+public sealed class Driver
+{
+    public string Id { get; set; } = "";
+    public string Token { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string StoreId { get; set; } = "";
+    public bool Revoked { get; set; }
+    /// <summary>Refused by the shop: it stays known but may not print.</summary>
+    public bool Blocked { get; set; }
+    public DateTime LastSeen { get; set; }
+}
