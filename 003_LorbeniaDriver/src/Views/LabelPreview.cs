@@ -17,7 +17,7 @@ public sealed class LabelPreview : Control
     public static readonly StyledProperty<LabelItem> SampleProperty =
         AvaloniaProperty.Register<LabelPreview, LabelItem>(nameof(Sample));
 
-    private static readonly FontFamily Geist = new("avares://Lorbenia.Driver/Assets/Fonts#Geist");
+    private static readonly FontFamily Geist = new("avares://Lorbenia.Driver/Assets/Fonts#Geist, $Default");
 
     static LabelPreview()
     {
