@@ -4,7 +4,7 @@ using Lorbenia.Core.Settings;
 namespace Lorbenia.Api;
 
 /// <summary>Everything the stand-in knows, in memory. Lock <see cref="Gate"/> around changes.</summary>
-public sealed class State
+public sealed partial class State
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
@@ -18,7 +18,7 @@ public sealed class State
     /// <summary>Printer drivers paired with a store's driver code.</summary>
     public List<Driver> Drivers { get; set; } = [];
 
-    public static State Load(string file) => JsonSerializer.Deserialize<State>(File.ReadAllText(file), Json)!;
+    public static State Load(string file) => JsonSerializer.Deserialize<State>(File.ReadAllText(file), Json)!.Opened();
 
     /// <summary>How the tenant writes money, for clients that format it themselves.</summary>
     public object Money() => new
@@ -78,7 +78,37 @@ public sealed class Product
     /// <summary>Minor units (hundredths).</summary>
     public long Price { get; set; }
     public string Unit { get; set; } = "pcs";
+    /// <summary>Opening stock at the first store, booked into the ledger at start.</summary>
     public double Stock { get; set; }
+    public string Type { get; set; } = "standard";
+    public string CategoryId { get; set; } = "";
+    public string SubCategoryId { get; set; } = "";
+    public string BrandId { get; set; } = "";
+    public string PurchaseUnit { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string ImageUrl { get; set; } = "";
+    public List<string> Gallery { get; set; } = [];
+    public long Cost { get; set; }
+    public long WholesalePrice { get; set; }
+    public double TaxRate { get; set; }
+    public string TaxType { get; set; } = "";
+    public double StockAlert { get; set; }
+    public bool Status { get; set; } = true;
+    public bool DisplayPos { get; set; } = true;
+    public bool HideOnline { get; set; }
+    public bool HasSerial { get; set; }
+    public bool SoldByWeight { get; set; }
+    public string Station { get; set; } = "";
+    public double WeightGrams { get; set; }
+    public int DurationMinutes { get; set; }
+    public List<Variant> Variants { get; set; } = [];
+    /// <summary>Modifier group ids, in the order the till shows them.</summary>
+    public List<string> Modifiers { get; set; } = [];
+    public List<PackUnit> Units { get; set; } = [];
+    public List<Barcode> Barcodes { get; set; } = [];
+    public List<QtyTier> Tiers { get; set; } = [];
+    /// <summary>Per-store price and availability, as the product form sends them.</summary>
+    public List<System.Text.Json.Nodes.JsonObject> StoreSettings { get; set; } = [];
 }
 
 public sealed class Driver
