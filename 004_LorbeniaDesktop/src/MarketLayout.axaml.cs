@@ -10,7 +10,7 @@ using Lorbenia.Core.Services;
 using Lorbenia.Core.ViewModels;
 using Lorbenia.Desktop.Common;
 using Lorbenia.Desktop.Dialogs;
-using Lorbenia.Desktop.Services;
+using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 
 namespace Lorbenia.Desktop.Views.Pos;

@@ -10,27 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Lorbenia.Desktop.ViewModels;
 
-public sealed record Choice(string Value, string Title, string Subtitle);
-
-public sealed class TerminalItem(string id, string name, string code, string store, bool low, string reason)
-{
-    public string Id { get; } = id;
-
-    public string Name { get; } = name;
-
-    public string Code { get; } = code;
-
-    public bool Low { get; } = low;
-
-    public string Reason { get; } = reason;
-
-    public string Store { get; } = store;
-
-    public bool Available => Reason.Length == 0;
-
-    public string Title => Low ? $"{Name} — {L.T("terminal.low.tag")}" : Name;
-}
-
 /// <summary>
 /// Both halves of the activation gate.
 /// </summary>

@@ -3,9 +3,7 @@ using System.Text.Json.Nodes;
 using Lorbenia.Core;
 using Lorbenia.Core.Insight;
 using Lorbenia.Core.Net;
-using Lorbenia.Core.Net.Sync;
 using Lorbenia.Core.Text;
-using Lorbenia.Core.Work;
 using Lorbenia.Desktop.Controls;
 
 namespace Lorbenia.Desktop.ViewModels;

@@ -10,7 +10,7 @@ using Lorbenia.Core;
 using Lorbenia.Core.Contracts;
 using Lorbenia.Core.Enums;
 using Lorbenia.Desktop.Controls;
-using Lorbenia.Desktop.Services;
+using Lorbenia.Desktop.Infrastructure;
 
 namespace Lorbenia.Desktop.Views;
 

@@ -12,7 +12,7 @@ namespace Lorbenia.Desktop.ViewModels;
 /// <summary>One page of the welcome tour: a caption, a screenshot and its key points.</summary>
 public sealed record Slide(string Eyebrow, string Title, string Body, Bitmap? Shot, string[] Points);
 
-public sealed record Choice(string Value, string Label, string Hint);
+public sealed record Choice(string Value, string Label, string Hint = "");
 
 public sealed partial class OnboardingViewModel : ViewModelBase
 {

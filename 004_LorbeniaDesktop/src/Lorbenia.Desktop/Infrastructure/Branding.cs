@@ -46,7 +46,7 @@ public static class Branding
 
     private static JsonObject Read()
     {
-        try { return JsonNode.Parse(Lorbenia.Desktop.Services.Settings.Flag("tenant_settings", "{}")) as JsonObject ?? new JsonObject(); }
+        try { return JsonNode.Parse(Lorbenia.Desktop.Infrastructure.Services.Settings.Flag("tenant_settings", "{}")) as JsonObject ?? new JsonObject(); }
         catch (JsonException) { return new JsonObject(); }
     }
 
@@ -59,9 +59,9 @@ public static class Branding
         if (next is { Count: > 0 })
         {
             Settings = next;
-            Lorbenia.Desktop.Services.Settings.SetFlag("tenant_settings", next.ToJsonString());
+            Lorbenia.Desktop.Infrastructure.Services.Settings.SetFlag("tenant_settings", next.ToJsonString());
         }
-        Lorbenia.Desktop.Services.Settings.UseTenant(Settings.Obj("system"), Settings.Obj("branding"));
+        Lorbenia.Desktop.Infrastructure.Services.Settings.UseTenant(Settings.Obj("system"), Settings.Obj("branding"));
         await Apply(Settings.Obj("branding"));
         Changed?.Invoke();
     }
@@ -244,7 +244,7 @@ public static class Branding
     /// drawn at toast size, and a wide wordmark or one on a plain background
     /// lands on the icon as a small solid blob in the corner.
     /// </summary>
-    public static bool OwnIcon => Lorbenia.Desktop.Services.Settings.Flag("brand_icon", "") == "true";
+    public static bool OwnIcon => Lorbenia.Desktop.Infrastructure.Services.Settings.Flag("brand_icon", "") == "true";
 
     public static async Task Icon()
     {

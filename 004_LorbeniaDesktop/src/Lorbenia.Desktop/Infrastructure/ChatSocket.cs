@@ -9,7 +9,7 @@ using Avalonia.Threading;
 using Lorbenia.Core.Auth;
 using Lorbenia.Core.Chat;
 using Lorbenia.Core.Notify;
-using Lorbenia.Desktop.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.Infrastructure;
 

@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Settings;
-using Lorbenia.Desktop.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.Infrastructure;
 

@@ -11,8 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Lorbenia.Desktop.ViewModels;
 
-public sealed record StatusTab(string Key, int Count, bool Selected);
-
 public sealed partial class OrdersViewModel : ViewModelBase
 {
     private readonly ApiClient api = Services.Api;

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.ViewModels;
 

@@ -24,7 +24,7 @@ using Lorbenia.Desktop.Infrastructure.Flow;
 
 using Lorbenia.Desktop.Infrastructure.Hardware;
 
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 using Lorbenia.Desktop.Infrastructure.Update;
 

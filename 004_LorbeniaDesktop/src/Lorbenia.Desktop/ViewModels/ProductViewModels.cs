@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
-using Lorbenia.Core.App;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Lorbenia.Core.Model;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Stock;
 using Lorbenia.Core.Text;

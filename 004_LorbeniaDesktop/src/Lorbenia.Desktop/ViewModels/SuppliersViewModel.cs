@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Purchasing;
 using Lorbenia.Core.Text;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -11,7 +11,7 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Lorbenia.Core.Db;
-using Lorbenia.Desktop.Services;
+using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 
 namespace Lorbenia.Desktop.Views;

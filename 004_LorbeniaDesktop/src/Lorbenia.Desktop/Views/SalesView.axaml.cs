@@ -10,7 +10,7 @@ using Avalonia.Media;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Sales;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Services;
+using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;

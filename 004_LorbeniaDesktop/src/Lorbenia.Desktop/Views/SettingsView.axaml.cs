@@ -6,7 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Lorbenia.Desktop.Localization;
-using Lorbenia.Desktop.Services;
+using Lorbenia.Desktop.Infrastructure;
 
 namespace Lorbenia.Desktop.Views;
 

@@ -4,7 +4,7 @@ using Lorbenia.Desktop.ViewModels.Pos;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Lorbenia.Core.Services;
-using Lorbenia.Desktop.Services;
+using Lorbenia.Desktop.Infrastructure;
 using Avalonia;
 using Avalonia.Threading;
 

@@ -10,7 +10,7 @@ using Lorbenia.Core.Pos;
 using Lorbenia.Core.Stock;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,6 +1,6 @@
 using System;
 using Avalonia.Threading;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.ViewModels;
 

@@ -6,6 +6,9 @@ using Avalonia.Media;
 
 namespace Lorbenia.Desktop.Controls;
 
+/// <summary>How a chart draws its series: a filled area, a plain line, or bars.</summary>
+public enum ChartKind { Area, Line, Bars }
+
 /// Grouped money chart. Values may be negative — profit, cost, refund all live here — so the plot
 /// keeps one zero line instead of clipping bars at the axis. Bars fade top to bottom;
 /// lines are smooth, their area a slightly lighter layer that never fights the line itself.

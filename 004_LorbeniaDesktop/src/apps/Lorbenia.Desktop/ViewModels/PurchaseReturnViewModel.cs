@@ -8,7 +8,7 @@ using Lorbenia.Core.Pos;
 using Lorbenia.Core.Purchasing;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using static Lorbenia.Core.Net.Json;

@@ -6,7 +6,7 @@ using Lorbenia.Core.Net;
 using Lorbenia.Core.Stock;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.ViewModels;
 

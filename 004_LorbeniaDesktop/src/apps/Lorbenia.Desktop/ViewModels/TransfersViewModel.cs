@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Pos;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.ViewModels;
 

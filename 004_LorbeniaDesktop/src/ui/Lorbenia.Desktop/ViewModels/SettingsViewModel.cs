@@ -1,10 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using Avalonia.Threading;
-using Lorbenia.Core.Domain;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Text;
-using Lorbenia.Core.Theme;
 using Lorbenia.Desktop.Infrastructure;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -1,7 +1,10 @@
 using System.Runtime.InteropServices;
-using Lorbenia.Desktop.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.Infrastructure;
+
+/// <summary>The sounds the till makes: a line added or removed, a sale done, an error, a notice.</summary>
+public enum Cue { Add, Remove, Success, Error, Notify }
 
 // Cues synthesized once into 16-bit PCM wav and played through winmm's SND_MEMORY: no bundled audio
 // files, and no dependency beyond what Windows ships.
