@@ -89,7 +89,7 @@ public sealed class App : Application
         // screen opened does not pause to wait for them.
         _ = L.Refresh(Endpoint.Base);
         _ = Locate();
-        Branding.Use();
+        _ = Branding.Use(null);
         Services.Session.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(Services.Session.TenantSettings))
@@ -152,7 +152,7 @@ public sealed class App : Application
         var lockScreen = new NativeMenuItem(L.T("tray.lock"));
         lockScreen.Click += (_, _) =>
         {
-            if (Services.Session.Stage == Stage.Signed) Services.Session.LockScreen();
+            if (Services.Session.Stage == Stage.Ready) Services.Session.LockScreen();
         };
 
         var quit = new NativeMenuItem(L.T("tray.quit"));

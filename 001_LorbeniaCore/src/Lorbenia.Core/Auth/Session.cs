@@ -28,6 +28,14 @@ public sealed partial class Session : ObservableObject
     /// `profile` and `platform` added.</summary>
     [ObservableProperty] JsonObject tenantSettings = new();
 
+    /// <summary>The grants of the signed-in role as /auth/native/context returns them (`role`,
+    /// `grants`); null until read, and then every check falls back to the role's own rules.</summary>
+    [ObservableProperty] Permissions? permissions;
+    DateTime permissionsRead;
+
+    /// <summary>Each /auth/native/context reply as read; it carries the billing warning.</summary>
+    public event Action<JsonObject>? ContextRead;
+
     public ApiClient Api => api;
 
     public Session(ApiClient api, DeviceStore store)
@@ -222,6 +230,7 @@ public sealed partial class Session : ObservableObject
     async Task Enter(JsonObject body, CancellationToken token)
     {
         api.AccessToken = Json.Str(body, "access_token");
+        Permissions = null;
         var user = Json.Obj(body, "user");
         Current = new Operator(
             Id: Json.Str(user, "id"),
@@ -231,6 +240,7 @@ public sealed partial class Session : ObservableObject
         try
         {
             var ctx = await api.Get("/auth/native/context", token);
+            Adopt(ctx);
             var currency = Json.Str(ctx, "currency");
             var timeZone = Json.Str(ctx, "timezone");
             Context = new TxContext(
@@ -255,6 +265,24 @@ public sealed partial class Session : ObservableObject
         await RefreshTenant(token);
         ScreenLocked = false;
         Stage = Stage.Ready;
+    }
+
+    /// <summary>Re-reads the context for the signed-in role's grants (and the billing warning it
+    /// carries). Unforced reads are skipped within a minute of the last one; a failure keeps the
+    /// grants already held.</summary>
+    public async Task RefreshPermissions(bool force = false)
+    {
+        if (api.AccessToken.Length == 0 || (!force && DateTime.UtcNow - permissionsRead < TimeSpan.FromMinutes(1))) return;
+        try { Adopt(await api.Get("/auth/native/context")); }
+        catch (ApiException) { }
+    }
+
+    void Adopt(JsonObject ctx)
+    {
+        permissionsRead = DateTime.UtcNow;
+        var next = Permissions.Parse(ctx);
+        if (next?.Raw != Permissions?.Raw) Permissions = next;
+        ContextRead?.Invoke(ctx);
     }
 
     /// <summary>Reads /settings/tenant and keeps its `settings` object, with `profile` and

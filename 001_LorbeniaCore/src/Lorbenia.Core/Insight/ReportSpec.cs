@@ -50,6 +50,31 @@ public sealed record ReportSpec(
         return string.Join("&", parts);
     }
 
+    /// <summary>Labels of the figures that reveal purchase cost: cost itself, and margin, profit and
+    /// stock valued at cost.</summary>
+    public static readonly HashSet<string> CostLabels =
+    [
+        "ins.col_cost", "ins.col_unit_cost", "ins.col_cogs", "ins.w_cogs", "ins.col_profit", "ins.col_margin",
+        "ins.w_avg_margin", "ins.w_gross_profit", "ins.w_net_profit", "ins.col_stock_value", "ins.w_valuation",
+        "ins.col_avg_inventory",
+    ];
+
+    /// <summary>This report for a role that may not see costs: its cost widgets, series and columns
+    /// dropped, and a chart left with no series dropped with them.</summary>
+    public ReportSpec WithoutCost() => this with
+    {
+        Widgets = Widgets.Where(w => !CostLabels.Contains(w.Label)).ToArray(),
+        Visuals = Visuals.Select(v => v switch
+            {
+                Bars b => b with { Series = b.Series.Where(x => !CostLabels.Contains(x.Label)).ToArray() },
+                Lines l => l with { Series = l.Series.Where(x => !CostLabels.Contains(x.Label)).ToArray() },
+                _ => v,
+            })
+            .Where(v => v is not (Bars { Series.Length: 0 } or Lines { Series.Length: 0 }) && !CostLabels.Contains(v.Title))
+            .ToArray(),
+        Tables = Tables.Select(t => t with { Cols = t.Cols.Where(c => !CostLabels.Contains(c.Label)).ToArray() }).ToArray(),
+    };
+
     /// <summary>Every user-facing string a tab passes through, so each one can be run through the
     /// translator once.</summary>
     public IEnumerable<string> Labels() =>

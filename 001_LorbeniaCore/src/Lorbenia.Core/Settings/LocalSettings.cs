@@ -176,6 +176,15 @@ public sealed class LocalSettings : ObservableObject
         return Math.Round(value, places, MidpointRounding.AwayFromZero).ToString(pattern, culture);
     }
 
+    /// <summary>A quantity in the number format: whole counts plain, weights to three places
+    /// without trailing zeros.</summary>
+    public string Quantity(double value)
+    {
+        char point = DotGroups ? ',' : '.';
+        string text = Number((decimal)value, 3);
+        return text.Contains(point) ? text.TrimEnd('0').TrimEnd(point) : text;
+    }
+
     /// <summary>Minor-unit exponent per currency as displayed.</summary>
     public static int Decimals(string currency) => currency is "IDR" or "" ? 0 : 2;
 

@@ -57,7 +57,7 @@ public sealed class Fleet
                 ["printer_status"] = printer.Kind == "none" ? "none" : "ok: " + printer.Target,
                 ["operator_id"] = session.Current?.Id ?? "",
                 ["kiosk"] = Services.Settings.Is("kiosk"),
-                ["locked"] = session.ScreenLocked || session.Stage == Stage.Gate,
+                ["locked"] = session.ScreenLocked || session.Stage == Stage.Locked,
             });
 
             var every = Json.Long(reply, "interval_seconds");
@@ -81,7 +81,7 @@ public sealed class Fleet
         switch (Json.Str(command, "kind"))
         {
             case "lock":
-                if (Services.Session.Stage == Stage.Home) Services.Session.LockScreen();
+                if (Services.Session.Stage == Stage.Ready) Services.Session.LockScreen();
                 break;
             case "message":
                 var title = Json.Str(body, "title");

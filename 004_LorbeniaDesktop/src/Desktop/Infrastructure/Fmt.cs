@@ -24,7 +24,7 @@ public static class Fmt
     /// <summary>
     /// The workplace's zone, not the machine's.
     /// </summary>
-    private static TimeZoneInfo Zone() => Zones.Resolve(Services.Session.ZoneId);
+    private static TimeZoneInfo Zone() => Zones.Resolve(Services.Session.Context.Timezone);
 
     public static DateTime Now => TimeZoneInfo.ConvertTime(DateTime.UtcNow, Zone());
 

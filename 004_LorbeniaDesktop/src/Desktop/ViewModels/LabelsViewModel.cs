@@ -183,7 +183,7 @@ public sealed partial class LabelsViewModel : ViewModelBase
 
         Busy = true;
         if (await Devices.Labels(items, Name, Price, Barcode))
-            Toasts.Success(L.T("labels.printed", Total));
+            Services.Toasts.Success(L.T("labels.printed", Total));
         Busy = false;
     }
 }

@@ -203,7 +203,7 @@ public sealed partial class StockViewModel : PagedViewModel<StockItem>
     {
         if (!quietOutlet)
         {
-            _ = Fetch();
+            _ = Fetch(false);
         }
     }
 
@@ -224,7 +224,7 @@ public sealed partial class StockViewModel : PagedViewModel<StockItem>
         Outlet = Outlets.FirstOrDefault(o => o.Value == MoneyIn.Store) ?? Outlets[0];
         MultiOutlet = Outlets.Count > 2;
         quietOutlet = false;
-        await Fetch();
+        await Fetch(false);
     }
 
     /// <summary>Statuses that make sense against a stock query.</summary>

@@ -66,11 +66,11 @@ public static class InsightFormat
         return kind switch
         {
             Kind.Money => Money(number),
-            Kind.Integer => Services.Settings.Number((decimal)number, 0),
-            Kind.Decimal => Services.Settings.Number((decimal)number, 2),
-            Kind.Percent => Percent(number),
+            Kind.Int => Services.Settings.Number((decimal)number, 0),
+            Kind.Num => Services.Settings.Number((decimal)number, 2),
+            Kind.Pct => Percent(number),
             Kind.Date => text.Length == 0 ? "" : Fmt.Date(text[..Math.Min(10, text.Length)]),
-            Kind.Datetime => Fmt.Local(text) is { } at ? Fmt.Full(at) : text,
+            Kind.DateTime => Fmt.Local(text) is { } at ? Fmt.Full(at) : text,
             Kind.Method => Method(text),
             Kind.Status => Status(text),
             _ => text,
@@ -78,7 +78,7 @@ public static class InsightFormat
     }
 
     /// <summary>Numeric cells right-align; the rest lead.</summary>
-    public static bool Numeric(Kind kind) => kind is Kind.Money or Kind.Integer or Kind.Decimal or Kind.Percent;
+    public static bool Numeric(Kind kind) => kind is Kind.Money or Kind.Int or Kind.Num or Kind.Pct;
 
     /// <summary>A column width that keeps every kind readable without letting
     /// one long text column push the rest off the pane.</summary>
@@ -86,9 +86,9 @@ public static class InsightFormat
     {
         Kind.Text => first ? 190 : 140,
         Kind.Money => 130,
-        Kind.Integer or Kind.Decimal or Kind.Percent => 120,
+        Kind.Int or Kind.Num or Kind.Pct => 120,
         Kind.Date => 132,
-        Kind.Datetime => 168,
+        Kind.DateTime => 168,
         Kind.Method => 140,
         _ => 112,
     };

@@ -99,7 +99,7 @@ public sealed partial class Notifier : ObservableObject
     public async Task Poll()
     {
         reachable = false;
-        if (Services.Session.Stage != Stage.SignedIn) return;
+        if (Services.Session.Stage != Stage.Ready) return;
         try
         {
             var fresh = (int)Json.Long(await Services.Api.Get("/notifications?unread=1"), "unread");
@@ -118,7 +118,7 @@ public sealed partial class Notifier : ObservableObject
         var attempt = 0;
         while (!token.IsCancellationRequested)
         {
-            if (Services.Session.Stage == Stage.SignedIn && Services.Api.AccessToken.Length > 0)
+            if (Services.Session.Stage == Stage.Ready && Services.Api.AccessToken.Length > 0)
             {
                 try
                 {

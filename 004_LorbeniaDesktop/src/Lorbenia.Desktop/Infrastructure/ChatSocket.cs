@@ -90,7 +90,7 @@ public sealed class ChatSocket : IDisposable
         {
             // No ticket before sign-in: the endpoint answers 401 and looks
             // like a dead connection, so wait for the session instead.
-            if (Session.Stage == Stage.Authenticated && Api.AccessToken.Length > 0)
+            if (Services.Session.Stage == Stage.Ready && Api.AccessToken.Length > 0)
             {
                 // ClientWebSocket is not ours to leak, so "using", and nulled
                 // afterwards so Push stops reaching for a disposed socket.

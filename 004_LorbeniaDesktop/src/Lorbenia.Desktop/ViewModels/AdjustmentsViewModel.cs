@@ -32,7 +32,7 @@ public sealed partial class AdjustmentsViewModel : PagedViewModel<DocRow>
             new Opt("submitted", L.T("stock.adj.status.submitted"), false)
         ]);
 
-    public Task Start() => Loaded ? Task.CompletedTask : Fetch();
+    public Task Start() => Loaded ? Task.CompletedTask : Fetch(false);
 
     protected override DocRow Map(JsonObject row) =>
         new(row, "stock.adj.status.", "date", L.T("stock.reason." + Json.Str(row, "reason")));
@@ -92,7 +92,7 @@ public sealed partial class AdjustmentsViewModel : PagedViewModel<DocRow>
             {
                 Form = null;
                 Mode = "list";
-                await Fetch();
+                await Fetch(false);
             },
             () =>
             {
@@ -114,7 +114,7 @@ public sealed partial class AdjustmentsViewModel : PagedViewModel<DocRow>
         }
 
         Services.Toasts.Success(L.T("stock.toast.posted"), "");
-        await Fetch();
+        await Fetch(false);
         Back();
     }
 }

@@ -22,7 +22,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
    public DashboardViewModel()
    {
-      this.Filter = new(Preset.Month, () => _ = this.Load());
+      this.Filter = new(Preset.ThisMonth, () => _ = this.Load());
       _ = this.Start();
    }
 

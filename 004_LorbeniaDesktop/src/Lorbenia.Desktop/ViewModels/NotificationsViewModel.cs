@@ -150,7 +150,7 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
         {
             if (id != run) return;
             Failed = true;
-            Toasts.Error(L.T("notifications.failed"), e.Message);
+            Services.Toasts.Error(L.T("notifications.failed"), e.Message);
         }
         if (id == run) Loading = false;
         OnPropertyChanged(nameof(Empty));
@@ -162,7 +162,7 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
     static async Task<List<JsonObject>> Virtuals(NoticeFilter filter)
     {
         var bell = await Api.Get("/notifications?unread=1&locale=" + L.Language);
-        Notifier.Unread = (int)Json.Long(bell, "unread");
+        Services.Notifier.Unread = (int)Json.Long(bell, "unread");
         return Json.List(bell, "notifications")
             .Where(n => Json.Str(n, "created_at").Length == 0 && (filter.Tab == "all" || Json.Str(n, "category") == filter.Tab))
             .ToList();
@@ -177,7 +177,7 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
             try
             {
                 await Api.Post("/notifications/read", new JsonObject { ["key"] = row.Key });
-                await Notifier.Poll();
+                await Services.Notifier.Poll();
             }
             catch (ApiException)
             {
@@ -196,11 +196,11 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
         {
             await Api.Post("/notifications/read", new JsonObject { ["all"] = true });
             foreach (var r in Rows) r.Read = true;
-            await Notifier.Poll();
+            await Services.Notifier.Poll();
         }
         catch (ApiException e)
         {
-            Toasts.Error(L.T("notifications.failed"), e.Message);
+            Services.Toasts.Error(L.T("notifications.failed"), e.Message);
         }
     }
 
@@ -212,14 +212,14 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
         try
         {
             await Api.Post("/notifications/action/" + row.ActionId, new JsonObject { ["action"] = action });
-            Toasts.Success(L.T("notifications.done." + action), "");
+            Services.Toasts.Success(L.T("notifications.done." + action), "");
             row.State = action == "cancel" ? "canceled" : "approved";
             row.Read = true;
-            await Notifier.Poll();
+            await Services.Notifier.Poll();
         }
         catch (ApiException e)
         {
-            Toasts.Error(L.T("notifications.failed"), e.Friendly);
+            Services.Toasts.Error(L.T("notifications.failed"), e.Friendly);
         }
     }
 
@@ -306,7 +306,7 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
         }
         catch (ApiException e)
         {
-            Toasts.Error(L.T("notifications.prefs.failed"), e.Friendly);
+            Services.Toasts.Error(L.T("notifications.prefs.failed"), e.Friendly);
             return false;
         }
     }
@@ -321,7 +321,7 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
         }
         catch (ApiException e)
         {
-            Toasts.Error(L.T("notifications.prefs.failed"), e.Friendly);
+            Services.Toasts.Error(L.T("notifications.prefs.failed"), e.Friendly);
         }
     }
 }

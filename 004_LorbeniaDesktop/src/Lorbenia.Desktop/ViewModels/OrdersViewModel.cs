@@ -69,8 +69,8 @@ public sealed partial class OrdersViewModel : ViewModelBase
     public bool CanProcess => CanChange && Selected?.Status == "ordered";
     public bool CanDeliver => CanChange && Selected?.Status is "ordered" or "processing";
     public bool CanComplete => CanChange && Selected?.Status is "processing" or "delivering";
-    public bool CanCancel => CanChange && Cancelable && Services.ModeOf("orders.cancel") != Level.Guarded;
-    public bool CancelDenied => CanChange && Cancelable && Services.ModeOf("orders.cancel") == Level.Guarded;
+    public bool CanCancel => CanChange && Cancelable && Services.ModeOf("orders.cancel") != Level.Request;
+    public bool CancelDenied => CanChange && Cancelable && Services.ModeOf("orders.cancel") == Level.Request;
 
     [RelayCommand]
     public async Task Load()

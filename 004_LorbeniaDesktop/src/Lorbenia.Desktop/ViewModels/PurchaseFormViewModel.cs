@@ -180,7 +180,7 @@ public sealed partial class PurchaseFormViewModel : DocForm
             }
         })) return;
         clientRef = Guid.NewGuid().ToString("N");
-        Toasts.Success(L.T(receive ? "buy.toast.received" : "buy.toast.saved"));
+        Services.Toasts.Success(L.T(receive ? "buy.toast.received" : "buy.toast.saved"));
         await saved(target);
     }
 }

@@ -65,7 +65,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
             new("returned", L.T("buy.status.returned")),
             new("canceled", L.T("buy.status.canceled"))
         ]);
-        _ = Fetch();
+        _ = Fetch(false);
     }
 
     /// the outstanding debt and the page's payables kpi — derived in the core, painted here.
@@ -120,7 +120,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
             Returned = Fmt.Money(returned),
             Owed = Fmt.Money(owed),
             OwedMinor = owed,
-            Items = new Bindable<PurchaseItemRow>([.. Json.List(body, "items").Select(i =>
+            Items = [.. Json.List(body, "items").Select(i =>
             {
                 string name = Json.Str(i, "name");
                 string qty = Fmt.Qty(Json.Num(i, "qty")) + (Json.Str(i, "unit").Length > 0 ? " " + Json.Str(i, "unit") : "");
@@ -134,14 +134,14 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
                 var serials = Serials.Read(i, "serials");
                 return new PurchaseItemRow(name, qty, unitCost, lineTotal, meta,
                     serials is { Count: > 0 } ? string.Join(", ", serials) : "");
-            })]),
-            Payments = new Bindable<CatalogLine>([.. Json.List(body, "payments").Select(p => new CatalogLine(
+            })],
+            Payments = [.. Json.List(body, "payments").Select(p => new CatalogLine(
                 MoneyIn.Day(Json.Str(p, "date")) + " · " + Json.Str(p, "method")
                     + (Json.Str(p, "reference").Length > 0 ? " · " + Json.Str(p, "reference") : ""),
-                Fmt.Money(Json.Long(p, "amount"))))]),
-            Returns = new Bindable<CatalogLine>([.. Json.List(past, "returns").Select(r => new CatalogLine(
+                Fmt.Money(Json.Long(p, "amount"))))],
+            Returns = [.. Json.List(past, "returns").Select(r => new CatalogLine(
                 Json.Str(r, "no_ref") + (Json.Str(r, "reason").Length > 0 ? " · " + Json.Str(r, "reason") : ""),
-                Fmt.Money(Json.Long(r, "total"))))])
+                Fmt.Money(Json.Long(r, "total"))))]
         };
         Mode = "detail";
     }
@@ -176,7 +176,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
         Form = new PurchaseFormViewModel(id, receiving, async saved =>
         {
             Form = null;
-            await Fetch();
+            await Fetch(false);
             await OpenId(saved);
         }, () => { Form = null; Mode = back; });
         Mode = "form";
@@ -187,8 +187,8 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
     {
         if (Detail is not { } d || !CanSave) return;
         if (!await Do(() => Api.Post("/purchases/" + MoneyIn.Esc(d.Id) + path))) return;
-        Toasts.Success(L.T(toast));
-        await Fetch();
+        Services.Toasts.Success(L.T(toast));
+        await Fetch(false);
         await OpenId(d.Id);
     }
 
@@ -212,7 +212,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
         if (url is { Length: > 0 } && Uri.TryCreate(url, UriKind.Absolute, out var w) && w.Scheme == Uri.UriSchemeHttps)
             Process.Start(new ProcessStartInfo(w.AbsoluteUri) { UseShellExecute = true });
         else
-            Toasts.Success(L.T("buy.toast.whatsapp"));
+            Services.Toasts.Success(L.T("buy.toast.whatsapp"));
         await OpenId(d.Id);
     }
 
@@ -222,8 +222,8 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
     {
         if (!CanDelete || Detail is not { } d || !CanSave) return;
         if (!await Do(() => Api.Delete("/purchases/" + MoneyIn.Esc(d.Id)))) return;
-        Toasts.Success(L.T("buy.toast.deleted"));
-        await Fetch();
+        Services.Toasts.Success(L.T("buy.toast.deleted"));
+        await Fetch(false);
         Back();
     }
 
@@ -254,8 +254,8 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
         // the fresh reference after each saved payment.
         clientRef = Guid.NewGuid().ToString("N");
         Paying = false;
-        Toasts.Success(L.T("buy.toast.paid"));
-        await Fetch();
+        Services.Toasts.Success(L.T("buy.toast.paid"));
+        await Fetch(false);
         await OpenId(d.Id);
     }
 
@@ -267,7 +267,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
         Returning = new PurchaseReturnViewModel(d.Id, d.NoRef, async () =>
         {
             Returning = null;
-            await Fetch();
+            await Fetch(false);
             await OpenId(d.Id);
         }, () => { Returning = null; Mode = "detail"; });
         Mode = "return";

@@ -223,14 +223,14 @@ public sealed partial class ReportsViewModel : ViewModelBase
     /// The chart axis label through the column formatter; moments are shown as short dates.
     /// </summary>
     static string Axis(Kind kind, System.Text.Json.Nodes.JsonNode? node) =>
-        kind == Kind.Moment ? InsightFormat.ShortDate(Json.Plain(node)) : InsightFormat.Cell(kind, node);
+        kind == Kind.Date ? InsightFormat.ShortDate(Json.Plain(node)) : InsightFormat.Cell(kind, node);
 
     /// <summary>A visual without rows is shown as an empty list card.</summary>
     static ViewModelBase Visual(Viz v, System.Text.Json.Nodes.JsonObject d)
     {
         var rows = Json.List(d, v.Rows).ToList();
         var title = L.T(v.Title);
-        if (rows.Count == 0) return new BarListCardViewModel(title, [], L.T("ins.rep_empty_desc"));
+        if (rows.Count == 0) return new BarListCardViewModel(title, [], L.T("ins.rep_empty_desc"), false);
 
         switch (v)
         {
@@ -241,11 +241,11 @@ public sealed partial class ReportsViewModel : ViewModelBase
         case Top top:
             return Cards.BarList(title,
                 rows.Take(8).Select(r => (Json.Text(r, top.Label), Json.Num(r, top.Value))),
-                n => InsightFormat.Cell(top.Kind, JsonValue.Create(n)), rank: true);
+                n => InsightFormat.Cell(top.Kind, JsonValue.Create(n)), L.T("ins.rep_empty_desc"), rank: true);
         case Mix mix:
             return Cards.Mix(title,
                 rows.Select(r => (InsightFormat.Method(Json.Text(r, mix.Label)), Json.Num(r, mix.Value))),
-                InsightFormat.Money);
+                InsightFormat.Money, L.T("ins.rep_empty_desc"));
         default: throw new InvalidOperationException();
         }
     }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Purchasing;
 using Lorbenia.Core.Text;
+using Lorbenia.Desktop.Infrastructure;
 using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -54,7 +55,7 @@ public sealed partial class SuppliersViewModel : PagedViewModel<SupplierRow>
             new("inactive", L.T("stock.status.inactive"), false),
         });
 
-    public Task Start() => Loaded ? Task.CompletedTask : Fetch();
+    public Task Start() => Loaded ? Task.CompletedTask : Fetch(false);
 
     [RelayCommand]
     void Add()
@@ -109,7 +110,7 @@ public sealed partial class SuppliersViewModel : PagedViewModel<SupplierRow>
             : Services.Api.Patch("/suppliers/" + MoneyIn.Esc(editing), body))) return;
         Services.Toasts.Success(L.T("buy.toast.saved"));
         Mode = "list";
-        await Fetch();
+        await Fetch(false);
     }
 
     [RelayCommand]
@@ -117,6 +118,6 @@ public sealed partial class SuppliersViewModel : PagedViewModel<SupplierRow>
     {
         if (!CanDelete || !CanSave) return;
         if (!await Run(() => Services.Api.Delete("/suppliers/" + MoneyIn.Esc(row.Id)))) return;
-        await Fetch();
+        await Fetch(false);
     }
 }

@@ -377,7 +377,7 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
         }
         // A message without an id is this machine speaking: pending until the
         // server's copy or an error settles it.
-        var item = new MessageRow(message, local: message.Id.Length == 0);
+        var item = new MessageRow(message, pending: message.Id.Length == 0);
         Rows.Insert(placed.Index, item);
         item.LoadThumb(client);
     }
@@ -440,7 +440,7 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
                 if (log.Any(m => m.Id == message.Id))
                     continue;
                 log.Insert(at, message);
-                var row = new MessageRow(message, local: false);
+                var row = new MessageRow(message, pending: false);
                 Rows.Insert(at++, row);
                 row.LoadThumb(client);
             }
@@ -529,7 +529,7 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
                 }
                 return;
             }
-            Accept(await client.Send(conversation.Id, body, clientRef: clientRef));
+            Accept(await client.Send(conversation.Id, body, attachment: null, clientRef: clientRef, topic: ""));
         }
         catch (ApiException error)
         {
@@ -590,7 +590,7 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
             else
             {
                 Accept(await client.Send(
-                    Conversation.Id, choice.Label, choice: choice.Id, clientRef: NewRef()));
+                    Conversation.Id, choice.Label, attachment: null, clientRef: NewRef(), topic: choice.Id));
                 Reflow();
             }
         }
@@ -732,7 +732,8 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
                 Conversation!.Id,
                 "",
                 attachment: uploaded,
-                clientRef: clientRef));
+                clientRef: clientRef,
+                topic: ""));
         }
         catch (Exception error) when (error is ApiException or IOException or UnauthorizedAccessException)
         {
@@ -837,7 +838,7 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
         if (!Recording)
             return;
         Recording = false;
-        await recorder.Stop(send: false);
+        await recorder.Stop(keep: false);
     }
 
     [RelayCommand]
@@ -846,7 +847,7 @@ public sealed partial class ThreadViewModel : ViewModelBase, IDisposable
         if (!Recording)
             return;
         Recording = false;
-        var take = await recorder.Stop(send: true);
+        var take = await recorder.Stop(keep: true);
         if (take is null)
         {
             Notice = L.T("chat.voice.err.failed");

@@ -131,12 +131,12 @@ public sealed partial class WorkspaceViewModel : ViewModelBase
         tick.Tick += (_, _) =>
         {
             Tick();
-            if (++beats % 4 == 0 && session.Stage == Stage.Open)
+            if (++beats % 4 == 0 && session.Stage == Stage.Ready)
             {
                 _ = session.RefreshTenant();
             }
 
-            if (beats % 20 == 0 && session.Stage == Stage.Open)
+            if (beats % 20 == 0 && session.Stage == Stage.Ready)
             {
                 _ = session.RefreshPermissions();
             }
@@ -194,7 +194,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase
         lastSignal = DateTime.UtcNow;
         var frame = due;
         due = null;
-        if (frame is null || session.Stage != Stage.Open)
+        if (frame is null || session.Stage != Stage.Ready)
         {
             return;
         }
@@ -252,7 +252,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase
     {
         var here = Page is not null && pages.TryGetValue(key, out var v) && v == Page;
         var move = AppLink.Decide(key, role, session.Binding?.Role, OwnerOnly, Locked, ConfirmingExit, here);
-        if (move == LinkMove.Held)
+        if (move == LinkMove.Hold)
         {
             held.Hold(key, DateTime.UtcNow);
         }
@@ -348,7 +348,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase
     private bool Configure()
     {
         var owner = Access.OwnerOnly(role, Branding.Settings);
-        var dining = PosViewModel.ResolveMode() is PosMode.Dine or PosMode.Qr;
+        var dining = PosViewModel.ResolveMode() is PosMode.Restaurant;
         var seen = session.Permissions?.Raw ?? "";
         if (Home is not null && owner == OwnerOnly && dining == diningTiles && seen == permissionsSeen)
         {
@@ -399,7 +399,7 @@ public sealed partial class WorkspaceViewModel : ViewModelBase
         "kitchen" => new KdsViewModel(),
         "dashboard" => new DashboardViewModel(),
         "analytics" => new ReportsViewModel(analytics: true),
-        "reports" => new ReportsViewModel(),
+        "reports" => new ReportsViewModel(false),
         _ => new PendingViewModel(all.First(t => t.Key == key))
     };
 

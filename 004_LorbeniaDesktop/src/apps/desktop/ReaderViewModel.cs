@@ -13,7 +13,7 @@ public sealed class PieceRow
 {
     public PieceRow(Piece piece)
     {
-        Shown = piece.Kind == Block.Bullet ? "•  " + piece.Text : piece.Text;
+        Shown = piece.Kind == Block.Item ? "•  " + piece.Text : piece.Text;
         Heading = piece.Kind == Block.Heading;
         Code = piece.Kind == Block.Code;
         Quote = piece.Kind == Block.Quote;

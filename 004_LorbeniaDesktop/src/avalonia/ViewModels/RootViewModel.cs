@@ -129,20 +129,20 @@ public sealed partial class RootViewModel : ViewModelBase
 				Page = Onboarding(0);
 			return;
 		}
-		if (session.Stage != Stage.Authenticated)
+		if (session.Stage != Stage.Ready)
 			Drop();
 		Page = session.Stage switch
 		{
-			Stage.NotActivated => Page as ActivationViewModel ?? new ActivationViewModel(),
-			Stage.NeedsRecovery => new NoticeViewModel(NoticeKind.Unreadable),
-			Stage.DeviceMissing => new NoticeViewModel(NoticeKind.DeviceLost),
-			Stage.Anonymous => Page as OperatorViewModel ?? new OperatorViewModel(),
+			Stage.Unbound => Page as ActivationViewModel ?? new ActivationViewModel(),
+			Stage.Unreadable => new NoticeViewModel(NoticeKind.Corrupt),
+			Stage.DeviceLost => new NoticeViewModel(NoticeKind.Missing),
+			Stage.Locked => Page as OperatorViewModel ?? new OperatorViewModel(),
 			// Legal text changed since this operator agreed: asked once.
 			// Read off the session so a server answer ending the interruption in
 			// either direction is honoured without anyone polling the store for it.
-			Stage.Authenticated when workspace == null && LegalSync.NeedsSheet =>
+			Stage.Ready when workspace == null && LegalSync.NeedsSheet =>
 				Page as EulaViewModel ?? new EulaViewModel(Route),
-			Stage.Authenticated => workspace ??= Open(),
+			Stage.Ready => workspace ??= Open(),
 			_ => Page,
 		};
 	}

@@ -29,7 +29,7 @@ public sealed partial class BillingNotice : ObservableObject
         Services.Session.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(Services.Session.Stage)
-                && (Services.Session.Stage == Stage.SignedOut || Services.Session.Stage == Stage.Expired))
+                && (Services.Session.Stage == Stage.Unbound || Services.Session.Stage == Stage.Locked))
                 Dispatcher.UIThread.Post(() => Adopt(null));
         };
     }

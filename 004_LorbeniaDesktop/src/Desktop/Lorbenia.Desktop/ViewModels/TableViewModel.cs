@@ -49,7 +49,7 @@ public sealed class TableViewModel : ViewModelBase
     private static SheetCell Cell(Col col, JsonObject row)
     {
         var v = Json.At(row, col.Key);
-        if (col.Kind == Kind.Tag)
+        if (col.Kind == Kind.Status)
         {
             return Json.Plain(v).Length == 0
                 ? new SheetCell("", false, "")

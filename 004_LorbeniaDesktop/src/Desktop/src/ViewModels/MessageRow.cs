@@ -9,6 +9,7 @@ using Lorbenia.Core.Chat;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 
@@ -110,6 +111,21 @@ public sealed partial class MessageRow(ChatMessage message, bool pending = false
     public string ReceiptText => Mine
         ? L.T("chat.receipt." + (Failed ? "failed" : Pending ? "sending" : Receipt == Receipt.Read ? "read" : "sent"))
         : "";
+
+    // An image is fetched once per key and kept; one that cannot be read leaves its card showing.
+    public async Task LoadThumb(ChatClient client)
+    {
+        if (!IsImage || Thumb != null || Message.File!.Key is not { Length: > 0 } key) return;
+        if (thumbs.TryGetValue(key, out var known)) { Thumb = known; return; }
+        try
+        {
+            using var stream = new System.IO.MemoryStream();
+            await client.Fetch(key, stream);
+            stream.Position = 0;
+            Thumb = thumbs[key] = Bitmap.DecodeToWidth(stream, 480);
+        }
+        catch (Exception) { }
+    }
 
     // The message came back from the server, so the local copy steps aside.
     public void Settle(ChatMessage next)

@@ -84,7 +84,7 @@ public sealed class Chart : ChartBase
             double slot = w / n;
             for (int i = 0; i < n; i++)
             {
-                var f = Text(Data.Labels[i], 11, muted, max: slot - 6);
+                var f = Text(Data.Labels[i], 11, muted, width: slot - 6);
                 context.DrawText(f, new Point(slot * i + (slot - f.Width) / 2, h - Foot + 7));
             }
         }

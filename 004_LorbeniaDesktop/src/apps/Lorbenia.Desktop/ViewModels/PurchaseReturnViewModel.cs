@@ -19,12 +19,12 @@ public sealed partial class SupplierReturnLine : ObservableObject
 {
     public SupplierReturnLine(System.Text.Json.Nodes.JsonObject item, double left, bool numbered)
     {
-        ItemId = Str(item, "id");
-        ProductId = Str(item, "product_id");
-        VariantId = Str(item, "variant_id");
-        Name = Str(item, "name");
+        ItemId = Json.Str(item, "id");
+        ProductId = Json.Str(item, "product_id");
+        VariantId = Json.Str(item, "variant_id");
+        Name = Json.Str(item, "name");
         Left = left;
-        LeftText = L.T("buy.return.left", Fmt.Qty(left), Str(item, "unit"));
+        LeftText = L.T("buy.return.left", Fmt.Qty(left), Json.Str(item, "unit"));
         Numbered = numbered;
         Bought = new HashSet<string>(Serials.Read(item, "serials"));
         qty = "0";
@@ -92,23 +92,23 @@ public sealed partial class PurchaseReturnViewModel : SheetHost
             head = await Api.Get("/purchases/" + MoneyIn.Esc(id));
             past = await Api.Get("/purchases/" + MoneyIn.Esc(id) + "/returns");
         }, false)) return;
-        store = Str(Obj(head, "purchase"), "store_id");
+        store = Json.Str(Json.Obj(head, "purchase"), "store_id");
         // Stock already handed back, so the bar shows only what still stands; numbers
         // already returned are kept out of the picker.
         var Done = Json.List(past, "returns").SelectMany(r => Json.List(r, "items"))
-            .Select(i => (Item: Str(i, "purchase_item_id"), Qty: Num(i, "qty"))).ToList();
+            .Select(i => (Item: Json.Str(i, "purchase_item_id"), Qty: Json.Num(i, "qty"))).ToList();
         var numbers = Json.List(past, "returns").SelectMany(r => Json.List(r, "items"))
             .SelectMany(i => Serials.Read(i, "serials")).ToHashSet();
         foreach (var item in Json.List((System.Text.Json.Nodes.JsonNode?)head, "items"))
         {
             var line = new SupplierReturnLine(item,
-                PurchaseMath.Returnable(Num(item, "qty"), Done, Str(item, "id")),
+                PurchaseMath.Returnable(Json.Num(item, "qty"), Done, Json.Str(item, "id")),
                 Serials.Read(item, "serials").Count > 0);
             Lines.Add(line);
         }
         foreach (var r in Json.List((System.Text.Json.Nodes.JsonNode?)past, "returns"))
-            Past.Add(new CatalogLine(Str(r, "no_ref")
-                + (Str(r, "created_at").Length > 0 ? " · " + MoneyIn.Day(Str(r, "created_at")) : ""),
+            Past.Add(new CatalogLine(Json.Str(r, "no_ref")
+                + (Json.Str(r, "created_at").Length > 0 ? " · " + MoneyIn.Day(Json.Str(r, "created_at")) : ""),
                 Fmt.Money(Json.Long(r, "total"))));
         spent = numbers;
         Ready = true;
@@ -134,7 +134,7 @@ public sealed partial class PurchaseReturnViewModel : SheetHost
                     + "&store_id=" + MoneyIn.Esc(store)
                     + (term.Length > 0 ? "&search=" + MoneyIn.Esc(term) : ""), token);
                 return Json.List(res, "serials")
-                    .Select(s => Str(s, "number"))
+                    .Select(s => Json.Str(s, "number"))
                     .Where(n => line.Bought.Contains(n) && !spent.Contains(n))
                     .ToList();
             });
@@ -157,7 +157,7 @@ public sealed partial class PurchaseReturnViewModel : SheetHost
             (IReadOnlyList<string>)(l.Numbered ? l.Picked : []))), Reason, clientRef);
         if (!await Do(() => Api.Post("/purchases/" + MoneyIn.Esc(id) + "/returns", body))) return;
         clientRef = Guid.NewGuid().ToString("N");
-        Toasts.Success(L.T("buy.toast.returned"));
+        Services.Toasts.Success(L.T("buy.toast.returned"));
         await done();
     }
 }

@@ -118,7 +118,7 @@ public sealed partial class TransferFormViewModel : DocForm
             if (send && id.Length > 0)
                 await Services.Api.Post("/inventory/transfers/" + MoneyIn.Esc(id) + "/dispatch");
         })) return;
-        Toasts.Success(L.T("stock.toast.saved"));
+        Services.Toasts.Success(L.T("stock.toast.saved"));
         await saved();
     }
 }

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Pos;
+using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
 using static Lorbenia.Desktop.Infrastructure.Services;
 
@@ -23,12 +24,12 @@ public sealed partial class TransfersViewModel : PagedViewModel<DocRow>
         "transfer_date",
         Json.Str(row, "from_store") + " > " + Json.Str(row, "to_store"));
 
-    public TransfersViewModel() => SetStatuses(
+    public TransfersViewModel() => SetStatuses([
         new Opt("", L.T("stock.status.all")),
         new Opt("draft", L.T("stock.tr.status.draft")),
         new Opt("sent", L.T("stock.tr.status.sent")),
         new Opt("received", L.T("stock.tr.status.received")),
-        new Opt("canceled", L.T("stock.tr.status.canceled")));
+        new Opt("canceled", L.T("stock.tr.status.canceled"))]);
 
     /// <summary>Which view is active: list / detail / form.</summary>
     [ObservableProperty]
@@ -48,7 +49,7 @@ public sealed partial class TransfersViewModel : PagedViewModel<DocRow>
     public partial TransferFormViewModel? Form { get; set; }
 
     /// <summary>Loads the first page unless already loaded.</summary>
-    public Task Start() => Loaded ? Task.CompletedTask : Fetch();
+    public Task Start() => Loaded ? Task.CompletedTask : Fetch(false);
 
     [RelayCommand]
     async Task Open(DocRow row) => await OpenId(row);
@@ -57,7 +58,7 @@ public sealed partial class TransfersViewModel : PagedViewModel<DocRow>
     {
         var body = new JsonObject();
         if (!await Run(async () => body = await Services.Api.Get(
-            "/inventory/transfers/" + MoneyIn.Esc(row.Id)), failures: false))
+            "/inventory/transfers/" + MoneyIn.Esc(row.Id)), quiet: false))
             return;
         var t = Json.Obj(body, "transfer");
         Detail = new DocDetail
@@ -99,7 +100,7 @@ public sealed partial class TransfersViewModel : PagedViewModel<DocRow>
             {
                 Form = null;
                 Mode = "list";
-                await Fetch(keepOffset: false);
+                await Fetch(false);
             },
             () =>
             {
@@ -115,8 +116,8 @@ public sealed partial class TransfersViewModel : PagedViewModel<DocRow>
         if (Detail is not { } d || !CanSave) return;
         if (!await Do(() => Services.Api.Post(
             "/inventory/transfers/" + MoneyIn.Esc(d.Id) + "/" + path))) return;
-        Toasts.Success(L.T(toast));
-        await Fetch(keepOffset: false);
+        Services.Toasts.Success(L.T(toast));
+        await Fetch(false);
         Back();
     }
 

@@ -96,7 +96,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     public SettingsViewModel() => _ = Probe();
 
-    private async Task Probe() => HelloAvailable = await Hello.Available();
+    private async Task Probe() => HelloAvailable = await Infrastructure.Hello.Available();
 
     [RelayCommand]
     private async Task Unpair()

@@ -22,6 +22,10 @@ public static class Specs
         return clone;
     }
 
+    /// <summary>Whether an insight of this kind reveals purchase cost (margin over cost of goods,
+    /// capital tied in dead stock).</summary>
+    public static bool CostInsight(string kind) => kind is "gross_margin" or "dead_stock_capital";
+
     public static double Total(IEnumerable<JsonObject> rows, Col col) =>
         rows.Sum(r => r.Num(col.Key));
 

@@ -158,11 +158,11 @@ public sealed partial class HomeViewModel : ViewModelBase
             });
             var was = ClockedIn;
             Clock(await Api.Get("/attendance/clock"));
-            Toasts.Success(L.T(was ? "home.clock.done.out" : "home.clock.done.in"));
+            Services.Toasts.Success(L.T(was ? "home.clock.done.out" : "home.clock.done.in"));
         }
         catch (ApiException e)
         {
-            Toasts.Error(L.T("home.clock.failed"), e.Message);
+            Services.Toasts.Error(L.T("home.clock.failed"), e.Message);
         }
         finally
         {

@@ -73,6 +73,20 @@ public static class L
         }
     }
 
+    /// <summary>The first run's language, while none was chosen (a chosen one is final): the system's
+    /// interface language once the tenant's languages are known, else Indonesian in an Indonesian
+    /// region, else English. True when that changed the active language.</summary>
+    public static async Task<bool> Locate(string baseUrl, string chosen)
+    {
+        if (chosen.Length > 0) return false;
+        await Refresh(baseUrl);
+        var os = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        var next = Supported.Contains(os) ? os : RegionInfo.CurrentRegion.TwoLetterISORegionName == "ID" ? "id" : "en";
+        if (next == Language) return false;
+        Use(next);
+        return true;
+    }
+
     /// <summary>Install overrides read by <c>Overrides.Fetch</c> or by the admin reply.</summary>
     public static void Apply(Overrides next)
     {
