@@ -51,7 +51,7 @@ public sealed partial class LabelsViewModel : ViewModelBase
     {
         get
         {
-            var label = Devices.Config.Label;
+            var label = Services.Devices.Config.Label;
             if (label is null || label.Kind == "none")
                 return L.T("labels.printer.receipt");
             return $"{label.Target} · {label.Language.ToUpperInvariant()} · " +
@@ -138,7 +138,7 @@ public sealed partial class LabelsViewModel : ViewModelBase
         HasPreview = rows.Count > 0;
         PreviewMore = rows.Count > 4 ? L.T("labels.preview.more", rows.Count - 4) : "";
 
-        var label = Devices.Config.Label;
+        var label = Services.Devices.Config.Label;
         var plain = label.Kind == "none" || label.Language == "escpos";
 
         PreviewInfo = plain
@@ -182,7 +182,7 @@ public sealed partial class LabelsViewModel : ViewModelBase
         if (items.Count == 0) return;
 
         Busy = true;
-        if (await Devices.Labels(items, Name, Price, Barcode))
+        if (await Services.Devices.Labels(items, Name, Price, Barcode))
             Services.Toasts.Success(L.T("labels.printed", Total));
         Busy = false;
     }

@@ -68,6 +68,19 @@ public sealed partial class LabelCanvas : Control
 		}
 	}
 
+	private static void Draw(DrawingContext context, LabelText t, double s)
+	{
+		var formatted = new FormattedText(
+			t.Text, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
+			Sans, Math.Max(6, t.Size * s), Brushes.Black)
+		{
+			MaxTextWidth = Math.Max(1, t.Width * s),
+			MaxLineCount = Math.Max(1, t.Lines),
+			Trimming = TextTrimming.CharacterEllipsis,
+		};
+		context.DrawText(formatted, new Point(t.X * s, t.Y * s));
+	}
+
 	private static void Draw(DrawingContext context, LabelBars b, double s)
 	{
 		var module = b.Module * s;
