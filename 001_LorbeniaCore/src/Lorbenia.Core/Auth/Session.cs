@@ -229,8 +229,9 @@ public sealed partial class Session : ObservableObject
     async Task Enter(JsonObject body, CancellationToken token)
     {
         api.AccessToken = Json.Str(body, "access_token");
-        Permissions = null;
         var user = Json.Obj(body, "user");
+        // Another operator's grants never carry over; the same operator back from the lock keeps them.
+        if (Current?.Id != Json.Str(user, "id")) Permissions = null;
         Current = new Operator(
             Id: Json.Str(user, "id"),
             Name: Json.Str(user, "name"),
