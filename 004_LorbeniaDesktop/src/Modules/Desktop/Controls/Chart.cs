@@ -6,6 +6,9 @@ using Avalonia.Media;
 
 namespace Lorbenia.Desktop.Controls;
 
+/// <summary>How a chart draws its series: a filled area, a plain line, or bars.</summary>
+public enum ChartKind { Area, Line, Bars }
+
 /// Grouped money chart. Values may be negative — profit, cost, refund all live here — so the plot
 /// keeps one zero line instead of clipping bars at the axis. Bars fade top to bottom;
 /// lines are smooth, their area a slightly lighter layer that never fights the line itself.
@@ -81,7 +84,7 @@ public sealed class Chart : ChartBase
             double slot = w / n;
             for (int i = 0; i < n; i++)
             {
-                var f = Text(Data.Labels[i], 11, muted, max: slot - 6);
+                var f = Text(Data.Labels[i], 11, muted, width: slot - 6);
                 context.DrawText(f, new Point(slot * i + (slot - f.Width) / 2, h - Foot + 7));
             }
         }
