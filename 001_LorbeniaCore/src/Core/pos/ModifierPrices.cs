@@ -35,6 +35,9 @@ public static class CartWire
         ["qty"] = l.Qty, ["unit_id"] = l.UnitId.Length > 0 ? l.UnitId : null,
         ["price_tier"] = l.Wholesale ? "wholesale" : "retail", ["discount"] = l.Discount,
         ["modifiers"] = new System.Text.Json.Nodes.JsonArray([.. l.Chosen.Select(p => (System.Text.Json.Nodes.JsonNode)p.Id)]),
+        ["serials"] = l.HasSerial ? new System.Text.Json.Nodes.JsonArray([.. l.Serials!.Select(n => (System.Text.Json.Nodes.JsonNode)n)]) : null,
+        ["manual_price"] = l.ManualPrice,
+        ["price_reason"] = l.ManualPrice is null ? null : l.PriceReason,
     };
 
     public static System.Text.Json.Nodes.JsonObject Kitchen(CartLine l) => new()

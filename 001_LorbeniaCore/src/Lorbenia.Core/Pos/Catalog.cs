@@ -10,6 +10,8 @@ public sealed record Catalog
 
     public IReadOnlyList<CatalogProduct> Products { get; init; } = Array.Empty<CatalogProduct>();
     public IReadOnlyList<CatalogCategory> Categories { get; init; } = Array.Empty<CatalogCategory>();
+    public IReadOnlyList<CatalogBrand> Brands { get; init; } = Array.Empty<CatalogBrand>();
+    public IReadOnlyList<PriceGroup> PriceGroups { get; init; } = Array.Empty<PriceGroup>();
     public IReadOnlyList<Tier> Tiers { get; init; } = Array.Empty<Tier>();
 
     public IReadOnlyDictionary<string, IReadOnlyList<PackUnit>> Units { get; init; }

@@ -116,15 +116,16 @@ public sealed class CatalogStore
         // eclipse prices, stock and the cached loyalty config. Each soft call swallows its own
         // failure and reports it as a Fault, so the combined task still resolves once the
         // primary arrives.
-        var fine = AllPages(query, ct); var cats = Soft(this.api.Get("/catalog/categories", ct)); var pro = Soft(this.api.Get("/pos/promotions", ct)); var tbl = Soft(this.api.Get($"/pos/tables{query}", ct)); var tenant = Soft(this.api.Get("/settings/tenant", ct)); var ent = Soft(this.api.Get("/entitlements", ct));
-        await Task.WhenAll(fine, cats, pro, tbl, tenant, ent);
+        var fine = AllPages(query, ct); var cats = Soft(this.api.Get("/catalog/categories", ct)); var brands = Soft(this.api.Get("/catalog/brands", ct)); var pro = Soft(this.api.Get("/pos/promotions", ct)); var tbl = Soft(this.api.Get($"/pos/tables{query}", ct)); var tenant = Soft(this.api.Get("/settings/tenant", ct)); var ent = Soft(this.api.Get("/entitlements", ct));
+        await Task.WhenAll(fine, cats, brands, pro, tbl, tenant, ent);
         var pull = await fine;
         var (catsArr, catsFault) = await cats;
+        var (brandsArr, brandsFault) = await brands;
         var (proArr, proFault) = await pro;
         var (tables, tablesFault) = await tbl;
         var (tenantObj, _) = await tenant;
         var (entObj, entFault) = await ent;
-        var cached = tenantObj == null || catsFault || proFault || tablesFault || entFault ? this.db.Get<Catalog>(Key(storeId)) : null;
+        var cached = tenantObj == null || catsFault || brandsFault || proFault || tablesFault || entFault ? this.db.Get<Catalog>(Key(storeId)) : null;
 
         var settings = Json.Obj(tenantObj, "settings");
         var sys = Json.Obj(settings, "system");
@@ -137,6 +138,7 @@ public sealed class CatalogStore
             StoreId = storeId,
             Products = Read<CatalogProduct>(pull["products"]),
             Categories = !catsFault || cached is null ? Read<CatalogCategory>(catsArr?["categories"]) : cached.Categories,   // an offline hiccup keeps the cached categories rather than wiping the rail.
+            Brands = !brandsFault || cached is null ? Read<CatalogBrand>(brandsArr?["brands"]) : cached.Brands,
             Tiers = qtyTiers,
             Units = Json.Obj(pull, "units").ToDictionary(e => e.Key, e => (IReadOnlyList<PackUnit>)Read<PackUnit>(e.Value).Select(u => u with { ProductId = e.Key }).ToList()),
             Barcodes = Json.Obj(pull, "barcodes").ToDictionary(e => e.Key, e => (IReadOnlyList<BarcodeRow>)Read<BarcodeRow>(e.Value).Select(b => b with { ProductId = e.Key }).ToList()),
@@ -144,6 +146,7 @@ public sealed class CatalogStore
             Promotions = !proFault || cached is null ? Read<Promo>(proArr?["promotions"]) : cached.Promotions,
             Tables = !tablesFault || cached is null ? Read<PosTable>(tables?["tables"]) : cached.Tables,
             ModifierGroups = Read<ModifierGroup>(pull["modifier_groups"]),
+            PriceGroups = Read<PriceGroup>(pull["price_groups"]),
             ProductModifiers = (pull["product_modifiers"] is { } pm ? pm.Deserialize<Dictionary<string, IReadOnlyList<string>>>(Wire.Options) : null) ?? new Dictionary<string, IReadOnlyList<string>>(),
             Tax = tenantObj == null && cached is not null ? cached.Tax : new TaxRule(
                 Json.Str(sys, "collect_tax") == "true",

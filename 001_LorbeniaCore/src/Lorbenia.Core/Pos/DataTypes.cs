@@ -7,13 +7,14 @@ public sealed record PosCfg(
     string DefaultPayment = "cash",
     string Costing = "",
     string Address = "",
-    string Phone = "");
+    string Phone = "",
+    bool AllowOverselling = false);
 
 /// Data client intent pembayaran.
 public sealed record PayIntent(string Signature, string ClientRef, string NoRef, string Date);
 
 /// Baris pelanggan terpilih.
-public sealed record CustomerRow(string Id, string Name, string Phone, bool Member, long Points);
+public sealed record CustomerRow(string Id, string Name, string Phone, bool Member, long Points, string? PriceGroupId = null);
 
 /// Snapshot order ditahan.
 public sealed record HeldOrder(

@@ -8,8 +8,12 @@ namespace Lorbenia.Core.Pos;
 public sealed record CartLine(string Key, string ProductId, string Name, long Price, string VariantId = "", string BatchId = "", string BatchNo = "",
     string BatchExpires = "", double MaxQty = -1, string Code = "", string Unit = "", string CategoryId = "", string BrandId = "",
     double TaxRate = 0, string TaxType = "", long WholesalePrice = 0, bool Wholesale = false, double Qty = 1, long Discount = 0, string Mods = "", string Note = "",
-    double Sent = 0, IReadOnlyList<ModPick>? Picks = null, string UnitId = "", string UnitName = "", double Factor = 1, long? UnitPrice = null, string Station = "", bool SoldByWeight = false)
+    double Sent = 0, IReadOnlyList<ModPick>? Picks = null, string UnitId = "", string UnitName = "", double Factor = 1, long? UnitPrice = null, string Station = "", bool SoldByWeight = false,
+    IReadOnlyList<string>? Serials = null, IReadOnlyList<string>? Unverified = null, long? ManualPrice = null, string PriceReason = "")
 {
+    /// <summary>A line of numbered units: one serial per piece; <see cref="Unverified"/> are the numbers taken by hand, off the roster.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool HasSerial => Serials is { Count: > 0 };
+
     /// <summary>Units of the BASE product this line moves per Qty — multi-unit products (dus of 24) carry a factor. Falls back to 1 when the factor
     /// is not positive, so a 0-factor line never zeroes.</summary>
     [System.Text.Json.Serialization.JsonIgnore] public double F => Factor > 0 ? Factor : 1;

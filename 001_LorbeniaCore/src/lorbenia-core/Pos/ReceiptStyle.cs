@@ -17,10 +17,24 @@ public sealed record ReceiptStyle(
     string TaxName = "",
     string Url = "",
     ReceiptLogo? Logo = null,
-    bool Watermark = false
+    bool Watermark = false,
+    string TaxRegLabel = "",
+    string TaxRegNo = "",
+    string TaxTitle = ""
 )
 {
     public static readonly ReceiptStyle Default = new(new JsonObject(), "", "", "", "", "", "", "");
+
+    // Per tax country: the label of the seller's tax registration number and the
+    // title a tax receipt carries there.
+    public static readonly IReadOnlyDictionary<string, (string, string)> Countries = new Dictionary<string, (string, string)>
+    {
+        ["ID"] = ("NPWP", "Faktur Pajak"),
+        ["MY"] = ("SST No.", "Tax Invoice"),
+        ["SG"] = ("GST Reg. No.", "Tax Invoice"),
+        ["AU"] = ("ABN", "Tax Invoice"),
+        ["NZ"] = ("GST No.", "Tax Invoice"),
+    };
 
     // Values used for fields the template does not set.
     static readonly Dictionary<string, object?> Defaults = new()

@@ -3,7 +3,7 @@ using Avalonia.Threading;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -49,7 +49,7 @@ public sealed partial class DoneSheet : ObservableObject
 
     private async Task AutoPrint(bool cash)
     {
-        using var _ = Updater.Hold();
+        using var _ = Services.Updater.Hold();
         Printing = Devices.AutoPrints;
         Printed = await Devices.AfterSale(Receipt, cash);
         Printing = false;
@@ -66,7 +66,7 @@ public sealed partial class DoneSheet : ObservableObject
     private async Task Print()
     {
         Stay();
-        using var _ = Updater.Hold();
+        using var _ = Services.Updater.Hold();
         Printing = true;
         Printed = await Devices.Print(Receipt, false);
         Printing = false;

@@ -153,7 +153,7 @@ public sealed partial class GiftSheet : ObservableObject
     private async Task Check()
     {
         Error = ""; Info = "";
-        var (balance, resolved, err) = await pos.LookupGift(Code);
+        var (balance, resolved, err) = await pos.LookupGiftCardAsync(Code);
         if (err.Length > 0) { Error = err; return; }
         Code = resolved;
         Info = L.T("pos.gift.balance", Fmt.Money(balance));
@@ -168,7 +168,7 @@ public sealed partial class GiftSheet : ObservableObject
         catch (Exception e) when (e is FormatException or OverflowException) { amount = 0; }
         if (amount <= 0) return;
         Busy = true;
-        var (number, balance, sold, err) = await pos.SellGift(Code.Trim(), amount, Method.Id);
+        var (number, balance, sold, err) = await pos.LoadGiftCardAsync(Code.Trim(), amount, Method.Id);
         Busy = false;
         if (err.Length > 0) { Error = err; return; }
         Code = number;

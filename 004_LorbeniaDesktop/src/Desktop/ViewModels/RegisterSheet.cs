@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Lorbenia.Core.Text;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

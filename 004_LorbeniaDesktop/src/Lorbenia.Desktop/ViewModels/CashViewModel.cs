@@ -20,11 +20,11 @@ public sealed partial class CashViewModel : ViewModelBase
     public bool HasPaper => PaperTitle.Length > 0;
     public bool HasMoves => Moves.Count > 0;
     public string MoveTitle => Kind.Length > 0 ? L.T("cash.kind." + Kind) : "";
-    public string Register => L.T("home.register.label", Session.Binding?.TerminalCode ?? "");
+    public string Register => L.T("home.register.label", Services.Session.Binding?.TerminalCode ?? "");
 
     private static string Query =>
-        "register=" + Uri.EscapeDataString(Session.Binding.TerminalCode) +
-        "&store=" + Uri.EscapeDataString(Session.Binding.StoreId);
+        "register=" + Uri.EscapeDataString(Services.Session.Binding.TerminalCode) +
+        "&store=" + Uri.EscapeDataString(Services.Session.Binding.StoreId);
 
     private readonly ApiClient api = Services.Api;
     private string sessionId = "";
@@ -71,7 +71,7 @@ public sealed partial class CashViewModel : ViewModelBase
     [ObservableProperty, NotifyPropertyChangedFor(nameof(NeedsPin))] private bool overtimeApproved;
     [ObservableProperty] private bool overtimeWaiting;
     public bool NeedsPin => NeedsOvertime && !OvertimeApproved
-        && Session.Current?.Role == "staff";
+        && Services.Session.Current?.Role == "staff";
 
     [RelayCommand]
     private async Task RequestOvertime()
@@ -79,7 +79,7 @@ public sealed partial class CashViewModel : ViewModelBase
         Error = "";
         try
         {
-            var binding = Session.Binding;
+            var binding = Services.Session.Binding;
             var response = await api.Post("/pos/approvals", new JsonObject
             {
                 ["kind"] = "overtime",
@@ -146,7 +146,7 @@ public sealed partial class CashViewModel : ViewModelBase
         Error = "";
         try
         {
-            var binding = Session.Binding;
+            var binding = Services.Session.Binding;
             if (overtimeApproval.Length == 0 && OvertimePin.Trim().Length > 0)
             {
                 overtimeApproval = await Approvals.ExchangePin(
@@ -172,7 +172,7 @@ public sealed partial class CashViewModel : ViewModelBase
             OvertimeApproved = false;
             OvertimeReason = "";
             OpenAmount = "";
-            Toasts.Success(L.T("cash.opened.done"));
+            Services.Toasts.Success(L.T("cash.opened.done"));
             await Load();
         }
         catch (ApiException e)
@@ -268,7 +268,7 @@ public sealed partial class CashViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var binding = Session.Binding;
+            var binding = Services.Session.Binding;
             await api.Post("/register/cash", new JsonObject
             {
                 ["store_id"] = binding.StoreId,
@@ -281,7 +281,7 @@ public sealed partial class CashViewModel : ViewModelBase
             });
             if (Kind == "out" || Kind == "petty")
                 Services.Devices.Drawer();
-            Toasts.Success(L.T("cash.saved"), MoveTitle + " · " + Fmt.Money(minor));
+            Services.Toasts.Success(L.T("cash.saved"), MoveTitle + " · " + Fmt.Money(minor));
             Kind = "";
             await Load();
         }
@@ -371,7 +371,7 @@ public sealed partial class CashViewModel : ViewModelBase
     {
         bool ok = report.Count > 0 && await Services.Devices.Report(
             reportTitle, PaperTitle + " · " + Fmt.Full(Fmt.Now), report);
-        if (ok) Toasts.Success(L.T("sales.printed"));
+        if (ok) Services.Toasts.Success(L.T("sales.printed"));
     }
 
     [RelayCommand]
@@ -405,7 +405,7 @@ public sealed partial class CashViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var binding = Session.Binding;
+            var binding = Services.Session.Binding;
             using (var db = LocalDb.Open(binding))
             {
                 // Empty the register queue first: refuse to close while a sale
@@ -430,7 +430,7 @@ public sealed partial class CashViewModel : ViewModelBase
                 ["terminal_token"] = binding.Token,
             });
             Closing = false;
-            Toasts.Success(L.T("cash.closed.done"));
+            Services.Toasts.Success(L.T("cash.closed.done"));
             await Load();
             await Report("z");
             await PrintReport();
@@ -459,7 +459,7 @@ public sealed partial class CashViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var binding = Session.Binding;
+            var binding = Services.Session.Binding;
             await api.Post("/register/open", new JsonObject
             {
                 ["register_code"] = binding.TerminalCode,
@@ -467,7 +467,7 @@ public sealed partial class CashViewModel : ViewModelBase
                 ["opening_balance"] = opening,
                 ["terminal_token"] = binding.Token,
             });
-            Toasts.Success(L.T("cash.opened.done"));
+            Services.Toasts.Success(L.T("cash.opened.done"));
             OpenAmount = "";
             await Load();
         }

@@ -3,7 +3,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Lorbenia.Core.Pos;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using Lorbenia.Core.Net;
 using CommunityToolkit.Mvvm.ComponentModel;
 

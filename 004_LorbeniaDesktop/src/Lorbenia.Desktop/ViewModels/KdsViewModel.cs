@@ -2,7 +2,7 @@ using Avalonia.Threading;
 using Lorbenia.Core.Net;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;

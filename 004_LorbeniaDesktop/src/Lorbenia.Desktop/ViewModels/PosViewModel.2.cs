@@ -35,7 +35,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
         if (hit.Taken)
             Services.Toasts.Error(L.T("serial.err.taken", hit.Number), hit.Product.Name);
         else
-            AddSerials(hit.Product, hit.Variant, [hit.Number]);
+            AddSerials(hit.Product, hit.Variant, [hit.Number], []);
         return true;
     }
 

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Avalonia.Threading;
 using Lorbenia.Core.Auth;
 using Lorbenia.Core.Net;
+using Lorbenia.Core.Notify;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
@@ -82,15 +83,15 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
 
     public bool HasHeld => held.Count > 0;
     public string HeldCount => held.Count.ToString(CultureInfo.InvariantCulture);
-    public bool Dining => Mode is PosMode.Restaurant or PosMode.Cafe;
+    public bool Dining => Mode is PosMode.Restaurant or PosMode.Coffee;
     public bool DineIn => OrderType == "dine_in";
     public bool TakeAway => OrderType == "take_away";
     public string ModeLabel => L.T("pos.mode." + Mode.ToString().ToLowerInvariant());
     public string Source => Catalog is { Source: not "api" } ? L.T("pos.cached") : "";
     public IReadOnlyList<CartLine> Lines => lines;
     public bool IsGeneral => Mode == PosMode.General;
-    public bool IsCoffee => Mode == PosMode.Cafe;
-    public bool IsMarket => Mode == PosMode.Grocery;
+    public bool IsCoffee => Mode == PosMode.Coffee;
+    public bool IsMarket => Mode == PosMode.Supermarket;
     public bool IsPharmacy => Mode == PosMode.Pharmacy;
     public bool IsRestaurant => Mode == PosMode.Restaurant;
     public bool ShowResults => IsMarket && Sheet is null && !ResultsHidden && Query.Length > 0 && Products.Count > 0;
@@ -121,8 +122,8 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
         binding = session.Binding;
         zone = Zone(session.Context.Timezone);
         mode = ResolveMode();
-        list = mode is PosMode.Grocery or PosMode.Pharmacy || Services.Settings["product_layout"] == "list";
-        orderType = mode is PosMode.Cafe or PosMode.Restaurant ? "dine_in" : "";
+        list = mode is PosMode.Supermarket or PosMode.Pharmacy || Services.Settings["product_layout"] == "list";
+        orderType = mode is PosMode.Coffee or PosMode.Restaurant ? "dine_in" : "";
         db = LocalDb.Open(binding);
         catalogs = new CatalogStore(api, db);
         Outbox = new Outbox(api, db);
@@ -276,6 +277,81 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
         }
     }
 
+    // The tenant's default layout, "auto" or a mode's key.
+    private static string TenantStyle => Json.Str(Json.Obj(Branding.Settings, "pos"), "pos_style");
+
+    /// <summary>The layout this till shows: its own pick while the tenant's default is the one it
+    /// was made against, else the tenant's default, else the business type's.</summary>
+    public static PosMode ResolveMode() => PosStyle.Resolve(TenantStyle, Services.Session.Binding?.BusinessType ?? "",
+        Services.Settings.Flag("pos_style", ""), Services.Settings.Flag("pos_style_seen", "")).Mode;
+
+    // Never under a table or an open sheet: the sale on screen keeps its layout.
+    private void ApplyStyle()
+    {
+        if (Table is null && !Occupied && ResolveMode() is var next && next != Mode) Mode = next;
+    }
+
+    /// <summary>Keeps this device's layout (null: the default), noting the tenant default it was picked against.</summary>
+    public void PickStyle(PosMode? mode)
+    {
+        if (Table is not null) return;
+        Services.Settings.SetFlag("pos_style", mode is { } m ? PosStyle.Key(m) : "");
+        Services.Settings.SetFlag("pos_style_seen", TenantStyle);
+        Sheet = null;
+        ApplyStyle();
+    }
+
+    private void OnBranding() => Dispatcher.UIThread.Post(ApplyStyle);
+
+    private void FillCategories()
+    {
+        // A category the catalog no longer has is let go rather than left picked over nothing.
+        if (Category is not null && Catalog?.Categories.Any(c => c.Id == Category) != true) Category = null;
+        Categories.Clear();
+        Categories.Add(new CategoryChip(null!, L.T("pos.all"), Category is null));
+        foreach (var c in Catalog?.Categories ?? []) Categories.Add(new CategoryChip(c.Id, c.Name, c.Id == Category));
+        FillBrands();
+    }
+
+    /// <summary>Pulls the catalog and the till's settings again; the cart stays. Asked under an open
+    /// sheet it waits for the sheet to close, asked mid-pull it pulls once more after.</summary>
+    public async Task Refresh()
+    {
+        if (disposed) return;
+        if (Occupied) { refreshDue = true; return; }
+        if (fetching) { fetchAgain = true; return; }
+        fetching = true;
+        try
+        {
+            do
+            {
+                fetchAgain = false;
+                try { Catalog = await catalogs.Load(binding.StoreId, refresh: true); }
+                catch (ApiException e) { Online = !e.Offline; }
+                await Settings();
+            } while (fetchAgain && !disposed);
+        }
+        finally { fetching = false; }
+        if (disposed) return;
+        OnPropertyChanged(nameof(Source));
+        OnPropertyChanged(nameof(IsCached));
+        FillCategories();
+        Filter();
+        Reprice();
+        if (IsRestaurant) await LoadTables();
+    }
+
+    /// <summary>A change elsewhere (another till, the back office) that this store's screen shows.</summary>
+    public async Task Signal(ChangeFrame f)
+    {
+        if (!f.Applies(binding.StoreId)) return;
+        if (f.Has(ChangeFrame.Catalog) || f.Has(ChangeFrame.Stock) || f.Has(ChangeFrame.Settings))
+            await Refresh();
+        if (f.Has(ChangeFrame.Register)) await Register();
+        if (f.Has(ChangeFrame.Sales)) await LoadToday();
+        if (IsRestaurant && f.Has(ChangeFrame.Tables)) await LoadTables();
+    }
+
     private void Filter()
     {
         Products.Clear();
@@ -318,7 +394,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
         ? L.T("pos.search.missed", Query.Trim(), Catalog?.Categories.FirstOrDefault(c => c.Id == Category)?.Name ?? "")
         : "";
 
-    public bool CanDiscount => Services.ModeOf("pos.discount") != Level.Denied;
+    public bool CanDiscount => Services.ModeOf("pos.discount") != Level.Deny;
     public bool DiscountDenied => !CanDiscount;
     public string? DiscountHint => CanDiscount ? null : L.T("perm.discount.denied");
     private void OnPermissions(object? sender, PropertyChangedEventArgs e)

@@ -12,25 +12,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 
 using Avalonia.Threading;
 
-using Lorbenia.Core.Offline;
-
 using Lorbenia.Core.Pos;
 
-using Lorbenia.Core.Updating;
-
 using Lorbenia.Desktop.Infrastructure;
-
-using Lorbenia.Desktop.Infrastructure.Flow;
-
-using Lorbenia.Desktop.Infrastructure.Hardware;
-
-using Lorbenia.Desktop.Infrastructure.Services;
-
-using Lorbenia.Desktop.Infrastructure.Update;
-
-using Lorbenia.Desktop.Infrastructure.Win;
-
-using Lorbenia.Desktop.ViewModels.PosSheets;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -46,18 +30,6 @@ namespace Lorbenia.Desktop.ViewModels;
 public sealed partial class PosViewModel : ViewModelBase, IDisposable
 
 {
-
-    // ---- Bindable state ----
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowResults))] public partial bool ResultsHidden { get; set; } = true;
-
-    [ObservableProperty] public partial bool Compact { get; set; }
-
-    [ObservableProperty] public partial string VoucherCode { get; set; } = "";
-
-    [ObservableProperty] public partial string VoucherStatus { get; set; } = "";
-
-
 
     partial void OnBrandChanged(string value)
 
@@ -77,7 +49,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
 
     {
 
-        Settings.SetFlag("pos_page_mode", value ? "infinite" : "page");
+        Services.Settings.SetFlag("pos_page_mode", value ? "infinite" : "page");
 
         Page = 0;
 
@@ -105,7 +77,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
 
         OnPropertyChanged(nameof(ClearLabel));
 
-        List = value is PosMode.Laundry or PosMode.CarWash || Settings["product_layout"] == "list";
+        List = Services.Settings["product_layout"] == "list";
 
         OrderType = Dining ? OrderType.Length > 0 ? OrderType : "dine_in" : "";
 
@@ -169,9 +141,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
 
     {
 
-        if (Mode is not (PosMode.Laundry or PosMode.CarWash))
-
-            Settings.Save("product_layout", value ? "list" : "grid");
+        Services.Settings.Save("product_layout", value ? "list" : "grid");
 
     }
 

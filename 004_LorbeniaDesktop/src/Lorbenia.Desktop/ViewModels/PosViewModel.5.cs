@@ -62,6 +62,12 @@ public sealed partial class VariantSheet : ObservableObject
 // One tappable option in a modifier group.
 public sealed partial class ModChoice : ObservableObject
 {
+	public ModChoice(ModifierOption data)
+	{
+		Data = data;
+		Text = data.Price == 0 ? data.Name : data.Name + " · " + (data.Price > 0 ? "+" : "-") + Fmt.Money(Math.Abs(data.Price));
+	}
+
 	public ModifierOption Data { get; }
 	public string Text { get; }
 

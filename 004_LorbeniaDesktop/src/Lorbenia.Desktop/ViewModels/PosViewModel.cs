@@ -7,7 +7,7 @@ using Lorbenia.Core.Net;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 
 namespace Lorbenia.Desktop.ViewModels;
 
@@ -31,7 +31,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
     PayIntent? intent;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Dining), nameof(ModeLabel), nameof(IsGeneral), nameof(IsCoffee),
         nameof(IsMarket), nameof(IsPharmacy), nameof(IsRestaurant), nameof(ShowResults), nameof(SearchHint), nameof(OrderTitle))]
-    PosMode mode = PosMode.None;
+    PosMode mode = PosMode.General;
     [ObservableProperty] Catalog? catalog;
     [ObservableProperty] string? category;
     [ObservableProperty] bool list;
@@ -148,16 +148,16 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
     }
 
     void Refuse(SerialWhy why, CatalogProduct product)
-        => Toasts.Error(L.T($"pos.serial.why.{why.ToString().ToLowerInvariant()}"), product.Name);
+        => Services.Toasts.Error(L.T($"pos.serial.why.{why.ToString().ToLowerInvariant()}"), product.Name);
 
     // Products tracked by serial open a picker; a pack unit cannot carry serials.
     void ChooseSerials(CatalogProduct product, CatalogVariant? variant, PackUnit? pack)
     {
         if (Catalog is null) return;
-        if (pack is not null) { Toasts.Error(L.T("pos.serial.pack"), product.Name); return; }
+        if (pack is not null) { Services.Toasts.Error(L.T("pos.serial.pack"), product.Name); return; }
         var taken = TakenSerials();
         var why = Serials.Why(Catalog, product, variant, taken);
-        if (why != SerialWhy.OK) { Refuse(why, product); return; }
+        if (why != SerialWhy.None) { Refuse(why, product); return; }
         OpenSerials(product, variant, null, taken);
     }
 

@@ -5,7 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Lorbenia.Core.Pos;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using Lorbenia.Desktop.Views.Pos;
 using Lorbenia.Desktop.ViewModels;
 

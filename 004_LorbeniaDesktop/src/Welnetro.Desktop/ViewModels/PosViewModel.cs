@@ -10,7 +10,7 @@ using Lorbenia.Core.Net;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -131,7 +131,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
                 voucher, voucher is null ? "" : VoucherCode),
             .. held
         ];
-        Toasts.Success(L.T("pos.held.saved"));
+        Services.Toasts.Success(L.T("pos.held.saved"));
         Reset();
     }
 
@@ -228,11 +228,217 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
     {
         if (lines.Count == 0 || Priced.Price is null) return;
         if (!HasRegister) { Sheet = new RegisterSheet(this); return; }
+        // Asked before the sale is sent, so the PIN box is there at once.
+        NeedsApproval = CartEngine.NeedsManager(session.Current?.Role ?? "", Discount, lines, ServiceWaived);
         Sheet = new PaySheet(this);
     }
 
     [RelayCommand]
     private void ShowRegister() => Sheet = new RegisterSheet(this);
+
+    [RelayCommand]
+    private void ToggleStyle() => Sheet = Sheet is StyleSheet ? null : new StyleSheet(this);
+
+    /// <summary>Opens this till's shift from the sale screen and goes on to payment;
+    /// null when it opened, else what to tell the cashier.</summary>
+    public async Task<string?> OpenRegister(long opening)
+    {
+        try
+        {
+            await api.Post("/register/open", new JsonObject
+            {
+                ["register_code"] = binding.TerminalCode,
+                ["store_id"] = binding.StoreId,
+                ["opening_balance"] = opening,
+                ["terminal_token"] = binding.Token,
+            });
+        }
+        catch (ApiException e)
+        {
+            return e.Friendly;
+        }
+        await Register();
+        if (!HasRegister) return L.T("pos.err.register");
+        Services.Toasts.Success(L.T("cash.opened.done"));
+        Sheet = null;
+        if (lines.Count > 0) ShowPay();
+        return null;
+    }
+
+    /// <summary>Clears the finished sale away for the next customer.</summary>
+    public void NewSale()
+    {
+        Sheet = null;
+        Reset();
+        if (IsRestaurant) Floor();
+        _ = LoadToday();
+    }
+
+    // One reference per cart: paying the same cart again (a retry after no answer) sends
+    // the same client reference and receipt number, so the server books it once.
+    private PayIntent Intent()
+    {
+        var sig = Body().ToJsonString();
+        if (intent is { } same && same.Signature == sig) return same;
+        var seq = db.NextSeq(binding.TerminalCode);
+        intent = new PayIntent(sig, Guid.NewGuid().ToString("N"),
+            CartEngine.ReceiptRef(Cfg.ReceiptPrefix, binding.TerminalCode, seq, binding.StoreCode),
+            DateTimeOffset.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
+        Persist();
+        return intent;
+    }
+
+    /// <summary>Records the sale: posted at once, or queued for the outbox when the server does
+    /// not answer, then the receipt. Null when it is recorded, else why not.</summary>
+    public async Task<string?> Pay(string kind, long paid, IReadOnlyList<Tender> tenders, string approvalId, string qrisRef)
+    {
+        if (Priced.Price is not { } price) return PriceError;
+        var total = Total;
+        var pi = Intent();
+        var payments = tenders.Count > 0 ? tenders : [new Tender(kind, "", paid, "")];
+        var body = Body();
+        body["client_ref"] = pi.ClientRef;
+        body["no_ref"] = pi.NoRef;
+        body["date"] = pi.Date;
+        body["payment_method"] = kind;
+        body["paid"] = paid;
+        body["payments"] = new JsonArray([.. payments.Select(t => (JsonNode)new JsonObject
+        {
+            ["method"] = t.Method, ["amount"] = t.Amount, ["ref"] = t.Ref.Length > 0 ? t.Ref : null,
+        })]);
+        body["note"] = Note.Length > 0 ? Note : null;
+        body["approval_id"] = approvalId.Length > 0 ? approvalId : null;
+        body["qris_id"] = qrisRef.Length > 0 ? qrisRef : null;
+
+        var offline = false;
+        var sale = new JsonObject();
+        try
+        {
+            var reply = await api.Post("/pos/sales", body);
+            sale = Json.Obj(reply, "sale");
+            if (reply["quota"] is JsonObject quota) NoteQuota(quota);
+        }
+        catch (ApiException e) when (e.Offline || e.Status is 401 or 408 or 429 or >= 500)
+        {
+            // No answer is not a refusal: the outbox sends it as is when the link is back.
+            db.Enqueue(pi.ClientRef, body);
+            Outbox.Refresh();
+            if (e.Offline) Online = false;
+            offline = true;
+        }
+        catch (ApiException e)
+        {
+            if (e.Code.StartsWith("approval_", StringComparison.Ordinal) || e.Code == "approver_invalid")
+            {
+                NeedsApproval = true;
+                return Approvals.Message(e);
+            }
+            return e.Code.StartsWith("serial", StringComparison.Ordinal) ? Serials.Explain(e) : e.Friendly;
+        }
+
+        var receipt = new Receipt(
+            binding.TenantName, binding.StoreName, Cfg.Address, Cfg.Phone, "",
+            Json.Str(sale, "no_ref") is { Length: > 0 } no ? no : pi.NoRef,
+            Fmt.Full(Fmt.Now), Operator, Customer?.Name ?? "", Table?.Name ?? "",
+            [.. lines.Select((l, i) => ReceiptLineOf(l, i, price))],
+            price.Subtotal, price.DiscountTotal, price.Tax, 0, total, paid, Math.Max(paid - total, 0),
+            [.. payments.Select(t => new ReceiptPayment(t.Method, t.Amount))],
+            session.Context.Currency, offline, binding.TerminalName,
+            OrderType.Length > 0 ? L.T("pos.order." + OrderType) : "", Json.Str(sale, "id"),
+            price.ServiceCharge, price.RoundingAdjustment, ServiceLabel, pi.Date, "");
+        Sheet = new DoneSheet(this, receipt, offline, payments.Any(t => t.Method == "cash"));
+        Devices.ShowDone(receipt);
+        return null;
+    }
+
+    private ReceiptLine ReceiptLineOf(CartLine l, int i, CartPrice price)
+    {
+        var unit = i < Priced.Unit.Count ? Priced.Unit[i] : l.BaseUnit;
+        var promo = price.Lines[i].PromoDiscount;
+        return new ReceiptLine(l.Name, l.Qty, l.UnitName, unit, Pricing.GoRound(unit * l.Qty) - l.Discount - promo,
+            l.Discount + promo, l.Note, [.. l.Chosen.Select(p => new ReceiptMod(p.Name, p.Price))],
+            l.UnitName.Length > 0, l.Serials);
+    }
+
+    // ── Approval and QRIS ──────────────────────────
+
+    private JsonObject ApprovalPayload() => new()
+    {
+        ["summary"] = binding.TerminalCode + " · " + TotalText,
+        ["sale"] = Body(),
+    };
+
+    /// <summary>Asks a manager to approve this sale from their own device.</summary>
+    public async Task<(string? Id, string? Error)> RequestApproval()
+    {
+        try
+        {
+            var response = await api.Post("/pos/approvals", new JsonObject
+            {
+                ["kind"] = "discount",
+                ["amount"] = Priced.Price?.DiscountTotal ?? 0,
+                ["store_id"] = binding.StoreId,
+                ["payload"] = ApprovalPayload(),
+            });
+            return (Json.Str(Json.Obj(response, "approval"), "id"), null);
+        }
+        catch (ApiException e) { return (null, Approvals.Message(e)); }
+    }
+
+    /// <summary>pending, approved, rejected or expired; no answer reads as still pending.</summary>
+    public async Task<string> ApprovalStatus(string id)
+    {
+        try { return Json.Str(Json.Obj(await api.Get("/pos/approvals/" + Uri.EscapeDataString(id)), "approval"), "status"); }
+        catch (ApiException e) { return e.Offline ? "pending" : "expired"; }
+    }
+
+    /// <summary>A manager's PIN typed at this till, exchanged for an approval of this sale.</summary>
+    public async Task<(string? Id, string? Error)> ExchangePin(string pin)
+    {
+        try
+        {
+            return (await Approvals.ExchangePin(api, "discount", Priced.Price?.DiscountTotal ?? 0,
+                binding.StoreId, pin, ApprovalPayload()), null);
+        }
+        catch (ApiException e) { return (null, Approvals.Message(e)); }
+    }
+
+    /// <summary>A QRIS code for the total, tied to this sale's client reference.
+    /// Error "qris_unavailable" when the store takes no QRIS.</summary>
+    public async Task<(string? Id, string Text, string Image, string? Error)> CreateQris()
+    {
+        try
+        {
+            var qris = Json.Obj(await api.Post("/pos/qris", new JsonObject
+            {
+                ["store_id"] = binding.StoreId,
+                ["amount"] = Total,
+                ["client_ref"] = Intent().ClientRef,
+            }), "qris");
+            return (Json.Str(qris, "id"), Json.Str(qris, "qr_string"), Json.Str(qris, "image_url"), null);
+        }
+        catch (ApiException e)
+        {
+            return (null, "", "", e.Code == "qris_unavailable" ? e.Code : e.Friendly);
+        }
+    }
+
+    /// <summary>pending, paid, expired or failed; no answer reads as still pending.</summary>
+    public async Task<string> QrisStatus(string id)
+    {
+        try { return Json.Str(Json.Obj(await api.Get("/pos/qris/" + Uri.EscapeDataString(id)), "qris"), "status"); }
+        catch (ApiException e) { return e.Offline ? "pending" : "failed"; }
+    }
+
+    /// <summary>Withdraws the code; true when it turns out to be paid already.</summary>
+    public async Task<bool> CancelQris(string id)
+    {
+        try
+        {
+            return Json.Str(Json.Obj(await api.Post("/pos/qris/" + Uri.EscapeDataString(id) + "/cancel"), "qris"), "status") == "paid";
+        }
+        catch (ApiException) { return false; }
+    }
 
     public void SetCustomer(CustomerRow? row)
     {

@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Lorbenia.Core.Pos;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lorbenia.Core.Net;
@@ -48,7 +48,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
         var s = Json.Str(quota, "state");
         if (s.Length == 0 || s == quotaShown) return;
         quotaShown = s;
-        Toasts.Show(L.T("pos.quota." + s, Json.Long(quota, "used"), Json.Long(quota, "limit")),
+        Services.Toasts.Show(L.T("pos.quota." + s, Json.Long(quota, "used"), Json.Long(quota, "limit")),
             "", s == "exhausted" ? "danger" : "info", "");
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var res = await _api.Get("/gift-cards/lookup/" + Uri.EscapeDataString(code.Trim()));
+            var res = await api.Get("/gift-cards/lookup/" + Uri.EscapeDataString(code.Trim()));
             var card = Json.Obj(res, "card");
             var status = Json.Str(card, "status");
             return status == "active"
@@ -38,12 +38,12 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            var res = await _api.Post("/gift-cards/load", new JsonObject
+            var res = await api.Post("/gift-cards/load", new JsonObject
             {
                 ["code"] = code.Length > 0 ? code : null,
                 ["amount"] = amount,
                 ["method"] = method,
-                ["store_id"] = _binding.StoreId,
+                ["store_id"] = binding.StoreId,
             });
             var card = Json.Obj(res, "card");
             return (Json.Str(card, "code"), Json.Long(card, "balance"),

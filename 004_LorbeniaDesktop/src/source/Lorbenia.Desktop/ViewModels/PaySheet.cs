@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Lorbenia.Desktop.Infrastructure;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -133,7 +133,7 @@ public sealed partial class PaySheet : ObservableObject
     async Task Abandon(string id)
     {
         if (await pos.CancelQris(id))
-            Toasts.Error(L.T("pos.qris.orphan.title"), L.T("pos.qris.orphan.body", id));
+            Services.Toasts.Error(L.T("pos.qris.orphan.title"), L.T("pos.qris.orphan.body", id));
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ public sealed partial class PaySheet : ObservableObject
     {
         GiftBalance = -1;
         GiftInfo = "";
-        var (balance, code, err) = await pos.LookupGift(GiftCode);
+        var (balance, code, err) = await pos.LookupGiftCardAsync(GiftCode);
         if (err.Length > 0)
         {
             GiftInfo = err;
@@ -346,7 +346,7 @@ public sealed partial class PaySheet : ObservableObject
 
     async Task Pay(string qrisRef)
     {
-        using var hold = Updater.Hold();
+        using var hold = Services.Updater.Hold();
         Busy = true;
         Error = "";
         List<Tender> tenders = HasTenders

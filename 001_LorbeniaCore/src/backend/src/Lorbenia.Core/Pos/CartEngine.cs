@@ -72,13 +72,13 @@ public static class CartEngine
     {
         if (lines.Count == 0) return new Priced(Array.Empty<long>(), Array.Empty<bool>(), null, null);
         // A custom line is its typed price and bypasses the ladder; with the flag
-        // off no line is tiered.
+        // off no line is tiered. A price set by hand stands over both.
         var tiers = lines.Select(l =>
-            !cat.QtyPricing || l.UnitPrice is not null ? null :
+            !cat.QtyPricing || l.UnitPrice is not null || l.ManualPrice is not null ? null :
             Pricing.PickTier(cat.Tiers, l.ProductId, l.VariantId, l.BaseQty)).ToList();
         var unit = lines.Select((l, i) =>
         {
-            var b = Packing.Sell(tiers[i] ?? l.BaseUnit, l.F, l.UnitPrice);
+            var b = l.ManualPrice ?? Packing.Sell(tiers[i] ?? l.BaseUnit, l.F, l.UnitPrice);
             // Modifiers ride on top of the packed price.
             return Pricing.WithModifiers(b, l.Chosen.Select(p => p.Price));
         }).ToList();
@@ -107,6 +107,17 @@ public static class CartEngine
             return new Priced(unit, tier, null, e.Message);
         }
     }
+
+    /// <summary>The money of a cart sold to a customer of a price group: every line not
+    /// priced by hand starts from the group's price for it, the rest as above.</summary>
+    public static Priced PriceLines(Catalog cat, IReadOnlyList<CartLine> lines, long orderDiscount,
+        long redeemValue, TimeZoneInfo zone, ServiceCharge? Service, CashRounding? Rounding,
+        Promo? Voucher, string? PriceGroupId) =>
+        PriceLines(cat, cat.PriceGroups.FirstOrDefault(g => g.Id == PriceGroupId) is { } group
+                ? [.. lines.Select(l => l.ManualPrice is null && group.Price(l.ProductId, l.VariantId, l.Price) is { } p
+                    ? l with { Price = p } : l)]
+                : lines,
+            orderDiscount, redeemValue, zone, null, Service, Rounding, Voucher);
 
     /// <summary>The table's living bill in money — the subtotal with the store's
     /// dine-in service charge and cash rounding, so the sheet draws what billing
@@ -159,10 +170,21 @@ public static class CartEngine
     public static CartLine WithQty(CartLine line, double qty) =>
         line with { Qty = line.MaxQty >= 0 ? Math.Min(line.MaxQty / line.F, qty) : qty };
 
-    /// <summary>A fresh line: an existing identity folds in. Returns a new list.</summary>
+    /// <summary>A line carrying these serial numbers, one piece each; the loose ones
+    /// (typed by hand, not on the roster) stay marked.</summary>
+    public static CartLine WithSerials(CartLine line, IReadOnlyList<string> numbers, IReadOnlyList<string> loose)
+    {
+        var all = numbers.Distinct(StringComparer.Ordinal).ToList();
+        return line with { Serials = all, Unverified = [.. loose.Where(all.Contains)], Qty = all.Count };
+    }
+
+    /// <summary>A fresh line: an existing identity folds in (its serials with it). Returns a new list.</summary>
     public static IReadOnlyList<CartLine> Add(IReadOnlyList<CartLine> lines, CartLine line) =>
         lines.Any(l => l.Key == line.Key)
-            ? lines.Select(l => l.Key == line.Key ? WithQty(l, l.Qty + line.Qty) : l).ToList()
+            ? lines.Select(l => l.Key != line.Key ? l
+                : l.HasSerial || line.HasSerial
+                    ? WithSerials(l, [.. l.Serials ?? [], .. line.Serials ?? []], [.. l.Unverified ?? [], .. line.Unverified ?? []])
+                    : WithQty(l, l.Qty + line.Qty)).ToList()
             : [.. lines, WithQty(line, line.Qty)];
 
     private static DateOnly? Expiry(string? text) =>
@@ -218,11 +240,12 @@ public static class CartEngine
     private static bool Has(string text, string query) => text.Contains(query, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The product tiles that match: search reaches the name, the code,
-    /// every variant code and every barcode; the chip narrows by category.</summary>
-    public static IReadOnlyList<CatalogProduct> Visible(Catalog cat, string query, string? category)
+    /// every variant code and every barcode; the chips narrow by category and brand.</summary>
+    public static IReadOnlyList<CatalogProduct> Visible(Catalog cat, string query, string? category, string? brand = null)
     {
         var q = query.Trim();
         return cat.Products.Where(p => (category is null || p.CategoryId == category) &&
+            (string.IsNullOrEmpty(brand) || p.BrandId == brand) &&
             (q.Length == 0 || Has(p.Name, q) || Has(p.Code, q) ||
              p.Variants.Any(v => Has(v.Code, q)) ||
              (cat.Barcodes.GetValueOrDefault(p.Id) ?? []).Any(b => Has(b.Code, q)))).ToList();

@@ -166,6 +166,10 @@ public sealed class LocalDb : IDisposable
         "INSERT OR IGNORE INTO outbox(client_ref, body, created_at) VALUES(@p0, @p1, @p2)",
         clientRef, body.ToJsonString(), Now());
 
+    // Serial numbers already sold in a queued sale: no other line may take them.
+    public IReadOnlyList<string> QueuedSerials() =>
+        [.. Rows("SELECT body FROM outbox", r => r.GetString(0)).SelectMany(b => Serials.InBody(JsonNode.Parse(b)!))];
+
     // Newest first; rowid breaks ties between equal timestamps.
     public IReadOnlyList<FailedSale> FailedSales() => this.Rows(
         "SELECT id, client_ref, body, error, status, created_at, conflict_id, code FROM failed ORDER BY created_at DESC, rowid DESC",
