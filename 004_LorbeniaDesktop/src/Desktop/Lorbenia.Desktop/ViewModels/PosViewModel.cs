@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Lorbenia.Core.Pos;
+using Lorbenia.Desktop.Infrastructure;
 using static Lorbenia.Desktop.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
