@@ -70,7 +70,7 @@ public partial class PosView : UserControl
         Body.Child = bound.Mode switch
         {
             PosMode.Coffee => new CoffeeLayout(),
-            PosMode.Market => new MarketLayout(),
+            PosMode.Supermarket => new MarketLayout(),
             PosMode.Pharmacy => new PharmacyLayout(),
             PosMode.Restaurant => new RestaurantLayout(),
             _ => new GeneralLayout()

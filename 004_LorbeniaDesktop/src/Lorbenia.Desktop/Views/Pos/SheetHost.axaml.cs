@@ -11,7 +11,7 @@ namespace Lorbenia.Desktop.Views.Pos;
 /// off its <c>Sheet</c> via the DataTemplates in SheetHost.axaml; nothing lives in
 /// this code-behind.
 /// </summary>
-public class SheetHost : UserControl
+public partial class SheetHost : UserControl
 {
     public SheetHost() => AvaloniaXamlLoader.Load(this);
 }
