@@ -49,7 +49,7 @@ public sealed partial class DoneSheet : ObservableObject
 
     private async Task AutoPrint(bool cash)
     {
-        using var _ = Updater.Hold();
+        using var _ = Services.Updater.Hold();
         Printing = Devices.AutoPrints;
         Printed = await Devices.AfterSale(Receipt, cash);
         Printing = false;
@@ -66,7 +66,7 @@ public sealed partial class DoneSheet : ObservableObject
     private async Task Print()
     {
         Stay();
-        using var _ = Updater.Hold();
+        using var _ = Services.Updater.Hold();
         Printing = true;
         Printed = await Devices.Print(Receipt, false);
         Printing = false;
