@@ -21,6 +21,8 @@ public static class Api
         builder.Services.AddSingleton(state);
         var app = builder.Build();
         app.MapDriver(state);
+        app.MapAuth(state);
+        app.MapHome(state);
         return app;
     }
 

@@ -4,7 +4,7 @@ using Lorbenia.Core.Settings;
 namespace Lorbenia.Api;
 
 /// <summary>Everything the stand-in knows, in memory. Lock <see cref="Gate"/> around changes.</summary>
-public sealed class State
+public sealed partial class State
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
@@ -35,6 +35,7 @@ public sealed class Tenant
     public string BusinessType { get; set; } = "";
     public string Currency { get; set; } = "IDR";
     public string Symbol { get; set; } = "Rp";
+    public string Timezone { get; set; } = "Asia/Jakarta";
     /// <summary>The printer driver add-on is switched on for this tenant.</summary>
     public bool DriverActive { get; set; } = true;
 }
@@ -56,6 +57,10 @@ public sealed class Terminal
     public string StoreId { get; set; } = "";
     public string PairingCode { get; set; } = "";
     public bool Enabled { get; set; } = true;
+    public bool IsBase { get; set; }
+    /// <summary>Any operator of the store may sign in here; else only the assigned user.</summary>
+    public bool SharedOperator { get; set; } = true;
+    public string AssignedUserId { get; set; } = "";
 }
 
 public sealed class User
@@ -67,6 +72,11 @@ public sealed class User
     public string Password { get; set; } = "";
     public string Pin { get; set; } = "";
     public string Badge { get; set; } = "";
+    /// <summary>Base32 secret of the one-time code step; empty when the account has none.</summary>
+    public string TotpSecret { get; set; } = "";
+    /// <summary>Locked by the shop, or after too many wrong PINs.</summary>
+    public bool Locked { get; set; }
+    public int FailedPins { get; set; }
 }
 
 public sealed class Product
