@@ -175,6 +175,17 @@ public sealed class Sale
     public List<JsonObject> Items { get; set; } = [];
     /// <summary>{method, amount}</summary>
     public List<JsonObject> Payments { get; set; } = [];
+    /// <summary>The till's own reference: a sale sent twice is booked once.</summary>
+    public string ClientRef { get; set; } = "";
+    public string CustomerId { get; set; } = "";
+    public long Subtotal { get; set; }
+    public long Discount { get; set; }
+    public long Tax { get; set; }
+    public long ServiceCharge { get; set; }
+    public long Rounding { get; set; }
+    public long Change { get; set; }
+    public string Note { get; set; } = "";
+    public string OrderType { get; set; } = "";
 }
 
 public sealed class RegisterSession
