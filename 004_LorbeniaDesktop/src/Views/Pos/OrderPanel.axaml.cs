@@ -1,9 +1,6 @@
 using Avalonia.Controls.ApplicationLifetimes;
-using Lorbenia.Core.Domain;
-using Lorbenia.Desktop.ViewModels.Pos;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Lorbenia.Core.Services;
 using Lorbenia.Desktop.Infrastructure;
 using Avalonia;
 using Avalonia.Threading;
