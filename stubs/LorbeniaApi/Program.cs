@@ -15,7 +15,7 @@ public static class Api
     public static WebApplication Build(string[]? args = null, string url = Url)
     {
         var builder = WebApplication.CreateSlimBuilder(args ?? []);
-        builder.WebHost.UseUrls(url);
+        if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls(url);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         var state = State.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
         builder.Services.AddSingleton(state);
