@@ -16,7 +16,7 @@ public static class ApiStandIn
 {
     private static readonly Lazy<Task<WebApplication>> App = new(async () =>
     {
-        var app = ApiHost.Build();
+        var app = ApiHost.Build(url: Lorbenia.Core.Net.Endpoint.Origin);
         await app.StartAsync();
         return app;
     });
