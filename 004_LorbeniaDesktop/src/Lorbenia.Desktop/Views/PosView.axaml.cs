@@ -5,7 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Lorbenia.Core.Pos;
-using Lorbenia.Desktop.Infrastructure.Services;
+using static Lorbenia.Desktop.Infrastructure.Services;
 using Lorbenia.Desktop.Views.Pos;
 using Lorbenia.Desktop.ViewModels;
 
@@ -70,7 +70,7 @@ public partial class PosView : UserControl
         Body.Child = bound.Mode switch
         {
             PosMode.Coffee => new CoffeeLayout(),
-            PosMode.Market => new MarketLayout(),
+            PosMode.Supermarket => new MarketLayout(),
             PosMode.Pharmacy => new PharmacyLayout(),
             PosMode.Restaurant => new RestaurantLayout(),
             _ => new GeneralLayout()
