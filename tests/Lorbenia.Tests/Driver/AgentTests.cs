@@ -53,6 +53,9 @@ public sealed class AgentTests(DriverFixture f)
         Assert.Single(await f.Printed(before, 1));
         Assert.Equal(HttpStatusCode.Conflict, (await agent.PostAsync("/v1/printers/bar/test", null)).StatusCode);
 
+        Assert.NotNull((await agent.GetFromJsonAsync<JsonObject>("/v1/printers"))!["ports"]);
+        Assert.False((await agent.GetFromJsonAsync<JsonObject>("/v1/scale"))!["stable"]!.GetValue<bool>());
+
         await agent.PostAsJsonAsync("/v1/templates", new { id = "shelf", name = "Shelf", width_mm = 40, height_mm = 20 });
         Assert.Contains("\"shelf\"", await agent.GetStringAsync("/v1/templates"));
         await agent.DeleteAsync("/v1/templates/shelf");
