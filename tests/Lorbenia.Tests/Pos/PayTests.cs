@@ -11,6 +11,7 @@ namespace Lorbenia.Tests.Pos;
 
 /// <summary>A sale paid at the till reaches the server at once, or, with the server away, waits in
 /// the outbox until the outbox sends it.</summary>
+[Collection(nameof(Services))]
 public class PayTests
 {
     /// <summary>The API as the till sees it, answered in process; while Down every call fails as a lost link does.</summary>

@@ -1,0 +1,176 @@
+using System.Text.Json.Nodes;
+using Lorbenia.Core.Auth;
+using Lorbenia.Core.Net;
+using Lorbenia.Core.Pos;
+using Lorbenia.Core.Settings;
+using Lorbenia.Core.Text;
+using Lorbenia.Desktop.Infrastructure;
+using Lorbenia.Desktop.ViewModels;
+using Lorbenia.Tests.Driver;
+using Xunit;
+
+namespace Lorbenia.Tests.Pos;
+
+/// <summary>The till of terminal K1 at store s1, signed in against the API stand-in, as the workspace opens it;
+/// the link to the stand-in can be dropped as a lost network would.</summary>
+public sealed class Till : IAsyncDisposable
+{
+    /// <summary>A network that can go down: while Down every call fails as a lost link does.</summary>
+    public sealed class Link() : DelegatingHandler(new HttpClientHandler { AllowAutoRedirect = false })
+    {
+        public bool Down { get; set; }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Down ? throw new HttpRequestException("down") : base.SendAsync(request, ct);
+    }
+
+    public Link Net { get; } = new();
+    public Lorbenia.Api.State Server { get; private set; } = null!;
+    public PosViewModel Pos { get; private set; } = null!;
+
+    public static async Task<Till> Open(string pin = "123456")
+    {
+        var till = new Till();
+        till.Server = await ApiStandIn.Start();
+        Services.Init();
+        var api = new ApiClient(till.Net);
+        typeof(Services).GetProperty(nameof(Services.Api))!.SetValue(null, api);
+        typeof(Services).GetProperty(nameof(Services.Session))!.SetValue(null,
+            new Session(api, new DeviceStore(Directory.CreateTempSubdirectory().FullName)));
+        Services.Session.Start();
+        await Services.Session.PairWithCode("ABCD2345", "terminal");
+        await Services.Session.LoginPin(pin);
+        File.Delete(Db);
+        till.Pos = new PosViewModel(() => { }, () => { });
+        while (till.Pos.Loading) await Task.Delay(20);
+        if (!till.Pos.HasRegister) Assert.Null(await till.Pos.OpenRegister(50_000_00));
+        return till;
+    }
+
+    static string Db => Path.Combine(LocalSettings.Directory, "pos-tm1-s1.db");
+
+    public double Stock(string product, string variant = "") { lock (Server.Gate) return Server.Qty("s1", product, variant); }
+
+    public async ValueTask DisposeAsync()
+    {
+        Pos.Dispose();
+        await Task.Delay(50);
+        File.Delete(Db);
+    }
+}
+
+[Collection(nameof(Services))]
+public class TillTests
+{
+    [Fact]
+    public async Task A_scanned_sale_is_paid_booked_by_the_server_and_lowers_its_stock()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        Assert.Contains(pos.Products, t => t.Code == "AIR600");
+        var before = till.Stock("p3");
+
+        Assert.True(pos.Scan("AIR600"));
+        Assert.True(pos.Scan("AIR600DUS")); // the carton of 24, by its own barcode
+        Assert.Equal(2, pos.Lines.Count);
+        Assert.Null(await pos.Pay("cash", 200_000_00, [], "", ""));
+
+        var done = Assert.IsType<DoneSheet>(pos.Sheet);
+        Assert.False(done.Offline);
+        var sale = till.Server.Sales.Last();
+        Assert.Equal(done.Receipt.NoRef, sale.NoRef);
+        Assert.Equal(pos.Total, sale.Total);
+        Assert.Equal(before - 25, till.Stock("p3"));
+        pos.NewSale();
+        Assert.True(pos.Empty);
+    }
+
+    [Fact]
+    public async Task A_serial_is_scanned_onto_its_line_sold_once_and_refused_after()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        Assert.True(pos.Scan("IMEI351234560003"));
+        Assert.Equal(["IMEI351234560003"], pos.Lines.Single().Serials!);
+        Assert.Null(await pos.Pay("card", pos.Total, [], "", ""));
+        Assert.Equal("sold", till.Server.SerialUnits.Single(u => u.Number == "IMEI351234560003").Status);
+
+        // The same number again, as a till with an older catalog would send it.
+        var e = await Assert.ThrowsAsync<ApiException>(() => Services.Api.Post("/pos/sales", new JsonObject
+        {
+            ["client_ref"] = Guid.NewGuid().ToString("N"), ["store_id"] = "s1", ["payment_method"] = "cash", ["paid"] = 300_000_00,
+            ["items"] = new JsonArray(new JsonObject { ["product_id"] = "p6", ["qty"] = 1, ["serials"] = new JsonArray("IMEI351234560003") }),
+        }));
+        Assert.Equal("serial_unavailable", e.Code);
+        Assert.Equal(["IMEI351234560003"], Serials.Refused(e));
+    }
+
+    [Fact]
+    public async Task Sales_made_offline_are_sent_in_order_and_a_refused_one_waits_in_the_failed_list()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        var count = till.Server.Sales.Count;
+        till.Net.Down = true;
+        Assert.True(pos.Scan("8990000000017"));
+        Assert.Null(await pos.Pay("cash", 50_000_00, [], "", ""));
+        Assert.True(Assert.IsType<DoneSheet>(pos.Sheet).Offline);
+        pos.NewSale();
+        Assert.True(pos.Scan("IMEI351234560002"));
+        Assert.Null(await pos.Pay("cash", 300_000_00, [], "", ""));
+        pos.NewSale();
+        Assert.Equal(2, pos.Outbox.Pending);
+
+        // Meanwhile another till sold that unit.
+        lock (till.Server.Gate) till.Server.SerialUnits.Single(u => u.Number == "IMEI351234560002").Status = "sold";
+        till.Net.Down = false;
+        await pos.Outbox.Drain();
+        Assert.Equal(0, pos.Outbox.Pending);
+        Assert.Equal(1, pos.Outbox.FailedCount);
+        Assert.Equal("p2", till.Server.Sales[count].Items.Single()["product_id"]!.ToString());
+        Assert.Equal(count + 1, till.Server.Sales.Count);
+
+        pos.ShowFailedCommand.Execute(null);
+        var failed = Assert.IsType<FailedQueue>(pos.Sheet);
+        var row = Assert.Single(failed.Rows);
+        await failed.RetryCommand.ExecuteAsync(row);
+        Assert.Equal(1, pos.Outbox.FailedCount); // still refused
+        failed.DiscardCommand.Execute(Assert.Single(failed.Rows));
+        Assert.Equal(0, pos.Outbox.FailedCount);
+    }
+
+    [Fact]
+    public async Task A_cashier_discount_needs_a_managers_pin()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        Assert.True(pos.Scan("AIR600"));
+        pos.SetDiscount(1_000_00, 0);
+        Assert.Equal(L.T("pos.approval.required"), await pos.Pay("cash", 50_000_00, [], "", ""));
+        Assert.True(pos.NeedsApproval);
+        Assert.NotNull((await pos.ExchangePin("000000")).Error);
+        var (id, error) = await pos.ExchangePin("654321");
+        Assert.Null(error);
+        Assert.Null(await pos.Pay("cash", 50_000_00, [], id!, ""));
+        Assert.Equal(1_000_00, till.Server.Sales.Last().Discount);
+    }
+
+    [Fact]
+    public async Task A_table_order_saves_against_the_version_it_read()
+    {
+        await using var till = await Till.Open();
+        var api = Services.Api;
+        var lines = new JsonArray(new JsonObject { ["key"] = "p2::", ["product_id"] = "p2", ["name"] = "Roti", ["qty"] = 1, ["total"] = 18_000_00 });
+        JsonObject Order(long version) => new() { ["version"] = version, ["note"] = "", ["lines"] = lines.DeepClone() };
+        try
+        {
+            var first = await api.Put("/pos/tables/t2/order", Order(0));
+            Assert.Equal(1, first.Obj("order").Long("version"));
+            Assert.Equal(2, (await api.Put("/pos/tables/t2/order", Order(1))).Obj("order").Long("version"));
+            var clash = await Assert.ThrowsAsync<ApiException>(() => api.Put("/pos/tables/t2/order", Order(1)));
+            Assert.Equal("order_changed", clash.Code);
+            Assert.Equal(2, clash.Body.Obj("order").Long("version"));
+            Assert.Equal("occupied", (await api.Get("/pos/tables?store_id=s1")).List("tables").Single(t => t.Str("id") == "t2").Str("status"));
+        }
+        finally { await api.Delete("/pos/tables/t2/order"); }
+    }
+}
