@@ -116,11 +116,12 @@ public sealed class App : Application
                     (desktop.MainWindow?.DataContext as RootViewModel)?.Link(target);
                 }), CancellationToken.None, e => Log.Write("link", e.Message)));
 
-            new Thread(() =>
-            {
-                while (Program.Wake!.WaitOne()) Restore();
-            })
-            { IsBackground = true }.Start();
+            if (Program.Wake is { } wake)
+                new Thread(() =>
+                {
+                    while (wake.WaitOne()) Restore();
+                })
+                { IsBackground = true }.Start();
         }
 
         base.OnFrameworkInitializationCompleted();

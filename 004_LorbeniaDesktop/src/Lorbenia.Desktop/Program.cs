@@ -22,12 +22,13 @@ public static class Program
 
         var build = Endpoint.IsDevelopment ? "debug" : "release";
         using var instance = new Mutex(true, @"Local\LorbeniaDesktop-" + build, out bool first);
-        Wake = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\LorbeniaDesktopWake-" + build);
+        if (OperatingSystem.IsWindows())
+            Wake = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\LorbeniaDesktopWake-" + build);
         Pipe = "LorbeniaDesktopLink-" + build + "-" + Environment.UserName;
         Link = AppLink.Parse(args);
         if (!first)
         {
-            if (Link is null || !AppLink.Forward(Pipe, Link, 2000)) Wake.Set();
+            if (Link is null || !AppLink.Forward(Pipe, Link, 2000)) Wake?.Set();
             return;
         }
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -87,9 +87,10 @@ public sealed class Fleet
                 var title = Json.Str(body, "title");
                 var caption = title is { Length: > 0 } ? title : L.T("fleet.message");
                 Services.Toasts.Show(caption, Json.Str(body, "text"));
-                new ToastContentBuilder()
-                    .AddText(caption).AddText(Json.Str(body, "text"))
-                    .Show();
+                if (OperatingSystem.IsWindows())
+                    new ToastContentBuilder()
+                        .AddText(caption).AddText(Json.Str(body, "text"))
+                        .Show();
                 break;
             case "config":
                 if (body["kiosk"] is JsonValue kiosk && kiosk.TryGetValue<bool>(out var on))

@@ -101,7 +101,7 @@ public static class Services
     {
         if (tool == "billing")
         {
-            Process.Start(new ProcessStartInfo(Endpoint.Billing) { UseShellExecute = true });
+            if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo(Endpoint.Billing) { UseShellExecute = true });
             return;
         }
         OpenRequested?.Invoke(string.IsNullOrEmpty(tool) ? "notifications" : tool);

@@ -16,7 +16,7 @@ public sealed partial class EulaViewModel(Action accepted) : ViewModelBase
     public string Body => L.T("eula.body");
 
     [RelayCommand] private void Read() =>
-        Process.Start(new ProcessStartInfo("https://pos-vendor.example/legal/eula") { UseShellExecute = true });
+        if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo("https://pos-vendor.example/legal/eula") { UseShellExecute = true });
 
     [RelayCommand] private void Accept()
     {

@@ -11,8 +11,7 @@ namespace Lorbenia.Desktop.Views;
 /// <summary>
 /// Mount activation.
 /// </summary>
-public class ActivationView : UserControl
+public partial class ActivationView : UserControl
 {
     public ActivationView() => InitializeComponent();
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 }

@@ -19,7 +19,7 @@ public partial class HomeView : UserControl
 
     public HomeView()
     {
-        AvaloniaXamlLoader.Load(this);
+        XamlCreate(null!, this);
     }
 
     private static Panel BuildTilesPanel()
@@ -36,8 +36,8 @@ public partial class HomeView : UserControl
     {
         var tile = new Button();
         tile.Classes.Add("apptile");
-        tile.Bind(AutomationProperties.NameProperty, new Binding("Title"));
-        tile.Bind(Button.CommandProperty, new Binding("DataContext.OpenCommand")
+        tile.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+        tile.Bind(Button.CommandProperty, new Binding("DataContext.GoCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -60,7 +60,7 @@ public partial class HomeView : UserControl
 
         var iconBorder = new Border();
         iconBorder.Classes.Add("appicon");
-        iconBorder.Bind(Border.BackgroundProperty, new Binding("Accent"));
+        iconBorder.Bind(Border.BackgroundProperty, new Binding("Fill"));
         var icon = new PathIcon();
         icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
         iconBorder.Child = icon;
@@ -74,7 +74,7 @@ public partial class HomeView : UserControl
         countBorder.Classes.Add("count");
         countBorder.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
         var countText = new TextBlock();
-        countText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        countText.Bind(TextBlock.TextProperty, new Binding("Badge"));
         countBorder.Child = countText;
         header.Children.Add(countBorder);
 
@@ -84,10 +84,10 @@ public partial class HomeView : UserControl
         };
         Grid.SetColumn(chipBorder, 2);
         chipBorder.Classes.Add("chip");
-        chipBorder.Bind(Visual.IsVisibleProperty, new Binding("IsPending"));
+        chipBorder.Bind(Visual.IsVisibleProperty, new Binding("Soon"));
         var chipText = new TextBlock();
         var pending = new T("pending.soon").ProvideValue(null!);
-        if (pending is IBinding pendingBinding)
+        if (pending is BindingBase pendingBinding)
             chipText.Bind(TextBlock.TextProperty, pendingBinding);
         else
             chipText.Text = pending as string;
@@ -98,7 +98,7 @@ public partial class HomeView : UserControl
         var title = new TextBlock();
         Grid.SetRow(title, 2);
         title.Classes.Add("h3");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         layout.Children.Add(title);
 
         var caption = new TextBlock
@@ -107,7 +107,7 @@ public partial class HomeView : UserControl
         };
         Grid.SetRow(caption, 3);
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Hint"));
         layout.Children.Add(caption);
 
         return tile;

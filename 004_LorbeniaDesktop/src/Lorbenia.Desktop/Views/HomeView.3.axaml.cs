@@ -5,22 +5,11 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Lorbenia.Core.Models;
 
 namespace Lorbenia.Desktop.Views;
 
 public partial class HomeView : UserControl
 {
-    private void OnTransactionTapped(object? sender, TappedEventArgs e)
-    {
-        if (sender is Control c && c.DataContext is Transaction t
-            && DataContext is ViewModels.HomeViewModel vm)
-        {
-            vm.RequestOpenDetail.Execute(t);
-        }
-        e.Handled = true;
-    }
-
     private Control BuildTransactionRow()
     {
         var row = new Grid
@@ -54,12 +43,12 @@ public partial class HomeView : UserControl
         };
         reference.Classes.Add("strong");
         reference.Classes.Add("trim");
-        reference.Bind(TextBlock.TextProperty, new Binding("Code"));
+        reference.Bind(TextBlock.TextProperty, new Binding("Ref"));
         info.Children.Add(reference);
 
         var time = new TextBlock();
         time.Classes.Add("caption");
-        time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+        time.Bind(TextBlock.TextProperty, new Binding("Time"));
         info.Children.Add(time);
         row.Children.Add(info);
 
@@ -73,10 +62,10 @@ public partial class HomeView : UserControl
         {
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        total.Bind(TextBlock.TextProperty, new Binding("TotalText"));
+        total.Bind(TextBlock.TextProperty, new Binding("Total"));
         total.Classes.Add("strong");
         total.Classes.Add("num");
-        total.BindClass("strike", new Binding("IsVoided"), null);
+        total.BindClass("strike", new Binding("Void"), null);
         amounts.Children.Add(total);
 
         var payment = new TextBlock
@@ -84,7 +73,7 @@ public partial class HomeView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         payment.Classes.Add("caption");
-        payment.Bind(TextBlock.TextProperty, new Binding("PaymentText"));
+        payment.Bind(TextBlock.TextProperty, new Binding("Items"));
         amounts.Children.Add(payment);
         row.Children.Add(amounts);
 

@@ -19,10 +19,10 @@ public partial class HomeView : UserControl
 {
     private static void XamlCreate(IServiceProvider serviceProvider, HomeView obj)
     {
-        IBinding Tr(string key)
+        BindingBase Tr(string key)
         {
             var value = new T(key).ProvideValue(serviceProvider);
-            return value as IBinding ?? new Binding { Source = value };
+            return value as BindingBase ?? new Binding { Source = value };
         }
 
         obj.Content = new ScrollViewer
@@ -55,7 +55,7 @@ public partial class HomeView : UserControl
                                                 {
                                                     "h1",
                                                 },
-                                                [!TextBlock.TextProperty] = new Binding("StoreName"),
+                                                [!TextBlock.TextProperty] = new Binding("Greeting"),
                                             },
                                             new TextBlock
                                             {
@@ -64,7 +64,7 @@ public partial class HomeView : UserControl
                                                     "body",
                                                     "muted",
                                                 },
-                                                [!TextBlock.TextProperty] = new Binding("StatusText"),
+                                                [!TextBlock.TextProperty] = new Binding("Day"),
                                             },
                                         },
                                     },
@@ -83,7 +83,7 @@ public partial class HomeView : UserControl
                                                     "chip",
                                                     "warning",
                                                 },
-                                                [!Visual.IsVisibleProperty] = new Binding("!IsOnline"),
+                                                [!Visual.IsVisibleProperty] = new Binding("!Online"),
                                                 Child = new StackPanel
                                                 {
                                                     Orientation = Orientation.Horizontal,
@@ -130,7 +130,7 @@ public partial class HomeView : UserControl
                                 {
                                     "hero",
                                 },
-                                [!Button.CommandProperty] = new Binding("OpenPosCommand"),
+                                [!Button.CommandProperty] = new Binding("GoCommand"),
                                 CommandParameter = "pos",
                                 [!AutomationProperties.NameProperty] = Tr("home.open.pos"),
                                 Content = new Panel
@@ -173,31 +173,31 @@ public partial class HomeView : UserControl
                                                                         {
                                                                             "live",
                                                                         },
-                                                                        [!Visual.IsVisibleProperty] = new Binding("HasShift"),
+                                                                        [!Visual.IsVisibleProperty] = new Binding("IsOpen"),
                                                                     },
                                                                     new TextBlock
                                                                     {
-                                                                        [!TextBlock.TextProperty] = new Binding("ShiftCashierName"),
+                                                                        [!TextBlock.TextProperty] = new Binding("RegisterLabel"),
                                                                     },
                                                                     new TextBlock
                                                                     {
                                                                         Text = "·",
-                                                                        [!Visual.IsVisibleProperty] = new Binding("HasShift"),
+                                                                        [!Visual.IsVisibleProperty] = new Binding("IsOpen"),
                                                                     },
                                                                     new TextBlock
                                                                     {
-                                                                        [!TextBlock.TextProperty] = new Binding("ShiftSinceText"),
-                                                                        [!Visual.IsVisibleProperty] = new Binding("HasShift"),
+                                                                        [!TextBlock.TextProperty] = new Binding("OpenedAt"),
+                                                                        [!Visual.IsVisibleProperty] = new Binding("IsOpen"),
                                                                     },
                                                                     new TextBlock
                                                                     {
                                                                         [!TextBlock.TextProperty] = Tr("home.register.closed"),
-                                                                        [!Visual.IsVisibleProperty] = new Binding("RegisterIdle"),
+                                                                        [!Visual.IsVisibleProperty] = new Binding("IsClosed"),
                                                                     },
                                                                     new TextBlock
                                                                     {
                                                                         [!TextBlock.TextProperty] = Tr("home.register.inuse"),
-                                                                        [!Visual.IsVisibleProperty] = new Binding("RegisterInUse"),
+                                                                        [!Visual.IsVisibleProperty] = new Binding("IsInUse"),
                                                                     },
                                                                 },
                                                             },
@@ -209,7 +209,7 @@ public partial class HomeView : UserControl
                                                                 "herotitle",
                                                             },
                                                             [!TextBlock.TextProperty] = Tr("home.hero.open"),
-                                                            [!Visual.IsVisibleProperty] = new Binding("HasShift"),
+                                                            [!Visual.IsVisibleProperty] = new Binding("IsOpen"),
                                                         },
                                                         new TextBlock
                                                         {
@@ -218,7 +218,7 @@ public partial class HomeView : UserControl
                                                                 "herotitle",
                                                             },
                                                             [!TextBlock.TextProperty] = Tr("home.hero.closed"),
-                                                            [!Visual.IsVisibleProperty] = new Binding("!HasShift"),
+                                                            [!Visual.IsVisibleProperty] = new Binding("!IsOpen"),
                                                         },
                                                         new TextBlock
                                                         {
@@ -226,7 +226,7 @@ public partial class HomeView : UserControl
                                                             {
                                                                 "herobody",
                                                             },
-                                                            [!TextBlock.TextProperty] = new Binding("ShiftMessage"),
+                                                            [!TextBlock.TextProperty] = new Binding("HeroBody"),
                                                         },
                                                     },
                                                 },
@@ -265,66 +265,8 @@ public partial class HomeView : UserControl
                                     new ItemsControl
                                     {
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("Tiles"),
-                                        ItemsPanel = new FuncTemplate<Panel>(() =>
-                                            new UniformGrid
-                                            {
-                                                Columns = 2,
-                                                ColumnSpacing = 10,
-                                                RowSpacing = 10,
-                                            }),
-                                        ItemTemplate = new FuncDataTemplate<Tile>((_, _) =>
-                                            new Border
-                                            {
-                                                Classes =
-                                                {
-                                                    "stat",
-                                                },
-                                                Child = new StackPanel
-                                                {
-                                                    Spacing = 4,
-                                                    Children =
-                                                    {
-                                                        new StackPanel
-                                                        {
-                                                            Orientation = Orientation.Horizontal,
-                                                            Spacing = 4,
-                                                            Children =
-                                                            {
-                                                                new TextBlock
-                                                                {
-                                                                    Classes =
-                                                                    {
-                                                                        "caption",
-                                                                    },
-                                                                    [!TextBlock.TextProperty] = new Binding("Label"),
-                                                                    VerticalAlignment = VerticalAlignment.Center,
-                                                                },
-                                                                new Border
-                                                                {
-                                                                    Classes =
-                                                                    {
-                                                                        "hint",
-                                                                    },
-                                                                    [!ToolTip.TipProperty] = new Binding("Tooltip"),
-                                                                    [!AutomationProperties.NameProperty] = new Binding("Tooltip"),
-                                                                    Child = new PathIcon
-                                                                    {
-                                                                        Data = Resource("Icon.CircleInfo") as Geometry,
-                                                                    },
-                                                                },
-                                                            },
-                                                        },
-                                                        new TextBlock
-                                                        {
-                                                            Classes =
-                                                            {
-                                                                "statvalue",
-                                                            },
-                                                            [!TextBlock.TextProperty] = new Binding("Value"),
-                                                        },
-                                                    },
-                                                },
-                                            }),
+                                        ItemsPanel = TilesPanelTemplate,
+                                        ItemTemplate = TileTemplate,
                                     },
                                 },
                             },
@@ -371,10 +313,10 @@ public partial class HomeView : UserControl
                                                         "success",
                                                     },
                                                     [Grid.ColumnProperty] = 1,
-                                                    [!Visual.IsVisibleProperty] = new Binding("IsClockedIn"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("ClockedIn"),
                                                     Child = new TextBlock
                                                     {
-                                                        [!TextBlock.TextProperty] = new Binding("ClockedInText"),
+                                                        [!TextBlock.TextProperty] = new Binding("ClockSince"),
                                                     },
                                                 },
                                             },
@@ -387,7 +329,7 @@ public partial class HomeView : UserControl
                                                 "muted",
                                             },
                                             [!TextBlock.TextProperty] = Tr("home.clock.none"),
-                                            [!Visual.IsVisibleProperty] = new Binding("!IsClockedIn"),
+                                            [!Visual.IsVisibleProperty] = new Binding("!ClockedIn"),
                                         },
                                         new Button
                                         {
@@ -396,8 +338,8 @@ public partial class HomeView : UserControl
                                                 "secondary",
                                                 "block",
                                             },
-                                            [!Button.CommandProperty] = new Binding("ClockCommand"),
-                                            [!InputElement.IsEnabledProperty] = new Binding("!IsClockBusy"),
+                                            [!Button.CommandProperty] = new Binding("ToggleClockCommand"),
+                                            [!InputElement.IsEnabledProperty] = new Binding("!ClockBusy"),
                                             Content = new StackPanel
                                             {
                                                 Orientation = Orientation.Horizontal,
@@ -412,7 +354,7 @@ public partial class HomeView : UserControl
                                                     },
                                                     new TextBlock
                                                     {
-                                                        [!TextBlock.TextProperty] = new Binding("ClockButtonText"),
+                                                        [!TextBlock.TextProperty] = new Binding("ClockLabel"),
                                                     },
                                                 },
                                             },
@@ -454,7 +396,7 @@ public partial class HomeView : UserControl
                                                         "success",
                                                     },
                                                     [Grid.ColumnProperty] = 1,
-                                                    [!Visual.IsVisibleProperty] = new Binding("HasShift"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("IsOpen"),
                                                     Child = new TextBlock
                                                     {
                                                         [!TextBlock.TextProperty] = Tr("home.register.open"),
@@ -467,7 +409,7 @@ public partial class HomeView : UserControl
                                                         "chip",
                                                     },
                                                     [Grid.ColumnProperty] = 1,
-                                                    [!Visual.IsVisibleProperty] = new Binding("RegisterIdle"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("IsClosed"),
                                                     Child = new TextBlock
                                                     {
                                                         [!TextBlock.TextProperty] = Tr("home.register.closed"),
@@ -482,7 +424,7 @@ public partial class HomeView : UserControl
                                                         "warning",
                                                     },
                                                     [Grid.ColumnProperty] = 1,
-                                                    [!Visual.IsVisibleProperty] = new Binding("RegisterInUse"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("IsInUse"),
                                                     Child = new TextBlock
                                                     {
                                                         [!TextBlock.TextProperty] = Tr("home.register.inuse"),
@@ -493,7 +435,7 @@ public partial class HomeView : UserControl
                                         new StackPanel
                                         {
                                             Spacing = 10,
-                                            [!Visual.IsVisibleProperty] = new Binding("HasShift"),
+                                            [!Visual.IsVisibleProperty] = new Binding("IsOpen"),
                                             Children =
                                             {
                                                 new Grid
@@ -518,7 +460,7 @@ public partial class HomeView : UserControl
                                                                 "num",
                                                             },
                                                             [Grid.ColumnProperty] = 1,
-                                                            [!TextBlock.TextProperty] = new Binding("StartingCashText"),
+                                                            [!TextBlock.TextProperty] = new Binding("Opening"),
                                                         },
                                                     },
                                                 },
@@ -544,7 +486,7 @@ public partial class HomeView : UserControl
                                                                 "num",
                                                             },
                                                             [Grid.ColumnProperty] = 1,
-                                                            [!TextBlock.TextProperty] = new Binding("SalesTotalText"),
+                                                            [!TextBlock.TextProperty] = new Binding("ShiftSales"),
                                                         },
                                                     },
                                                 },
@@ -570,7 +512,7 @@ public partial class HomeView : UserControl
                                                                 "num",
                                                             },
                                                             [Grid.ColumnProperty] = 1,
-                                                            [!TextBlock.TextProperty] = new Binding("RegisterTxnText"),
+                                                            [!TextBlock.TextProperty] = new Binding("ShiftCount"),
                                                         },
                                                     },
                                                 },
@@ -602,7 +544,7 @@ public partial class HomeView : UserControl
                                                                     "num",
                                                                 },
                                                                 [Grid.ColumnProperty] = 1,
-                                                                [!TextBlock.TextProperty] = new Binding("ExpectedCashText"),
+                                                                [!TextBlock.TextProperty] = new Binding("Expected"),
                                                                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("BkAccentText"),
                                                             },
                                                         },
@@ -618,7 +560,7 @@ public partial class HomeView : UserControl
                                                 "muted",
                                             },
                                             [!TextBlock.TextProperty] = Tr("home.register.closed.body"),
-                                            [!Visual.IsVisibleProperty] = new Binding("RegisterIdle"),
+                                            [!Visual.IsVisibleProperty] = new Binding("IsClosed"),
                                         },
                                         new TextBlock
                                         {
@@ -628,7 +570,7 @@ public partial class HomeView : UserControl
                                                 "muted",
                                             },
                                             [!TextBlock.TextProperty] = Tr("home.register.inuse.body"),
-                                            [!Visual.IsVisibleProperty] = new Binding("RegisterInUse"),
+                                            [!Visual.IsVisibleProperty] = new Binding("IsInUse"),
                                         },
                                     },
                                 },
@@ -707,7 +649,7 @@ public partial class HomeView : UserControl
                                                                 {
                                                                     "statvalue",
                                                                 },
-                                                                [!TextBlock.TextProperty] = new Binding("TotalSalesText"),
+                                                                [!TextBlock.TextProperty] = new Binding("Total"),
                                                             },
                                                         },
                                                     },
@@ -759,7 +701,7 @@ public partial class HomeView : UserControl
                                                                 {
                                                                     "statvalue",
                                                                 },
-                                                                [!TextBlock.TextProperty] = new Binding("TotalTransactionsText"),
+                                                                [!TextBlock.TextProperty] = new Binding("Count"),
                                                             },
                                                         },
                                                     },
@@ -811,7 +753,7 @@ public partial class HomeView : UserControl
                                                                 {
                                                                     "statvalue",
                                                                 },
-                                                                [!TextBlock.TextProperty] = new Binding("CashTotalText"),
+                                                                [!TextBlock.TextProperty] = new Binding("Cash"),
                                                             },
                                                         },
                                                     },
@@ -863,7 +805,7 @@ public partial class HomeView : UserControl
                                                                 {
                                                                     "statvalue",
                                                                 },
-                                                                [!TextBlock.TextProperty] = new Binding("NonCashTotalText"),
+                                                                [!TextBlock.TextProperty] = new Binding("NonCash"),
                                                             },
                                                         },
                                                     },
@@ -907,15 +849,7 @@ public partial class HomeView : UserControl
                                         new ItemsControl
                                         {
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("Recent"),
-                                            ItemTemplate = new FuncDataTemplate<RecentSale>((_, _) =>
-                                                new Border
-                                                {
-                                                    Classes =
-                                                    {
-                                                        "rule",
-                                                    },
-                                                    Padding = new Thickness(0, 0, 0, 0),
-                                                }),
+                                            ItemTemplate = new FuncDataTemplate<RecentSale>((_, _) => obj.BuildTransactionRow()),
                                         },
                                     },
                                 },

@@ -63,7 +63,7 @@ public sealed partial class BillingNotice : ObservableObject
 
     private static void Open(string url)
     {
-        if (BillingGate.Safe(url))
+        if (BillingGate.Safe(url) && OperatingSystem.IsWindows())
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 

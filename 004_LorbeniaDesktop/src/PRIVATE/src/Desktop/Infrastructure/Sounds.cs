@@ -26,7 +26,7 @@ public static class Sounds
             Cue.Remove => Settings.Enabled("remove_sound"),
             _ => Settings.Flag("notify_sound", "true") == "true"
         };
-        if (!enabled)
+        if (!enabled || !OperatingSystem.IsWindows())
         {
             return;
         }

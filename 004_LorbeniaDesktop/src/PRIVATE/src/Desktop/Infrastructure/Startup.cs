@@ -16,6 +16,8 @@ public static class Startup
     {
         get
         {
+            // Off Windows there is no Run key: the choice is kept with the machine's flags.
+            if (!OperatingSystem.IsWindows()) return Services.Settings.Is("autostart");
             if (StoreBuild.Packaged)
             {
                 var state = StartupTask.GetAsync(Task).AsTask().GetAwaiter().GetResult().State;
@@ -26,6 +28,11 @@ public static class Startup
         }
         set
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                Services.Settings.SetFlag("autostart", value);
+                return;
+            }
             if (StoreBuild.Packaged)
             {
                 var task = StartupTask.GetAsync(Task).AsTask().GetAwaiter().GetResult();
