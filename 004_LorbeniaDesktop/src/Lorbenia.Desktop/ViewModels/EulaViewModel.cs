@@ -15,8 +15,10 @@ public sealed partial class EulaViewModel(Action accepted) : ViewModelBase
     /// The full EULA text shown on the screen.
     public string Body => L.T("eula.body");
 
-    [RelayCommand] private void Read() =>
+    [RelayCommand] private void Read()
+    {
         if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo("https://pos-vendor.example/legal/eula") { UseShellExecute = true });
+    }
 
     [RelayCommand] private void Accept()
     {
