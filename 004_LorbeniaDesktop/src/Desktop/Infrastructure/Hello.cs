@@ -10,6 +10,7 @@ public static class Hello
 {
     public static async Task<bool> Available()
     {
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             return await UserConsentVerifier.CheckAvailabilityAsync()
@@ -21,6 +22,7 @@ public static class Hello
     /// <summary>Prompts once, attached to the given window.</summary>
     public static async Task<bool> Verify(nint window, string message)
     {
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             var result = await UserConsentVerifierInterop.RequestVerificationForWindowAsync(window, message);
