@@ -80,6 +80,7 @@ public sealed partial class State
             Units = pull.Obj("units").ToDictionary(e => e.Key, e => (IReadOnlyList<Till.PackUnit>)Read<Till.PackUnit>(e.Value).Select(u => u with { ProductId = e.Key }).ToList()),
             Batches = pull.Obj("batches").SelectMany(e => Read<Till.CatalogBatch>(e.Value)).ToList(),
             ModifierGroups = Read<Till.ModifierGroup>(pull["modifier_groups"]),
+            ProductModifiers = pull["product_modifiers"].Deserialize<Dictionary<string, IReadOnlyList<string>>>(Till.Wire.Options) ?? [],
             PriceGroups = Read<Till.PriceGroup>(pull["price_groups"]),
             Promotions = Read<Till.Promo>(new JsonArray([.. Promotions.Where(p => p.Str("code").Length == 0).Select(p => p.DeepClone())])),
             PromotionsOn = true,
@@ -168,6 +169,10 @@ public sealed class GiftCard
     public long Balance { get; set; }
     public string RecipientName { get; set; } = "";
     public string StoreId { get; set; } = "";
+    /// <summary>active, or blocked by the shop.</summary>
+    public string Status { get; set; } = "active";
+    /// <summary>Each amount loaded onto the card, with how it was paid.</summary>
+    public List<JsonObject> Loads { get; set; } = [];
 }
 
 public sealed class Approval
@@ -346,25 +351,25 @@ public static class PosEndpoints
             return Results.Ok(new { qris = new { q.Id, q.Status } });
         });
 
-        // Gift cards: issued with a balance, topped up, read back, spent as a tender in a sale.
-        On("GET", "/gift-cards/{code}", (http, _) => state.GiftCards.FirstOrDefault(g => g.Code == R(http, "code").ToUpperInvariant()) is { } g
-            ? Results.Ok(new { g.Id, g.Code, g.Balance, g.RecipientName }) : Api.Error(404, "gift_card_not_found"));
-        With("POST", "/gift-cards", (_, _, body) =>
+        // Gift cards: looked up by code, loaded at a till with an open shift (an empty code issues a new card),
+        // spent as a tender in a sale.
+        On("GET", "/gift-cards/lookup/{code}", (http, _) => state.GiftCards.FirstOrDefault(g => g.Code == R(http, "code").Trim().ToUpperInvariant()) is { } g
+            ? Results.Ok(new { card = new { g.Id, g.Code, g.Balance, g.Status, g.RecipientName } }) : Api.Error(404, "gift_card_not_found"));
+        With("POST", "/gift-cards/load", (_, login, body) =>
         {
-            if (body.Long("amount") <= 0) return Api.Error(422, "gift_card_amount");
-            var card = new GiftCard
-            {
-                Id = Guid.NewGuid().ToString("N"), Code = "GC-" + Random.Shared.Next(100000, 999999), Balance = body.Long("amount"), StoreId = body.Str("store_id"),
-            };
-            state.GiftCards.Add(card);
-            return Results.Ok(new { item = new { card.Id, card.Code, card.Balance } });
-        });
-        With("POST", "/gift-cards/{code}/topup", (http, _, body) =>
-        {
-            if (state.GiftCards.FirstOrDefault(g => g.Code == R(http, "code").ToUpperInvariant()) is not { } g) return Api.Error(404, "gift_card_not_found");
-            if (body.Long("amount") <= 0) return Api.Error(422, "gift_card_amount");
-            g.Balance += body.Long("amount");
-            return Results.Ok(new { g.Id, g.Balance });
+            if (body.Long("amount") <= 0) return Api.Error(422, "gift_card_amount", "Enter an amount above zero.");
+            if (!state.Registers.Any(r => r.ClosedAt is null && r.StoreId == body.Str("store_id") && r.UserId == login.UserId))
+                return Api.Error(409, "no_open_session", "Open the register first.");
+            var code = body.Str("code").Trim().ToUpperInvariant();
+            var card = code.Length == 0 ? null : state.GiftCards.FirstOrDefault(g => g.Code == code);
+            if (code.Length > 0 && card is null) return Api.Error(404, "gift_card_not_found");
+            if (card is { Status: not "active" }) return Api.Error(409, "gift_card_" + card.Status);
+            var kind = card is null ? "issue" : "topup";
+            card ??= new GiftCard { Id = Guid.NewGuid().ToString("N"), Code = "GC-" + Random.Shared.Next(100000, 999999), StoreId = body.Str("store_id") };
+            if (!state.GiftCards.Contains(card)) state.GiftCards.Add(card);
+            card.Balance += body.Long("amount");
+            card.Loads.Add(new JsonObject { ["amount"] = body.Long("amount"), ["method"] = body.Str("method"), ["user_id"] = login.UserId, ["at"] = DateTimeOffset.UtcNow.ToString("O") });
+            return Results.Ok(new { kind, card = new { card.Id, card.Code, card.Balance, card.Status } });
         });
 
         // Tables and their open orders: each save must name the version it read.
@@ -499,7 +504,7 @@ public static class PosEndpoints
         var paid = body["paid"] is null ? payments.Sum(p => p.Long("amount")) : body.Long("paid");
         if (paid < price.Total) return Api.Error(422, "underpaid", "The payments do not cover the total.");
         foreach (var p in payments.Where(p => p.Str("method") == "gift_card"))
-            if (state.GiftCards.FirstOrDefault(g => g.Code == p.Str("ref").ToUpperInvariant()) is not { } g || g.Balance < p.Long("amount"))
+            if (state.GiftCards.FirstOrDefault(g => g.Code == p.Str("ref").ToUpperInvariant()) is not { Status: "active" } g || g.Balance < p.Long("amount"))
                 return Api.Error(409, "gift_card_insufficient", "The gift card does not hold enough.");
         if (body.Str("qris_id") is { Length: > 0 } qid && state.Qris.FirstOrDefault(q => q.Id == qid)?.Status != "paid")
             return Api.Error(409, "qris_unpaid", "The QRIS payment has not arrived.");
