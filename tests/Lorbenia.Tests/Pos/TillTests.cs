@@ -71,7 +71,11 @@ public class TillTests
 
         Assert.True(pos.Scan("AIR600"));
         Assert.True(pos.Scan("AIR600DUS")); // the carton of 24, by its own barcode
-        Assert.Equal(2, pos.Lines.Count);
+        pos.TapCommand.Execute(pos.Products.Single(t => t.Code == "8991234567895"));
+        var mods = Assert.IsType<ModsSheet>(pos.Sheet);
+        mods.Groups[1].Options[0].On = true; // a paid topping
+        mods.AddCommand.Execute(null);
+        Assert.Equal(3, pos.Lines.Count);
         Assert.Null(await pos.Pay("cash", 200_000_00, [], "", ""));
 
         var done = Assert.IsType<DoneSheet>(pos.Sheet);
@@ -172,5 +176,107 @@ public class TillTests
             Assert.Equal("occupied", (await api.Get("/pos/tables?store_id=s1")).List("tables").Single(t => t.Str("id") == "t2").Str("status"));
         }
         finally { await api.Delete("/pos/tables/t2/order"); }
+    }
+
+    [Fact]
+    public async Task Gift_cards_are_issued_topped_up_read_and_spent()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        pos.ShowGiftCommand.Execute(null);
+        var gift = Assert.IsType<GiftSheet>(pos.Sheet);
+        gift.Amount = "20000";
+        await gift.SellCommand.ExecuteAsync(null);
+        var code = gift.Code;
+        Assert.StartsWith("GC-", code);
+        gift.Amount = "5000";
+        await gift.SellCommand.ExecuteAsync(null);
+        Assert.Equal((25_000_00, code, ""), await pos.LookupGiftCardAsync(code.ToLowerInvariant()));
+
+        pos.SetCustomer(null);
+        Assert.True(pos.Scan("AIR600"));
+        Assert.Null(await pos.Pay("gift_card", pos.Total, [new Tender("gift_card", "", pos.Total, "", code)], "", ""));
+        Assert.Equal(20_000_00, (await pos.LookupGiftCardAsync(code)).Balance);
+        Assert.NotEqual("", (await pos.LookupGiftCardAsync("GC-NONE")).Error);
+    }
+
+    [Fact]
+    public async Task A_QRIS_code_pays_the_sale_once_the_provider_reports_it_paid()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        Assert.True(pos.Scan("AIR600"));
+        var (id, text, _, error) = await pos.CreateQris();
+        Assert.Null(error);
+        Assert.NotEmpty(text);
+        Assert.Equal("pending", await pos.QrisStatus(id!));
+        Assert.Equal(L.T("code.qris_unpaid"), await pos.Pay("qris", pos.Total, [], "", id!));
+        await Services.Api.Post($"/pos/qris/{id}/paid"); // the customer's bank, through the provider
+        Assert.Equal("paid", await pos.QrisStatus(id!));
+        Assert.True(await pos.CancelQris(id!)); // too late to withdraw: it is paid
+        Assert.Null(await pos.Pay("qris", pos.Total, [], "", id!));
+    }
+
+    [Fact]
+    public async Task Vouchers_apply_or_say_why_not()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        Assert.True(pos.Scan("AIR600"));
+        Assert.Equal(L.T("pos.voucher.reason.not_found"), await pos.ApplyVoucher("nope"));
+        Assert.Equal(L.T("pos.voucher.reason.expired"), await pos.ApplyVoucher("lama50"));
+        Assert.Equal("", await pos.ApplyVoucher("hemat10"));
+        var quote = await Services.Api.Post("/pos/quote", pos.Body());
+        Assert.Equal("min_purchase", quote.Obj("voucher").Str("reason")); // below its Rp 50.000 minimum
+        for (var i = 0; i < 10; i++) pos.StepCommand.Execute("+|" + pos.Lines[0].Key);
+        quote = await Services.Api.Post("/pos/quote", pos.Body());
+        Assert.Equal("", quote.Obj("voucher").Str("reason"));
+        Assert.Equal(pos.Priced.Total, quote.Obj("quote").Long("total"));
+        Assert.Equal(55_000_00 - 10_000_00, pos.Priced.Total);
+    }
+
+    [Fact]
+    public async Task The_draft_survives_a_restart_and_held_sales_come_back()
+    {
+        await using var till = await Till.Open();
+        Assert.True(till.Pos.Scan("AIR600"));
+        till.Pos.HoldCommand.Execute(null);
+        Assert.True(till.Pos.Scan("8990000000017"));
+        till.Pos.Dispose();
+        var again = new PosViewModel(() => { }, () => { });
+        while (again.Loading) await Task.Delay(20);
+        Assert.Equal("p2", again.Lines.Single().ProductId);
+        again.ClearCommand.Execute(null);
+        again.ShowHeldCommand.Execute(null);
+        var held = Assert.IsType<HeldSheet>(again.Sheet);
+        held.RecallCommand.Execute(held.Orders.Single());
+        Assert.Equal("p3", again.Lines.Single().ProductId);
+        again.Dispose();
+    }
+
+    [Fact]
+    public async Task A_restaurant_table_is_opened_saved_sent_to_the_kitchen_and_closed_by_paying()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        try
+        {
+            pos.PickStyle(PosMode.Restaurant);
+            Assert.True(pos.IsRestaurant);
+            while (!pos.HasTables) await Task.Delay(20);
+            await pos.OpenTableCommand.ExecuteAsync(pos.Tables.Single(t => t.Table.Id == "t1"));
+            Assert.True(pos.Scan("8990000000017"));
+            await pos.KitchenCommand.ExecuteAsync(null);
+            Assert.Contains(till.Server.KitchenTickets, t => t.Str("table_name") == "Meja 1" && t.Str("station") == "kitchen");
+            await pos.BackToFloorCommand.ExecuteAsync(null);
+            Assert.Equal(1, till.Server.Tables.Single(t => t.Id == "t1").Order!.Long("version"));
+
+            while (pos.Tables.Single(t => t.Table.Id == "t1").Free) await Task.Delay(20);
+            await pos.OpenTableCommand.ExecuteAsync(pos.Tables.Single(t => t.Table.Id == "t1"));
+            Assert.Equal(1, pos.Lines.Single().Sent);
+            Assert.Null(await pos.Pay("cash", 50_000_00, [], "", ""));
+            Assert.Null(till.Server.Tables.Single(t => t.Id == "t1").Order);
+        }
+        finally { pos.PickStyle(null); }
     }
 }
