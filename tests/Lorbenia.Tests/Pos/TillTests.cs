@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Lorbenia.Core.Auth;
 using Lorbenia.Core.Net;
+using Lorbenia.Core.Notify;
 using Lorbenia.Core.Pos;
 using Lorbenia.Core.Settings;
 using Lorbenia.Core.Text;
@@ -152,6 +153,11 @@ public class TillTests
         Assert.Equal(L.T("pos.approval.required"), await pos.Pay("cash", 50_000_00, [], "", ""));
         Assert.True(pos.NeedsApproval);
         Assert.NotNull((await pos.ExchangePin("000000")).Error);
+        var (asked, _) = await pos.RequestApproval();
+        Assert.Equal("pending", await pos.ApprovalStatus(asked!));
+        lock (till.Server.Gate) till.Server.Approvals.Single(a => a.Id == asked).Status = "rejected"; // the manager's answer on their device
+        Assert.Equal("rejected", await pos.ApprovalStatus(asked!));
+        Assert.Equal(L.T("pos.approval.rejected"), await pos.Pay("cash", 50_000_00, [], asked!, ""));
         var (id, error) = await pos.ExchangePin("654321");
         Assert.Null(error);
         Assert.Null(await pos.Pay("cash", 50_000_00, [], id!, ""));
@@ -277,6 +283,35 @@ public class TillTests
             Assert.Null(await pos.Pay("cash", 50_000_00, [], "", ""));
             Assert.Null(till.Server.Tables.Single(t => t.Id == "t1").Order);
         }
-        finally { pos.PickStyle(null); }
+        finally { pos.NewSale(); pos.PickStyle(null); }
+    }
+
+    [Fact]
+    public async Task The_catalog_is_searched_browsed_and_refreshed_by_a_change_signal()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        pos.Query = "kopi";
+        Assert.Equal("p1", pos.Products.Single().Product.Id);
+        pos.Query = "";
+        pos.PickCategoryCommand.Execute("c4");
+        Assert.Equal("p5", pos.Products.Single().Product.Id);
+        pos.PickCategoryCommand.Execute(null);
+        pos.ShowBrandsCommand.Execute(null);
+        var brands = Assert.IsType<TaxonomySheet>(pos.Sheet);
+        brands.PickCommand.Execute(brands.Rows.Single(r => r.Name == "Nokia"));
+        Assert.Equal("p6", pos.Products.Single().Product.Id);
+        pos.SetViewCommand.Execute("list");
+        Assert.True(pos.List);
+
+        // Another till sells rice: the signal of the change brings the new stock.
+        var rice = till.Stock("p5");
+        lock (till.Server.Gate) till.Server.Move("s1", "p5", "", -10, "sale", "other till");
+        try
+        {
+            await pos.Signal(new ChangeFrame([ChangeFrame.Stock], ["s1"]));
+            Assert.Equal(rice - 10, pos.Catalog!.Products.Single(p => p.Id == "p5").Qty);
+        }
+        finally { lock (till.Server.Gate) till.Server.Move("s1", "p5", "", 10, "adjustment", "test"); }
     }
 }
