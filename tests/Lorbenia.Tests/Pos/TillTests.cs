@@ -40,14 +40,19 @@ public sealed class Till : IAsyncDisposable
         Services.Session.Start();
         await Services.Session.PairWithCode("ABCD2345", "terminal");
         await Services.Session.LoginPin(pin);
-        File.Delete(Db);
+        Forget();
         till.Pos = new PosViewModel(() => { }, () => { });
         while (till.Pos.Loading) await Task.Delay(20);
         if (!till.Pos.HasRegister) Assert.Null(await till.Pos.OpenRegister(50_000_00));
         return till;
     }
 
-    static string Db => Path.Combine(LocalSettings.Directory, "pos-tm1-s1.db");
+    /// <summary>Drops this till's local database (pooled connections first), so each test starts with none.</summary>
+    static void Forget()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        foreach (var end in (string[])["", "-wal", "-shm"]) File.Delete(Path.Combine(LocalSettings.Directory, "pos-tm1-s1.db" + end));
+    }
 
     public double Stock(string product, string variant = "") { lock (Server.Gate) return Server.Qty("s1", product, variant); }
 
@@ -55,7 +60,7 @@ public sealed class Till : IAsyncDisposable
     {
         Pos.Dispose();
         await Task.Delay(50);
-        File.Delete(Db);
+        Forget();
     }
 }
 
