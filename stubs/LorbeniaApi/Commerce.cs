@@ -43,6 +43,7 @@ public sealed partial class State
     {
         var row = new Movement(Guid.NewGuid().ToString("N"), DateTime.UtcNow, store, product, variant, Math.Round(qty, 6), kind, reference, note);
         Moves.Add(row);
+        Moved(row);
         return row;
     }
 

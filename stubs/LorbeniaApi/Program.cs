@@ -23,6 +23,8 @@ public static class Api
         app.MapDriver(state);
         app.MapAuth(state);
         app.MapHome(state);
+        app.MapSupport(state);
+        app.MapNotifications(state);
         return app;
     }
 

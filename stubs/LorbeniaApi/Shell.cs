@@ -103,7 +103,7 @@ public sealed partial class State
             Title = title, Body = body, Href = href, CreatedAt = DateTimeOffset.UtcNow,
         };
         Notifications.Add(notice);
-        Push(new { type = "notification.new", payload = new { id = notice.Key, kind, category, priority = "normal", title, body, href, quiet = false, merged = false } }, userId);
+        Push(new { type = "notification.new", payload = new { id = notice.Key, kind, category, priority = "normal", title, body, href, quiet = Quiet(userId, kind, notice.CreatedAt), merged = false } }, userId);
         return notice;
     }
 
@@ -196,7 +196,7 @@ public sealed class Clock
     public DateTimeOffset? ClockOut { get; set; }
 }
 
-public sealed class Notice
+public sealed partial class Notice
 {
     public string Key { get; set; } = "";
     public string UserId { get; set; } = "";
