@@ -16,11 +16,6 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class ThreadView : UserControl
 {
-    public ThreadView()
-    {
-        InitializeComponent();
-    }
-
     private partial class XamlClosure_81
     {
         public static object Build_3(IServiceProvider serviceProvider)
@@ -35,35 +30,35 @@ public partial class ThreadView : UserControl
                 Margin = new Thickness(12, 8, 12, 8)
             };
             systemNote.Classes.Add("caption");
-            systemNote.Bind(Visual.IsVisibleProperty, Bound("IsSystem"));
-            systemNote.Bind(TextBlock.TextProperty, Bound("Text"));
+            systemNote.Bind(Visual.IsVisibleProperty, Bound("Mark"));
+            systemNote.Bind(TextBlock.TextProperty, Bound("Body"));
             root.Children.Add(systemNote);
 
             var message = new StackPanel();
             message.Classes.Add("msg");
-            message.BindClass("mine", Bound("IsMine"), null);
-            message.Bind(Visual.IsVisibleProperty, Bound("!IsSystem"));
-            message.Bind(Layoutable.MarginProperty, Bound("BubbleMargin"));
+            message.BindClass("mine", Bound("Mine"), null);
+            message.Bind(Visual.IsVisibleProperty, Bound("!Mark"));
+            message.Bind(Layoutable.MarginProperty, Bound("Gap"));
             root.Children.Add(message);
 
             var stamp = new TextBlock();
             stamp.Classes.Add("caption");
             stamp.Classes.Add("stamp");
-            stamp.Bind(TextBlock.TextProperty, Bound("TimeText"));
-            stamp.Bind(Visual.IsVisibleProperty, Bound("ShowTime"));
+            stamp.Bind(TextBlock.TextProperty, Bound("Time"));
+            stamp.Bind(Visual.IsVisibleProperty, Bound("ShowStamp"));
             message.Children.Add(stamp);
 
             var sender = new TextBlock { Margin = new Thickness(10, 0, 0, 0) };
             sender.Classes.Add("caption");
-            sender.Bind(TextBlock.TextProperty, Bound("SenderName"));
-            sender.Bind(Visual.IsVisibleProperty, Bound("ShowSender"));
+            sender.Bind(TextBlock.TextProperty, Bound("Name"));
+            sender.Bind(Visual.IsVisibleProperty, Bound("ShowName"));
             message.Children.Add(sender);
 
             var bubble = new Border();
             bubble.Classes.Add("bubble");
-            bubble.BindClass("tail", Bound("HasTail"), null);
-            bubble.BindClass("failed", Bound("IsFailed"), null);
-            bubble.Bind(ToolTip.TipProperty, Bound("TimeText"));
+            bubble.BindClass("tail", Bound("Tail"), null);
+            bubble.BindClass("failed", Bound("Failed"), null);
+            bubble.Bind(ToolTip.TipProperty, Bound("Time"));
             message.Children.Add(bubble);
 
             var content = new StackPanel { Spacing = 8 };
@@ -76,8 +71,8 @@ public partial class ThreadView : UserControl
                 HorizontalContentAlignment = HorizontalAlignment.Left
             };
             imageButton.Classes.Add("ghost");
-            imageButton.Bind(Visual.IsVisibleProperty, Bound("HasImage"));
-            imageButton.Bind(Button.CommandProperty, ViewCommand("OpenAttachmentCommand"));
+            imageButton.Bind(Visual.IsVisibleProperty, Bound("ShowImage"));
+            imageButton.Bind(Button.CommandProperty, ViewCommand("OpenFileCommand"));
             imageButton.Bind(Button.CommandParameterProperty, new Binding());
             content.Children.Add(imageButton);
 
@@ -94,12 +89,12 @@ public partial class ThreadView : UserControl
                 MaxHeight = 220,
                 Stretch = Stretch.Uniform
             };
-            image.Bind(Image.SourceProperty, Bound("Image"));
+            image.Bind(Image.SourceProperty, Bound("Thumb"));
             imageFrame.Child = image;
 
             var file = new Border();
             file.Classes.Add("attach");
-            file.Bind(Visual.IsVisibleProperty, Bound("HasFile"));
+            file.Bind(Visual.IsVisibleProperty, Bound("ShowCard"));
             content.Children.Add(file);
 
             var fileGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
@@ -111,7 +106,7 @@ public partial class ThreadView : UserControl
                 Height = 18,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            fileIcon.Bind(PathIcon.DataProperty, Bound("FileIcon"));
+            fileIcon.Bind(PathIcon.DataProperty, Bound("CardIcon"));
             fileIcon.Bind(TemplatedControl.ForegroundProperty, fileIcon.GetResourceObservable("BkMuted"));
             fileGrid.Children.Add(fileIcon);
 
@@ -129,12 +124,12 @@ public partial class ThreadView : UserControl
                 MaxWidth = 140
             };
             fileName.Classes.Add("strong");
-            fileName.Bind(TextBlock.TextProperty, Bound("FileName"));
+            fileName.Bind(TextBlock.TextProperty, Bound("CardName"));
             fileInfo.Children.Add(fileName);
 
             var fileSize = new TextBlock();
             fileSize.Classes.Add("caption");
-            fileSize.Bind(TextBlock.TextProperty, Bound("FileSize"));
+            fileSize.Bind(TextBlock.TextProperty, Bound("CardInfo"));
             fileInfo.Children.Add(fileSize);
 
             var openButton = new Button
@@ -146,14 +141,14 @@ public partial class ThreadView : UserControl
             Grid.SetColumn(openButton, 2);
             openButton.Classes.Add("secondary");
             Assign(openButton, ContentControl.ContentProperty, new T("chat.file.open").ProvideValue(serviceProvider));
-            openButton.Bind(InputElement.IsEnabledProperty, Bound("!IsBusy"));
-            openButton.Bind(Button.CommandProperty, ViewCommand("OpenAttachmentCommand"));
+            openButton.Bind(InputElement.IsEnabledProperty, Bound("!Opening"));
+            openButton.Bind(Button.CommandProperty, ViewCommand("OpenFileCommand"));
             openButton.Bind(Button.CommandParameterProperty, new Binding());
             fileGrid.Children.Add(openButton);
 
             var voice = new Border();
             voice.Classes.Add("attach");
-            voice.Bind(Visual.IsVisibleProperty, Bound("HasVoice"));
+            voice.Bind(Visual.IsVisibleProperty, Bound("ShowVoice"));
             content.Children.Add(voice);
 
             var voiceGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
@@ -162,7 +157,7 @@ public partial class ThreadView : UserControl
             var playButton = new Button();
             playButton.Classes.Add("secondary");
             playButton.Classes.Add("icon");
-            playButton.Bind(InputElement.IsEnabledProperty, Bound("!IsBusy"));
+            playButton.Bind(InputElement.IsEnabledProperty, Bound("!Opening"));
             playButton.Bind(Button.CommandProperty, ViewCommand("PlayVoiceCommand"));
             playButton.Bind(Button.CommandParameterProperty, new Binding());
             Assign(playButton, ToolTip.TipProperty, new T("chat.voice.play").ProvideValue(serviceProvider));
@@ -170,7 +165,7 @@ public partial class ThreadView : UserControl
             voiceGrid.Children.Add(playButton);
 
             var playIcon = new PathIcon { Width = 14, Height = 14 };
-            playIcon.Bind(PathIcon.DataProperty, Bound("PlayIcon"));
+            playIcon.Bind(PathIcon.DataProperty, Bound("VoiceIcon"));
             playButton.Content = playIcon;
 
             var progress = new ProgressBar
@@ -189,12 +184,12 @@ public partial class ThreadView : UserControl
             var duration = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(duration, 2);
             duration.Classes.Add("caption");
-            duration.Bind(TextBlock.TextProperty, Bound("VoiceDuration"));
+            duration.Bind(TextBlock.TextProperty, Bound("VoiceTime"));
             voiceGrid.Children.Add(duration);
 
             var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            text.Bind(TextBlock.TextProperty, Bound("Text"));
-            text.Bind(Visual.IsVisibleProperty, Bound("HasText"));
+            text.Bind(TextBlock.TextProperty, Bound("Body"));
+            text.Bind(Visual.IsVisibleProperty, Bound("HasBody"));
             content.Children.Add(text);
 
             var suggestions = new ItemsControl
@@ -202,8 +197,8 @@ public partial class ThreadView : UserControl
                 ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_4(serviceProvider)),
                 ItemTemplate = new FuncDataTemplate<Suggestion>((_, _) => (Control)Build_5(serviceProvider))
             };
-            suggestions.Bind(ItemsControl.ItemsSourceProperty, Bound("Suggestions"));
-            suggestions.Bind(Visual.IsVisibleProperty, Bound("HasSuggestions"));
+            suggestions.Bind(ItemsControl.ItemsSourceProperty, Bound("Choices"));
+            suggestions.Bind(Visual.IsVisibleProperty, Bound("HasChoices"));
             content.Children.Add(suggestions);
 
             var articles = new ItemsControl
@@ -220,8 +215,8 @@ public partial class ThreadView : UserControl
                 ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(serviceProvider)),
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_8(serviceProvider))
             };
-            quickReplies.Bind(ItemsControl.ItemsSourceProperty, Bound("QuickReplies"));
-            quickReplies.Bind(Visual.IsVisibleProperty, Bound("HasQuickReplies"));
+            quickReplies.Bind(ItemsControl.ItemsSourceProperty, Bound("Replies"));
+            quickReplies.Bind(Visual.IsVisibleProperty, Bound("HasReplies"));
             message.Children.Add(quickReplies);
 
             var errorRow = new StackPanel
@@ -231,12 +226,12 @@ public partial class ThreadView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 2, 6, 0)
             };
-            errorRow.Bind(Visual.IsVisibleProperty, Bound("HasError"));
+            errorRow.Bind(Visual.IsVisibleProperty, Bound("ShowStatus"));
             message.Children.Add(errorRow);
 
             var errorText = new TextBlock();
             errorText.Classes.Add("caption");
-            errorText.Bind(TextBlock.TextProperty, Bound("ErrorText"));
+            errorText.Bind(TextBlock.TextProperty, Bound("ReceiptText"));
             errorRow.Children.Add(errorText);
 
             var retryButton = new Button
@@ -254,6 +249,34 @@ public partial class ThreadView : UserControl
 
             return root;
         }
+
+        // The choices and quick replies are chips of the topic and reply templates; an article opens in the reader.
+        private static object Build_4(IServiceProvider _) => TopicChipsPanelTemplate.Build()!;
+
+        private static object Build_5(IServiceProvider _) => TopicChipTemplate.Build(null)!;
+
+        private static object Build_6(IServiceProvider _)
+        {
+            var button = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 2, 0, 2) };
+            button.Classes.Add("chatrow");
+            button.Bind(Button.CommandProperty, ViewCommand("OpenArticleCommand"));
+            button.Bind(Button.CommandParameterProperty, new Binding());
+            var panel = new StackPanel { Spacing = 2 };
+            var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            title.Classes.Add("strong");
+            title.Bind(TextBlock.TextProperty, Bound("Title"));
+            panel.Children.Add(title);
+            var snippet = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis };
+            snippet.Classes.Add("caption");
+            snippet.Bind(TextBlock.TextProperty, Bound("Snippet"));
+            panel.Children.Add(snippet);
+            button.Content = panel;
+            return button;
+        }
+
+        private static object Build_7(IServiceProvider _) => QuickRepliesPanelTemplate.Build()!;
+
+        private static object Build_8(IServiceProvider _) => QuickReplyTemplate.Build(null)!;
 
         private static Binding Bound(string path) => new Binding(path);
 

@@ -11,17 +11,12 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class ThreadView : UserControl
 {
-    public ThreadView()
-    {
-        InitializeComponent();
-    }
-
     internal static ITemplate<Panel?> TopicChipsPanelTemplate { get; } =
         new FuncTemplate<Panel?>(() => new WrapPanel { ItemSpacing = 6, LineSpacing = 6 });
 
     internal static IDataTemplate TopicChipTemplate { get; } =
         new FuncDataTemplate<object>((_, _) =>
-            CreatePillButton(new Binding("Label"), nameof(ThreadViewModel.PickTopicCommand)));
+            CreatePillButton(new Binding("Label"), nameof(ThreadViewModel.ChooseCommand)));
 
     internal static IDataTemplate ChatRowTemplate { get; } =
         new FuncDataTemplate<object>((_, _) =>
@@ -29,7 +24,7 @@ public partial class ThreadView : UserControl
             var button = new Button { Margin = new Thickness(0, 2, 0, 2) };
             button.Classes.Add("chatrow");
             button.Bind(Button.CommandParameterProperty, new Binding());
-            button.Bind(Button.CommandProperty, ViewModelCommand(nameof(ThreadViewModel.OpenChatCommand)));
+            button.Bind(Button.CommandProperty, ViewModelCommand("OpenChatCommand"));
 
             var panel = new StackPanel { Spacing = 2 };
 
@@ -58,7 +53,7 @@ public partial class ThreadView : UserControl
 
     internal static IDataTemplate QuickReplyTemplate { get; } =
         new FuncDataTemplate<object>((_, _) =>
-            CreatePillButton(new Binding(), nameof(ThreadViewModel.SendQuickReplyCommand)));
+            CreatePillButton(new Binding(), nameof(ThreadViewModel.QuickCommand)));
 
     internal static ITemplate<Panel?> RatingPanelTemplate { get; } =
         new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal });
@@ -68,9 +63,9 @@ public partial class ThreadView : UserControl
         {
             var button = new Button();
             button.Classes.Add("star");
-            button.BindClass("on", new Binding("IsOn"), null);
+            button.BindClass("on", new Binding("On"), null);
             button.Bind(Button.CommandParameterProperty, new Binding("Value"));
-            button.Bind(Button.CommandProperty, ViewModelCommand(nameof(ThreadViewModel.RateCommand)));
+            button.Bind(Button.CommandProperty, ViewModelCommand(nameof(ThreadViewModel.SetStarsCommand)));
             button.Bind(AutomationProperties.NameProperty, new Binding("Value"));
             button.Content = new PathIcon
             {
@@ -95,7 +90,7 @@ public partial class ThreadView : UserControl
                 Margin = new Thickness(2, 0, 2, 0)
             };
             icon.Classes.Add("starmark");
-            icon.BindClass("on", new Binding("IsOn"), null);
+            icon.BindClass("on", new Binding("On"), null);
             return icon;
         });
 

@@ -33,7 +33,7 @@ public partial class ThreadView : UserControl
         layout.Children.Add(BuildFooter(names));
 
         var overlay = new ContentControl();
-        overlay.Bind(ContentProperty, new Binding("Overlay"));
+        overlay.Bind(ContentProperty, new Binding("Reader"));
         root.Children.Add(overlay);
 
         NameScope.SetNameScope(this, names);
@@ -78,7 +78,7 @@ public partial class ThreadView : UserControl
 
         var subtitle = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         subtitle.Classes.Add("caption");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Agents"));
         meta.Children.Add(subtitle);
         titles.Children.Add(meta);
         header.Children.Add(titles);
@@ -92,8 +92,8 @@ public partial class ThreadView : UserControl
         Grid.SetColumn(transcript, 2);
         transcript.Classes.Add("ghost");
         transcript.Bind(Button.CommandProperty, new Binding("TranscriptCommand"));
-        transcript.Bind(IsVisibleProperty, new Binding("!IsDraft"));
-        transcript.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        transcript.Bind(IsVisibleProperty, new Binding("!Draft"));
+        transcript.Bind(IsEnabledProperty, new Binding("!Busy"));
         Localize(transcript, ContentProperty, "chat.transcript");
         header.Children.Add(transcript);
 
@@ -123,14 +123,14 @@ public partial class ThreadView : UserControl
         var older = new Button { HorizontalAlignment = HorizontalAlignment.Center };
         older.Classes.Add("secondary");
         older.Bind(Button.CommandProperty, new Binding("LoadOlderCommand"));
-        older.Bind(IsVisibleProperty, new Binding("HasOlder"));
+        older.Bind(IsVisibleProperty, new Binding("HasMore"));
         Localize(older, ContentProperty, "chat.older");
         list.Children.Add(older);
 
         var loading = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
         loading.Classes.Add("caption");
         Localize(loading, TextBlock.TextProperty, "chat.loading");
-        loading.Bind(IsVisibleProperty, new Binding("IsLoading"));
+        loading.Bind(IsVisibleProperty, new Binding("Loading"));
         list.Children.Add(loading);
 
         var failed = new StackPanel
@@ -139,7 +139,7 @@ public partial class ThreadView : UserControl
             Margin = new Thickness(0, 24, 0, 24),
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        failed.Bind(IsVisibleProperty, new Binding("LoadFailed"));
+        failed.Bind(IsVisibleProperty, new Binding("Failed"));
         var failedText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
         failedText.Classes.Add("h3");
         Localize(failedText, TextBlock.TextProperty, "chat.failed");
@@ -152,7 +152,7 @@ public partial class ThreadView : UserControl
         list.Children.Add(failed);
 
         var draft = new StackPanel { Spacing = 10, Margin = new Thickness(0, 0, 0, 8) };
-        draft.Bind(IsVisibleProperty, new Binding("IsDraft"));
+        draft.Bind(IsVisibleProperty, new Binding("Draft"));
         var intro = new Border { HorizontalAlignment = HorizontalAlignment.Left, MaxWidth = 300 };
         intro.Classes.Add("bubble");
         intro.Classes.Add("tail");
@@ -165,7 +165,7 @@ public partial class ThreadView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(CreateSuggestionsPanel),
             ItemTemplate = new FuncDataTemplate<Suggestion>(CreateSuggestionItem)
         };
-        suggestions.Bind(ItemsControl.ItemsSourceProperty, new Binding("Suggestions"));
+        suggestions.Bind(ItemsControl.ItemsSourceProperty, new Binding("Starters"));
         draft.Children.Add(suggestions);
         list.Children.Add(draft);
 
@@ -173,7 +173,7 @@ public partial class ThreadView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<MessageRow>(CreateMessageItem)
         };
-        messages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Messages"));
+        messages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         list.Children.Add(messages);
 
         list.Children.Add(BuildTypingIndicator());
@@ -189,7 +189,7 @@ public partial class ThreadView : UserControl
         };
         resolved.Classes.Add("caption");
         Localize(resolved, TextBlock.TextProperty, "chat.resolved.note");
-        resolved.Bind(IsVisibleProperty, new Binding("IsResolved"));
+        resolved.Bind(IsVisibleProperty, new Binding("Resolved"));
         list.Children.Add(resolved);
 
         return scroller;
@@ -203,12 +203,12 @@ public partial class ThreadView : UserControl
             Spacing = 2,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        typing.Bind(IsVisibleProperty, new Binding("IsTyping"));
+        typing.Bind(IsVisibleProperty, new Binding("HasTyping"));
 
         var bubble = new Border { HorizontalAlignment = HorizontalAlignment.Left };
         bubble.Classes.Add("bubble");
         bubble.Classes.Add("tail");
-        bubble.Bind(AutomationProperties.NameProperty, new Binding("TypingText"));
+        bubble.Bind(AutomationProperties.NameProperty, new Binding("Typing"));
 
         var dots = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Height = 14 };
         foreach (var step in new[] { "d1", "d2", "d3" })
@@ -223,7 +223,7 @@ public partial class ThreadView : UserControl
 
         var caption = new TextBlock { Margin = new Thickness(10, 0, 0, 0) };
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("TypingText"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Typing"));
         typing.Children.Add(caption);
 
         return typing;
@@ -233,7 +233,7 @@ public partial class ThreadView : UserControl
     {
         var panel = new Border();
         panel.Classes.Add("stat");
-        panel.Bind(IsVisibleProperty, new Binding("CanRate"));
+        panel.Bind(IsVisibleProperty, new Binding("ShowRating"));
 
         var content = new StackPanel { Spacing = 8 };
         panel.Child = content;
@@ -248,18 +248,18 @@ public partial class ThreadView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(CreateRatingStarsPanel),
             ItemTemplate = new FuncDataTemplate<StarRow>(CreateRatingStarItem)
         };
-        stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stars"));
+        stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("StarRows"));
         content.Children.Add(stars);
 
         var comment = new TextBox { MaxLength = 1000 };
-        comment.Bind(TextBox.TextProperty, new Binding("RatingComment"));
+        comment.Bind(TextBox.TextProperty, new Binding("Comment"));
         Localize(comment, TextBox.PlaceholderTextProperty, "chat.rate.comment");
         content.Children.Add(comment);
 
         var send = new Button { HorizontalAlignment = HorizontalAlignment.Left };
         send.Classes.Add("primary");
-        send.Bind(Button.CommandProperty, new Binding("SubmitRatingCommand"));
-        send.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        send.Bind(Button.CommandProperty, new Binding("RateCommand"));
+        send.Bind(IsEnabledProperty, new Binding("!Busy"));
         Localize(send, ContentProperty, "chat.rate.send");
         content.Children.Add(send);
 
@@ -270,7 +270,7 @@ public partial class ThreadView : UserControl
     {
         var panel = new Border();
         panel.Classes.Add("stat");
-        panel.Bind(IsVisibleProperty, new Binding("IsRated"));
+        panel.Bind(IsVisibleProperty, new Binding("Rated"));
 
         var content = new StackPanel { Spacing = 4 };
         panel.Child = content;
@@ -285,7 +285,7 @@ public partial class ThreadView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(CreateRatedStarsPanel),
             ItemTemplate = new FuncDataTemplate<StarRow>(CreateRatedStarItem)
         };
-        stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stars"));
+        stars.Bind(ItemsControl.ItemsSourceProperty, new Binding("StarRows"));
         content.Children.Add(stars);
 
         return panel;
@@ -298,16 +298,16 @@ public partial class ThreadView : UserControl
 
         var error = new Border { Padding = new Thickness(12, 8, 12, 8) };
         error.Classes.Add("alert");
-        error.Bind(IsVisibleProperty, new Binding("HasError"));
+        error.Bind(IsVisibleProperty, new Binding("HasNotice"));
         var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("Notice"));
         UseDanger(errorText, TextBlock.ForegroundProperty);
         error.Child = errorText;
         footer.Children.Add(error);
 
         var disabled = new Border { Padding = new Thickness(12, 8, 12, 8) };
         disabled.Classes.Add("alert");
-        disabled.Bind(IsVisibleProperty, new Binding("!IsChatEnabled"));
+        disabled.Bind(IsVisibleProperty, new Binding("!Writable"));
         var disabledText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
         Localize(disabledText, TextBlock.TextProperty, "chat.disabled");
         UseDanger(disabledText, TextBlock.ForegroundProperty);
@@ -316,9 +316,9 @@ public partial class ThreadView : UserControl
 
         var human = new Button { HorizontalAlignment = HorizontalAlignment.Left };
         human.Classes.Add("secondary");
-        human.Bind(Button.CommandProperty, new Binding("RequestHumanCommand"));
-        human.Bind(IsVisibleProperty, new Binding("CanRequestHuman"));
-        human.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        human.Bind(Button.CommandProperty, new Binding("AskHumanCommand"));
+        human.Bind(IsVisibleProperty, new Binding("ShowHuman"));
+        human.Bind(IsEnabledProperty, new Binding("!Busy"));
         Localize(human, ContentProperty, "chat.human");
         footer.Children.Add(human);
 
@@ -332,13 +332,13 @@ public partial class ThreadView : UserControl
     {
         var bar = new Border { Padding = new Thickness(12, 6, 12, 6) };
         bar.Classes.Add("attach");
-        bar.Bind(IsVisibleProperty, new Binding("IsRecording"));
+        bar.Bind(IsVisibleProperty, new Binding("Recording"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto") };
         bar.Child = grid;
 
         var cancel = IconButton("Icon.TrashBin", 16, "ghost", "icon");
-        cancel.Bind(Button.CommandProperty, new Binding("CancelRecordingCommand"));
+        cancel.Bind(Button.CommandProperty, new Binding("CancelVoiceCommand"));
         Localize(cancel, ToolTip.TipProperty, "chat.voice.cancel");
         Localize(cancel, AutomationProperties.NameProperty, "chat.voice.cancel");
         grid.Children.Add(cancel);
@@ -357,7 +357,7 @@ public partial class ThreadView : UserControl
         Grid.SetColumn(info, 2);
         var duration = new TextBlock();
         duration.Classes.Add("strong");
-        duration.Bind(TextBlock.TextProperty, new Binding("RecordingDuration"));
+        duration.Bind(TextBlock.TextProperty, new Binding("RecordClock"));
         info.Children.Add(duration);
         var recording = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         recording.Classes.Add("caption");
@@ -367,7 +367,7 @@ public partial class ThreadView : UserControl
 
         var send = IconButton("Icon.Send", 16, "primary", "icon");
         Grid.SetColumn(send, 3);
-        send.Bind(Button.CommandProperty, new Binding("SendRecordingCommand"));
+        send.Bind(Button.CommandProperty, new Binding("SendVoiceCommand"));
         Localize(send, ToolTip.TipProperty, "chat.tip.send");
         Localize(send, AutomationProperties.NameProperty, "chat.tip.send");
         grid.Children.Add(send);
@@ -378,14 +378,14 @@ public partial class ThreadView : UserControl
     private static Grid BuildComposer(NameScope names)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto") };
-        grid.Bind(IsVisibleProperty, new Binding("!IsRecording"));
+        grid.Bind(IsVisibleProperty, new Binding("!Recording"));
 
         var attach = IconButton("Icon.Plus", 16, "ghost", "icon");
         attach.Name = "AttachButton";
         names.Register("AttachButton", attach);
         attach.VerticalAlignment = VerticalAlignment.Bottom;
-        attach.Bind(IsEnabledProperty, new Binding("IsChatEnabled"));
-        attach.Bind(ToolTip.TipProperty, new Binding("AttachTooltip"));
+        attach.Bind(IsEnabledProperty, new Binding("Writable"));
+        attach.Bind(ToolTip.TipProperty, new Binding("Limits"));
         Localize(attach, AutomationProperties.NameProperty, "chat.tip.attach");
         grid.Children.Add(attach);
 
@@ -401,8 +401,8 @@ public partial class ThreadView : UserControl
         };
         names.Register("Composer", composer);
         Grid.SetColumn(composer, 1);
-        composer.Bind(TextBox.TextProperty, new Binding("ComposerText"));
-        composer.Bind(IsEnabledProperty, new Binding("IsChatEnabled"));
+        composer.Bind(TextBox.TextProperty, new Binding("Text"));
+        composer.Bind(IsEnabledProperty, new Binding("Writable"));
         Localize(composer, TextBox.PlaceholderTextProperty, "chat.composer");
         grid.Children.Add(composer);
 
@@ -410,9 +410,9 @@ public partial class ThreadView : UserControl
         Grid.SetColumn(record, 2);
         record.Margin = new Thickness(6, 0, 0, 0);
         record.VerticalAlignment = VerticalAlignment.Bottom;
-        record.Bind(IsVisibleProperty, new Binding("CanRecord"));
-        record.Bind(Button.CommandProperty, new Binding("StartRecordingCommand"));
-        record.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        record.Bind(IsVisibleProperty, new Binding("ShowMic"));
+        record.Bind(Button.CommandProperty, new Binding("RecordCommand"));
+        record.Bind(IsEnabledProperty, new Binding("!Busy"));
         Localize(record, ToolTip.TipProperty, "chat.voice.record");
         Localize(record, AutomationProperties.NameProperty, "chat.voice.record");
         grid.Children.Add(record);
@@ -422,7 +422,7 @@ public partial class ThreadView : UserControl
         send.Margin = new Thickness(6, 0, 0, 0);
         send.VerticalAlignment = VerticalAlignment.Bottom;
         send.Bind(Button.CommandProperty, new Binding("SendCommand"));
-        send.Bind(IsEnabledProperty, new Binding("IsChatEnabled"));
+        send.Bind(IsEnabledProperty, new Binding("Writable"));
         Localize(send, ToolTip.TipProperty, "chat.tip.send");
         Localize(send, AutomationProperties.NameProperty, "chat.tip.send");
         grid.Children.Add(send);
@@ -463,4 +463,20 @@ public partial class ThreadView : UserControl
 
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
+
+    // The item helpers: the templates of the other pieces of this view.
+    private static Panel? CreateSuggestionsPanel() => TopicChipsPanelTemplate.Build();
+
+    private static Control CreateSuggestionItem(Suggestion item, INameScope _) => TopicChipTemplate.Build(item)!;
+
+    private Control CreateMessageItem(MessageRow item, INameScope _) =>
+        (Control)XamlClosure_81.Build_3(new ValueTarget(this, DataContextProperty));
+
+    private static Panel? CreateRatingStarsPanel() => RatingPanelTemplate.Build();
+
+    private Control CreateRatingStarItem(StarRow item, INameScope _) => RatingStarTemplate.Build(item)!;
+
+    private static Panel? CreateRatedStarsPanel() => StarMarksPanelTemplate.Build();
+
+    private Control CreateRatedStarItem(StarRow item, INameScope _) => StarMarkTemplate.Build(item)!;
 }

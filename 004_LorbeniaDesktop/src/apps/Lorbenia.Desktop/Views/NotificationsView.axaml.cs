@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Lorbenia.Desktop.ViewModels;
 
 namespace Lorbenia.Desktop.Views;
@@ -10,6 +11,7 @@ public partial class NotificationsView : UserControl
     public NotificationsView()
     {
         InitializeComponent();
+        PrefList.ItemTemplate = new FuncDataTemplate<PrefGroup>((_, _) => BuildPrefGroup());
         Scroller.ScrollChanged += (_, _) =>
         {
             if (DataContext is not NotificationsViewModel vm) return;
