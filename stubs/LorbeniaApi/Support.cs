@@ -367,9 +367,9 @@ public static class SupportEndpoints
                 Post(state, chat, "bot", Bot, "articles", "These articles may help:", new JsonObject
                 {
                     ["articles"] = new JsonArray([.. hits.Select(a => (JsonNode)new JsonObject { ["title"] = a.Title, ["url"] = a.Url, ["snippet"] = a.Snippet })]),
-                }, ["Thanks, that helps"]);
+                });
             Post(state, chat, "bot", Bot, "buttons", hits.Count > 0 ? "Still stuck?" : "I found nothing in the help for that.",
-                Meta("human", [("human", "Talk to a person")]));
+                Meta("human", [("human", "Talk to a person")]), hits.Count > 0 ? ["Thanks, that helps"] : null);
         });
     }
 
