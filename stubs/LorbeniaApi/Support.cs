@@ -58,7 +58,7 @@ public sealed class HelpArticle
     public string Title { get; set; } = "";
     public string Markdown { get; set; } = "";
     public string Url => "/help/" + Slug;
-    public string Snippet => string.Join(' ', Markdown.Split('\n').Where(l => l.Length > 0 && !l.StartsWith('#')).Take(1));
+    public string Snippet => Lorbenia.Core.Chat.Reader.Plain(Markdown.Split('\n').FirstOrDefault(l => l.Length > 0 && !l.StartsWith('#')) ?? "");
 }
 
 /// <summary>One conversation of the shop with the support desk.</summary>

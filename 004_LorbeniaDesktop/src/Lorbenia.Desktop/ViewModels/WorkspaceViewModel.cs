@@ -144,6 +144,8 @@ public sealed partial class WorkspaceViewModel : ViewModelBase
         tick.Start();
         Tick();
         Services.Notifier.Start();
+        // Home is no page change, so the chat hears of it here.
+        SyncChat();
         // Cooking is this terminal's whole job; start on it instead of a home that offers it as one tile among others.
         if (session.Binding?.Role == "kitchen")
         {
