@@ -11,7 +11,8 @@ namespace Lorbenia.Api;
 /// uploads, the help articles (seeded) and the chat socket. The desk's side is a plain stand-in too:
 /// the assistant answers each message with the help articles its words find, and once a person is
 /// asked for an agent comes online, takes the conversation over, answers, and resolves it when
-/// thanked; each step is told on the socket (typing, read receipts, presence, updates).</summary>
+/// thanked; each step is told on the socket (typing, read receipts, presence, updates), and an agent's
+/// answer is a notification too.</summary>
 public sealed partial class State
 {
     public List<ChatTopic> ChatTopics { get; set; } = [];
@@ -68,6 +69,7 @@ public sealed class Chat
     public string Status { get; set; } = "bot";
     public string Topic { get; set; } = "";
     public string Subject { get; set; } = "";
+    public string UserId { get; set; } = "";
     public string UserName { get; set; } = "";
     public string UserEmail { get; set; } = "";
     public DateTimeOffset? TenantReadAt { get; set; }
@@ -141,7 +143,7 @@ public static class SupportEndpoints
             var text = Json.Str(body, "body").Trim();
             var chat = new Chat
             {
-                Id = "c" + Guid.NewGuid().ToString("N")[..10], Topic = topic, UserName = user.Name,
+                Id = "c" + Guid.NewGuid().ToString("N")[..10], Topic = topic, UserId = user.Id, UserName = user.Name,
                 UserEmail = user.Email.Length > 0 ? user.Email : state.Owner.Email,
                 Subject = text.Length > 60 ? text[..60] : text,
             };
@@ -373,7 +375,12 @@ public static class SupportEndpoints
         });
     }
 
-    static void Reply(State state, Chat chat, string body) => Post(state, chat, "staff", state.AgentName, "text", body, new JsonObject());
+    /// <summary>An agent's answer, also a notice to the one who asked, so it is heard with the chat closed.</summary>
+    static void Reply(State state, Chat chat, string body)
+    {
+        Post(state, chat, "staff", state.AgentName, "text", body, new JsonObject());
+        state.Notify(chat.UserId, "chat_reply", "system", $"{state.AgentName} replied in support chat", body, "support:" + chat.Id);
+    }
 
     static void Later(State state, int seconds, Action step) => _ = Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ =>
     {

@@ -133,7 +133,7 @@ public class NotificationsTests
         var bell = Services.Notifier;
         var heard = new List<NoticeFrame>();
         var changed = new List<ChangeFrame>();
-        bell.Received += heard.Add;
+        bell.Received += frame => { if (frame.Kind == "shop_order") heard.Add(frame); };
         bell.Changed += changed.Add;
         bell.Start();
         try
