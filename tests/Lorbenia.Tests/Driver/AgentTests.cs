@@ -46,6 +46,7 @@ public sealed class AgentTests(DriverFixture f)
     public async Task PrinterTestAndTemplateRoutes()
     {
         f.UsePrinter("receipt");
+        Hub.Settings.SetPrinter("bar", new Lorbenia.Hardware.PrinterConfig());
         using var agent = f.Agent();
         var before = f.Jobs().Length;
 
