@@ -42,7 +42,7 @@ public sealed class ScreenTests(DriverFixture f)
         Assert.Equal(saved.Id, labels.Selected!.Id);
         Assert.Equal(saved.Items.Count, labels.Preview.Items.Count);
 
-        labels.Search = "kopi";
+        labels.Search = "8991234567895";
         await labels.FindCommand.ExecuteAsync(null);
         var row = Assert.Single(labels.Products);
         Assert.Equal("Rp 25.000", row.Price);
