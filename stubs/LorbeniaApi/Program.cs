@@ -24,6 +24,8 @@ public static class Api
         app.MapAuth(state);
         app.MapHome(state);
         app.MapPos(state);
+        app.MapSupport(state);
+        app.MapNotifications(state);
         return app;
     }
 
