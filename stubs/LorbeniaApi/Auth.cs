@@ -152,7 +152,7 @@ public static class AuthEndpoints
                 var user = state.Users.First(u => u.Id == login.UserId);
                 var terminal = state.Terminals.FirstOrDefault(t => t.Id == state.Devices.FirstOrDefault(d => d.Id == login.DeviceId)?.TerminalId);
                 var store = state.StoreOf(terminal?.StoreId ?? "");
-                var role = state.Roles.GetValueOrDefault(user.Role) ?? new Role { Name = user.Role };
+                var role = state.Roles.GetValueOrDefault(user.Role) ?? new Role();
                 return Results.Ok(new
                 {
                     currency = state.Tenant.Currency, timezone = state.Tenant.Timezone,
