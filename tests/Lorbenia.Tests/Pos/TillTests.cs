@@ -27,11 +27,13 @@ public sealed class Till : IAsyncDisposable
     public Link Net { get; } = new();
     public Lorbenia.Api.State Server { get; private set; } = null!;
     public PosViewModel Pos { get; private set; } = null!;
+    HashSet<Lorbenia.Api.Sale> before = [];
 
     public static async Task<Till> Open(string pin = "123456")
     {
         var till = new Till();
         till.Server = await ApiStandIn.Start();
+        lock (till.Server.Gate) till.before = [.. till.Server.Sales];
         Services.Init();
         var api = new ApiClient(till.Net);
         typeof(Services).GetProperty(nameof(Services.Api))!.SetValue(null, api);
@@ -41,6 +43,7 @@ public sealed class Till : IAsyncDisposable
         await Services.Session.PairWithCode("ABCD2345", "terminal");
         await Services.Session.LoginPin(pin);
         Forget();
+        Services.Settings.SetFlag("pos_style", ""); // the store's own layout, whatever this machine picked before
         till.Pos = new PosViewModel(() => { }, () => { });
         while (till.Pos.Loading) await Task.Delay(20);
         if (!till.Pos.HasRegister) Assert.Null(await till.Pos.OpenRegister(50_000_00));
@@ -59,6 +62,12 @@ public sealed class Till : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Pos.Dispose();
+        // The shift closes with the test and its sales leave the day's takings, for the next test on this stand-in.
+        lock (Server.Gate)
+        {
+            foreach (var r in Server.Registers.Where(r => r.RegisterCode == "K1" && r.ClosedAt is null)) r.ClosedAt = DateTimeOffset.UtcNow;
+            Server.Sales.RemoveAll(s => !before.Contains(s));
+        }
         await Task.Delay(50);
         Forget();
     }
