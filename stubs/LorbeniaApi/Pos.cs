@@ -135,10 +135,6 @@ public sealed partial class State
             reason = lines.Sum(l => (long)(l.Price * l.Qty)) < voucher.MinPurchase ? "min_purchase" : "not_applicable";
         return (lines, priced, voucher, reason, priced.Error);
     }
-
-    /// <summary>Whether the signed-in role holds a grant outright (true), or needs a manager ("request").</summary>
-    public bool Holds(Login login, string grant) =>
-        login.Role == "owner" || Roles.GetValueOrDefault(login.Role)?.Grants.GetValueOrDefault(grant) is JsonValue v && v.TryGetValue<bool>(out var b) && b;
 }
 
 public sealed class Customer
@@ -494,8 +490,8 @@ public static class PosEndpoints
             units.AddRange(numbers.Select(n => state.SerialUnits.First(u => u.Number == n && u.ProductId == l.ProductId && u.StoreId == store)));
         }
 
-        // A discount or a price set by hand needs the grant, or a manager's approval.
-        if ((body.Long("discount") > 0 || lines.Any(l => l.Discount > 0 || l.ManualPrice is not null)) && !state.Holds(login, "pos.discount")
+        // The till's own rule: a discount or a waived charge rung by staff needs a manager's approval.
+        if (Till.CartEngine.NeedsManager(login.Role, body.Long("discount"), lines, body.Bool("service_waived"))
             && Use(state, body.Str("approval_id"), "discount") is { } refused)
             return refused;
 
