@@ -30,7 +30,9 @@ public sealed partial class State
     /// <summary>The till's catalog of one store, one page of products with what rides along with them.</summary>
     public JsonObject CatalogOf(string store, int offset = 0, int limit = int.MaxValue)
     {
-        var page = Products.Where(p => p.Status && p.DisplayPos).Skip(offset).Take(limit).ToList();
+        // A product's own price and availability at this store, where the product form set them.
+        JsonObject? At(Product p) => p.StoreSettings.FirstOrDefault(s => s.Str("store_id") == store);
+        var page = Products.Where(p => p.Status && p.DisplayPos && At(p)?.Str("available") != "false").Skip(offset).Take(limit).ToList();
         var serials = SerialUnits.Where(u => u.Status == "in_stock" && u.StoreId == store).ToList();
         var groups = page.SelectMany(p => p.Modifiers).Distinct().ToList();
         const int roster = 500;
@@ -39,7 +41,8 @@ public sealed partial class State
             products = page.Select(p => new
             {
                 p.Id, p.Code, p.Name, type = p.Variants.Count > 0 ? "variant" : p.Type, p.CategoryId, p.BrandId, p.Unit,
-                p.Description, p.ImageUrl, p.Price, p.Cost, p.WholesalePrice, p.TaxRate, p.TaxType, p.StockAlert, p.HasSerial,
+                p.Description, p.ImageUrl, price = At(p)?["price"] is null ? p.Price : At(p).Long("price"), p.Cost,
+                wholesale_price = At(p)?["wholesale_price"] is null ? p.WholesalePrice : At(p).Long("wholesale_price"), p.TaxRate, p.TaxType, p.StockAlert, p.HasSerial,
                 variants = p.Variants.Select(v => new
                 {
                     v.Id, product_id = p.Id, v.Code, v.Name, v.Price, v.Cost, v.WholesalePrice, v.Attributes, qty = Qty(store, p.Id, v.Id),
