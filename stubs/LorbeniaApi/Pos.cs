@@ -466,6 +466,9 @@ public static class PosEndpoints
         if (clientRef.Length == 0) return Api.Error(422, "client_ref_required");
         if (state.Sales.FirstOrDefault(s => s.ClientRef == clientRef) is { } known) return Results.Ok(new { sale = Reply(known) });
         var store = body.Str("store_id");
+        // A receipt number is the store's once: another sale holding it is a conflict to resolve, not a second copy.
+        if (body.Str("no_ref") is { Length: > 0 } no && state.Sales.FirstOrDefault(s => s.StoreId == store && s.NoRef == no) is { } taken)
+            return Results.Json(new { code = "no_ref_taken", error = "Receipt " + taken.NoRef + " is already another sale.", conflict_id = taken.Id }, statusCode: 409);
         var (lines, priced, _, reason, error) = state.Price(body);
         if (error is not null || priced.Price is not { } price) return Api.Error(422, error ?? "pricing_error", "The cart cannot be priced.");
         if (body.Str("voucher_code").Length > 0 && reason.Length > 0) return Api.Error(409, "voucher_" + reason, "The voucher does not apply.");
@@ -489,7 +492,7 @@ public static class PosEndpoints
             var bad = numbers.Where(n => units.Any(u => u.Number == n) || !state.SerialUnits.Any(u => u.Number == n && u.ProductId == l.ProductId
                 && u.VariantId == l.VariantId && u.StoreId == store && u.Status == "in_stock")).ToList();
             if (bad.Count > 0)
-                return Results.Json(new { code = "serial_unavailable", error = "These serial numbers are not in stock", numbers = bad }, statusCode: 409);
+                return Results.Json(new { code = "serial_unavailable", error = "These serial numbers are not in stock: " + string.Join(", ", bad), numbers = bad }, statusCode: 409);
             units.AddRange(numbers.Select(n => state.SerialUnits.First(u => u.Number == n && u.ProductId == l.ProductId && u.StoreId == store)));
         }
 
@@ -516,7 +519,7 @@ public static class PosEndpoints
         var sale = new Sale
         {
             Id = Guid.NewGuid().ToString("N"), ClientRef = clientRef, StoreId = store, CashierId = login.UserId,
-            NoRef = body.Str("no_ref") is { Length: > 0 } no ? no : $"S{state.Sales.Count + 1:00000}",
+            NoRef = body.Str("no_ref") is { Length: > 0 } given ? given : $"S{state.Sales.Count + 1:00000}",
             CreatedAt = DateTimeOffset.TryParse(body.Str("date"), CultureInfo.InvariantCulture, out var at) ? at : DateTimeOffset.UtcNow,
             RegisterSessionId = body.Str("register_session_id"), CustomerId = customer?.Id ?? "",
             Subtotal = price.Subtotal, Discount = price.DiscountTotal, Tax = price.Tax, ServiceCharge = price.ServiceCharge,

@@ -151,6 +151,7 @@ public class TillTests
         pos.ShowFailedCommand.Execute(null);
         var failed = Assert.IsType<FailedQueue>(pos.Sheet);
         var row = Assert.Single(failed.Rows);
+        Assert.Contains("IMEI351234560002", row.Reason);
         await failed.RetryCommand.ExecuteAsync(row);
         Assert.Equal(1, pos.Outbox.FailedCount); // still refused
         failed.DiscardCommand.Execute(Assert.Single(failed.Rows));
