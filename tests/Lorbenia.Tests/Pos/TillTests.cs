@@ -311,7 +311,11 @@ public class TillTests
         pos.Query = "";
         pos.PickCategoryCommand.Execute("c4");
         Assert.Equal("p5", pos.Products.Single().Product.Id);
+        pos.Query = "kopi"; // not in this category: the note offers all of them
+        Assert.True(pos.SearchMissed);
         pos.PickCategoryCommand.Execute(null);
+        Assert.Equal("p1", pos.Products.Single().Product.Id);
+        pos.Query = "";
         pos.ShowBrandsCommand.Execute(null);
         var brands = Assert.IsType<TaxonomySheet>(pos.Sheet);
         brands.PickCommand.Execute(brands.Rows.Single(r => r.Name == "Nokia"));
