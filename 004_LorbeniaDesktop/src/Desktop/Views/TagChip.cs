@@ -13,18 +13,10 @@ using Avalonia.Styling;
 
 namespace Lorbenia.Desktop.Views;
 
-public class TagChip : UserControl
+public partial class TagChip : UserControl
 {
     public TagChip()
     {
         InitializeComponent(true);
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
     }
 }
