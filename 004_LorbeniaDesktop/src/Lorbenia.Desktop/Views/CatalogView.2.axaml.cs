@@ -7,7 +7,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Lorbenia.Core.Models;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 
@@ -24,8 +23,8 @@ public partial class CatalogView : UserControl
         root.Children.Add(BuildDetailPage());
 
         var editor = new ContentControl();
-        editor.Bind(ContentControl.ContentProperty, new Binding("Editor"));
-        editor.Bind(IsVisibleProperty, new Binding("IsEditing"));
+        editor.Bind(ContentControl.ContentProperty, new Binding("Form"));
+        editor.Bind(IsVisibleProperty, new Binding("IsForm"));
         root.Children.Add(editor);
 
         root.Children.Add(BuildManagePage());
@@ -34,7 +33,7 @@ public partial class CatalogView : UserControl
     private Grid BuildListPage()
     {
         var page = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto,*"), MaxWidth = 1200 };
-        page.Bind(IsVisibleProperty, new Binding("IsListMode"));
+        page.Bind(IsVisibleProperty, new Binding("IsList"));
 
         page.Children.Add(OfflineBanner());
 
@@ -48,11 +47,11 @@ public partial class CatalogView : UserControl
         var search = new TextBox();
         search.Classes.Add("search");
         search.Classes.Add("scan");
-        search.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        search.Bind(TextBox.TextProperty, new Binding("Query"));
         Localize(search, TextBox.PlaceholderTextProperty, "catalog.search");
         Localize(search, AutomationProperties.NameProperty, "catalog.search");
         var searchKey = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        searchKey.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SearchCommand") { Source = search });
+        searchKey.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ScanCommand") { Source = search });
         search.KeyBindings.Add(searchKey);
         var scanIcon = new PathIcon
         {
@@ -72,15 +71,15 @@ public partial class CatalogView : UserControl
         };
         Grid.SetColumn(categories, 2);
         categories.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categories"));
-        categories.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedCategory"));
+        categories.Bind(ComboBox.SelectedItemProperty, new Binding("Category"));
         toolbar.Children.Add(categories);
 
         var manage = new Button();
         Grid.SetColumn(manage, 4);
         manage.Classes.Add("secondary");
         manage.Classes.Add("lg");
-        manage.Bind(Button.CommandProperty, new Binding("ManageCommand"));
-        manage.Bind(IsVisibleProperty, new Binding("CanManage"));
+        manage.Bind(Button.CommandProperty, new Binding("ShowManageCommand"));
+        manage.Bind(IsVisibleProperty, new Binding("CanEdit"));
         Localize(manage, ContentControl.ContentProperty, "catalog.manage");
         toolbar.Children.Add(manage);
 
@@ -90,7 +89,7 @@ public partial class CatalogView : UserControl
         create.Classes.Add("lg");
         create.Bind(Button.CommandProperty, new Binding("NewProductCommand"));
         create.Bind(IsVisibleProperty, new Binding("CanCreate"));
-        create.Bind(IsEnabledProperty, new Binding("!IsOffline"));
+        create.Bind(IsEnabledProperty, new Binding("!Offline"));
         toolbar.Children.Add(create);
 
         page.Children.Add(toolbar);
@@ -103,9 +102,9 @@ public partial class CatalogView : UserControl
         Grid.SetRow(filters, 2);
 
         var pills = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        pills.Children.Add(StatusPill("IsStatusAll", "", "catalog.status.all"));
-        pills.Children.Add(StatusPill("IsStatusActive", "active", "catalog.status.active"));
-        pills.Children.Add(StatusPill("IsStatusInactive", "inactive", "catalog.status.inactive"));
+        pills.Children.Add(StatusPill("StatusAll", "", "catalog.status.all"));
+        pills.Children.Add(StatusPill("StatusActive", "active", "catalog.status.active"));
+        pills.Children.Add(StatusPill("StatusInactive", "inactive", "catalog.status.inactive"));
         filters.Children.Add(pills);
 
         var count = new TextBlock
@@ -115,7 +114,7 @@ public partial class CatalogView : UserControl
         };
         Grid.SetColumn(count, 1);
         count.Classes.Add("caption");
-        count.Bind(TextBlock.TextProperty, new Binding("ResultText"));
+        count.Bind(TextBlock.TextProperty, new Binding("TotalText"));
         filters.Children.Add(count);
 
         page.Children.Add(filters);
@@ -132,7 +131,7 @@ public partial class CatalogView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<ProductRow>((_, _) => CreateProductRowItem())
         };
-        products.Bind(ItemsControl.ItemsSourceProperty, new Binding("Products"));
+        products.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         rows.Children.Add(products);
 
         var more = new Button
@@ -141,7 +140,7 @@ public partial class CatalogView : UserControl
             Margin = new Thickness(0, 10, 0, 10)
         };
         more.Classes.Add("secondary");
-        more.Bind(Button.CommandProperty, new Binding("LoadMoreCommand"));
+        more.Bind(Button.CommandProperty, new Binding("MoreCommand"));
         more.Bind(IsVisibleProperty, new Binding("HasMore"));
         Localize(more, ContentControl.ContentProperty, "catalog.more");
         rows.Children.Add(more);
@@ -156,7 +155,7 @@ public partial class CatalogView : UserControl
         };
         none.Classes.Add("h3");
         Localize(none, TextBlock.TextProperty, "catalog.none");
-        none.Bind(IsVisibleProperty, new Binding("IsEmpty"));
+        none.Bind(IsVisibleProperty, new Binding("Empty"));
         listHost.Children.Add(none);
 
         listPanel.Child = listHost;
@@ -168,7 +167,7 @@ public partial class CatalogView : UserControl
     private Grid BuildDetailPage()
     {
         var page = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*"), MaxWidth = 1200 };
-        page.Bind(IsVisibleProperty, new Binding("IsDetailMode"));
+        page.Bind(IsVisibleProperty, new Binding("IsDetail"));
 
         var header = new Grid
         {
@@ -185,16 +184,16 @@ public partial class CatalogView : UserControl
         Grid.SetColumn(toggle, 2);
         toggle.Classes.Add("secondary");
         toggle.Bind(Button.CommandProperty, new Binding("ToggleActiveCommand"));
-        toggle.Bind(IsEnabledProperty, new Binding("!IsOffline"));
+        toggle.Bind(IsEnabledProperty, new Binding("!Offline"));
         toggle.Bind(IsVisibleProperty, new Binding("CanEdit"));
-        toggle.Bind(ContentControl.ContentProperty, new Binding("Detail.ActiveToggleText"));
+        toggle.Bind(ContentControl.ContentProperty, new Binding("Detail.ToggleLabel"));
         header.Children.Add(toggle);
 
         var edit = new Button { Content = IconLabel("Icon.Pencil", "catalog.edit") };
         Grid.SetColumn(edit, 3);
         edit.Classes.Add("primary");
-        edit.Bind(Button.CommandProperty, new Binding("EditCommand"));
-        edit.Bind(IsEnabledProperty, new Binding("!IsOffline"));
+        edit.Bind(Button.CommandProperty, new Binding("EditProductCommand"));
+        edit.Bind(IsEnabledProperty, new Binding("!Offline"));
         edit.Bind(IsVisibleProperty, new Binding("CanEdit"));
         header.Children.Add(edit);
 
@@ -245,7 +244,7 @@ public partial class CatalogView : UserControl
         initials.Bind(TextBlock.TextProperty, new Binding("Name") { Converter = Conv.Initials });
         thumbHost.Children.Add(initials);
         var image = new Image { Stretch = Stretch.UniformToFill };
-        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        image.Bind(Image.SourceProperty, new Binding("Image"));
         thumbHost.Children.Add(image);
         thumb.Child = thumbHost;
         grid.Children.Add(thumb);
@@ -265,34 +264,34 @@ public partial class CatalogView : UserControl
 
         var subtitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
         subtitle.Classes.Add("caption");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Meta"));
         info.Children.Add(subtitle);
 
         var price = new TextBlock { FontSize = 32 };
         price.Classes.Add("h1");
         price.Classes.Add("num");
-        price.Bind(TextBlock.TextProperty, new Binding("PriceText"));
+        price.Bind(TextBlock.TextProperty, new Binding("Price"));
         price.Bind(TextBlock.ForegroundProperty, price.GetResourceObservable("BkAccentText"));
         info.Children.Add(price);
 
         var cost = new TextBlock();
         cost.Classes.Add("body");
         cost.Classes.Add("muted");
-        cost.Bind(TextBlock.TextProperty, new Binding("CostText"));
-        cost.Bind(IsVisibleProperty, new Binding("ShowCost"));
+        cost.Bind(TextBlock.TextProperty, new Binding("Cost"));
+        cost.Bind(IsVisibleProperty, new Binding("HasCost"));
         info.Children.Add(cost);
 
         var margin = new TextBlock();
         margin.Classes.Add("body");
         margin.Classes.Add("muted");
-        margin.Bind(TextBlock.TextProperty, new Binding("MarginText"));
-        margin.Bind(IsVisibleProperty, new Binding("ShowMargin"));
+        margin.Bind(TextBlock.TextProperty, new Binding("Wholesale"));
+        margin.Bind(IsVisibleProperty, new Binding("HasWholesale"));
         info.Children.Add(margin);
 
         var inactive = new Border { HorizontalAlignment = HorizontalAlignment.Left };
         inactive.Classes.Add("chip");
         inactive.Classes.Add("warning");
-        inactive.Bind(IsVisibleProperty, new Binding("IsInactive"));
+        inactive.Bind(IsVisibleProperty, new Binding("Inactive"));
         var inactiveText = new TextBlock();
         Localize(inactiveText, TextBlock.TextProperty, "catalog.status.inactive");
         inactive.Child = inactiveText;
@@ -324,8 +323,8 @@ public partial class CatalogView : UserControl
         Grid.SetColumn(total, 1);
         total.Classes.Add("strong");
         total.Classes.Add("num");
-        total.Bind(TextBlock.TextProperty, new Binding("StockTotal"));
-        total.Bind(IsVisibleProperty, new Binding("HasStock"));
+        total.Bind(TextBlock.TextProperty, new Binding("Total"));
+        total.Bind(IsVisibleProperty, new Binding("Tracks"));
         header.Children.Add(total);
         content.Children.Add(header);
 
@@ -333,15 +332,15 @@ public partial class CatalogView : UserControl
         noStock.Classes.Add("body");
         noStock.Classes.Add("muted");
         Localize(noStock, TextBlock.TextProperty, "catalog.d.nostock");
-        noStock.Bind(IsVisibleProperty, new Binding("!HasStock"));
+        noStock.Bind(IsVisibleProperty, new Binding("!Tracks"));
         content.Children.Add(noStock);
 
         var stock = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<StockRow>((_, _) => CreateStockItem())
         };
-        stock.Bind(ItemsControl.ItemsSourceProperty, new Binding("StockRows"));
-        stock.Bind(IsVisibleProperty, new Binding("HasStock"));
+        stock.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stocks"));
+        stock.Bind(IsVisibleProperty, new Binding("Tracks"));
         content.Children.Add(stock);
 
         panel.Child = content;
@@ -351,7 +350,7 @@ public partial class CatalogView : UserControl
     private static Grid BuildManagePage()
     {
         var page = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), MaxWidth = 1200 };
-        page.Bind(IsVisibleProperty, new Binding("IsManaging"));
+        page.Bind(IsVisibleProperty, new Binding("IsManage"));
 
         var back = new Button
         {
@@ -365,7 +364,7 @@ public partial class CatalogView : UserControl
 
         var host = new ContentControl();
         Grid.SetRow(host, 1);
-        host.Bind(ContentControl.ContentProperty, new Binding("Manager"));
+        host.Bind(ContentControl.ContentProperty, new Binding("Manage"));
         page.Children.Add(host);
 
         return page;
@@ -375,7 +374,7 @@ public partial class CatalogView : UserControl
     {
         var banner = new Border { Margin = new Thickness(0, 0, 0, 12) };
         banner.Classes.Add("banner");
-        banner.Bind(IsVisibleProperty, new Binding("IsOffline"));
+        banner.Bind(IsVisibleProperty, new Binding("Offline"));
         var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
         text.Classes.Add("body");
         Localize(text, TextBlock.TextProperty, "catalog.offline");
@@ -434,5 +433,96 @@ public partial class CatalogView : UserControl
             target.Bind(property, binding);
         else
             target.SetValue(property, value);
+    }
+
+    /// <summary>One product in the list: thumbnail or initials, name and code, the inactive chip, the price.</summary>
+    private static Control CreateProductRowItem()
+    {
+        var row = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(12, 8) };
+        row.Classes.Add("ghost");
+        row.Classes.Add("block");
+        row.Bind(Button.CommandProperty, new Binding("DataContext.OpenCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
+        row.Bind(Button.CommandParameterProperty, new Binding());
+
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto") };
+        grid.Bind(AutomationProperties.NameProperty, new Binding("Name"));
+
+        var thumb = new Border { Width = 48, Height = 48, CornerRadius = new CornerRadius(12) };
+        thumb.Classes.Add("thumb");
+        var thumbHost = new Panel();
+        var initials = new TextBlock { FontSize = 16 };
+        initials.Classes.Add("thumbtext");
+        initials.Bind(TextBlock.TextProperty, new Binding("Name") { Converter = Conv.Initials });
+        thumbHost.Children.Add(initials);
+        var image = new Image { Stretch = Stretch.UniformToFill };
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        thumbHost.Children.Add(image);
+        thumb.Child = thumbHost;
+        grid.Children.Add(thumb);
+
+        var text = new StackPanel { Margin = new Thickness(14, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
+        Grid.SetColumn(text, 1);
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Classes.Add("strong");
+        name.Classes.Add("trim");
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        text.Children.Add(name);
+        var meta = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        meta.Classes.Add("caption");
+        meta.Classes.Add("trim");
+        meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
+        text.Children.Add(meta);
+        grid.Children.Add(text);
+
+        var inactive = new Border { Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(inactive, 2);
+        inactive.Classes.Add("chip");
+        inactive.Classes.Add("warning");
+        inactive.Bind(IsVisibleProperty, new Binding("Inactive"));
+        var inactiveText = new TextBlock();
+        Localize(inactiveText, TextBlock.TextProperty, "catalog.status.inactive");
+        inactive.Child = inactiveText;
+        grid.Children.Add(inactive);
+
+        var price = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(price, 3);
+        price.Classes.Add("strong");
+        price.Classes.Add("num");
+        price.Bind(TextBlock.TextProperty, new Binding("Price"));
+        grid.Children.Add(price);
+
+        row.Content = grid;
+        return row;
+    }
+
+    private static Control CreateBarcodeItem() => LineItem(".", null);
+
+    private static Control CreateVariantItem() => LineItem("Label", "Value");
+
+    private static Control CreatePackItem() => LineItem("Label", "Value");
+
+    private static Control CreateTierItem() => LineItem("Label", "Value", "trim");
+
+    private static Control CreateStockItem() => LineItem("Store", "Qty", "muted", "trim");
+
+    /// <summary>A detail line: its text on the left, a figure on the right.</summary>
+    private static Grid LineItem(string labelPath, string? valuePath, params string[] classes)
+    {
+        var line = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 3) };
+        var label = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        label.Classes.Add("body");
+        label.Classes.AddRange(classes);
+        label.Bind(TextBlock.TextProperty, new Binding(labelPath));
+        line.Children.Add(label);
+        if (valuePath is null) return line;
+        var value = new TextBlock();
+        Grid.SetColumn(value, 1);
+        value.Classes.Add("num");
+        value.Bind(TextBlock.TextProperty, new Binding(valuePath));
+        line.Children.Add(value);
+        return line;
     }
 }

@@ -6,7 +6,7 @@ namespace Lorbenia.Desktop.Views
     {
         public CatalogView()
         {
-            InitializeComponent();
+            BuildLayout();
         }
     }
 }

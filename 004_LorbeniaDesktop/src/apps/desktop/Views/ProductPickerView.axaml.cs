@@ -3,20 +3,10 @@ using Avalonia.Markup.Xaml;
 
 namespace Lorbenia.Desktop.Views;
 
-public class ProductPickerView : UserControl
+public partial class ProductPickerView : UserControl
 {
     public ProductPickerView()
     {
         InitializeComponent();
     }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-           [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-           public void InitializeComponent(bool loadXaml = true)
-           {
-               if (loadXaml)
-               {
-                    AvaloniaXamlLoader.Load(this);
-               }
-           }
 }
