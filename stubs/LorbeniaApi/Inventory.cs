@@ -36,9 +36,6 @@ public static class InventoryEndpoints
 {
     public static void MapInventory(this WebApplication app, State state)
     {
-        app.MapGet("/stores", (HttpContext http) => Locked(state, http, () =>
-            Results.Ok(new { stores = state.Stores.Select(s => new { s.Id, s.Name, s.Code, is_demo = false }) })));
-
         app.MapGet("/inventory/stock", (HttpContext http, int? limit, int? offset, string? store, string? search, string? status, string? category) =>
             Locked(state, http, () =>
             {
