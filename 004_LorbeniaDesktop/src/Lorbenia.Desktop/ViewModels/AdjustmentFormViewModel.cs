@@ -38,7 +38,7 @@ public sealed partial class AdjustmentFormViewModel : DocForm
     private async Task Load()
     {
         foreach (var o in await MoneyIn.Outlets()) { Outlets.Add(o); }
-        if (StoreId.Length == 0 && Outlets.Count > 0)
+        if (string.IsNullOrEmpty(StoreId) && Outlets.Count > 0)
         {
             StoreId = Outlets[0].Value;
         }

@@ -30,7 +30,7 @@ public sealed partial class TakeFormViewModel : DocForm
     private async Task Load()
     {
         foreach (var outlet in await MoneyIn.Outlets()) Outlets.Add(outlet);
-        if (StoreId.Length == 0 && Outlets.Count > 0) StoreId = Outlets[0].Value;
+        if (string.IsNullOrEmpty(StoreId) && Outlets.Count > 0) StoreId = Outlets[0].Value;
     }
 
     protected override string StoreFor() => StoreId;

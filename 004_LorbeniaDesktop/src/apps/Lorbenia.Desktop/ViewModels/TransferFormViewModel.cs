@@ -57,7 +57,7 @@ public sealed partial class TransferFormViewModel : DocForm
     {
         foreach (var o in await MoneyIn.Outlets())
             Outlets.Add(o);
-        if (FromStore.Length == 0 && Outlets.Count > 0)
+        if (string.IsNullOrEmpty(FromStore) && Outlets.Count > 0)
             FromStore = Outlets[0].Value;
     }
 

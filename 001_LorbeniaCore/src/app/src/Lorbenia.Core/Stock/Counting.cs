@@ -150,7 +150,7 @@ public static class StockPayload
 
     public static string? ValidateTransfer(string from, string to, IReadOnlyList<DocLine> lines)
     {
-        if (from.Length == 0 || to.Length == 0) return "stock.err.stores";
+        if (string.IsNullOrEmpty(from) || string.IsNullOrEmpty(to)) return "stock.err.stores";
         return from == to ? "stock.err.same_store" : ValidateLines(lines);
     }
 
