@@ -110,13 +110,14 @@ public static class InventoryEndpoints
             if (Invalid(state, doc) is { } bad) return bad;
             if (Json.Str(body, "status") == "submitted" && PostAdjustment(state, doc) is { } refused) return refused;
             state.Adjustments.Add(doc);
+            if (doc.Status == "submitted") Changed(state, doc.StoreId);
             return Results.Ok(new { adjustment = new { doc.Id, doc.NoRef, doc.Status } });
         }));
 
         app.MapPost("/inventory/adjustments/{id}/submit", (HttpContext http, string id) => Locked(state, http, () =>
             state.Adjustments.FirstOrDefault(d => d.Id == id) is not { } d ? NotFound()
                 : d.Status != "draft" ? Api.Error(409, "already_posted", "This adjustment is already posted.")
-                : PostAdjustment(state, d) ?? Results.Ok(new { adjustment = new { d.Id, d.NoRef, d.Status } })));
+                : PostAdjustment(state, d) ?? Changed(state, d.StoreId) ?? Results.Ok(new { adjustment = new { d.Id, d.NoRef, d.Status } })));
 
         // Stock takes: the book's quantity is kept per line when the take is made; posting sets stock to the count.
         app.MapGet("/inventory/stock-takes", (HttpContext http, int? limit, int? offset, string? store, string? status, string? search) =>
@@ -167,6 +168,7 @@ public static class InventoryEndpoints
                 if (Math.Abs(delta) > 1e-9) state.Move(d.StoreId, product, variant, delta, "stock_take", d.NoRef);
             }
             d.Status = "posted";
+            Changed(state, d.StoreId);
             return Results.Ok(new { stock_take = new { d.Id, d.Status } });
         }));
 
@@ -228,6 +230,7 @@ public static class InventoryEndpoints
                 default:
                     return NotFound();
             }
+            Changed(state, d.StoreId, d.ToStoreId);
             return Results.Ok(new { transfer = new { d.Id, d.NoRef, d.Status } });
         }));
     }
@@ -235,6 +238,13 @@ public static class InventoryEndpoints
     static IResult Locked(State state, HttpContext http, Func<IResult> answer)
     {
         lock (state.Gate) return AuthEndpoints.Who(state, http, out _) ?? answer();
+    }
+
+    /// <summary>Tells the open tills that the stock of these outlets changed.</summary>
+    static IResult? Changed(State state, params string[] stores)
+    {
+        state.Push(new { type = "change", payload = new { areas = new[] { "stock" }, stores } });
+        return null;
     }
 
     static IResult NotFound() => Api.Error(404, "not_found", "No such document.");
