@@ -265,12 +265,12 @@ public static class InventoryEndpoints
         public bool Low => Product.StockAlert > 0 && Qty > 0 && Qty <= Product.StockAlert;
     }
 
-    /// <summary>One row per stocked product or variant and outlet: each outlet that has ledger rows for it.</summary>
+    /// <summary>One row per product or variant and outlet that has ledger rows for it (the first outlet lists every product).</summary>
     static IEnumerable<Balance> Balances(State state, string? store) =>
         from p in state.Products.Where(p => p.Type is not ("service" or "digital"))
         from v in p.Variants.Count > 0 ? p.Variants.Select(v => (Id: v.Id, Name: p.Name + " · " + v.Name, v.Code, v.Cost)) : [(Id: "", p.Name, p.Code, p.Cost)]
         from s in state.Stores.Where(s => store is null || s.Id == store)
-        where store is not null || state.Moves.Any(m => m.ProductId == p.Id && m.VariantId == v.Id && m.StoreId == s.Id) || s == state.Stores[0]
+        where s == state.Stores[0] || state.Moves.Any(m => m.ProductId == p.Id && m.VariantId == v.Id && m.StoreId == s.Id)
         orderby v.Name, s.Name
         select new Balance(p, v.Id, s.Id, v.Name, v.Code, v.Cost, state.Qty(s.Id, p.Id, v.Id));
 
