@@ -25,6 +25,8 @@ public static class Api
         app.MapHome(state);
         app.MapCatalog(state);
         app.MapInventory(state);
+        app.MapSupport(state);
+        app.MapNotifications(state);
         return app;
     }
 

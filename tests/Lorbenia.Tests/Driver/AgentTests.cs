@@ -46,12 +46,16 @@ public sealed class AgentTests(DriverFixture f)
     public async Task PrinterTestAndTemplateRoutes()
     {
         f.UsePrinter("receipt");
+        Hub.Settings.SetPrinter("bar", new Lorbenia.Hardware.PrinterConfig());
         using var agent = f.Agent();
         var before = f.Jobs().Length;
 
         Assert.Equal(HttpStatusCode.OK, (await agent.PostAsync("/v1/printers/receipt/test", null)).StatusCode);
         Assert.Single(await f.Printed(before, 1));
         Assert.Equal(HttpStatusCode.Conflict, (await agent.PostAsync("/v1/printers/bar/test", null)).StatusCode);
+
+        Assert.NotNull((await agent.GetFromJsonAsync<JsonObject>("/v1/printers"))!["ports"]);
+        Assert.False((await agent.GetFromJsonAsync<JsonObject>("/v1/scale"))!["stable"]!.GetValue<bool>());
 
         await agent.PostAsJsonAsync("/v1/templates", new { id = "shelf", name = "Shelf", width_mm = 40, height_mm = 20 });
         Assert.Contains("\"shelf\"", await agent.GetStringAsync("/v1/templates"));
