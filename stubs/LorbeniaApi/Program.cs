@@ -23,6 +23,7 @@ public static class Api
         app.MapDriver(state);
         app.MapAuth(state);
         app.MapHome(state);
+        app.MapPurchasing(state);
         return app;
     }
 
