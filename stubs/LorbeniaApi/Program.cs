@@ -24,6 +24,7 @@ public static class Api
         app.MapAuth(state);
         app.MapHome(state);
         app.MapPurchasing(state);
+        app.MapInventory(state);
         return app;
     }
 
