@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -9,9 +10,17 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class PurchaseListView : UserControl
 {
+    public PurchaseListView() => InitializeComponent();
+
+    /// <summary>A purchased line of the detail.</summary>
+    public static readonly FuncDataTemplate<object> ItemTemplate = new((_, _) => (Control)XamlClosure_50.Build_2(null!));
+
+    /// <summary>A payment or return line of the detail.</summary>
+    public static readonly FuncDataTemplate<object> LineTemplate = new((_, _) => (Control)XamlClosure_50.Build_3(null!));
+
     /// <summary>Purchase row: the whole row is a ghost button that runs the
     /// list's open command with the row itself as the parameter.</summary>
-    internal static readonly FuncDataTemplate<object> PurchaseRowTemplate =
+    public static readonly FuncDataTemplate<object> PurchaseRowTemplate =
         new((_, _) => BuildPurchaseRow());
 
     private static Control BuildPurchaseRow()
@@ -21,7 +30,7 @@ public partial class PurchaseListView : UserControl
             Classes = { "ghost", "block" },
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Padding = new Avalonia.Thickness(12, 10),
-            [!Button.CommandProperty] = new Binding("DataContext.OpenPurchaseCommand")
+            [!Button.CommandProperty] = new Binding("DataContext.OpenCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -32,7 +41,7 @@ public partial class PurchaseListView : UserControl
             Content = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
-                [!AutomationProperties.NameProperty] = new Binding("Title"),
+                [!AutomationProperties.NameProperty] = new Binding("NoRef"),
                 Children =
                 {
                     new StackPanel
@@ -44,19 +53,19 @@ public partial class PurchaseListView : UserControl
                             new TextBlock
                             {
                                 Classes = { "strong", "trim" },
-                                [!TextBlock.TextProperty] = new Binding("Title"),
+                                [!TextBlock.TextProperty] = new Binding("NoRef"),
                                 TextTrimming = TextTrimming.CharacterEllipsis,
                             },
                             new TextBlock
                             {
                                 Classes = { "caption", "trim" },
-                                [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                                [!TextBlock.TextProperty] = new Binding("Supplier"),
                                 TextTrimming = TextTrimming.CharacterEllipsis,
                             },
                             new TextBlock
                             {
                                 Classes = { "caption", "trim" },
-                                [!TextBlock.TextProperty] = new Binding("Detail"),
+                                [!TextBlock.TextProperty] = new Binding("Meta"),
                                 TextTrimming = TextTrimming.CharacterEllipsis,
                             },
                         },
@@ -78,14 +87,14 @@ public partial class PurchaseListView : UserControl
                             new TextBlock
                             {
                                 Classes = { "strong", "num" },
-                                [!TextBlock.TextProperty] = new Binding("TotalText"),
+                                [!TextBlock.TextProperty] = new Binding("Total"),
                                 HorizontalAlignment = HorizontalAlignment.Right,
                             },
                             new TextBlock
                             {
                                 Classes = { "caption", "num", "bad" },
-                                [!TextBlock.TextProperty] = new Binding("AdjustmentText"),
-                                [!Visual.IsVisibleProperty] = new Binding("HasAdjustment"),
+                                [!TextBlock.TextProperty] = new Binding("Owed"),
+                                [!Visual.IsVisibleProperty] = new Binding("HasOwed"),
                                 HorizontalAlignment = HorizontalAlignment.Right,
                             },
                         },

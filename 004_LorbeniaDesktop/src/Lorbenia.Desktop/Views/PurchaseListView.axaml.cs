@@ -32,15 +32,15 @@ public partial class PurchaseListView : UserControl
             var panel2 = new TextBlock();
             stackPanel.Children.Add(panel2);
             panel2.Classes.Add("caption");
-            panel2.Bind(TextBlock.TextProperty, new Binding("Category"));
-            panel2.Bind(Visual.IsVisibleProperty, new Binding("HasCategory"));
+            panel2.Bind(TextBlock.TextProperty, new Binding("Meta"));
+            panel2.Bind(Visual.IsVisibleProperty, new Binding("HasMeta"));
             panel2.TextWrapping = TextWrapping.Wrap;
 
             var panel3 = new TextBlock();
             stackPanel.Children.Add(panel3);
             panel3.Classes.Add("caption");
-            panel3.Bind(TextBlock.TextProperty, new Binding("Barcode"));
-            panel3.Bind(Visual.IsVisibleProperty, new Binding("HasBarcode"));
+            panel3.Bind(TextBlock.TextProperty, new Binding("Serials"));
+            panel3.Bind(Visual.IsVisibleProperty, new Binding("HasSerials"));
             panel3.TextWrapping = TextWrapping.Wrap;
 
             var p = new StackPanel() { Margin = new Thickness(14, 0, 0, 0), Spacing = 2 };
@@ -61,13 +61,13 @@ public partial class PurchaseListView : UserControl
             detail.HorizontalAlignment = HorizontalAlignment.Right;
 
             var quantityRun = new Run();
-            quantityRun.Bind(Run.TextProperty, new Binding("Quantity"));
+            quantityRun.Bind(Run.TextProperty, new Binding("Qty"));
             detail.Inlines!.Add(quantityRun);
 
             detail.Inlines.Add(new Run() { Text = " × " });
 
             var priceRun = new Run();
-            priceRun.Bind(Run.TextProperty, new Binding("UnitPrice"));
+            priceRun.Bind(Run.TextProperty, new Binding("Cost"));
             detail.Inlines.Add(priceRun);
 
             return border;
@@ -81,14 +81,14 @@ public partial class PurchaseListView : UserControl
             var textBlock = new TextBlock();
             panel.Children.Add(textBlock);
             textBlock.Classes.Add("body");
-            textBlock.Bind(TextBlock.TextProperty, new Binding("Description"));
+            textBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
             textBlock.TextWrapping = TextWrapping.Wrap;
 
             var panel2 = new TextBlock();
             panel.Children.Add(panel2);
             Grid.SetColumn(panel2, 1);
             panel2.Classes.Add("num");
-            panel2.Bind(TextBlock.TextProperty, new Binding("RefundAmount"));
+            panel2.Bind(TextBlock.TextProperty, new Binding("Value"));
 
             return panel;
         }
