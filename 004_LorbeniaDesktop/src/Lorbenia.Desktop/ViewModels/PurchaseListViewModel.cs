@@ -209,7 +209,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
         var reply = new JsonObject();
         if (!await Do(async () => reply = await Api.Post("/purchases/" + MoneyIn.Esc(d.Id) + "/send/whatsapp"))) return;
         string url = Json.Str(reply, "url");
-        if (url is { Length: > 0 } && Uri.TryCreate(url, UriKind.Absolute, out var w) && w.Scheme == Uri.UriSchemeHttps)
+        if (OperatingSystem.IsWindows() && url is { Length: > 0 } && Uri.TryCreate(url, UriKind.Absolute, out var w) && w.Scheme == Uri.UriSchemeHttps)
             Process.Start(new ProcessStartInfo(w.AbsoluteUri) { UseShellExecute = true });
         else
             Services.Toasts.Success(L.T("buy.toast.whatsapp"));
