@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 
@@ -25,4 +26,15 @@ public static class Conv
     /// <summary>Initials of the first two words of a name, for the avatar chip.</summary>
     public static readonly IValueConverter Initials = new FuncValueConverter<string?, string>(v =>
         string.Concat((v ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0]))));
+
+    /// <summary>Passes a picker's choice both ways, except the empty one it reports while its list is
+    /// being rebuilt: that is no choice, and the bound value stays.</summary>
+    public static readonly IValueConverter Kept = new KeepChoice();
+
+    private sealed class KeepChoice : IValueConverter
+    {
+        public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) => value;
+        public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+            value ?? BindingOperations.DoNothing;
+    }
 }

@@ -438,7 +438,12 @@ public partial class CatalogView : UserControl
     /// <summary>One product in the list: thumbnail or initials, name and code, the inactive chip, the price.</summary>
     private static Control CreateProductRowItem()
     {
-        var row = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(12, 8) };
+        var row = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            Padding = new Thickness(12, 8)
+        };
         row.Classes.Add("ghost");
         row.Classes.Add("block");
         row.Bind(Button.CommandProperty, new Binding("DataContext.OpenCommand")

@@ -1,6 +1,10 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.ViewModels;
 
@@ -13,7 +17,22 @@ public partial class ProductFormView : UserControl
         Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.webp" },
     };
 
-    public ProductFormView() => InitializeComponent();
+    public ProductFormView()
+    {
+        InitializeComponent();
+        // The pickers' lists arrive after their values: each picker takes its value again once its list changes.
+        Loaded += (_, _) =>
+        {
+            foreach (var box in this.GetLogicalDescendants().OfType<ComboBox>())
+                box.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => Reselect(box));
+        };
+    }
+
+    private static void Reselect(ComboBox box)
+    {
+        BindingOperations.GetBindingExpressionBase(box, SelectingItemsControl.SelectedValueProperty)?.UpdateTarget();
+        BindingOperations.GetBindingExpressionBase(box, SelectingItemsControl.SelectedItemProperty)?.UpdateTarget();
+    }
 
     /// <summary>Satu foto utama.</summary>
     private void PickImage(object? sender, RoutedEventArgs e) => Pick(false);
