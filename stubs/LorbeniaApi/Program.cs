@@ -25,6 +25,7 @@ public static class Api
         app.MapHome(state);
         app.MapPurchasing(state);
         app.MapInventory(state);
+        app.MapCatalog(state);
         return app;
     }
 
