@@ -23,9 +23,9 @@ public static class Api
         app.MapDriver(state);
         app.MapAuth(state);
         app.MapHome(state);
-        app.MapPurchasing(state);
-        app.MapInventory(state);
         app.MapCatalog(state);
+        app.MapInventory(state);
+        app.MapPurchasing(state);
         return app;
     }
 
