@@ -28,6 +28,7 @@ public partial class PurchaseListView : UserControl
         return new Button
         {
             Classes = { "ghost", "block" },
+            HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Padding = new Avalonia.Thickness(12, 10),
             [!Button.CommandProperty] = new Binding("DataContext.OpenCommand")
