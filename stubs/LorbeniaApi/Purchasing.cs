@@ -256,7 +256,8 @@ public static class PurchasingEndpoints
                 var amount = body.Long("amount");
                 if (amount <= 0 || amount > p.Owed) return Api.Error(422, "payment_amount", "The amount must be above zero and at most what is owed.");
                 if (body.Str("method") is not ("bank_transfer" or "cash" or "qris" or "cheque")) return Api.Error(422, "payment_method", "Unknown payment method.");
-                p.Payments.Add(new(DateTime.UtcNow.ToString("yyyy-MM-dd"), body.Str("method"), body.Str("reference"), body.Str("note"), amount, body.Str("client_ref")));
+                var today = TimeZoneInfo.ConvertTime(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(state.Tenant.Timezone));
+                p.Payments.Add(new(today.ToString("yyyy-MM-dd"), body.Str("method"), body.Str("reference"), body.Str("note"), amount, body.Str("client_ref")));
                 return Results.Ok(new { });
             }
         });
