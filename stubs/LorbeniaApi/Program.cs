@@ -26,6 +26,8 @@ public static class Api
         app.MapCatalog(state);
         app.MapInventory(state);
         app.MapPurchasing(state);
+        app.MapSupport(state);
+        app.MapNotifications(state);
         return app;
     }
 
