@@ -25,6 +25,7 @@ public static class Api
         app.MapHome(state);
         app.MapCatalog(state);
         app.MapInventory(state);
+        app.MapPurchasing(state);
         app.MapSupport(state);
         app.MapNotifications(state);
         return app;
