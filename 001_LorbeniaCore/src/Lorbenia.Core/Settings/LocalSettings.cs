@@ -15,7 +15,7 @@ namespace Lorbenia.Core.Settings;
 public sealed class LocalSettings : ObservableObject
 {
     public static readonly string Directory = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Lorbenia");
 
     private readonly string file;
