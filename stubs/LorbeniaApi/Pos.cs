@@ -225,8 +225,6 @@ public static class PosEndpoints
 
         On("GET", "/pos/catalog", (http, _) => Results.Ok(state.CatalogOf(Q(http, "store_id"),
             int.TryParse(Q(http, "offset"), out var o) ? o : 0, int.TryParse(Q(http, "limit"), out var l) ? l : Till.CatalogStore.CatalogPage)));
-        On("GET", "/catalog/categories", (_, _) => Results.Ok(new { categories = state.Categories }));
-        On("GET", "/catalog/brands", (_, _) => Results.Ok(new { brands = state.Brands }));
         On("GET", "/pos/promotions", (_, _) => Results.Ok(new { promotions = state.Promotions.Where(p => p.Str("code").Length == 0) }));
         On("GET", "/pos/channels", (_, _) => Results.Ok(new { items = state.Channels }));
         On("GET", "/pos/display", (_, _) => Results.Ok(new { display = state.Display }));

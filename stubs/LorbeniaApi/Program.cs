@@ -24,6 +24,9 @@ public static class Api
         app.MapAuth(state);
         app.MapHome(state);
         app.MapPos(state);
+        app.MapCatalog(state);
+        app.MapInventory(state);
+        app.MapPurchasing(state);
         app.MapSupport(state);
         app.MapNotifications(state);
         return app;
