@@ -19,12 +19,12 @@ public partial class DevicesView : UserControl
 
             var title = new TextBlock { FontSize = 14 };
             title.Classes.Add("h3");
-            title.Bind(TextBlock.TextProperty, new Binding("Name"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             panel.Children.Add(title);
 
             var caption = new TextBlock { TextWrapping = TextWrapping.Wrap };
             caption.Classes.Add("caption");
-            caption.Bind(TextBlock.TextProperty, new Binding("Description"));
+            caption.Bind(TextBlock.TextProperty, new Binding("Hint"));
             panel.Children.Add(caption);
 
             return panel;
@@ -38,12 +38,7 @@ public partial class DevicesView : UserControl
                 FontWeight = FontWeight.Medium,
                 FontSize = 13
             };
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("Label"));
             return name;
         });
-
-    public DevicesView()
-    {
-        InitializeComponent();
-    }
 }

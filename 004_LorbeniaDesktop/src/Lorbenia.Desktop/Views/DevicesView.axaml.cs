@@ -11,6 +11,9 @@ public partial class DevicesView : UserControl
     public DevicesView()
     {
         InitializeComponent();
+        KindList.ItemsPanel = DeviceGridPanel;
+        KindList.ItemTemplate = DeviceCardTemplate;
+        WidthList.ItemTemplate = DeviceNameTemplate;
     }
 
     private DevicesViewModel? Vm => DataContext as DevicesViewModel;

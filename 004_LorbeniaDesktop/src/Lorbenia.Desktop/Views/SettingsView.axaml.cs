@@ -5,13 +5,23 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Lorbenia.Desktop.Localization;
 using Lorbenia.Desktop.Infrastructure;
 
 namespace Lorbenia.Desktop.Views;
 
 public partial class SettingsView : UserControl
 {
+    public SettingsView()
+    {
+        InitializeComponent();
+        foreach (var (list, columns, wrap) in new[] { (ThemeList, 3, true), (MaterialList, 3, true), (ScaleList, 4, false) })
+        {
+            list.ItemsPanel = CreateOptionsPanel(columns);
+            list.ItemTemplate = CreateOptionTemplate(wrap);
+        }
+        LanguageList.ItemTemplate = CreateLanguageTemplate();
+    }
+
     private static FuncTemplate<Panel?> CreateOptionsPanel(int columns) =>
         new(() => new UniformGrid { Columns = columns });
 
@@ -24,7 +34,7 @@ public partial class SettingsView : UserControl
 
             var caption = new TextBlock();
             caption.Classes.Add("caption");
-            caption.Bind(TextBlock.TextProperty, new Binding("Description"));
+            caption.Bind(TextBlock.TextProperty, new Binding("Hint"));
             if (wrapCaption)
             {
                 caption.TextWrapping = TextWrapping.Wrap;
@@ -47,7 +57,7 @@ public partial class SettingsView : UserControl
 
             var code = new TextBlock();
             code.Classes.Add("langcode");
-            code.Bind(TextBlock.TextProperty, new Binding("Description"));
+            code.Bind(TextBlock.TextProperty, new Binding("Hint"));
             grid.Children.Add(code);
 
             var name = new TextBlock();
