@@ -257,7 +257,9 @@ public sealed partial class DevicesViewModel : ViewModelBase, IDisposable
     private void Logs()
     {
         Directory.CreateDirectory(Log.Folder);
-        Process.Start(new ProcessStartInfo(StoreBuild.Visible(Log.Folder)) { UseShellExecute = true });
+        if (OperatingSystem.IsWindows())
+            Process.Start(new ProcessStartInfo(StoreBuild.Visible(Log.Folder)) { UseShellExecute = true });
+        else Services.Toasts.Show(L.T("devices.logs"), Log.Folder);
     }
 
     [RelayCommand]
