@@ -84,13 +84,13 @@ public sealed class DriverFixture : IAsyncLifetime
         finally { Store.Directory = previous; }
     }
 
-    private static async Task<bool> PrinterState(int port)
+    internal static async Task<bool> PrinterState(int port)
     {
         try { using var client = new TcpClient(); await client.ConnectAsync(IPAddress.Loopback, port); return true; }
         catch (SocketException) { return false; }
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
