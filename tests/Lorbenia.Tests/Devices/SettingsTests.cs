@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
@@ -19,6 +20,8 @@ public class SettingsTests
     {
         await Till.SignedIn();
         var relocalized = new List<string>();
+        // The page's own listener only: a window left by an earlier test would rebuild its screens.
+        typeof(Services).GetField(nameof(Services.Relocalized), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         Services.Relocalized += relocalized.Add;
         return (new SettingsViewModel(), relocalized);
     }

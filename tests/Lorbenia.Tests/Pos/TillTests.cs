@@ -54,6 +54,7 @@ public sealed class Till : IAsyncDisposable
     static void Forget()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.CreateDirectory(LocalSettings.Directory);   // a first run has no data folder yet
         foreach (var end in (string[])["", "-wal", "-shm"]) File.Delete(Path.Combine(LocalSettings.Directory, "pos-tm1-s1.db" + end));
     }
 
