@@ -15,8 +15,6 @@ namespace Lorbenia.Desktop.Views;
 /// </summary>
 public partial class OrdersView : UserControl
 {
-    public OrdersView() => InitializeComponent();
-
     private static Control BuildOrderLine(IServiceProvider services)
     {
         var line = new Border();
@@ -37,29 +35,29 @@ public partial class OrdersView : UserControl
 
         var productName = new TextBlock { TextWrapping = TextWrapping.Wrap };
         productName.Classes.Add("strong");
-        productName.Bind(TextBlock.TextProperty, new Binding("ProductName"));
+        productName.Bind(TextBlock.TextProperty, new Binding("Name"));
         details.Children.Add(productName);
 
         var quantityLine = new TextBlock();
         quantityLine.Classes.Add("caption");
         quantityLine.Classes.Add("num");
         var quantityRun = new Run();
-        quantityRun.Bind(Run.TextProperty, new Binding("QtyText"));
+        quantityRun.Bind(Run.TextProperty, new Binding("Qty"));
         quantityLine.Inlines!.Add(quantityRun);
         quantityLine.Inlines.Add(" ");
         quantityLine.Inlines.Add(new Run(" × "));
         quantityLine.Inlines.Add(" ");
         var priceRun = new Run();
-        priceRun.Bind(Run.TextProperty, new Binding("PriceText"));
+        priceRun.Bind(Run.TextProperty, new Binding("Unit"));
         quantityLine.Inlines.Add(priceRun);
         details.Children.Add(quantityLine);
 
         var notes = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildModifierItem(services)),
+            ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_32.Build_5(services)),
         };
-        notes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Modifiers"));
-        notes.Bind(IsVisibleProperty, new Binding("HasModifiers"));
+        notes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Mods"));
+        notes.Bind(IsVisibleProperty, new Binding("HasMods"));
         details.Children.Add(notes);
 
         var serialPanel = new Border
@@ -68,7 +66,7 @@ public partial class OrdersView : UserControl
             Margin = new Avalonia.Thickness(0, 6, 0, 0),
         };
         serialPanel.Classes.Add("inset");
-        serialPanel.Bind(IsVisibleProperty, new Binding("ShowSerialPanel"));
+        serialPanel.Bind(IsVisibleProperty, new Binding("Numbered"));
         details.Children.Add(serialPanel);
 
         var serialStack = new StackPanel { Spacing = 6 };
@@ -85,20 +83,20 @@ public partial class OrdersView : UserControl
 
         var serialSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
         serialSummary.Classes.Add("caption");
-        serialSummary.Bind(TextBlock.TextProperty, new Binding("SerialSummary"));
-        serialSummary.Bind(IsVisibleProperty, new Binding("HasSerialSummary"));
+        serialSummary.Bind(TextBlock.TextProperty, new Binding("SerialText"));
+        serialSummary.Bind(IsVisibleProperty, new Binding("HasSerials"));
         serialStack.Children.Add(serialSummary);
 
         var serialWarning = new TextBlock { TextWrapping = TextWrapping.Wrap };
         serialWarning.Classes.Add("caption");
         serialWarning.Classes.Add("warn");
-        serialWarning.Bind(TextBlock.TextProperty, new Binding("SerialWarning"));
+        serialWarning.Bind(TextBlock.TextProperty, new Binding("PendingText"));
         serialStack.Children.Add(serialWarning);
 
         var serialButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
         serialButton.Classes.Add("secondary");
-        serialButton.Bind(IsVisibleProperty, new Binding("CanEditSerials"));
-        serialButton.Bind(Button.CommandProperty, new Binding("DataContext.EditSerialsCommand")
+        serialButton.Bind(IsVisibleProperty, new Binding("HasPending"));
+        serialButton.Bind(Button.CommandProperty, new Binding("DataContext.PickSerialsCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -106,14 +104,14 @@ public partial class OrdersView : UserControl
             },
         });
         serialButton.Bind(Button.CommandParameterProperty, new Binding());
-        serialButton.Bind(ContentControl.ContentProperty, new Binding("SerialActionLabel"));
+        serialButton.Bind(ContentControl.ContentProperty, new Binding("PickText"));
         serialStack.Children.Add(serialButton);
 
         var subtotal = new TextBlock();
         Grid.SetColumn(subtotal, 1);
         subtotal.Classes.Add("strong");
         subtotal.Classes.Add("num");
-        subtotal.Bind(TextBlock.TextProperty, new Binding("SubtotalText"));
+        subtotal.Bind(TextBlock.TextProperty, new Binding("Total"));
         grid.Children.Add(subtotal);
 
         return line;

@@ -6,11 +6,9 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.NameScoping;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lorbenia.Core.Db;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 
@@ -52,7 +50,7 @@ public partial class SalesView : UserControl
         var detail = new TextBlock();
         info.Children.Add(detail);
         detail.Classes.Add("caption");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Caption"));
         detail.TextWrapping = TextWrapping.Wrap;
 
         var serials = new ItemsControl();
@@ -61,7 +59,7 @@ public partial class SalesView : UserControl
         Grid.SetColumnSpan(serials, 2);
         serials.Margin = new Thickness(0, 4, 0, 0);
         serials.Bind(ItemsControl.ItemsSourceProperty, new Binding("Serials"));
-        serials.Bind(Visual.IsVisibleProperty, new Binding("HasSerials"));
+        serials.Bind(Visual.IsVisibleProperty, new Binding("Numbered"));
         serials.ItemTemplate = new FuncDataTemplate<ReturnSerial>((_, _) => BuildReturnSerialItem());
 
         var quantity = new StackPanel();
@@ -70,13 +68,13 @@ public partial class SalesView : UserControl
         quantity.Orientation = Orientation.Horizontal;
         quantity.Spacing = 6;
         quantity.VerticalAlignment = VerticalAlignment.Center;
-        quantity.Bind(Visual.IsVisibleProperty, new Binding("ShowsQuantity"));
+        quantity.Bind(Visual.IsVisibleProperty, new Binding("Free"));
 
         var decrease = new Button();
         quantity.Children.Add(decrease);
         decrease.Classes.Add("pill");
         decrease.Classes.Add("small");
-        decrease.Bind(Button.CommandProperty, new Binding("DecreaseCommand"));
+        decrease.Bind(Button.CommandProperty, new Binding("LessCommand"));
         decrease.Content = "−";
         AutomationProperties.SetName(decrease, "−");
 
@@ -84,7 +82,7 @@ public partial class SalesView : UserControl
         quantity.Children.Add(amount);
         amount.Classes.Add("strong");
         amount.Classes.Add("num");
-        amount.Bind(TextBlock.TextProperty, new Binding("Quantity"));
+        amount.Bind(TextBlock.TextProperty, new Binding("QtyText"));
         amount.MinWidth = 34;
         amount.TextAlignment = TextAlignment.Center;
         amount.VerticalAlignment = VerticalAlignment.Center;
@@ -93,7 +91,7 @@ public partial class SalesView : UserControl
         quantity.Children.Add(increase);
         increase.Classes.Add("pill");
         increase.Classes.Add("small");
-        increase.Bind(Button.CommandProperty, new Binding("IncreaseCommand"));
+        increase.Bind(Button.CommandProperty, new Binding("MoreCommand"));
         increase.Content = "+";
         AutomationProperties.SetName(increase, "+");
 
@@ -103,11 +101,11 @@ public partial class SalesView : UserControl
     private static Control BuildReturnSerialItem()
     {
         var check = new CheckBox();
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("On"));
 
         var text = new TextBlock();
         check.Content = text;
-        text.Bind(TextBlock.TextProperty, new Binding("Serial"));
+        text.Bind(TextBlock.TextProperty, new Binding("Number"));
         text.TextWrapping = TextWrapping.Wrap;
 
         return check;
@@ -120,7 +118,7 @@ public partial class SalesView : UserControl
         button.Classes.Add("block");
         button.Margin = new Thickness(0, 0, 0, 6);
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        button.Bind(Button.CommandProperty, new Binding("DataContext.PickCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.PickCashSourceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -134,7 +132,7 @@ public partial class SalesView : UserControl
     private static Control BuildTextItem()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("Text"));
+        text.Bind(TextBlock.TextProperty, new Binding("Label"));
         return text;
     }
 }

@@ -8,7 +8,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Lorbenia.Core.Pos;
-using Lorbenia.Core.Sales;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
@@ -54,17 +53,17 @@ public partial class SalesView : UserControl
 
         var ranges = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(16, 0, 16, 8) };
         Grid.SetRow(ranges, 1);
-        ranges.Children.Add(RangePill("IsToday", "today", "sales.today"));
-        ranges.Children.Add(RangePill("IsWeek", "week", "sales.week"));
-        ranges.Children.Add(RangePill("IsAll", "all", "sales.all"));
+        ranges.Children.Add(RangePill("Today", "today", "sales.today"));
+        ranges.Children.Add(RangePill("Week", "week", "sales.week"));
+        ranges.Children.Add(RangePill("All", "all", "sales.all"));
 
         var summary = BoundText("Summary", "caption");
         summary.Margin = new Thickness(20, 2, 20, 8);
         Grid.SetRow(summary, 2);
 
-        var list = new ListBox { ItemTemplate = new FuncDataTemplate<SaleRow>((_, _) => BuildSaleRowItem()) };
+        var list = new ListBox { ItemTemplate = new FuncDataTemplate<SaleRow>((_, _) => BuildSaleRow()) };
         list.Classes.Add("rows");
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sales"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         list.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selected"));
 
         var empty = new StackPanel
@@ -73,7 +72,7 @@ public partial class SalesView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 8,
         };
-        empty.Bind(IsVisibleProperty, new Binding("IsEmpty"));
+        empty.Bind(IsVisibleProperty, new Binding("Empty"));
         var emptyTitle = LocalizedText("sales.empty", "h3");
         emptyTitle.HorizontalAlignment = HorizontalAlignment.Center;
         empty.Children.Add(emptyTitle);
@@ -105,7 +104,7 @@ public partial class SalesView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 10,
         };
-        placeholder.Bind(IsVisibleProperty, new Binding("HasNoSelection"));
+        placeholder.Bind(IsVisibleProperty, new Binding("NoSale"));
         var appIcon = new Border
         {
             Background = Resource("BkGlossyPrimary") as IBrush,
@@ -129,7 +128,7 @@ public partial class SalesView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,24,360"),
             Margin = new Thickness(28, 24, 28, 24),
         };
-        detail.Bind(IsVisibleProperty, new Binding("HasSelection"));
+        detail.Bind(IsVisibleProperty, new Binding("HasSale"));
         Adaptive.SetStackBelow(detail, 720d);
         detail.Children.Add(new ScrollViewer { Content = BuildReceipt() });
         var actions = new ScrollViewer { Content = BuildActions() };
@@ -149,39 +148,39 @@ public partial class SalesView : UserControl
     private StackPanel BuildReceipt()
     {
         var header = new StackPanel { Spacing = 4 };
-        header.Children.Add(BoundText("DetailWhen", "caption"));
-        var title = BoundText("DetailTitle", "h2");
+        header.Children.Add(BoundText("Date", "caption"));
+        var title = BoundText("Ref", "h2");
         title.TextWrapping = TextWrapping.Wrap;
         header.Children.Add(title);
         var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
-        chips.Children.Add(Chip("DetailStatus", "chip", "accent"));
-        chips.Children.Add(Chip("DetailPayment", "chip"));
-        chips.Children.Add(Chip("DetailCashier", "chip"));
+        chips.Children.Add(Chip("Status", "chip", "accent"));
+        chips.Children.Add(Chip("Customer", "chip"));
+        chips.Children.Add(Chip("Cashier", "chip"));
         header.Children.Add(chips);
 
-        var lines = new ItemsControl { ItemTemplate = new FuncDataTemplate<DetailLine>((_, _) => BuildDetailLineItem()) };
-        lines.Bind(ItemsControl.ItemsSourceProperty, new Binding("DetailLines"));
+        var lines = new ItemsControl { ItemTemplate = new FuncDataTemplate<DetailLine>((_, _) => BuildCartLine()) };
+        lines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
 
         var totals = new StackPanel { Spacing = 8 };
-        totals.Children.Add(AmountRow("pos.subtotal", "DetailSubtotal"));
-        totals.Children.Add(AmountRow("pos.discount", "DetailDiscount", "HasDiscount", "BkSuccess"));
-        totals.Children.Add(AmountRow("pos.tax", "DetailTax", "HasTax"));
-        totals.Children.Add(AmountRow("pos.service", "DetailService", "HasService"));
-        totals.Children.Add(AmountRow("pos.rounding", "DetailRounding", "HasRounding"));
+        totals.Children.Add(AmountRow("pos.subtotal", "Subtotal"));
+        totals.Children.Add(AmountRow("pos.discount", "Discount", "HasDiscount", "BkSuccess"));
+        totals.Children.Add(AmountRow("pos.tax", "Tax", "HasTax"));
+        totals.Children.Add(AmountRow("pos.service", "Service", "HasService"));
+        totals.Children.Add(AmountRow("pos.rounding", "Rounding", "HasRounding"));
 
         var totalRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         totalRow.Children.Add(LocalizedText("pos.total", "h3"));
-        var totalValue = BoundText("DetailTotal", "h3", "num");
+        var totalValue = BoundText("Total", "h3", "num");
         Grid.SetColumn(totalValue, 1);
         totalRow.Children.Add(totalValue);
         totals.Children.Add(totalRow);
 
-        var payments = new ItemsControl { ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildDetailPaymentItem()) };
-        payments.Bind(ItemsControl.ItemsSourceProperty, new Binding("DetailPayments"));
+        var payments = new ItemsControl { ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildCaptionText()) };
+        payments.Bind(ItemsControl.ItemsSourceProperty, new Binding("Payments"));
         totals.Children.Add(payments);
 
-        var note = BoundText("DetailNote", "caption");
-        note.Bind(IsVisibleProperty, new Binding("HasDetailNote"));
+        var note = BoundText("Note", "caption");
+        note.Bind(IsVisibleProperty, new Binding("HasNote"));
         note.TextWrapping = TextWrapping.Wrap;
         totals.Children.Add(note);
 
@@ -220,17 +219,17 @@ public partial class SalesView : UserControl
 
         var cashStack = new StackPanel { Spacing = 8 };
         cashStack.Children.Add(LocalizedText("cash.source.title", "strong"));
-        var sources = new ItemsControl { ItemTemplate = new FuncDataTemplate<CashSource>((_, _) => BuildCashSourceItem()) };
+        var sources = new ItemsControl { ItemTemplate = new FuncDataTemplate<CashSource>((_, _) => BuildPickButton()) };
         sources.Bind(ItemsControl.ItemsSourceProperty, new Binding("CashSources"));
         cashStack.Children.Add(sources);
-        actions.Children.Add(Inset("ShowCashSources", cashStack));
+        actions.Children.Add(Inset("NeedsCashSource", cashStack));
 
         actions.Children.Add(BuildSettle());
 
         var history = new StackPanel { Spacing = 4 };
         history.Bind(IsVisibleProperty, new Binding("HasSettlements"));
         history.Children.Add(LocalizedText("sales.settle.history", "strong"));
-        var settlements = new ItemsControl { ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildSettlementItem()) };
+        var settlements = new ItemsControl { ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildCaptionText()) };
         settlements.Bind(ItemsControl.ItemsSourceProperty, new Binding("Settlements"));
         history.Children.Add(settlements);
         actions.Children.Add(history);
@@ -244,14 +243,14 @@ public partial class SalesView : UserControl
         stack.Children.Add(LocalizedText("sales.reverse", "strong"));
 
         var reason = new TextBox();
-        reason.Bind(TextBox.TextProperty, new Binding("ReverseReason"));
+        reason.Bind(TextBox.TextProperty, new Binding("Reason"));
         SetLocalized(reason, TextBox.PlaceholderTextProperty, "sales.reason");
         stack.Children.Add(reason);
 
         var approval = new StackPanel { Spacing = 8 };
         approval.Bind(IsVisibleProperty, new Binding("NeedsApproval"));
         var pin = new TextBox { PasswordChar = '●' };
-        pin.Bind(TextBox.TextProperty, new Binding("ApprovalPin"));
+        pin.Bind(TextBox.TextProperty, new Binding("Pin"));
         SetLocalized(pin, TextBox.PlaceholderTextProperty, "pos.pay.pin");
         approval.Children.Add(pin);
         var remote = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*") };
@@ -261,7 +260,7 @@ public partial class SalesView : UserControl
         remote.Children.Add(remoteRefund);
         approval.Children.Add(remote);
         var waiting = LocalizedText("pos.approval.waiting", "caption");
-        waiting.Bind(IsVisibleProperty, new Binding("IsWaitingApproval"));
+        waiting.Bind(IsVisibleProperty, new Binding("Waiting"));
         waiting.TextWrapping = TextWrapping.Wrap;
         approval.Children.Add(waiting);
         stack.Children.Add(approval);
@@ -281,30 +280,30 @@ public partial class SalesView : UserControl
         var remoteReturn = ApprovalButton("return", "sales.return.remote");
         remoteReturn.Bind(IsVisibleProperty, new Binding("NeedsApproval"));
         returns.Children.Add(remoteReturn);
-        returns.Children.Add(HoldAction("warning", "sales.return.confirm", "ReturnCommand", new Binding("CanConfirmReturn"), null));
+        returns.Children.Add(HoldAction("warning", "sales.return.confirm", "ReturnItemsCommand", new Binding("ReturnReady"), null));
         stack.Children.Add(returns);
 
-        var info = BoundText("ReverseInfo", "caption");
-        info.Bind(IsVisibleProperty, new Binding("HasReverseInfo"));
+        var info = BoundText("ReturnHistory", "caption");
+        info.Bind(IsVisibleProperty, new Binding("HasReturnHistory"));
         info.TextWrapping = TextWrapping.Wrap;
         stack.Children.Add(info);
 
-        stack.Children.Add(HoldAction("danger", "sales.void", "VoidCommand", new Binding("!IsBusy"), "CanVoid"));
-        stack.Children.Add(HoldAction("warning", "sales.refund", "RefundCommand", new Binding("!IsBusy"), "CanRefund"));
+        stack.Children.Add(HoldAction("danger", "sales.void", "VoidCommand", new Binding("!Busy"), "CanVoid"));
+        stack.Children.Add(HoldAction("warning", "sales.refund", "RefundCommand", new Binding("!Busy"), "CanRefund"));
 
         var denied = LocalizedText("perm.reverse.denied", "caption");
         denied.TextWrapping = TextWrapping.Wrap;
         denied.Bind(IsVisibleProperty, new Binding("ReverseDenied"));
         stack.Children.Add(denied);
 
-        return Inset("ShowReverse", stack);
+        return Inset("CanReverse", stack);
     }
 
     private Border BuildSettle()
     {
         var stack = new StackPanel { Spacing = 10 };
         stack.Children.Add(LocalizedText("sales.settle.title", "strong"));
-        stack.Children.Add(BoundText("SettleOutstanding", "caption"));
+        stack.Children.Add(BoundText("DueText", "caption"));
 
         var amount = new TextBox();
         MoneyBox.SetOn(amount, true);
@@ -315,9 +314,9 @@ public partial class SalesView : UserControl
         var method = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<PayMethod>((_, _) => BuildPayMethodItem()),
+            ItemTemplate = new FuncDataTemplate<PayMethod>((_, _) => BuildTextItem()),
         };
-        method.Bind(ItemsControl.ItemsSourceProperty, new Binding("PayMethods"));
+        method.Bind(ItemsControl.ItemsSourceProperty, new Binding("SettleMethods"));
         method.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SettleMethod"));
         stack.Children.Add(method);
 
@@ -330,7 +329,7 @@ public partial class SalesView : UserControl
         EnterKey.SetDefault(confirm, true);
         confirm.Classes.AddRange(new[] { "primary", "block" });
         confirm.Bind(Button.CommandProperty, new Binding("SettleCommand"));
-        confirm.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        confirm.Bind(IsEnabledProperty, new Binding("!Busy"));
         SetLocalized(confirm, ContentControl.ContentProperty, "sales.settle.confirm");
         stack.Children.Add(confirm);
 
@@ -342,7 +341,7 @@ public partial class SalesView : UserControl
         var pill = new Button { CommandParameter = range };
         pill.Classes.AddRange(new[] { "pill", "small" });
         pill.BindClass("on", new Binding(flagPath), null!);
-        pill.Bind(Button.CommandProperty, new Binding("SetRangeCommand"));
+        pill.Bind(Button.CommandProperty, new Binding("PickRangeCommand"));
         SetLocalized(pill, ContentControl.ContentProperty, key);
         return pill;
     }
@@ -362,7 +361,7 @@ public partial class SalesView : UserControl
     {
         var button = new Button { CommandParameter = channel, Content = label };
         button.Classes.AddRange(new[] { "secondary", "block" });
-        button.Bind(Button.CommandProperty, new Binding("ShareCommand"));
+        button.Bind(Button.CommandProperty, new Binding("SendCommand"));
         return button;
     }
 
@@ -370,8 +369,8 @@ public partial class SalesView : UserControl
     {
         var button = new Button { CommandParameter = action };
         button.Classes.AddRange(new[] { "ghost", "block" });
-        button.Bind(Button.CommandProperty, new Binding("RequestApprovalCommand"));
-        button.Bind(IsEnabledProperty, new Binding("!IsWaitingApproval"));
+        button.Bind(Button.CommandProperty, new Binding("RemoteCommand"));
+        button.Bind(IsEnabledProperty, new Binding("!Waiting"));
         SetLocalized(button, ContentControl.ContentProperty, key);
         return button;
     }

@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -46,7 +47,7 @@ public partial class OrdersView : UserControl
         var strip = new ChipStrip
         {
             Margin = new Thickness(0, 0, 0, 14),
-            [!Visual.IsVisibleProperty] = new Binding("!IsOrdersOff"),
+            [!Visual.IsVisibleProperty] = new Binding("!Disabled"),
             Content = tabs
         };
         grid.Children.Add(strip);
@@ -58,20 +59,26 @@ public partial class OrdersView : UserControl
 
     private static Control BuildStatusChip()
     {
-        return new Border
+        var chip = new Button
         {
             Classes = { "chip", "status", "neutral" },
             Width = 108,
-            IsHitTestVisible = false,
-            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") }
+            [!Button.CommandProperty] = new Binding("DataContext.PickCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            },
+            [!Button.CommandParameterProperty] = new Binding("Key"),
+            Content = new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") }
         };
+        chip.BindClass("on", new Binding("On"), null!);
+        return chip;
     }
 
     private static Control BuildOrdersOff()
     {
         var panel = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsOrdersOff"),
+            [!Visual.IsVisibleProperty] = new Binding("Disabled"),
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 10
@@ -108,7 +115,7 @@ public partial class OrdersView : UserControl
         var grid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("440,16,*"),
-            [!Visual.IsVisibleProperty] = new Binding("!IsOrdersOff")
+            [!Visual.IsVisibleProperty] = new Binding("!Disabled")
         };
         Grid.SetRow(grid, 1);
 
@@ -125,7 +132,7 @@ public partial class OrdersView : UserControl
 
         var pick = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasNoSelection"),
+            [!Visual.IsVisibleProperty] = new Binding("NoOrder"),
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 8
@@ -160,7 +167,7 @@ public partial class OrdersView : UserControl
         var list = new ListBox
         {
             Classes = { "rows" },
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Orders"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("Selected"),
             ItemTemplate = new FuncDataTemplate<OrderRow>((_, _) => BuildOrderRow())
         };
@@ -172,7 +179,7 @@ public partial class OrdersView : UserControl
 
         var empty = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsEmpty"),
+            [!Visual.IsVisibleProperty] = new Binding("Empty"),
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 6
@@ -194,15 +201,15 @@ public partial class OrdersView : UserControl
     private static Control BuildOrderRow()
     {
         var row = new StackPanel { Spacing = 4 };
-        row.Children.Add(new TextBlock { Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Code") });
+        row.Children.Add(new TextBlock { Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Ref") });
         row.Children.Add(new TextBlock { Classes = { "h2" }, [!TextBlock.TextProperty] = new Binding("Customer") });
-        row.Children.Add(new TextBlock { Classes = { "body", "muted" }, [!TextBlock.TextProperty] = new Binding("Meta") });
+        row.Children.Add(new TextBlock { Classes = { "body", "muted" }, [!TextBlock.TextProperty] = new Binding("Time") });
         row.Children.Add(new Border
         {
             Classes = { "chip", "accent" },
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 6, 0, 0),
-            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("StatusLabel") }
+            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Total") }
         });
         return row;
     }
@@ -211,7 +218,7 @@ public partial class OrdersView : UserControl
     {
         var grid = new Grid
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
+            [!Visual.IsVisibleProperty] = new Binding("HasOrder"),
             ColumnDefinitions = new ColumnDefinitions("*,24,340"),
             Margin = new Thickness(28, 24, 28, 24)
         };
@@ -221,38 +228,38 @@ public partial class OrdersView : UserControl
         grid.Children.Add(new ScrollViewer { Content = info });
 
         var header = new StackPanel { Spacing = 4 };
-        header.Children.Add(new TextBlock { Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Selected.Code") });
-        header.Children.Add(new TextBlock { Classes = { "h2" }, [!TextBlock.TextProperty] = new Binding("DetailTitle") });
-        header.Children.Add(new TextBlock { Classes = { "body", "muted" }, [!TextBlock.TextProperty] = new Binding("DetailMeta") });
+        header.Children.Add(new TextBlock { Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Selected.Ref") });
+        header.Children.Add(new TextBlock { Classes = { "h2" }, [!TextBlock.TextProperty] = new Binding("Customer") });
+        header.Children.Add(new TextBlock { Classes = { "body", "muted" }, [!TextBlock.TextProperty] = new Binding("Contact") });
         header.Children.Add(new Border
         {
             Classes = { "chip", "accent" },
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 6, 0, 0),
-            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("DetailStatus") }
+            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("Payment") }
         });
         info.Children.Add(header);
 
         var address = new StackPanel { Spacing = 4 };
         address.Children.Add(Localized(new TextBlock { Classes = { "label" } }, TextBlock.TextProperty, "orders.address"));
-        address.Children.Add(new TextBlock { Classes = { "body" }, [!TextBlock.TextProperty] = new Binding("DeliveryAddress") });
+        address.Children.Add(new TextBlock { Classes = { "body" }, [!TextBlock.TextProperty] = new Binding("Address") });
         info.Children.Add(new Border
         {
             Classes = { "inset" },
             Padding = new Thickness(16, 12, 16, 12),
-            [!Visual.IsVisibleProperty] = new Binding("HasDeliveryAddress"),
+            [!Visual.IsVisibleProperty] = new Binding("HasAddress"),
             Child = address
         });
 
         info.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("DetailLines"),
-            ItemTemplate = new FuncDataTemplate<OrderLine>((_, _) => BuildOrderLine())
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Lines"),
+            ItemTemplate = new FuncDataTemplate<OrderLine>((_, _) => BuildOrderLine(null!))
         });
 
         var total = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         total.Children.Add(Localized(new TextBlock { Classes = { "h3" } }, TextBlock.TextProperty, "pos.total"));
-        var totalValue = new TextBlock { Classes = { "h3", "num" }, [!TextBlock.TextProperty] = new Binding("DetailTotal") };
+        var totalValue = new TextBlock { Classes = { "h3", "num" }, [!TextBlock.TextProperty] = new Binding("Total") };
         Grid.SetColumn(totalValue, 1);
         total.Children.Add(totalValue);
         info.Children.Add(total);
@@ -260,8 +267,8 @@ public partial class OrdersView : UserControl
         info.Children.Add(new TextBlock
         {
             Classes = { "caption" },
-            [!TextBlock.TextProperty] = new Binding("DetailNote"),
-            [!Visual.IsVisibleProperty] = new Binding("HasDetailNote"),
+            [!TextBlock.TextProperty] = new Binding("Note"),
+            [!Visual.IsVisibleProperty] = new Binding("HasNote"),
             TextWrapping = TextWrapping.Wrap
         });
 
@@ -309,7 +316,7 @@ public partial class OrdersView : UserControl
         var pinPanel = new StackPanel
         {
             Spacing = 8,
-            [!Visual.IsVisibleProperty] = new Binding("NeedsPin")
+            [!Visual.IsVisibleProperty] = new Binding("NeedsApproval")
         };
         pinPanel.Children.Add(Localized(new TextBox
         {
@@ -319,13 +326,13 @@ public partial class OrdersView : UserControl
         pinPanel.Children.Add(Localized(new Button
         {
             Classes = { "ghost", "block" },
-            [!Button.CommandProperty] = new Binding("RequestRemoteApprovalCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsWaitingRemote")
+            [!Button.CommandProperty] = new Binding("RemoteCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("!Waiting")
         }, ContentControl.ContentProperty, "pos.approval.remote"));
         pinPanel.Children.Add(Localized(new TextBlock
         {
             Classes = { "caption" },
-            [!Visual.IsVisibleProperty] = new Binding("IsWaitingRemote"),
+            [!Visual.IsVisibleProperty] = new Binding("Waiting"),
             TextWrapping = TextWrapping.Wrap
         }, TextBlock.TextProperty, "pos.approval.waiting"));
         cancelPanel.Children.Add(pinPanel);
@@ -333,9 +340,9 @@ public partial class OrdersView : UserControl
         var cancel = new HoldButton
         {
             Classes = { "danger", "block" },
-            [!HoldButton.HoldCommandProperty] = new Binding("SetStatusCommand"),
+            [!HoldButton.HoldCommandProperty] = new Binding("MoveCommand"),
             CommandParameter = "canceled",
-            [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
+            [!InputElement.IsEnabledProperty] = new Binding("!Busy")
         };
         cancelPanel.Children.Add(Localized(cancel, HoldButton.TextProperty, "orders.do.cancel"));
 
@@ -350,8 +357,8 @@ public partial class OrdersView : UserControl
         actions.Children.Add(Localized(new Button
         {
             Classes = { "secondary", "block" },
-            [!Button.CommandProperty] = new Binding("PickSerialsCommand"),
-            [!Visual.IsVisibleProperty] = new Binding("NeedsSerials")
+            [!Button.CommandProperty] = new Binding("PickFirstPendingCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("HasPending")
         }, ContentControl.ContentProperty, "orders.serial.pick"));
         return actions;
     }
@@ -361,10 +368,10 @@ public partial class OrdersView : UserControl
         var button = new Button
         {
             Classes = { style, "block", "lg" },
-            [!Button.CommandProperty] = new Binding("SetStatusCommand"),
+            [!Button.CommandProperty] = new Binding("MoveCommand"),
             CommandParameter = status,
             [!Visual.IsVisibleProperty] = new Binding(visibleWhen),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
+            [!InputElement.IsEnabledProperty] = new Binding("!Busy")
         };
         return Localized(button, ContentControl.ContentProperty, key);
     }
@@ -374,7 +381,7 @@ public partial class OrdersView : UserControl
         var scrim = new Panel
         {
             Classes = { "scrim" },
-            [!Visual.IsVisibleProperty] = new Binding("IsSerialPickerOpen")
+            [!Visual.IsVisibleProperty] = new Binding("HasSheet")
         };
 
         var sheet = new Border
@@ -401,7 +408,7 @@ public partial class OrdersView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, -8, -8, 0),
-            [!Button.CommandProperty] = new Binding("CloseSerialPickerCommand"),
+            [!Button.CommandProperty] = new Binding("CloseSheetCommand"),
             ZIndex = 1,
             Content = new PathIcon { Data = Icon("Icon.Xmark"), Width = 14, Height = 14 }
         };
@@ -409,7 +416,7 @@ public partial class OrdersView : UserControl
         Localized(close, AutomationProperties.NameProperty, "common.close");
         grid.Children.Add(close);
 
-        var picker = new SerialPickerView { [!StyledElement.DataContextProperty] = new Binding("SerialPicker") };
+        var picker = new SerialPickerView { [!StyledElement.DataContextProperty] = new Binding("Sheet") };
         Grid.SetRow(picker, 1);
         grid.Children.Add(picker);
         return scrim;
@@ -418,7 +425,7 @@ public partial class OrdersView : UserControl
     private static TTarget Localized<TTarget>(TTarget target, AvaloniaProperty property, string key) where TTarget : AvaloniaObject
     {
         var value = new T(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

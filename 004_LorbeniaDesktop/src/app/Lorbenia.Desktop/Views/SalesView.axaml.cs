@@ -38,9 +38,9 @@ public partial class SalesView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var quantityRun = new Run();
-        quantityRun.Bind(Run.TextProperty, new Binding("Quantity"));
+        quantityRun.Bind(Run.TextProperty, new Binding("Qty"));
         var priceRun = new Run();
-        priceRun.Bind(Run.TextProperty, new Binding("UnitPrice"));
+        priceRun.Bind(Run.TextProperty, new Binding("Unit"));
 
         var amount = new TextBlock();
         amount.Classes.Add("caption");
@@ -52,13 +52,13 @@ public partial class SalesView : UserControl
         amount.Inlines.Add(priceRun);
 
         var options = new ItemsControl { ItemTemplate = OptionItemTemplate };
-        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-        options.Bind(Visual.IsVisibleProperty, new Binding("HasOptions"));
+        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Mods"));
+        options.Bind(Visual.IsVisibleProperty, new Binding("HasMods"));
 
         var promo = new TextBlock();
         promo.Classes.Add("caption");
-        promo.Bind(TextBlock.TextProperty, new Binding("PromoText"));
-        promo.Bind(Visual.IsVisibleProperty, new Binding("HasPromo"));
+        promo.Bind(TextBlock.TextProperty, new Binding("Note"));
+        promo.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
         promo.Bind(TextBlock.ForegroundProperty, promo.GetResourceObservable("BkSuccess"));
 
         var details = new StackPanel { Spacing = 2 };

@@ -57,14 +57,14 @@ namespace Lorbenia.Desktop.Views
             inlines.Add(" ");
 
             var material = new Run();
-            material.Bind(Run.TextProperty, new Binding("Material"));
+            material.Bind(Run.TextProperty, new Binding("Items"));
             inlines.Add(material);
             inlines.Add(" ");
             inlines.Add(new Run { Text = " · " });
             inlines.Add(" ");
 
             var client = new Run();
-            client.Bind(Run.TextProperty, new Binding("Client"));
+            client.Bind(Run.TextProperty, new Binding("Method"));
             inlines.Add(client);
             details.Children.Add(caption);
 
@@ -79,7 +79,7 @@ namespace Lorbenia.Desktop.Views
             var total = new TextBlock();
             total.Classes.Add("strong");
             total.Classes.Add("num");
-            total.BindClass("strike", new Binding("Void"), null);
+            total.BindClass("strike", new Binding("Reversed"), null);
             total.Bind(TextBlock.TextProperty, new Binding("Total"));
             total.HorizontalAlignment = HorizontalAlignment.Right;
             amount.Children.Add(total);
@@ -89,10 +89,10 @@ namespace Lorbenia.Desktop.Views
             chip.Classes.Add("danger");
             chip.Padding = new Thickness(8, 1, 8, 1);
             chip.HorizontalAlignment = HorizontalAlignment.Right;
-            chip.Bind(Visual.IsVisibleProperty, new Binding("Void"));
+            chip.Bind(Visual.IsVisibleProperty, new Binding("Reversed"));
 
             var label = new TextBlock { FontSize = 11 };
-            label.Bind(TextBlock.TextProperty, new Binding("PaymentLabel"));
+            label.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
             chip.Child = label;
             amount.Children.Add(chip);
 
