@@ -3,35 +3,12 @@ using Lorbenia.Core.Net;
 
 namespace Lorbenia.Api;
 
-/// <summary>What the cashier's home reads: the register's open session, today's takings, the
+/// <summary>What the cashier's home reads: today's takings, the
 /// attendance clock and the sales history, all computed from the recorded sales.</summary>
 public static class HomeEndpoints
 {
     public static void MapHome(this WebApplication app, State state)
     {
-        app.MapGet("/register/current", (HttpContext http, string? register, string? store) =>
-        {
-            lock (state.Gate)
-            {
-                if (AuthEndpoints.Who(state, http, out var login) is { } refused) return refused;
-                var open = state.Registers.FirstOrDefault(r => r.ClosedAt is null && r.RegisterCode == register && r.StoreId == store);
-                if (open is not null && open.UserId != login.UserId)
-                    return Api.Error(409, "register_in_use", "Another cashier has this register open.");
-                var sales = state.Sales.Where(s => open is not null && s.RegisterSessionId == open.Id && s.Status != "void").ToList();
-                var cash = sales.SelectMany(s => s.Payments).Where(p => Json.Str(p, "method") == "cash").Sum(p => Json.Long(p, "amount"));
-                return Results.Ok(new
-                {
-                    session = open is null ? null : new { open.Id, open.OpenedAt },
-                    summary = new
-                    {
-                        opening_balance = open?.OpeningBalance ?? 0, expected = (open?.OpeningBalance ?? 0) + cash,
-                        total = sales.Sum(s => s.Total), transactions = sales.Count,
-                    },
-                    overtime_required = false,
-                });
-            }
-        });
-
         app.MapGet("/sales/today", (HttpContext http, string? store) =>
         {
             lock (state.Gate)

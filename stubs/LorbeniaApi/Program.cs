@@ -24,6 +24,8 @@ public static class Api
         app.MapAuth(state);
         app.MapHome(state);
         app.MapPos(state);
+        app.MapSales(state);
+        app.MapOrders(state);
         app.MapCatalog(state);
         app.MapInventory(state);
         app.MapPurchasing(state);
