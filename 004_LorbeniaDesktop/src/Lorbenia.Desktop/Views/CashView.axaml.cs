@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lorbenia.Desktop.ViewModels;
 using Lorbenia.Hardware;
-using Lorbenia.Hardware.Display;
 
 namespace Lorbenia.Desktop.Views
 {
