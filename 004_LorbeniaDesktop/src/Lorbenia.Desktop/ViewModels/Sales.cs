@@ -369,7 +369,8 @@ public sealed partial class SalesViewModel : ViewModelBase
             {
                 await api.Download($"/sales/{Selected.Id}/invoice/pdf", output);
             }
-            Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+            if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+            else Services.Toasts.Success(L.T("sales.invoice.saved"), file);
         }
         catch (Exception e) when (e is ApiException or IOException or System.ComponentModel.Win32Exception)
         {
@@ -383,7 +384,7 @@ public sealed partial class SalesViewModel : ViewModelBase
         try
         {
             var doc = await api.Post($"/sales/{Selected!.Id}/receipt/{channel}", (JsonObject?)null);
-            if (Json.Str(doc, "url") is { Length: > 0 } url)
+            if (OperatingSystem.IsWindows() && Json.Str(doc, "url") is { Length: > 0 } url)
             {
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 return;
