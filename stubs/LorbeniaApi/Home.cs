@@ -34,11 +34,13 @@ public static class HomeEndpoints
             lock (state.Gate)
             {
                 if (AuthEndpoints.Who(state, http, out _) is { } refused) return refused;
+                var zone = TimeZoneInfo.FindSystemTimeZoneById(state.Tenant.Timezone);
+                string Day(Sale s) => TimeZoneInfo.ConvertTime(s.CreatedAt, zone).ToString("yyyy-MM-dd");
                 var found = state.Sales.Where(s => (store is null || s.StoreId == store)
                         && (cashier_id is null || s.CashierId == cashier_id)
                         && (search is null || s.NoRef.Contains(search, StringComparison.OrdinalIgnoreCase))
-                        && (from is null || s.CreatedAt.ToString("yyyy-MM-dd").CompareTo(from) >= 0)
-                        && (to is null || s.CreatedAt.ToString("yyyy-MM-dd").CompareTo(to) <= 0))
+                        && (from is null || Day(s).CompareTo(from) >= 0)
+                        && (to is null || Day(s).CompareTo(to) <= 0))
                     .OrderByDescending(s => s.CreatedAt).ToList();
                 return Results.Ok(new
                 {

@@ -50,7 +50,7 @@ public sealed partial class State
         var change = sales.Sum(x => x.Change);
         long Moved(string kind) => CashMoves.Where(m => m.Str("session_id") == s.Id && m.Str("kind") == kind).Sum(m => m.Long("amount"));
         var settled = Settlements.Where(p => p.Str("session_id") == s.Id && p.Str("method") == "cash").Sum(p => p.Long("amount"));
-        var refunded = Refunds.Where(r => r.SessionId == s.Id).Sum(r => r.Cash);
+        var refunded = Refunds.Where(r => r.DrawerId == s.Id).Sum(r => r.Cash);
         return new(cash + change, change, settled, Moved("in"), Moved("out"), Moved("petty"), refunded,
             s.OpeningBalance + cash + settled + Moved("in") - Moved("out") - Moved("petty") - refunded);
     }
@@ -107,8 +107,9 @@ public sealed class Refund
     public string NoRef { get; set; } = "";
     public string Reason { get; set; } = "";
     public string UserId { get; set; } = "";
-    /// <summary>The drawer the cash left, empty when none did.</summary>
+    /// <summary>The shift it was done in, and the drawer its cash left (empty when none did).</summary>
     public string SessionId { get; set; } = "";
+    public string DrawerId { get; set; } = "";
     /// <summary>The value taken back, what was paid back, its cash part, and what of an unpaid balance it cleared.</summary>
     public long Total { get; set; }
     public long Amount { get; set; }
@@ -164,7 +165,7 @@ public static class SalesEndpoints
                 state.Refunds.Add(new Refund
                 {
                     Id = Guid.NewGuid().ToString("N"), SaleId = s.Id, Kind = kind, Reason = body.Str("reason"), UserId = login.UserId,
-                    SessionId = drawer.Length > 0 ? drawer : state.OpenSession(s.StoreId, login.UserId)?.Id ?? "",
+                    SessionId = state.OpenSession(s.StoreId, login.UserId)?.Id ?? drawer, DrawerId = drawer,
                     Total = amount, Amount = amount, Cash = cash, CreatedAt = DateTimeOffset.UtcNow,
                 });
                 state.Changed(s.StoreId, "sales", "stock", "register");
@@ -230,7 +231,7 @@ public static class SalesEndpoints
             state.Refunds.Add(new Refund
             {
                 Id = Guid.NewGuid().ToString("N"), SaleId = s.Id, Kind = "return", NoRef = no, Reason = body.Str("reason"), UserId = login.UserId,
-                SessionId = drawer.Length > 0 ? drawer : state.OpenSession(s.StoreId, login.UserId)?.Id ?? "",
+                SessionId = state.OpenSession(s.StoreId, login.UserId)?.Id ?? drawer, DrawerId = drawer,
                 Total = value, Amount = refund, Cash = cash, DueCleared = due, CreatedAt = DateTimeOffset.UtcNow, Doc = doc,
             });
             s.Status = status;
