@@ -41,7 +41,7 @@ public partial class OrdersView : UserControl
         var tabs = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Tabs"),
-            ItemsPanel = new FuncTemplate<Panel?>(() => new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*") }),
+            ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }),
             ItemTemplate = new FuncDataTemplate<StatusTab>((_, _) => BuildStatusChip())
         };
         var strip = new ChipStrip
