@@ -149,7 +149,9 @@ public class SalesTests
     public async Task Some_items_and_a_serial_go_back_with_the_refund_previewed_first()
     {
         await using var till = await Till.Open("654321");
-        var sale = await Sell(till, "card", "AIR600", "AIR600", "AIR600", "IMEI351234560003");
+        string imei;
+        lock (till.Server.Gate) imei = till.Server.SerialUnits.First(u => u.ProductId == "p6" && u.Status == "in_stock").Number;
+        var sale = await Sell(till, "card", "AIR600", "AIR600", "AIR600", imei);
         var page = await Opened(sale.NoRef);
         await Until(() => page.CanReturn);
         var water = page.ReturnLines.Single(l => l.Free);
@@ -164,7 +166,7 @@ public class SalesTests
         await page.ReturnItemsCommand.ExecuteAsync(null);
         Assert.Equal("partially_refunded", sale.Status);
         Assert.Equal(stock + 1, till.Stock("p3"));
-        lock (till.Server.Gate) Assert.Equal("in_stock", till.Server.SerialUnits.Single(u => u.Number == "IMEI351234560003").Status);
+        lock (till.Server.Gate) Assert.Equal("in_stock", till.Server.SerialUnits.Single(u => u.Number == imei).Status);
     }
 
     [AvaloniaFact]
