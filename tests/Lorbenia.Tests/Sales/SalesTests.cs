@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Lorbenia.Api;
@@ -75,6 +77,41 @@ public class SalesTests
         await page.SendCommand.ExecuteAsync("whatsapp");
         lock (till.Server.Gate)
             Assert.Equal(["email", "whatsapp"], till.Server.SentReceipts.Where(r => r.Str("sale_id") == sale.Id).Select(r => r.Str("channel")));
+    }
+
+    [AvaloniaFact]
+    public async Task A_receipt_is_reprinted_and_a_return_prints_its_slip()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var prints = Directory.CreateTempSubdirectory().FullName;
+        using var printer = System.Diagnostics.Process.Start("dotnet", [Path.Combine(AppContext.BaseDirectory, "PrinterStandIn.dll"), port.ToString(), prints]);
+        await Until(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } });
+        await using var till = await Till.Open("654321");
+        var before = Services.Devices.Config;
+        Services.Devices.Save(before with { Printer = new("network", $"127.0.0.1:{port}", AutoPrint: false) });
+        try
+        {
+            var sale = await Sell(till, "card", "AIR600", "AIR600");
+            var page = await Opened(sale.NoRef);
+            await Until(() => page.CanReturn);
+            await page.ReprintCommand.ExecuteAsync(null);
+            page.ReturnLines.Single().MoreCommand.Execute(null);
+            await Until(() => page.ReturnReady);
+            page.Reason = "Leaking";
+            await page.ReturnItemsCommand.ExecuteAsync(null);
+            await Until(() => Directory.GetFiles(prints).Length == 2);
+            var jobs = Directory.GetFiles(prints).Order().Select(f => System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(f))).ToList();
+            Assert.Contains(sale.NoRef, jobs[0]);
+            Assert.Contains("Leaking", jobs[1]);
+        }
+        finally
+        {
+            Services.Devices.Save(before);
+            printer!.Kill();
+        }
     }
 
     [AvaloniaFact]
