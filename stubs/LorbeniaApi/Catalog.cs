@@ -8,7 +8,7 @@ namespace Lorbenia.Api;
 /// <summary>Pictures uploaded through /catalog/media, by their key (tenants/…); never seeded.</summary>
 public sealed partial class State
 {
-    internal readonly Dictionary<string, (string Type, byte[] Bytes)> Media = [];
+    public readonly Dictionary<string, (string Type, byte[] Bytes)> Media = [];
 }
 
 /// <summary>The back office's catalog: products (list, read, create with opening stock, edit, packing and

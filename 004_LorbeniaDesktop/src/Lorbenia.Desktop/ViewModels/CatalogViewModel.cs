@@ -239,7 +239,7 @@ public sealed partial class CatalogViewModel : OnlineViewModel
         // the same spot rather than dumping the user back on the list.
         string back = id.Length > 0 && Detail is not null ? "detail" : "list";
         Form = new ProductFormViewModel(id,
-            async savedId => { Form = null; await Fetch(); if (savedId.Length > 0) await OpenId(savedId); else Mode = "list"; },
+            async savedId => { Form = null; await Load(); if (savedId.Length > 0) await OpenId(savedId); else Mode = "list"; },
             () => { Form = null; Mode = back; });
         Mode = "form";
     }

@@ -271,6 +271,7 @@ public sealed partial class ProductFormViewModel : OnlineViewModel
         RebuildCodeChoices();
         Labels();
         OnPropertyChanged(nameof(HasImage));
+        OnPropertyChanged(nameof(HasCategory));
         Pics(d);
         _ = Picture();
         Ready = true;

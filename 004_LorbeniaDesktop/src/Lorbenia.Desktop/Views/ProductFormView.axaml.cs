@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
@@ -28,10 +29,17 @@ public partial class ProductFormView : UserControl
         };
     }
 
+    /// <summary>A picker left without a choice by its rebuilt list shows its bound value again: the value
+    /// it still holds is dropped first, since the binding only sends a value that differs.</summary>
     private static void Reselect(ComboBox box)
     {
-        BindingOperations.GetBindingExpressionBase(box, SelectingItemsControl.SelectedValueProperty)?.UpdateTarget();
-        BindingOperations.GetBindingExpressionBase(box, SelectingItemsControl.SelectedItemProperty)?.UpdateTarget();
+        if (box.SelectedItem is not null) return;
+        foreach (var property in new AvaloniaProperty[] { SelectingItemsControl.SelectedValueProperty, SelectingItemsControl.SelectedItemProperty })
+            if (BindingOperations.GetBindingExpressionBase(box, property) is { } binding)
+            {
+                box.SetCurrentValue(property, null);
+                binding.UpdateTarget();
+            }
     }
 
     /// <summary>Satu foto utama.</summary>
