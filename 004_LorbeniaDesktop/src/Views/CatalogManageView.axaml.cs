@@ -6,5 +6,9 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class CatalogManageView : UserControl
 {
-    public CatalogManageView() { InitializeComponent(); }
+    public CatalogManageView()
+    {
+        InitializeComponent();
+        Loaded += (_, _) => ProductFormView.KeepChoices(this);
+    }
 }

@@ -21,12 +21,17 @@ public partial class ProductFormView : UserControl
     public ProductFormView()
     {
         InitializeComponent();
-        // The pickers' lists arrive after their values: each picker takes its value again once its list changes.
-        Loaded += (_, _) =>
+        Loaded += (_, _) => KeepChoices(this);
+    }
+
+    /// <summary>The pickers' lists arrive after their values: each picker takes its value again once its list changes.</summary>
+    internal static void KeepChoices(Control view)
+    {
+        foreach (var box in view.GetLogicalDescendants().OfType<ComboBox>())
         {
-            foreach (var box in this.GetLogicalDescendants().OfType<ComboBox>())
-                box.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => Reselect(box));
-        };
+            Reselect(box);
+            box.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => Reselect(box));
+        }
     }
 
     /// <summary>A picker left without a choice by its rebuilt list shows its bound value again: the value
