@@ -18,7 +18,7 @@ public class CatalogTests
     {
         var api = await SignedIn.SignedIn();
         var catalog = new CatalogViewModel();
-        await SignedIn.Until(() => catalog.Loaded && !catalog.Busy);
+        await catalog.LoadCommand.ExecuteAsync(null); // the last load wins over the one the page started
         return (api, catalog);
     }
 
@@ -51,7 +51,7 @@ public class CatalogTests
         try
         {
             var catalog = new CatalogViewModel();
-            await SignedIn.Until(() => catalog.Loaded && !catalog.Busy);
+            await catalog.LoadCommand.ExecuteAsync(null);
             Assert.Equal(25, catalog.Rows.Count);
             Assert.True(catalog.HasMore);
             await catalog.MoreCommand.ExecuteAsync(null);
