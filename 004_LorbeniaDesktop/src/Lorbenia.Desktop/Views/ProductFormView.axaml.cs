@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
@@ -20,18 +21,30 @@ public partial class ProductFormView : UserControl
     public ProductFormView()
     {
         InitializeComponent();
-        // The pickers' lists arrive after their values: each picker takes its value again once its list changes.
-        Loaded += (_, _) =>
-        {
-            foreach (var box in this.GetLogicalDescendants().OfType<ComboBox>())
-                box.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => Reselect(box));
-        };
+        Loaded += (_, _) => KeepChoices(this);
     }
 
+    /// <summary>The pickers' lists arrive after their values: each picker takes its value again once its list changes.</summary>
+    internal static void KeepChoices(Control view)
+    {
+        foreach (var box in view.GetLogicalDescendants().OfType<ComboBox>())
+        {
+            Reselect(box);
+            box.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => Reselect(box));
+        }
+    }
+
+    /// <summary>A picker left without a choice by its rebuilt list shows its bound value again: the value
+    /// it still holds is dropped first, since the binding only sends a value that differs.</summary>
     private static void Reselect(ComboBox box)
     {
-        BindingOperations.GetBindingExpressionBase(box, SelectingItemsControl.SelectedValueProperty)?.UpdateTarget();
-        BindingOperations.GetBindingExpressionBase(box, SelectingItemsControl.SelectedItemProperty)?.UpdateTarget();
+        if (box.SelectedItem is not null) return;
+        foreach (var property in new AvaloniaProperty[] { SelectingItemsControl.SelectedValueProperty, SelectingItemsControl.SelectedItemProperty })
+            if (BindingOperations.GetBindingExpressionBase(box, property) is { } binding)
+            {
+                box.SetCurrentValue(property, null);
+                binding.UpdateTarget();
+            }
     }
 
     /// <summary>Satu foto utama.</summary>
