@@ -1,6 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
 using Avalonia.Markup.Xaml;
 using Lorbenia.Api;
 using Lorbenia.Core.Auth;
@@ -22,17 +22,14 @@ public class RouteTests
         Assert.True(done());
     }
 
-    /// <summary>Runs on the headless UI thread until <paramref name="work"/> is done.</summary>
-    static Task Headless(Func<Task> work) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(RouteTests).Assembly).Dispatch(async () =>
-        {
-            // The theme App.axaml includes: the tiles take their icons from it.
-            if (!Application.Current!.TryGetResource("Icon.Receipt", null, out _))
-                Application.Current.Resources.MergedDictionaries.Add(
-                    (IResourceProvider)AvaloniaXamlLoader.Load(new Uri("avares://Lorbenia.Desktop/Themes/Theme.axaml")));
-            await work();
-            return true;
-        }, CancellationToken.None);
+    /// <summary>Runs <paramref name="work"/> on the headless UI thread with the theme App.axaml includes: the tiles take their icons from it.</summary>
+    static async Task Headless(Func<Task> work)
+    {
+        if (!Application.Current!.TryGetResource("Icon.Receipt", null, out _))
+            Application.Current.Resources.MergedDictionaries.Add(
+                (IResourceProvider)AvaloniaXamlLoader.Load(new Uri("avares://Lorbenia.Desktop/Themes/Theme.axaml")));
+        await work();
+    }
 
     /// <summary>The program's services as a first start builds them: no pairing on this machine yet.</summary>
     static async Task<State> Started()
@@ -58,7 +55,7 @@ public class RouteTests
         return (root, (WorkspaceViewModel)root.Page);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public Task The_root_routes_each_stage_and_the_workspace_follows_the_role() => Headless(async () =>
         {
             var state = await Started();
@@ -99,7 +96,7 @@ public class RouteTests
             await Until(() => root.Page is NoticeViewModel);
         });
 
-    [Fact]
+    [AvaloniaFact]
     public Task The_cashier_home_reads_the_till_and_the_fleet_and_the_gates_act_on_it() => Headless(async () =>
         {
             var state = await Started();
