@@ -31,9 +31,11 @@ public class InventoryTests : IAsyncLifetime
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 
+    /// <summary>Waits for <paramref name="done"/>; the page fills its lists off the test's thread, so a look mid-change counts as not yet.</summary>
     private static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        bool Seen() { try { return done(); } catch (InvalidOperationException) { return false; } }
+        for (var i = 0; i < 100 && !Seen(); i++) await Task.Delay(50);
         Assert.True(done());
     }
 
