@@ -29,6 +29,7 @@ public static class Api
         app.MapPurchasing(state);
         app.MapSupport(state);
         app.MapNotifications(state);
+        app.MapReports(state);
         return app;
     }
 

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
@@ -48,13 +49,13 @@ namespace Lorbenia.Desktop.Views
                     Height = 10
                 };
                 panel.Children.Add(dot);
-                dot.Bind(Dot.ToneProperty, new ReflectionBinding("MethodTone"));
+                dot.Bind(Dot.ToneProperty, new ReflectionBinding("Tone"));
                 dot.VerticalAlignment = VerticalAlignment.Center;
 
                 var caption = new TextBlock();
                 panel.Children.Add(caption);
                 caption.Classes.Add("caption");
-                caption.Bind(TextBlock.TextProperty, new ReflectionBinding("Method"));
+                caption.Bind(TextBlock.TextProperty, new ReflectionBinding("Name"));
                 return panel;
             }
 

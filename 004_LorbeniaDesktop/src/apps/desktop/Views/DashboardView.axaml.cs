@@ -6,6 +6,6 @@ public partial class DashboardView : UserControl
 {
     public DashboardView()
     {
-        InitializeComponent();
+        BuildLayout();
     }
 }

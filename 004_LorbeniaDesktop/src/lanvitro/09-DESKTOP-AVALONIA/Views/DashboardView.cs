@@ -40,7 +40,7 @@ public partial class DashboardView : UserControl
 
             var spark = new Spark { Width = 64.0, Height = 26.0 };
             Grid.SetColumn(spark, 2);
-            spark.Bind(Spark.ValuesProperty, new Binding("Trend"));
+            spark.Bind(Spark.ValuesProperty, new Binding("Series"));
             spark.Bind(Spark.ToneProperty, new Binding("Tone"));
             spark.VerticalAlignment = VerticalAlignment.Center;
             header.Children.Add(spark);
@@ -104,12 +104,12 @@ public partial class DashboardView : UserControl
             Grid.SetColumn(chip, 1);
             chip.Classes.Add("chip");
             chip.Classes.Add("warning");
-            chip.BindClass("danger", new Binding("IsOut"), null);
+            chip.BindClass("danger", new Binding("Out"), null);
             chip.Margin = new Thickness(10.0, 0.0, 0.0, 0.0);
             row.Children.Add(chip);
 
             var stock = new TextBlock();
-            stock.Bind(TextBlock.TextProperty, new Binding("StockLabel"));
+            stock.Bind(TextBlock.TextProperty, new Binding("Badge"));
             chip.Child = stock;
 
             return row;

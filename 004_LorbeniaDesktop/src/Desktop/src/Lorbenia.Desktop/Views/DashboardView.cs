@@ -35,7 +35,7 @@ namespace Lorbenia.Desktop.Views
             };
             Grid.SetColumn(refresh, 1);
             refresh.Classes.Add("round");
-            refresh.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
+            refresh.Bind(Button.CommandProperty, new Binding("LoadCommand"));
             Localize(refresh, ToolTip.TipProperty, "common.refresh");
             Localize(refresh, AutomationProperties.NameProperty, "common.refresh");
             header.Children.Add(refresh);
@@ -47,13 +47,13 @@ namespace Lorbenia.Desktop.Views
             alert.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
             var alertGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-            errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
             errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("BkDanger"));
             alertGrid.Children.Add(errorText);
             var retry = new Button { Margin = new Thickness(12, 0, 0, 0) };
             Grid.SetColumn(retry, 1);
             retry.Classes.Add("secondary");
-            retry.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
+            retry.Bind(Button.CommandProperty, new Binding("LoadCommand"));
             Localize(retry, ContentControl.ContentProperty, "ins.retry");
             alertGrid.Children.Add(retry);
             alert.Child = alertGrid;
@@ -62,24 +62,24 @@ namespace Lorbenia.Desktop.Views
             // Loading message
             var loading = MutedText();
             Localize(loading, TextBlock.TextProperty, "ins.loading");
-            loading.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+            loading.Bind(Visual.IsVisibleProperty, new Binding("Loading"));
             root.Children.Add(loading);
 
             // Dashboard body
             var body = new StackPanel { Spacing = 16 };
-            body.Bind(Visual.IsVisibleProperty, new Binding("IsLoaded"));
+            body.Bind(Visual.IsVisibleProperty, new Binding("HasData"));
             root.Children.Add(body);
 
             var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             var statusText = new TextBlock();
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("CashierText"));
             var statusChip = new Border { Child = statusText };
             statusChip.Classes.Add("chip");
-            statusChip.BindClass("success", new Binding("StatusIsOk"), null);
-            statusChip.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+            statusChip.BindClass("success", new Binding("CashierOn"), null);
+            statusChip.Bind(Visual.IsVisibleProperty, new Binding("ShowCashier"));
             chips.Children.Add(statusChip);
             var periodText = new TextBlock();
-            periodText.Bind(TextBlock.TextProperty, new Binding("PeriodText"));
+            periodText.Bind(TextBlock.TextProperty, new Binding("StaffText"));
             var periodChip = new Border { Child = periodText };
             periodChip.Classes.Add("chip");
             chips.Children.Add(periodChip);
@@ -93,22 +93,22 @@ namespace Lorbenia.Desktop.Views
             chartPanel.Classes.Add("panel");
 
             var metrics = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            metrics.Children.Add(MetricButton("IsSalesMetric", "Sales", "ins.dash_sales"));
-            var profitButton = MetricButton("IsProfitMetric", "Profit", "ins.dash_profit");
-            profitButton.Bind(Visual.IsVisibleProperty, new Binding("CanSeeProfit"));
+            metrics.Children.Add(MetricButton("IsSales", "Sales", "ins.dash_sales"));
+            var profitButton = MetricButton("IsProfit", "Profit", "ins.dash_profit");
+            profitButton.Bind(Visual.IsVisibleProperty, new Binding("ShowProfit"));
             metrics.Children.Add(profitButton);
-            metrics.Children.Add(MetricButton("IsTransactionsMetric", "Transactions", "ins.dash_transactions"));
+            metrics.Children.Add(MetricButton("IsTransactions", "Transactions", "ins.dash_transactions"));
             chartStack.Children.Add(metrics);
 
             var metricTitle = Caption();
-            metricTitle.Bind(TextBlock.TextProperty, new Binding("MetricTitle"));
+            metricTitle.Bind(TextBlock.TextProperty, new Binding("MetricLabel"));
             var metricValue = new TextBlock();
             metricValue.Classes.Add("bigvalue");
-            metricValue.Bind(TextBlock.TextProperty, new Binding("MetricValue"));
+            metricValue.Bind(TextBlock.TextProperty, new Binding("BigValue"));
             var metricDelta = new ContentControl();
-            metricDelta.Bind(ContentControl.ContentProperty, new Binding("MetricDelta"));
+            metricDelta.Bind(ContentControl.ContentProperty, new Binding("Delta"));
             var metricSubtitle = Caption();
-            metricSubtitle.Bind(TextBlock.TextProperty, new Binding("MetricSubtitle"));
+            metricSubtitle.Bind(TextBlock.TextProperty, new Binding("Compare"));
             chartStack.Children.Add(new StackPanel
             {
                 Spacing = 4,
@@ -122,15 +122,15 @@ namespace Lorbenia.Desktop.Views
 
             var chartHost = new Panel { Height = 230 };
             var chart = new Chart { Kind = ChartKind.Area };
-            chart.Bind(Chart.DataProperty, new Binding("ChartData"));
-            chart.Bind(Visual.IsVisibleProperty, new Binding("HasChartData"));
+            chart.Bind(Chart.DataProperty, new Binding("Trend"));
+            chart.Bind(Visual.IsVisibleProperty, new Binding("HasTrend"));
             chartHost.Children.Add(chart);
             var chartEmptyText = MutedText();
             chartEmptyText.TextWrapping = TextWrapping.Wrap;
-            chartEmptyText.Bind(TextBlock.TextProperty, new Binding("ChartEmptyText"));
+            chartEmptyText.Bind(TextBlock.TextProperty, new Binding("TrendNote"));
             var chartEmpty = Inset(chartEmptyText);
             chartEmpty.VerticalAlignment = VerticalAlignment.Center;
-            chartEmpty.Bind(Visual.IsVisibleProperty, new Binding("!HasChartData"));
+            chartEmpty.Bind(Visual.IsVisibleProperty, new Binding("!HasTrend"));
             chartHost.Children.Add(chartEmpty);
             chartStack.Children.Add(chartHost);
 
@@ -139,14 +139,14 @@ namespace Lorbenia.Desktop.Views
                 ItemsPanel = new FuncTemplate<Panel>(BuildLegendPanel),
                 ItemTemplate = new FuncDataTemplate<LegendItem>((_, _) => BuildLegendItem())
             };
-            legend.Bind(ItemsControl.ItemsSourceProperty, new Binding("LegendItems"));
+            legend.Bind(ItemsControl.ItemsSourceProperty, new Binding("Legend"));
             chartStack.Children.Add(legend);
 
             var stats = new UniformGrid { Columns = 4, ColumnSpacing = 10 };
-            stats.Children.Add(StatCard("ins.dash_transactions", "tip.kpi.transactions", "TransactionsText", false));
-            stats.Children.Add(StatCard("ins.dash_avg", "tip.kpi.avg", "AverageText", true));
-            stats.Children.Add(StatCard("ins.dash_items", "tip.kpi.items", "ItemsText", false));
-            stats.Children.Add(StatCard("ins.dash_new_customers", "tip.kpi.new_customers", "NewCustomersText", false));
+            stats.Children.Add(StatCard("ins.dash_transactions", "tip.kpi.transactions", "Transactions", false));
+            stats.Children.Add(StatCard("ins.dash_avg", "tip.kpi.avg", "Average", true));
+            stats.Children.Add(StatCard("ins.dash_items", "tip.kpi.items", "ItemsSold", false));
+            stats.Children.Add(StatCard("ins.dash_new_customers", "tip.kpi.new_customers", "NewCustomers", false));
             chartStack.Children.Add(stats);
 
             mainRow.Children.Add(chartPanel);
@@ -158,7 +158,7 @@ namespace Lorbenia.Desktop.Views
             var marginStack = new StackPanel { Spacing = 14 };
             var marginPanel = new Border { Padding = new Thickness(22), Child = marginStack };
             marginPanel.Classes.Add("panel");
-            marginPanel.Bind(Visual.IsVisibleProperty, new Binding("CanSeeProfit"));
+            marginPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowProfit"));
             marginStack.Children.Add(Section("ins.dash_margin"));
 
             var ring = new Ring();
@@ -204,7 +204,7 @@ namespace Lorbenia.Desktop.Views
             sideColumn.Children.Add(marginPanel);
 
             var sidePanel = new ContentControl();
-            sidePanel.Bind(ContentControl.ContentProperty, new Binding("SidePanel"));
+            sidePanel.Bind(ContentControl.ContentProperty, new Binding("Payments"));
             sideColumn.Children.Add(sidePanel);
 
             mainRow.Children.Add(sideColumn);
@@ -239,27 +239,27 @@ namespace Lorbenia.Desktop.Views
             peakStack.Children.Add(peakHeader);
 
             var heat = new HeatGrid();
-            heat.Bind(HeatGrid.DataProperty, new Binding("HeatData"));
-            heat.Bind(Visual.IsVisibleProperty, new Binding("HasHeatData"));
+            heat.Bind(HeatGrid.DataProperty, new Binding("Heat"));
+            heat.Bind(Visual.IsVisibleProperty, new Binding("HasHeat"));
             peakStack.Children.Add(heat);
 
             var heatEmptyText = MutedText();
             Localize(heatEmptyText, TextBlock.TextProperty, "ins.dash_empty_sales");
             var heatEmpty = Inset(heatEmptyText);
-            heatEmpty.Bind(Visual.IsVisibleProperty, new Binding("!HasHeatData"));
+            heatEmpty.Bind(Visual.IsVisibleProperty, new Binding("!HasHeat"));
             peakStack.Children.Add(heatEmpty);
             peakRow.Children.Add(peakPanel);
 
             var peakSide = new ContentControl();
             Grid.SetColumn(peakSide, 2);
-            peakSide.Bind(ContentControl.ContentProperty, new Binding("PeakSidePanel"));
+            peakSide.Bind(ContentControl.ContentProperty, new Binding("SalesMix"));
             peakRow.Children.Add(peakSide);
             body.Children.Add(peakRow);
 
             // Bottom row
             var bottomRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*,16,*") };
             var bottomLeft = new ContentControl();
-            bottomLeft.Bind(ContentControl.ContentProperty, new Binding("BottomPanel"));
+            bottomLeft.Bind(ContentControl.ContentProperty, new Binding("TopProducts"));
             bottomRow.Children.Add(bottomLeft);
 
             var lowStack = new StackPanel { Spacing = 14 };
@@ -271,14 +271,14 @@ namespace Lorbenia.Desktop.Views
             lowEmptyText.TextWrapping = TextWrapping.Wrap;
             Localize(lowEmptyText, TextBlock.TextProperty, "ins.dash_empty_stocks");
             var lowEmpty = Inset(lowEmptyText);
-            lowEmpty.Bind(Visual.IsVisibleProperty, new Binding("NoLowStock"));
+            lowEmpty.Bind(Visual.IsVisibleProperty, new Binding("LowEmpty"));
             lowStack.Children.Add(lowEmpty);
             var lowRows = new ItemsControl
             {
                 ItemsPanel = new FuncTemplate<Panel>(BuildLowStockPanel),
                 ItemTemplate = new FuncDataTemplate<LowRow>((_, _) => BuildLowStockItem())
             };
-            lowRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("LowStockRows"));
+            lowRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("LowStock"));
             lowStack.Children.Add(lowRows);
             bottomRow.Children.Add(lowPanel);
 
@@ -291,22 +291,22 @@ namespace Lorbenia.Desktop.Views
             activityEmptyText.TextWrapping = TextWrapping.Wrap;
             Localize(activityEmptyText, TextBlock.TextProperty, "ins.dash_empty_activity");
             var activityEmpty = Inset(activityEmptyText);
-            activityEmpty.Bind(Visual.IsVisibleProperty, new Binding("NoActivity"));
+            activityEmpty.Bind(Visual.IsVisibleProperty, new Binding("ActivityEmpty"));
             activityStack.Children.Add(activityEmpty);
             var activityRows = new ItemsControl
             {
                 ItemsPanel = new FuncTemplate<Panel>(BuildActivityPanel),
                 ItemTemplate = new FuncDataTemplate<ActivityRow>((_, _) => BuildActivityItem())
             };
-            activityRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ActivityRows"));
+            activityRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Activity"));
             activityStack.Children.Add(activityRows);
             bottomRow.Children.Add(activityPanel);
             body.Children.Add(bottomRow);
 
             // Footer
             var footer = new ContentControl();
-            footer.Bind(ContentControl.ContentProperty, new Binding("FooterPanel"));
-            footer.Bind(Visual.IsVisibleProperty, new Binding("HasFooter"));
+            footer.Bind(ContentControl.ContentProperty, new Binding("Shifts"));
+            footer.Bind(Visual.IsVisibleProperty, new Binding("HasShifts"));
             body.Children.Add(footer);
         }
 
@@ -315,7 +315,7 @@ namespace Lorbenia.Desktop.Views
             var button = new Button { CommandParameter = parameter };
             button.Classes.AddRange(new[] { "pill", "small" });
             button.BindClass("on", new Binding(activePath), null);
-            button.Bind(Button.CommandProperty, new Binding("SelectMetricCommand"));
+            button.Bind(Button.CommandProperty, new Binding("SetMetricCommand"));
             Localize(button, ContentControl.ContentProperty, labelKey);
             return button;
         }
@@ -391,6 +391,55 @@ namespace Lorbenia.Desktop.Views
             var border = new Border { Padding = new Thickness(16), Child = child };
             border.Classes.Add("inset");
             return border;
+        }
+
+        private static Control BuildDeltaView()
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding("Text"));
+            var chip = new Border { Child = text, VerticalAlignment = VerticalAlignment.Center };
+            chip.Classes.Add("chip");
+            chip.BindClass("success", new Binding("Tone") { Converter = Conv.IsSuccess }, null);
+            chip.BindClass("danger", new Binding("Tone") { Converter = Conv.IsDanger }, null);
+            return chip;
+        }
+
+        private static Panel BuildLegendPanel() => (Panel)XamlClosure_19.Build_2(null!);
+
+        private static Control BuildLegendItem() => (Control)XamlClosure_19.Build_3(null!);
+
+        private static Panel BuildKpiPanel() => (Panel)XamlClosure_19.Build_4(null!);
+
+        private static Control BuildKpiItem() => (Control)XamlClosure_19.Build_5(null!);
+
+        private static Panel BuildLowStockPanel() => (Panel)XamlClosure_19.Build_6(null!);
+
+        private static Control BuildLowStockItem() => (Control)XamlClosure_19.Build_7(null!);
+
+        private static Panel BuildActivityPanel() => (Panel)XamlClosure_19.Build_8(null!);
+
+        private static Control BuildActivityItem()
+        {
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+            var dot = new Dot { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
+            dot.Bind(Dot.ToneProperty, new Binding("Tone"));
+            grid.Children.Add(dot);
+            var texts = new StackPanel { Margin = new Thickness(10, 0, 10, 0) };
+            Grid.SetColumn(texts, 1);
+            var title = new TextBlock { FontSize = 13, TextTrimming = TextTrimming.PrefixCharacterEllipsis };
+            title.Classes.AddRange(new[] { "strong", "trim" });
+            title.Bind(TextBlock.TextProperty, new Binding("Ref"));
+            texts.Children.Add(title);
+            var subtitle = Caption();
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Status"));
+            texts.Children.Add(subtitle);
+            grid.Children.Add(texts);
+            var value = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(value, 2);
+            value.Classes.AddRange(new[] { "caption", "num" });
+            value.Bind(TextBlock.TextProperty, new Binding("Time"));
+            grid.Children.Add(value);
+            return grid;
         }
 
         private static Geometry Icon(string key) =>
