@@ -307,7 +307,7 @@ public static class ReportEndpoints
         {
             summary = new
             {
-                transactions = f.Sales.Count, gross = f.Sales.Sum(s => s.Subtotal), discount = f.Sales.Sum(s => s.Discount), tax = f.Sales.Sum(s => s.Tax),
+                transactions = f.Sales.Count, gross = f.Lines.Sum(l => l.Revenue), discount = f.Sales.Sum(s => s.Discount), tax = f.Sales.Sum(s => s.Tax),
                 net = f.Total, paid = f.Sales.Sum(s => s.Paid), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
             },
             methods = Methods(state, f),
@@ -322,7 +322,7 @@ public static class ReportEndpoints
             },
             rows = Days(state, f, d => new
             {
-                date = Iso(d.From), transactions = d.Sales.Count, subtotal = d.Sales.Sum(s => s.Subtotal), discount = d.Sales.Sum(s => s.Discount),
+                date = Iso(d.From), transactions = d.Sales.Count, subtotal = d.Lines.Sum(l => l.Revenue), discount = d.Sales.Sum(s => s.Discount),
                 tax = d.Sales.Sum(s => s.Tax), total = d.Total,
             }, d => d.Sales.Count > 0),
             by_method = Methods(state, f),
