@@ -137,9 +137,11 @@ public class ReportsTests
         await Till.Until(() => hub.Locked);
         Assert.Equal(L.T("ins.rep_locked_body", L.T("ins.rep_ito")), hub.LockedBody);
 
-        lock (api.Gate) api.Entitlements["financial_ai"] = true;
+        lock (api.Gate) (api.Entitlements["financial_ai"], api.Entitlements["ito"]) = (true, true);
         try
         {
+            var ito = await Open(true, "ito");
+            Assert.Contains(ito.Tables[0].Rows, r => r.Cells[0].Text == "Air Mineral 600ml" && r.Cells[^1].Text == L.T("ins.st_slow"));
             var insights = await Open(true, "insights");
             Assert.True(insights.IsInsights);
             Assert.Contains(insights.Insights, i => i.Title == L.T("ins.top_title", "Air Mineral 600ml"));
@@ -147,7 +149,7 @@ public class ReportsTests
         }
         finally
         {
-            lock (api.Gate) api.Entitlements.Remove("financial_ai");
+            lock (api.Gate) api.Entitlements.Clear();
         }
     }
 
