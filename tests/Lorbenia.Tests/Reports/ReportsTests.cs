@@ -1,11 +1,13 @@
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml;
 using Avalonia.Headless.XUnit;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
+using Lorbenia.Desktop.Views;
 using Lorbenia.Tests.Chat;
 using Xunit;
 using State = Lorbenia.Api.State;
@@ -176,6 +178,9 @@ public class ReportsTests
         {
             await Till.Until(() => workspace.Home is OwnerHomeViewModel { Dashboard.HasData: true });
             var home = (OwnerHomeViewModel)workspace.Home!;
+            var view = new OwnerHomeView { DataContext = home };
+            new Window { Content = view }.Show();
+            Assert.Contains(view.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == home.Dashboard.BigValue && t.Text.Length > 0);
             home.GoCommand.Execute("analytics");
             Assert.Equal("analytics", workspace.Screen);
             workspace.GoHomeCommand.Execute(null);
