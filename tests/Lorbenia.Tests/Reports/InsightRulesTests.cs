@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Lorbenia.Core.Insight;
-using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 using Xunit;
 

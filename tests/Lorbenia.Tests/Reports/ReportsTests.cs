@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml;
 using Avalonia.Headless.XUnit;
+using Lorbenia.Core.Insight;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
@@ -189,5 +190,20 @@ public class ReportsTests
             Assert.IsType<ReportsViewModel>(workspace.Page);
         }
         finally { workspace.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task Report_cells_are_written_by_their_kind_and_a_table_totals_its_summed_columns()
+    {
+        await SignedIn();
+        Assert.Equal("-" + InsightFormat.Money(1_500_00), InsightFormat.Money(-1_500_00));
+        Assert.Equal(L.T("pay.qris"), InsightFormat.Cell(Kind.Method, JsonValue.Create("qris")));
+        Assert.Equal("bank_x", InsightFormat.Cell(Kind.Method, JsonValue.Create("bank_x")));
+        Assert.Equal(L.T("ins.st_low"), InsightFormat.Cell(Kind.Status, JsonValue.Create("low")));
+        var rows = new JsonArray(new JsonObject { ["method"] = "cash", ["transactions"] = 2, ["total"] = 100_00 },
+            new JsonObject { ["method"] = "qris", ["transactions"] = 1, ["total"] = 50_00 });
+        var table = new TableViewModel(Specs.Sales.Tables[1], r => r, new JsonObject { ["by_method"] = rows });
+        Assert.Equal([L.T("ins.rep_totals"), "3", InsightFormat.Money(150_00)], table.Totals!.Cells.Select(c => c.Text));
+        Assert.Equal([false, true, true], table.Header.Cells.Select(c => c.Right));
     }
 }
