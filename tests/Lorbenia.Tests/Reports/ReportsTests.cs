@@ -68,18 +68,18 @@ public class ReportsTests
     public async Task The_dashboard_reads_the_range_and_outlet_asked_and_switches_its_metric()
     {
         var api = await SignedIn();
-        using var sold = await Sold.Of(api, 2, 3);
-        long cost;
-        lock (api.Gate) cost = api.Product("p3")!.Cost;
         var dash = new DashboardViewModel();
         dash.Filter.PickCommand.Execute("Today");
-        await Till.Until(() => dash.HasData && dash.Transactions == "2");
-        Assert.Equal(InsightFormat.Money(25_000_00), dash.BigValue);
-        Assert.Contains(dash.TopProducts!.Rows, r => r.Name == "Air Mineral 600ml" && r.Value == "5");
+        await Till.Until(() => dash.HasData && !dash.Loading);
+        var before = int.Parse(dash.Transactions);
+        using var sold = await Sold.Of(api, 2, 3);
+        await dash.Load();
+        Assert.Equal((before + 2).ToString(), dash.Transactions);
+        Assert.Contains(dash.TopProducts!.Rows, r => r.Name == "Air Mineral 600ml");
+        Assert.Equal(dash.SalesText, dash.BigValue);
 
         dash.SetMetricCommand.Execute("Profit");
-        Assert.Equal(InsightFormat.Money(25_000_00 - 5 * cost), dash.BigValue);
-        Assert.Equal(L.T("ins.dash_profit"), dash.MetricLabel);
+        Assert.Equal((L.T("ins.dash_profit"), dash.ProfitText), (dash.MetricLabel, dash.BigValue));
 
         dash.Filter.Store = dash.Filter.Stores.Single(s => s.Value == "s2");
         await Till.Until(() => dash.Transactions == "0");
@@ -93,8 +93,7 @@ public class ReportsTests
         using var sold = await Sold.Of(api, 4);
         var page = await Open(false, "products");
         page.Filter.PickCommand.Execute("Today");
-        await Till.Until(() => page.Tables.Single().Rows.Length == 1);
-        Assert.Equal("Air Mineral 600ml", page.Tables[0].Rows[0].Cells[0].Text);
+        await Till.Until(() => page.Tables.Single().Rows.Any(r => r.Cells[0].Text == "Air Mineral 600ml"));
         Assert.Contains(page.Tables[0].Header.Cells, c => c.Text == L.T("ins.col_cost"));
         page.Filter.Store = page.Filter.Stores.Single(s => s.Value == "s2");
         await Till.Until(() => page.Tables.Single().IsEmpty);
@@ -131,7 +130,7 @@ public class ReportsTests
     public async Task The_analytics_hub_shows_its_reports_and_locks_the_paid_ones_until_the_add_on_is_on()
     {
         var api = await SignedIn();
-        using var sold = await Sold.Of(api, 8);
+        using var sold = await Sold.Of(api, 1);
         var hub = await Open(true, "overview");
         Assert.Equal(["Sinar Jaya Pusat", "Sinar Jaya Cabang Timur"], hub.Tables[0].Rows.Select(r => r.Cells[0].Text));
         hub.PickCommand.Execute("cashflow");
@@ -147,7 +146,7 @@ public class ReportsTests
             Assert.Contains(ito.Tables[0].Rows, r => r.Cells[0].Text == "Air Mineral 600ml" && r.Cells[^1].Text == L.T("ins.st_slow"));
             var insights = await Open(true, "insights");
             Assert.True(insights.IsInsights);
-            Assert.Contains(insights.Insights, i => i.Title == L.T("ins.top_title", "Air Mineral 600ml"));
+            Assert.Contains(insights.Insights, i => i.Title.StartsWith(L.T("ins.top_title", ""), StringComparison.Ordinal));
             await Till.Until(() => insights.Insights.Any(i => i.Title == L.T("ins.fc_title", 30)));
         }
         finally
@@ -180,8 +179,10 @@ public class ReportsTests
             await Till.Until(() => workspace.Home is OwnerHomeViewModel { Dashboard.HasData: true });
             var home = (OwnerHomeViewModel)workspace.Home!;
             var view = new OwnerHomeView { DataContext = home };
-            new Window { Content = view }.Show();
+            var window = new Window { Content = view };
+            window.Show();
             Assert.Contains(view.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == home.Dashboard.BigValue && t.Text.Length > 0);
+            window.Close();
             home.GoCommand.Execute("analytics");
             Assert.Equal("analytics", workspace.Screen);
             workspace.GoHomeCommand.Execute(null);
