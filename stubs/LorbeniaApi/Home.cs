@@ -3,35 +3,12 @@ using Lorbenia.Core.Net;
 
 namespace Lorbenia.Api;
 
-/// <summary>What the cashier's home reads: the register's open session, today's takings, the
+/// <summary>What the cashier's home reads: today's takings, the
 /// attendance clock and the sales history, all computed from the recorded sales.</summary>
 public static class HomeEndpoints
 {
     public static void MapHome(this WebApplication app, State state)
     {
-        app.MapGet("/register/current", (HttpContext http, string? register, string? store) =>
-        {
-            lock (state.Gate)
-            {
-                if (AuthEndpoints.Who(state, http, out var login) is { } refused) return refused;
-                var open = state.Registers.FirstOrDefault(r => r.ClosedAt is null && r.RegisterCode == register && r.StoreId == store);
-                if (open is not null && open.UserId != login.UserId)
-                    return Api.Error(409, "register_in_use", "Another cashier has this register open.");
-                var sales = state.Sales.Where(s => open is not null && s.RegisterSessionId == open.Id && s.Status != "void").ToList();
-                var cash = sales.SelectMany(s => s.Payments).Where(p => Json.Str(p, "method") == "cash").Sum(p => Json.Long(p, "amount"));
-                return Results.Ok(new
-                {
-                    session = open is null ? null : new { open.Id, open.OpenedAt },
-                    summary = new
-                    {
-                        opening_balance = open?.OpeningBalance ?? 0, expected = (open?.OpeningBalance ?? 0) + cash,
-                        total = sales.Sum(s => s.Total), transactions = sales.Count,
-                    },
-                    overtime_required = false,
-                });
-            }
-        });
-
         app.MapGet("/sales/today", (HttpContext http, string? store) =>
         {
             lock (state.Gate)
@@ -57,11 +34,13 @@ public static class HomeEndpoints
             lock (state.Gate)
             {
                 if (AuthEndpoints.Who(state, http, out _) is { } refused) return refused;
+                var zone = TimeZoneInfo.FindSystemTimeZoneById(state.Tenant.Timezone);
+                string Day(Sale s) => TimeZoneInfo.ConvertTime(s.CreatedAt, zone).ToString("yyyy-MM-dd");
                 var found = state.Sales.Where(s => (store is null || s.StoreId == store)
                         && (cashier_id is null || s.CashierId == cashier_id)
                         && (search is null || s.NoRef.Contains(search, StringComparison.OrdinalIgnoreCase))
-                        && (from is null || s.CreatedAt.ToString("yyyy-MM-dd").CompareTo(from) >= 0)
-                        && (to is null || s.CreatedAt.ToString("yyyy-MM-dd").CompareTo(to) <= 0))
+                        && (from is null || Day(s).CompareTo(from) >= 0)
+                        && (to is null || Day(s).CompareTo(to) <= 0))
                     .OrderByDescending(s => s.CreatedAt).ToList();
                 return Results.Ok(new
                 {

@@ -24,12 +24,15 @@ public static class Api
         app.MapAuth(state);
         app.MapHome(state);
         app.MapPos(state);
+        app.MapSales(state);
+        app.MapOrders(state);
         app.MapCatalog(state);
         app.MapInventory(state);
         app.MapPurchasing(state);
         app.MapSupport(state);
         app.MapNotifications(state);
         app.MapReports(state);
+        app.MapLabels(state);
         return app;
     }
 

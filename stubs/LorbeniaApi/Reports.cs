@@ -14,14 +14,16 @@ public static class ReportEndpoints
         public long Profit => Revenue - Cost;
     }
 
-    /// <summary>What happened in a span at an outlet ("" for all): live sales and their lines, refunded sales,
-    /// purchases, and the tills' shifts.</summary>
+    /// <summary>What happened in a span at an outlet ("" for all): the sales not voided and their lines, the refunds
+    /// and item returns paid back, purchases, and the tills' shifts.</summary>
     sealed class Facts
     {
         public required DateOnly From, To;
         public required string Store;
         public required TimeZoneInfo Zone;
-        public List<Sale> Sales = [], Refunded = [];
+        public required State State;
+        public List<Sale> Sales = [];
+        public List<(Refund Refund, Sale Sale)> Returns = [];
         public List<Line> Lines = [];
         public List<Purchase> Purchases = [];
         public List<RegisterSession> Shifts = [];
@@ -32,17 +34,17 @@ public static class ReportEndpoints
         public IEnumerable<DateOnly> Dates => Enumerable.Range(0, To.DayNumber - From.DayNumber + 1).Select(From.AddDays);
         public long Total => Sales.Sum(s => s.Total);
         public long Profit => Lines.Sum(l => l.Profit);
-        public long Refunds => Refunded.Sum(s => s.Total);
+        public long Refunds => Returns.Sum(r => r.Refund.Amount);
         public long Bought => Purchases.Sum(p => p.Total);
         public long ProfitOf(Sale s) => Lines.Where(l => l.Sale == s).Sum(l => l.Profit);
     }
 
     static Facts Of(State state, DateOnly from, DateOnly to, string store)
     {
-        var f = new Facts { From = from, To = to, Store = store, Zone = TimeZoneInfo.FindSystemTimeZoneById(state.Tenant.Timezone) };
-        foreach (var s in state.Sales.Where(s => f.At(s.StoreId) && f.In(f.Day(s.CreatedAt))))
-            if (s.Status is "refunded") f.Refunded.Add(s);
-            else if (s.Status is not ("void" or "voided" or "canceled")) f.Sales.Add(s);
+        var f = new Facts { From = from, To = to, Store = store, Zone = TimeZoneInfo.FindSystemTimeZoneById(state.Tenant.Timezone), State = state };
+        f.Sales = [.. state.Sales.Where(s => s.Status != "void" && f.At(s.StoreId) && f.In(f.Day(s.CreatedAt)))];
+        f.Returns = [.. from r in state.Refunds where r.Kind != "void" && f.In(f.Day(r.CreatedAt))
+                        join s in state.Sales on r.SaleId equals s.Id where f.At(s.StoreId) select (r, s)];
         f.Lines = [.. f.Sales.SelectMany(s => s.Items.Select(i =>
         {
             var p = state.Product(i.Str("product_id"));
@@ -102,6 +104,9 @@ public static class ReportEndpoints
         series = f.Dates.Select(d => new { date = Iso(d), value = value(Of(state, d, d, f.Store)) }),
     };
 
+    /// <summary>Petty cash paid out of the drawers of the span's shifts.</summary>
+    static long Petty(Facts f) => f.Shifts.Sum(r => f.State.CashMoves.Where(m => m.Str("session_id") == r.Id && m.Str("kind") == "petty").Sum(m => m.Long("amount")));
+
     static double OnHand(State state, Product p, string store) =>
         p.Variants.Count > 0 ? p.Variants.Sum(v => state.Qty(store, p.Id, v.Id)) : state.Qty(store, p.Id);
 
@@ -141,7 +146,7 @@ public static class ReportEndpoints
                 .Where(g => g.Key.Length > 0).Select(g => new { name = g.Key, value = g.Sum(l => l.Revenue) }).OrderByDescending(r => r.value),
             top_products = f.Lines.GroupBy(l => l.Name).Select(g => new { name = g.Key, value = g.Sum(l => l.Qty) }).OrderByDescending(r => r.value).Take(5),
             low_stocks = goods.Where(g => g.Qty <= 0 || g.Qty <= g.StockAlert).OrderBy(g => g.Qty).Take(8).Select(g => new { name = g.Name, value = g.Qty }),
-            activity = f.Sales.Concat(f.Refunded).OrderByDescending(s => s.CreatedAt).Take(8)
+            activity = state.Sales.Where(s => f.At(s.StoreId) && f.In(f.Day(s.CreatedAt))).OrderByDescending(s => s.CreatedAt).Take(8)
                 .Select(s => new { no_ref = s.NoRef, status = s.Status, time = s.CreatedAt.ToString("O") }),
             shifts = f.Shifts.GroupBy(r => Name(state, r.UserId))
                 .Select(g => new { name = g.Key, value = f.Sales.Where(s => g.Any(r => r.Id == s.RegisterSessionId)).Sum(s => s.Total) }),
@@ -268,7 +273,7 @@ public static class ReportEndpoints
         {
             var byStore = http.Request.Query["group_by"] == "store";
             List<(string Group, DateOnly Day, long In, long Out)> flows = [.. Tenders(state, f, byStore).Select(t => (t.Group, f.Day(t.Sale.CreatedAt), t.Amount, 0L))
-                .Concat(f.Refunded.Select(s => (byStore ? state.StoreName(s.StoreId) : s.PaymentMethod, f.Day(s.CreatedAt), 0L, s.Total)))
+                .Concat(f.Returns.Select(r => (byStore ? state.StoreName(r.Sale.StoreId) : r.Refund.Cash > 0 ? "cash" : r.Sale.PaymentMethod, f.Day(r.Refund.CreatedAt), 0L, r.Refund.Amount)))
                 .Concat(state.Purchases.Where(p => f.At(p.StoreId)).SelectMany(p => p.Payments.Select(m => (Purchase: p, Pay: m)))
                     .Where(x => DateOnly.TryParse(x.Pay.Date, CultureInfo.InvariantCulture, out var d) && f.In(d))
                     .Select(x => (byStore ? state.StoreName(x.Purchase.StoreId) : x.Pay.Method, DateOnly.Parse(x.Pay.Date, CultureInfo.InvariantCulture), 0L, x.Pay.Amount)))
@@ -292,8 +297,8 @@ public static class ReportEndpoints
             widgets = new
             {
                 income = f.Lines.Sum(l => l.Revenue), cogs = f.Lines.Sum(l => l.Cost), gross_profit = f.Profit,
-                // No expense is recorded in the stand-in: net profit is what refunds leave of the gross profit.
-                expenses = 0, refunds = f.Refunds, net_profit = f.Profit - f.Refunds,
+                // Expenses are the petty cash paid out of the drawers; net profit is what refunds and expenses leave.
+                expenses = Petty(f), refunds = f.Refunds, net_profit = f.Profit - f.Refunds - Petty(f),
             },
             rows = Days(state, f, d => new { date = Iso(d.From), income = d.Lines.Sum(l => l.Revenue), cogs = d.Lines.Sum(l => l.Cost), gross = d.Profit }, d => d.Sales.Count > 0),
         });
@@ -328,19 +333,20 @@ public static class ReportEndpoints
             by_method = Methods(state, f),
         });
 
-        // Cash moved in and out of a drawer by hand and the count at close are not recorded here: the closing
-        // figure is what the drawer should hold.
+        // A shift's drawer: what it should hold at close, and what the cashier counted once it closed.
         Report("/reports/registers", (_, f) => new
         {
             rows = f.Shifts.OrderBy(r => r.OpenedAt).Select(r =>
             {
                 var sales = f.Sales.Where(s => s.RegisterSessionId == r.Id).ToList();
-                var cash = sales.SelectMany(s => s.Payments).Where(p => p.Str("method") == "cash").Sum(p => p.Long("amount"));
+                var drawer = state.DrawerOf(r);
+                long? counted = state.Closings.TryGetValue(r.Id, out var c) ? c.Long("counted") : null;
                 return new
                 {
                     biller = Name(state, r.UserId), store = state.StoreName(r.StoreId), register = r.RegisterCode, status = r.ClosedAt is null ? "open" : "closed",
-                    opened = r.OpenedAt.ToString("O"), closed = r.ClosedAt?.ToString("O") ?? "", opening_balance = r.OpeningBalance, cash_in = cash, cash_out = 0,
-                    transactions = sales.Count, total = sales.Sum(s => s.Total), closing = r.OpeningBalance + cash,
+                    opened = r.OpenedAt.ToString("O"), closed = r.ClosedAt?.ToString("O") ?? "", opening_balance = r.OpeningBalance,
+                    cash_in = drawer.Tendered - drawer.Change + drawer.Settled + drawer.Added, cash_out = drawer.Removed + drawer.Petty + drawer.Refunded,
+                    transactions = sales.Count, total = sales.Sum(s => s.Total), closing = drawer.Expected, counted, difference = counted - drawer.Expected,
                 };
             }),
         });
