@@ -31,6 +31,7 @@ public static class Api
         app.MapPurchasing(state);
         app.MapSupport(state);
         app.MapNotifications(state);
+        app.MapReports(state);
         app.MapLabels(state);
         return app;
     }
