@@ -173,6 +173,7 @@ public class ReportsTests
     {
         await SignedIn();
         await Services.Session.LoginPin("999999");
+        await Branding.Use(Services.Session.TenantSettings);   // as App does when the tenant's settings arrive
         var workspace = new WorkspaceViewModel();
         try
         {
