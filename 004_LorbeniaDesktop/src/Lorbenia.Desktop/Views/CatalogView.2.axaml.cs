@@ -236,18 +236,7 @@ public partial class CatalogView : UserControl
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
 
-        var thumb = new Border { Width = 132, Height = 132 };
-        thumb.Classes.Add("thumb");
-        var thumbHost = new Panel();
-        var initials = new TextBlock();
-        initials.Classes.Add("thumbtext");
-        initials.Bind(TextBlock.TextProperty, new Binding("Name") { Converter = Conv.Initials });
-        thumbHost.Children.Add(initials);
-        var image = new Image { Stretch = Stretch.UniformToFill };
-        image.Bind(Image.SourceProperty, new Binding("Image"));
-        thumbHost.Children.Add(image);
-        thumb.Child = thumbHost;
-        grid.Children.Add(thumb);
+        grid.Children.Add(Thumb(new Border { Width = 132, Height = 132 }, new TextBlock()));
 
         var info = new StackPanel
         {
@@ -288,14 +277,7 @@ public partial class CatalogView : UserControl
         margin.Bind(IsVisibleProperty, new Binding("HasWholesale"));
         info.Children.Add(margin);
 
-        var inactive = new Border { HorizontalAlignment = HorizontalAlignment.Left };
-        inactive.Classes.Add("chip");
-        inactive.Classes.Add("warning");
-        inactive.Bind(IsVisibleProperty, new Binding("Inactive"));
-        var inactiveText = new TextBlock();
-        Localize(inactiveText, TextBlock.TextProperty, "catalog.status.inactive");
-        inactive.Child = inactiveText;
-        info.Children.Add(inactive);
+        info.Children.Add(Inactive(new Border { HorizontalAlignment = HorizontalAlignment.Left }));
 
         grid.Children.Add(info);
         panel.Child = grid;
@@ -455,18 +437,7 @@ public partial class CatalogView : UserControl
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto") };
         grid.Bind(AutomationProperties.NameProperty, new Binding("Name"));
 
-        var thumb = new Border { Width = 48, Height = 48, CornerRadius = new CornerRadius(12) };
-        thumb.Classes.Add("thumb");
-        var thumbHost = new Panel();
-        var initials = new TextBlock { FontSize = 16 };
-        initials.Classes.Add("thumbtext");
-        initials.Bind(TextBlock.TextProperty, new Binding("Name") { Converter = Conv.Initials });
-        thumbHost.Children.Add(initials);
-        var image = new Image { Stretch = Stretch.UniformToFill };
-        image.Bind(Image.SourceProperty, new Binding("Image"));
-        thumbHost.Children.Add(image);
-        thumb.Child = thumbHost;
-        grid.Children.Add(thumb);
+        grid.Children.Add(Thumb(new Border { Width = 48, Height = 48, CornerRadius = new CornerRadius(12) }, new TextBlock { FontSize = 16 }));
 
         var text = new StackPanel { Margin = new Thickness(14, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
         Grid.SetColumn(text, 1);
@@ -482,14 +453,8 @@ public partial class CatalogView : UserControl
         text.Children.Add(meta);
         grid.Children.Add(text);
 
-        var inactive = new Border { Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
+        var inactive = Inactive(new Border { Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center });
         Grid.SetColumn(inactive, 2);
-        inactive.Classes.Add("chip");
-        inactive.Classes.Add("warning");
-        inactive.Bind(IsVisibleProperty, new Binding("Inactive"));
-        var inactiveText = new TextBlock();
-        Localize(inactiveText, TextBlock.TextProperty, "catalog.status.inactive");
-        inactive.Child = inactiveText;
         grid.Children.Add(inactive);
 
         var price = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
@@ -501,6 +466,33 @@ public partial class CatalogView : UserControl
 
         row.Content = grid;
         return row;
+    }
+
+    /// <summary>A product's picture over its initials, in the given frame.</summary>
+    private static Border Thumb(Border thumb, TextBlock initials)
+    {
+        thumb.Classes.Add("thumb");
+        var thumbHost = new Panel();
+        initials.Classes.Add("thumbtext");
+        initials.Bind(TextBlock.TextProperty, new Binding("Name") { Converter = Conv.Initials });
+        thumbHost.Children.Add(initials);
+        var image = new Image { Stretch = Stretch.UniformToFill };
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        thumbHost.Children.Add(image);
+        thumb.Child = thumbHost;
+        return thumb;
+    }
+
+    /// <summary>The chip that marks an inactive product, in the given frame.</summary>
+    private static Border Inactive(Border inactive)
+    {
+        inactive.Classes.Add("chip");
+        inactive.Classes.Add("warning");
+        inactive.Bind(IsVisibleProperty, new Binding("Inactive"));
+        var inactiveText = new TextBlock();
+        Localize(inactiveText, TextBlock.TextProperty, "catalog.status.inactive");
+        inactive.Child = inactiveText;
+        return inactive;
     }
 
     private static Control CreateBarcodeItem() => LineItem(".", null);
