@@ -1,9 +1,8 @@
-using Lorbenia.Core.Auth;
 using Lorbenia.Core.Stock;
 using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
-using Lorbenia.Tests.Driver;
+using Lorbenia.Tests.Chat;
 using Xunit;
 
 namespace Lorbenia.Tests.Inventory;
@@ -18,16 +17,7 @@ public class InventoryTests : IAsyncLifetime
 {
     private Lorbenia.Api.State api = null!;
 
-    public async ValueTask InitializeAsync()
-    {
-        api = await ApiStandIn.Start();
-        Services.Init();
-        typeof(Services).GetProperty(nameof(Services.Session))!.SetValue(null,
-            new Session(Services.Api, new DeviceStore(Directory.CreateTempSubdirectory().FullName)));
-        Services.Session.Start();
-        await Services.Session.PairWithCode("ABCD2345", "terminal");
-        await Services.Session.LoginPin("654321");
-    }
+    public async ValueTask InitializeAsync() => api = await Till.SignedIn();
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 

@@ -1,8 +1,7 @@
-using Lorbenia.Core.Auth;
 using Lorbenia.Core.Stock;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
-using Lorbenia.Tests.Driver;
+using Lorbenia.Tests.Chat;
 using Xunit;
 using State = Lorbenia.Api.State;
 
@@ -13,16 +12,7 @@ namespace Lorbenia.Tests.Purchasing;
 [Collection("services")]
 public class PurchasingTests
 {
-    static readonly Lazy<Task<State>> Signed = new(async () =>
-    {
-        var state = await ApiStandIn.Start();
-        Services.Init();
-        typeof(Services).GetProperty(nameof(Services.Session))!.SetValue(null,
-            new Session(Services.Api, new DeviceStore(Directory.CreateTempSubdirectory().FullName)));
-        await Services.Session.PairWithCode("ABCD2345", "terminal");
-        await Services.Session.LoginPin("654321");
-        return state;
-    });
+    static readonly Lazy<Task<State>> Signed = new(Till.SignedIn);
 
     static async Task<(State, PurchaseViewModel)> Open()
     {
