@@ -64,6 +64,25 @@ public sealed class AgentTests(DriverFixture f)
         Assert.DoesNotContain(Hub.Settings.Templates, t => t.Id == "shelf");
     }
 
+    [Fact]
+    public async Task BrowserPreflightIsAnsweredForTheWebAppOnly()
+    {
+        using var agent = f.Agent();
+        HttpRequestMessage Preflight(string origin) => new(HttpMethod.Options, "/v1/print")
+            { Headers = { { "Origin", origin }, { "Access-Control-Request-Method", "POST" } } };
+
+        var allowed = await agent.SendAsync(Preflight("http://localhost:3121"));
+        Assert.Equal(HttpStatusCode.NoContent, allowed.StatusCode);
+        Assert.Equal("http://localhost:3121", allowed.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Contains("POST", allowed.Headers.GetValues("Access-Control-Allow-Methods").Single());
+        Assert.Contains("content-type", allowed.Headers.GetValues("Access-Control-Allow-Headers").Single());
+        Assert.Equal("http://localhost:3121", (await agent.GetAsync("/v1/health")).Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+        var refused = await agent.SendAsync(Preflight("https://evil.example"));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.False(refused.Headers.Contains("Access-Control-Allow-Origin"));
+    }
+
     [Theory]
     [InlineData("127.0.0.1:37410", null, "/v1/health", 200)]
     [InlineData("localhost:37410", "HTTP://LOCALHOST:3121", "/v1/health", 200)]

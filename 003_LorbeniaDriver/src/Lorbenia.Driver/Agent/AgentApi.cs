@@ -15,9 +15,12 @@ public sealed class AgentApi(Settings settings, ServerLink link, PrintService pr
     public async Task<AgentResponse> Handle(AgentRequest request, CancellationToken ct)
     {
         var (method, path) = (request.Method, request.Path);
-        var headers = request.Headers.Where(h => AllowedHeaders.Contains(h.Key.ToLowerInvariant())).ToDictionary(h => h.Key, h => h.Value);
+        var headers = Header(request, "Origin") is { } allowed && Origins.Permits(allowed)
+            ? new Dictionary<string, string> { ["Access-Control-Allow-Origin"] = allowed, ["Vary"] = "Origin" } : [];
         if (!Origins.Loopback(Header(request, "Host") ?? "")) return Reply(403, new { error = "forbidden" }, headers);
         if (Header(request, "Origin") is { } origin && !Origins.Permits(origin)) return Reply(403, new { error = "forbidden" }, headers);
+        if (method == "OPTIONS") return new AgentResponse(204, null, new Dictionary<string, string>(headers)
+            { ["Access-Control-Allow-Methods"] = "GET, POST, DELETE, OPTIONS", ["Access-Control-Allow-Headers"] = string.Join(", ", AllowedHeaders) });
         if (path is "/v1/health" && method == "GET") return Reply(200, Status(), headers);
         if (path == "/v1/print" && method == "POST") return Result(await print.Submit(Body<WirePrintRequest>(request), link.Origin, ct), headers);
         if (path == "/v1/jobs" && method == "GET") return Reply(200, new { jobs = await print.Jobs(ct) }, headers);
