@@ -105,6 +105,25 @@ public class TillTests
     }
 
     [Fact]
+    public async Task The_customer_screen_thanks_with_the_change_until_the_next_sale_has_a_line()
+    {
+        await using var till = await Till.Open();
+        var pos = till.Pos;
+        Assert.True(pos.Scan("AIR600"));
+        pos.ShowPayCommand.Execute(null);
+        var pay = Assert.IsType<PaySheet>(pos.Sheet);
+        pay.Cash = Services.Settings.Number((pos.Total + 10_000_00) / 100m);
+        await pay.ConfirmCommand.ExecuteAsync(null);
+        var screen = Services.Devices.Screen;
+        Assert.True(screen.Thanks);
+        Assert.Equal(Fmt.Money(10_000_00), screen.Change);
+        pos.NewSale();
+        Assert.True(screen.Thanks);
+        Assert.True(pos.Scan("AIR600"));
+        Assert.False(screen.Thanks);
+    }
+
+    [Fact]
     public async Task A_serial_is_scanned_onto_its_line_sold_once_and_refused_after()
     {
         await using var till = await Till.Open();

@@ -534,7 +534,8 @@ public sealed partial class PosViewModel : ViewModelBase, IDisposable
                      "WaiveText", "RoundingText", "HasRounding",
                      "PromoName", "HasPromo", "PriceError", "Mismatch"])
             OnPropertyChanged(name);
-        Devices.ShowCart(this);
+        // The paid sale's thank-you stays on the customer's screens until the next sale has a line.
+        if (Sheet is not DoneSheet && (lines.Count > 0 || !Devices.Screen.Thanks)) Devices.ShowCart(this);
     }
 
     // ── Body & quote ───────────────────────────────
