@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Lorbenia.Core.Pos;
+using Lorbenia.Core.Text;
 using Xunit;
 
 namespace Lorbenia.Tests.Pos;
@@ -62,5 +63,16 @@ public class CartTests
         Assert.Equal(9_000, item["manual_price"]!.GetValue<long>());
         Assert.Equal("Grosir Khusus", item["price_reason"]!.GetValue<string>());
         Assert.Null(CartWire.Item(tiered)["price_reason"]);
+    }
+
+    /// <summary>The texts the till builds from a value have their own words in each language.</summary>
+    [Fact]
+    public void TheTillsComposedTextsReadInBothLanguages()
+    {
+        string[] keys = [.. Lorbenia.Desktop.ViewModels.PriceSheet.Reasons.Select((_, i) => $"price.reason{i}"),
+            .. Enum.GetValues<SerialWhy>().Skip(1).Select(w => $"pos.serial.why.{w.ToString().ToLowerInvariant()}"),
+            "pos.quota.near", "pos.quota.exhausted", "pos.gift.status.blocked", "pos.gift.status.expired", "pay.gift_card"];
+        Assert.All(keys, k => Assert.NotEqual(L.In("en", () => L.T(k)), L.In("id", () => L.T(k))));
+        Assert.All(keys, k => Assert.NotEqual(k, L.In("en", () => L.T(k))));
     }
 }
