@@ -69,9 +69,14 @@ public static class ReportEndpoints
         return (list.Count, list.Sum(s => s.Total), list.Sum(f.ProfitOf));
     }
 
-    /// <summary>Each tender of the live sales with its group: the payment method, or the outlet.</summary>
-    static IEnumerable<(string Group, Sale Sale, long Amount)> Tenders(State state, Facts f, bool byStore = false) =>
-        f.Sales.SelectMany(s => s.Payments.Select(p => (byStore ? state.StoreName(s.StoreId) : p.Str("method"), s, p.Long("amount"))));
+    /// <summary>Each tender of the live sales, and each payment settled later against a live sale on its own day, with
+    /// its group (the payment method, or the outlet) and day.</summary>
+    static IEnumerable<(string Group, Sale Sale, DateOnly Day, long Amount)> Tenders(State state, Facts f, bool byStore = false) =>
+        f.Sales.SelectMany(s => s.Payments.Select(p => (Sale: s, Pay: p, Day: f.Day(s.CreatedAt))))
+            .Concat(from p in state.Settlements join s in state.Sales on p.Str("sale_id") equals s.Id
+                    let day = f.Day(DateTimeOffset.Parse(p.Str("paid_at"), CultureInfo.InvariantCulture))
+                    where s.Status != "void" && f.At(s.StoreId) && f.In(day) select (Sale: s, Pay: p, Day: day))
+            .Select(t => (byStore ? state.StoreName(t.Sale.StoreId) : t.Pay.Str("method"), t.Sale, t.Day, t.Pay.Long("amount")));
 
     static object Methods(State state, Facts f) => Tenders(state, f).GroupBy(t => t.Group)
         .Select(g => new { method = g.Key, transactions = g.Select(t => t.Sale).Distinct().Count(), total = g.Sum(t => t.Amount) });
@@ -272,7 +277,7 @@ public static class ReportEndpoints
         Report("/reports/cashflow", (http, f) =>
         {
             var byStore = http.Request.Query["group_by"] == "store";
-            List<(string Group, DateOnly Day, long In, long Out)> flows = [.. Tenders(state, f, byStore).Select(t => (t.Group, f.Day(t.Sale.CreatedAt), t.Amount, 0L))
+            List<(string Group, DateOnly Day, long In, long Out)> flows = [.. Tenders(state, f, byStore).Select(t => (t.Group, t.Day, t.Amount, 0L))
                 .Concat(f.Returns.Select(r => (byStore ? state.StoreName(r.Sale.StoreId) : r.Refund.Cash > 0 ? "cash" : r.Sale.PaymentMethod, f.Day(r.Refund.CreatedAt), 0L, r.Refund.Amount)))
                 .Concat(state.Purchases.Where(p => f.At(p.StoreId)).SelectMany(p => p.Payments.Select(m => (Purchase: p, Pay: m)))
                     .Where(x => DateOnly.TryParse(x.Pay.Date, CultureInfo.InvariantCulture, out var d) && f.In(d))
@@ -313,7 +318,7 @@ public static class ReportEndpoints
             summary = new
             {
                 transactions = f.Sales.Count, gross = f.Lines.Sum(l => l.Revenue), discount = f.Sales.Sum(s => s.Discount), tax = f.Sales.Sum(s => s.Tax),
-                net = f.Total, paid = f.Sales.Sum(s => s.Paid), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
+                net = f.Total, paid = Tenders(state, f).Sum(t => t.Amount) + f.Sales.Sum(s => s.Change), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
             },
             methods = Methods(state, f),
         });

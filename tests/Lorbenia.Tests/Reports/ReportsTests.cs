@@ -156,6 +156,27 @@ public class ReportsTests
     }
 
     [AvaloniaFact]
+    public async Task The_z_reports_method_table_sums_to_its_paid_figure_after_a_due_is_settled()
+    {
+        var api = await SignedIn();
+        await Services.Api.Post("/sales/sale2/payments", new JsonObject { ["method"] = "qris", ["amount"] = 45_000_00, ["client_ref"] = Guid.NewGuid().ToString("N") });
+        try
+        {
+            var page = await Open(false, "z");
+            Assert.Equal(page.Widgets.Single(w => w.Label == L.T("ins.z_paid")).Value, page.Tables[0].Totals!.Cells[^1].Text);
+            Assert.Contains(page.Tables[0].Rows, r => r.Cells[^1].Text == InsightFormat.Money(45_000_00));
+        }
+        finally
+        {
+            lock (api.Gate)
+            {
+                api.Sales.Single(s => s.Id == "sale2").Paid = 30_000_00;
+                api.Settlements.RemoveAll(p => p["sale_id"]?.ToString() == "sale2");
+            }
+        }
+    }
+
+    [AvaloniaFact]
     public async Task An_empty_range_shows_the_empty_state()
     {
         await SignedIn();
