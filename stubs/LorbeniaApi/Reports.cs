@@ -27,6 +27,8 @@ public static class ReportEndpoints
         public List<Line> Lines = [];
         public List<Purchase> Purchases = [];
         public List<RegisterSession> Shifts = [];
+        /// <summary>The cost of the goods the span's refunds and returns put back in stock.</summary>
+        public long CostBack;
 
         public DateOnly Day(DateTimeOffset at) => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(at, Zone).DateTime);
         public bool In(DateOnly d) => d >= From && d <= To;
@@ -48,16 +50,19 @@ public static class ReportEndpoints
         f.Lines = [.. f.Sales.SelectMany(s => s.Items.Select(i =>
         {
             var p = state.Product(i.Str("product_id"));
-            var cost = p?.Variants.FirstOrDefault(v => v.Id == i.Str("variant_id"))?.Cost ?? p?.Cost ?? 0;
             var qty = i["unit_qty"] is null ? i.Num("qty") : i.Num("unit_qty");
-            return new Line(s, p, p?.Name ?? i.Str("name"), qty, i.Long("total"), (long)Math.Round(qty * cost));
+            return new Line(s, p, p?.Name ?? i.Str("name"), qty, i.Long("total"), (long)Math.Round(qty * CostOf(p, i.Str("variant_id"))));
         }))];
+        f.CostBack = (from m in state.Moves where m.Kind == "return" && f.In(f.Day(m.At))
+                      join s in state.Sales on m.Reference equals s.Id where s.Status != "void" && f.At(s.StoreId)
+                      select (long)Math.Round(m.Qty * CostOf(state.Product(m.ProductId), m.VariantId))).Sum();
         f.Purchases = [.. state.Purchases.Where(p => p.Status is not ("draft" or "canceled") && f.At(p.StoreId)
             && DateOnly.TryParse(p.Date, CultureInfo.InvariantCulture, out var d) && f.In(d))];
         f.Shifts = [.. state.Registers.Where(r => f.At(r.StoreId) && f.In(f.Day(r.OpenedAt)))];
         return f;
     }
 
+    static long CostOf(Product? p, string variant) => p?.Variants.FirstOrDefault(v => v.Id == variant)?.Cost ?? p?.Cost ?? 0;
     static string Iso(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     static double Pct(double part, double whole) => whole == 0 ? 0 : Math.Round(part / whole * 100, 1);
     static string Name(State state, string userId) => state.Users.FirstOrDefault(u => u.Id == userId)?.Name ?? "";
@@ -302,8 +307,9 @@ public static class ReportEndpoints
             widgets = new
             {
                 income = f.Lines.Sum(l => l.Revenue), cogs = f.Lines.Sum(l => l.Cost), gross_profit = f.Profit,
-                // Expenses are the petty cash paid out of the drawers; net profit is what refunds and expenses leave.
-                expenses = Petty(f), refunds = f.Refunds, net_profit = f.Profit - f.Refunds - Petty(f),
+                // Expenses are the petty cash paid out of the drawers; net profit is what refunds and returns (their value,
+                // less the cost of the goods back in stock) and expenses leave.
+                expenses = Petty(f), refunds = f.Refunds, net_profit = f.Profit - f.Returns.Sum(r => r.Refund.Total) + f.CostBack - Petty(f),
             },
             rows = Days(state, f, d => new { date = Iso(d.From), income = d.Lines.Sum(l => l.Revenue), cogs = d.Lines.Sum(l => l.Cost), gross = d.Profit }, d => d.Sales.Count > 0),
         });

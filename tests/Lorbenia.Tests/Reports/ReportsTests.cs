@@ -177,6 +177,23 @@ public class ReportsTests
     }
 
     [AvaloniaFact]
+    public async Task Net_profit_after_a_sale_returned_in_full_is_the_profit_of_the_sales_kept()
+    {
+        var api = await SignedIn();
+        using var kept = await Sold.Of(api, 1);
+        var page = await Open(true, "pnl");
+        string Widget(string label) => page.Widgets.Single(w => w.Label == L.T(label)).Value;
+        var (net, income) = (Widget("ins.w_net_profit"), Widget("ins.w_income"));
+        using var back = await Sold.Of(api, 2);
+        string id;
+        lock (api.Gate) id = api.Sales.Last().Id;
+        await Services.Api.Post($"/sales/{id}/refund", new JsonObject { ["reason"] = "Returned", ["cash_outside"] = true });
+        await page.Load();
+        Assert.NotEqual(income, Widget("ins.w_income"));
+        Assert.Equal(net, Widget("ins.w_net_profit"));
+    }
+
+    [AvaloniaFact]
     public async Task An_empty_range_shows_the_empty_state()
     {
         await SignedIn();
