@@ -223,9 +223,10 @@ public static class SalesEndpoints
             var doc = new JsonObject
             {
                 ["no_ref"] = no, ["reason"] = body.Str("reason"), ["created_at"] = DateTimeOffset.UtcNow.ToString("O"),
-                ["items"] = new JsonArray([.. items]), ["subtotal"] = subtotal, ["discount"] = Part(s.Discount), ["tax"] = Part(s.Tax),
+                ["items"] = new JsonArray([.. items]), ["discount"] = Part(s.Discount), ["tax"] = Part(s.Tax),
                 ["shipping"] = 0, ["service_charge"] = Part(s.ServiceCharge),
-                ["rounding_adjustment"] = value - (subtotal - Part(s.Discount) + Part(s.Tax) + Part(s.ServiceCharge)),
+                // Each figure is the lines' share of the sale's own; the subtotal (without the tax, as the sale's) is what they leave.
+                ["rounding_adjustment"] = Part(s.Rounding), ["subtotal"] = value + Part(s.Discount) - Part(s.Tax) - Part(s.ServiceCharge) - Part(s.Rounding),
                 ["total"] = value, ["due_cleared"] = due, ["refund_method"] = s.PaymentMethod,
             };
             state.Refunds.Add(new Refund

@@ -106,6 +106,7 @@ public class SalesTests
             var jobs = Directory.GetFiles(prints).Order().Select(f => System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(f))).ToList();
             Assert.Contains(sale.NoRef, jobs[0]);
             Assert.Contains("Leaking", jobs[1]);
+            Assert.DoesNotContain(Lorbenia.Core.Text.L.T("receipt.rounding"), jobs[1]);   // the slip's figures add up without one
         }
         finally
         {
