@@ -381,9 +381,10 @@ public static class SalesEndpoints
             state.Changed(open.StoreId, "register");
             return Results.Ok(new { });
         });
-        On("GET", "/register/open-sessions", (http, _, _) => Results.Ok(new
+        // The other open drawers a refund's cash may come from: not the caller's own, which is the one that is short.
+        On("GET", "/register/open-sessions", (http, login, _) => Results.Ok(new
         {
-            sessions = state.Registers.Where(r => r.ClosedAt is null && r.StoreId == Q(http, "store_id")).Select(r => new
+            sessions = state.Registers.Where(r => r.ClosedAt is null && r.StoreId == Q(http, "store_id") && r.UserId != login.UserId).Select(r => new
             {
                 r.Id, user_name = state.NameOf(r.UserId),
                 terminal_name = state.Terminals.FirstOrDefault(t => t.Code == r.RegisterCode && t.StoreId == r.StoreId)?.Name ?? r.RegisterCode,

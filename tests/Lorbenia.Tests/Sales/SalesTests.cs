@@ -167,15 +167,17 @@ public class SalesTests
     {
         await using var till = await Till.Open("654321");
         var sale = await Sell(till, "cash", "8990000000017");
+        RegisterSession shift;
         lock (till.Server.Gate)
         {
-            var shift = till.Server.Registers.Single(r => r.ClosedAt is null && r.RegisterCode == "K1");
+            shift = till.Server.Registers.Single(r => r.ClosedAt is null && r.RegisterCode == "K1");
             till.Server.CashMoves.Add(new JsonObject { ["session_id"] = shift.Id, ["kind"] = "out", ["amount"] = till.Server.DrawerOf(shift).Expected });
         }
         var page = await Opened(sale.NoRef);
         page.Reason = "Stale bread";
         await page.RefundCommand.ExecuteAsync(null);
         Assert.True(page.NeedsCashSource);
+        Assert.DoesNotContain(page.CashSources, s => s.Id == shift.Id);   // the drawer that is short
         var outside = page.CashSources.Last();
         Assert.True(outside.Outside);
         await page.PickCashSourceCommand.ExecuteAsync(outside);
