@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Lorbenia.Core.Net;
 
@@ -417,5 +418,35 @@ public static class ReportEndpoints
         }, "financial_ai");
         Report("/insights/forecast", (http, f) => Forecast(state, Of(state, f.To.AddDays(-89), f.To, ""),
             int.TryParse(http.Request.Query["horizon"], out var h) ? h : 30), "financial_ai");
+
+        // Stands in for the outside AI service that writes the insights' summary (same add-on): plain sentences composed
+        // from the period's recorded figures, the sales against the period before, the top product, low stock and the forecast.
+        Report("/insights/ai/summary", (http, f) =>
+        {
+            var days = int.TryParse(http.Request.Query["period"].ToString().TrimEnd('d'), out var n) && n > 0 ? n : 7;
+            var now = Of(state, f.To.AddDays(1 - days), f.To, "");
+            var before = Before(now);
+            string Money(double v) => $"{state.Tenant.Symbol} {(v / 100).ToString("N0", CultureInfo.GetCultureInfo("id-ID"))}";
+            var top = now.Lines.GroupBy(l => l.Name).MaxBy(g => g.Sum(l => l.Revenue));
+            var low = state.Products.Where(p => p.Type is not ("service" or "digital") && OnHand(state, p, "") <= Math.Max(0, p.StockAlert)).Select(p => p.Name).ToList();
+            var fc = JsonSerializer.SerializeToNode(Forecast(state, Of(state, f.To.AddDays(-89), f.To, ""), 30))!;
+            var next = fc["totals"]!.AsArray().LastOrDefault()?["sales"];
+            var tips = new List<string>();
+            if (low.Count > 0) tips.Add($"Restock {string.Join(", ", low.Take(3))}: {low.Count} product(s) at or below their alert level.");
+            if (now.Total < before.Total) tips.Add($"Sales fell {Money(before.Total - now.Total)} against the {days} days before: look at what sold less.");
+            if (top is not null) tips.Add($"Keep {top.Key} in stock and in view: it made {Pct(top.Sum(l => l.Revenue), now.Lines.Sum(l => l.Revenue))}% of the period's sales.");
+            return new
+            {
+                summary = new
+                {
+                    summary = $"The last {days} days sold {Money(now.Total)} in {now.Sales.Count} transaction(s), against {Money(before.Total)} in the {days} days before"
+                        + (before.Total > 0 ? $" ({Pct(now.Total - before.Total, before.Total):+0.#;-0.#;0}%)." : ".")
+                        + (top is null ? "" : $" {top.Key} sold most, {Money(top.Sum(l => l.Revenue))}."),
+                    recommendations = tips,
+                    forecast_note = next is null ? $"Too few days of sales to forecast yet: {fc["data_days"]} of the {fc["min_days"]} needed."
+                        : $"The next 30 days may bring {Money((double)next["value"]!)} ({Money((double)next["low"]!)} to {Money((double)next["high"]!)}), {fc["confidence"]} confidence.",
+                },
+            };
+        }, "financial_ai");
     }
 }

@@ -148,6 +148,7 @@ public class ReportsTests
             Assert.True(insights.IsInsights);
             Assert.Contains(insights.Insights, i => i.Title.StartsWith(L.T("ins.top_title", ""), StringComparison.Ordinal));
             await Till.Until(() => insights.Insights.Any(i => i.Title == L.T("ins.fc_title", 30)));
+            Assert.Contains(insights.Insights, i => i.Title == L.T("ins.ai_title") && i.Detail.Contains("Rp"));
         }
         finally
         {
