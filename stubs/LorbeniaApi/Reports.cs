@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Lorbenia.Core.Net;
 
@@ -27,6 +28,8 @@ public static class ReportEndpoints
         public List<Line> Lines = [];
         public List<Purchase> Purchases = [];
         public List<RegisterSession> Shifts = [];
+        /// <summary>The cost of the goods the span's refunds and returns put back in stock.</summary>
+        public long CostBack;
 
         public DateOnly Day(DateTimeOffset at) => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(at, Zone).DateTime);
         public bool In(DateOnly d) => d >= From && d <= To;
@@ -48,16 +51,19 @@ public static class ReportEndpoints
         f.Lines = [.. f.Sales.SelectMany(s => s.Items.Select(i =>
         {
             var p = state.Product(i.Str("product_id"));
-            var cost = p?.Variants.FirstOrDefault(v => v.Id == i.Str("variant_id"))?.Cost ?? p?.Cost ?? 0;
             var qty = i["unit_qty"] is null ? i.Num("qty") : i.Num("unit_qty");
-            return new Line(s, p, p?.Name ?? i.Str("name"), qty, i.Long("total"), (long)Math.Round(qty * cost));
+            return new Line(s, p, p?.Name ?? i.Str("name"), qty, i.Long("total"), (long)Math.Round(qty * CostOf(p, i.Str("variant_id"))));
         }))];
+        f.CostBack = (from m in state.Moves where m.Kind == "return" && f.In(f.Day(m.At))
+                      join s in state.Sales on m.Reference equals s.Id where s.Status != "void" && f.At(s.StoreId)
+                      select (long)Math.Round(m.Qty * CostOf(state.Product(m.ProductId), m.VariantId))).Sum();
         f.Purchases = [.. state.Purchases.Where(p => p.Status is not ("draft" or "canceled") && f.At(p.StoreId)
             && DateOnly.TryParse(p.Date, CultureInfo.InvariantCulture, out var d) && f.In(d))];
         f.Shifts = [.. state.Registers.Where(r => f.At(r.StoreId) && f.In(f.Day(r.OpenedAt)))];
         return f;
     }
 
+    static long CostOf(Product? p, string variant) => p?.Variants.FirstOrDefault(v => v.Id == variant)?.Cost ?? p?.Cost ?? 0;
     static string Iso(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     static double Pct(double part, double whole) => whole == 0 ? 0 : Math.Round(part / whole * 100, 1);
     static string Name(State state, string userId) => state.Users.FirstOrDefault(u => u.Id == userId)?.Name ?? "";
@@ -69,9 +75,14 @@ public static class ReportEndpoints
         return (list.Count, list.Sum(s => s.Total), list.Sum(f.ProfitOf));
     }
 
-    /// <summary>Each tender of the live sales with its group: the payment method, or the outlet.</summary>
-    static IEnumerable<(string Group, Sale Sale, long Amount)> Tenders(State state, Facts f, bool byStore = false) =>
-        f.Sales.SelectMany(s => s.Payments.Select(p => (byStore ? state.StoreName(s.StoreId) : p.Str("method"), s, p.Long("amount"))));
+    /// <summary>Each tender of the live sales, and each payment settled later against a live sale on its own day, with
+    /// its group (the payment method, or the outlet) and day.</summary>
+    static IEnumerable<(string Group, Sale Sale, DateOnly Day, long Amount)> Tenders(State state, Facts f, bool byStore = false) =>
+        f.Sales.SelectMany(s => s.Payments.Select(p => (Sale: s, Pay: p, Day: f.Day(s.CreatedAt))))
+            .Concat(from p in state.Settlements join s in state.Sales on p.Str("sale_id") equals s.Id
+                    let day = f.Day(DateTimeOffset.Parse(p.Str("paid_at"), CultureInfo.InvariantCulture))
+                    where s.Status != "void" && f.At(s.StoreId) && f.In(day) select (Sale: s, Pay: p, Day: day))
+            .Select(t => (byStore ? state.StoreName(t.Sale.StoreId) : t.Pay.Str("method"), t.Sale, t.Day, t.Pay.Long("amount")));
 
     static object Methods(State state, Facts f) => Tenders(state, f).GroupBy(t => t.Group)
         .Select(g => new { method = g.Key, transactions = g.Select(t => t.Sale).Distinct().Count(), total = g.Sum(t => t.Amount) });
@@ -272,7 +283,7 @@ public static class ReportEndpoints
         Report("/reports/cashflow", (http, f) =>
         {
             var byStore = http.Request.Query["group_by"] == "store";
-            List<(string Group, DateOnly Day, long In, long Out)> flows = [.. Tenders(state, f, byStore).Select(t => (t.Group, f.Day(t.Sale.CreatedAt), t.Amount, 0L))
+            List<(string Group, DateOnly Day, long In, long Out)> flows = [.. Tenders(state, f, byStore).Select(t => (t.Group, t.Day, t.Amount, 0L))
                 .Concat(f.Returns.Select(r => (byStore ? state.StoreName(r.Sale.StoreId) : r.Refund.Cash > 0 ? "cash" : r.Sale.PaymentMethod, f.Day(r.Refund.CreatedAt), 0L, r.Refund.Amount)))
                 .Concat(state.Purchases.Where(p => f.At(p.StoreId)).SelectMany(p => p.Payments.Select(m => (Purchase: p, Pay: m)))
                     .Where(x => DateOnly.TryParse(x.Pay.Date, CultureInfo.InvariantCulture, out var d) && f.In(d))
@@ -297,8 +308,9 @@ public static class ReportEndpoints
             widgets = new
             {
                 income = f.Lines.Sum(l => l.Revenue), cogs = f.Lines.Sum(l => l.Cost), gross_profit = f.Profit,
-                // Expenses are the petty cash paid out of the drawers; net profit is what refunds and expenses leave.
-                expenses = Petty(f), refunds = f.Refunds, net_profit = f.Profit - f.Refunds - Petty(f),
+                // Expenses are the petty cash paid out of the drawers; net profit is what refunds and returns (their value,
+                // less the cost of the goods back in stock) and expenses leave.
+                expenses = Petty(f), refunds = f.Refunds, net_profit = f.Profit - f.Returns.Sum(r => r.Refund.Total) + f.CostBack - Petty(f),
             },
             rows = Days(state, f, d => new { date = Iso(d.From), income = d.Lines.Sum(l => l.Revenue), cogs = d.Lines.Sum(l => l.Cost), gross = d.Profit }, d => d.Sales.Count > 0),
         });
@@ -313,7 +325,7 @@ public static class ReportEndpoints
             summary = new
             {
                 transactions = f.Sales.Count, gross = f.Lines.Sum(l => l.Revenue), discount = f.Sales.Sum(s => s.Discount), tax = f.Sales.Sum(s => s.Tax),
-                net = f.Total, paid = f.Sales.Sum(s => s.Paid), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
+                net = f.Total, paid = Tenders(state, f).Sum(t => t.Amount) + f.Sales.Sum(s => s.Change), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
             },
             methods = Methods(state, f),
         });
@@ -406,5 +418,35 @@ public static class ReportEndpoints
         }, "financial_ai");
         Report("/insights/forecast", (http, f) => Forecast(state, Of(state, f.To.AddDays(-89), f.To, ""),
             int.TryParse(http.Request.Query["horizon"], out var h) ? h : 30), "financial_ai");
+
+        // Stands in for the outside AI service that writes the insights' summary (same add-on): plain sentences composed
+        // from the period's recorded figures, the sales against the period before, the top product, low stock and the forecast.
+        Report("/insights/ai/summary", (http, f) =>
+        {
+            var days = int.TryParse(http.Request.Query["period"].ToString().TrimEnd('d'), out var n) && n > 0 ? n : 7;
+            var now = Of(state, f.To.AddDays(1 - days), f.To, "");
+            var before = Before(now);
+            string Money(double v) => $"{state.Tenant.Symbol} {(v / 100).ToString("N0", CultureInfo.GetCultureInfo("id-ID"))}";
+            var top = now.Lines.GroupBy(l => l.Name).MaxBy(g => g.Sum(l => l.Revenue));
+            var low = state.Products.Where(p => p.Type is not ("service" or "digital") && OnHand(state, p, "") <= Math.Max(0, p.StockAlert)).Select(p => p.Name).ToList();
+            var fc = JsonSerializer.SerializeToNode(Forecast(state, Of(state, f.To.AddDays(-89), f.To, ""), 30))!;
+            var next = fc["totals"]!.AsArray().LastOrDefault()?["sales"];
+            var tips = new List<string>();
+            if (low.Count > 0) tips.Add($"Restock {string.Join(", ", low.Take(3))}: {low.Count} product(s) at or below their alert level.");
+            if (now.Total < before.Total) tips.Add($"Sales fell {Money(before.Total - now.Total)} against the {days} days before: look at what sold less.");
+            if (top is not null) tips.Add($"Keep {top.Key} in stock and in view: it made {Pct(top.Sum(l => l.Revenue), now.Lines.Sum(l => l.Revenue))}% of the period's sales.");
+            return new
+            {
+                summary = new
+                {
+                    summary = $"The last {days} days sold {Money(now.Total)} in {now.Sales.Count} transaction(s), against {Money(before.Total)} in the {days} days before"
+                        + (before.Total > 0 ? $" ({Pct(now.Total - before.Total, before.Total):+0.#;-0.#;0}%)." : ".")
+                        + (top is null ? "" : $" {top.Key} sold most, {Money(top.Sum(l => l.Revenue))}."),
+                    recommendations = tips,
+                    forecast_note = next is null ? $"Too few days of sales to forecast yet: {fc["data_days"]} of the {fc["min_days"]} needed."
+                        : $"The next 30 days may bring {Money((double)next["value"]!)} ({Money((double)next["low"]!)} to {Money((double)next["high"]!)}), {fc["confidence"]} confidence.",
+                },
+            };
+        }, "financial_ai");
     }
 }

@@ -223,9 +223,10 @@ public static class SalesEndpoints
             var doc = new JsonObject
             {
                 ["no_ref"] = no, ["reason"] = body.Str("reason"), ["created_at"] = DateTimeOffset.UtcNow.ToString("O"),
-                ["items"] = new JsonArray([.. items]), ["subtotal"] = subtotal, ["discount"] = Part(s.Discount), ["tax"] = Part(s.Tax),
+                ["items"] = new JsonArray([.. items]), ["discount"] = Part(s.Discount), ["tax"] = Part(s.Tax),
                 ["shipping"] = 0, ["service_charge"] = Part(s.ServiceCharge),
-                ["rounding_adjustment"] = value - (subtotal - Part(s.Discount) + Part(s.Tax) + Part(s.ServiceCharge)),
+                // Each figure is the lines' share of the sale's own; the subtotal (without the tax, as the sale's) is what they leave.
+                ["rounding_adjustment"] = Part(s.Rounding), ["subtotal"] = value + Part(s.Discount) - Part(s.Tax) - Part(s.ServiceCharge) - Part(s.Rounding),
                 ["total"] = value, ["due_cleared"] = due, ["refund_method"] = s.PaymentMethod,
             };
             state.Refunds.Add(new Refund
@@ -380,9 +381,10 @@ public static class SalesEndpoints
             state.Changed(open.StoreId, "register");
             return Results.Ok(new { });
         });
-        On("GET", "/register/open-sessions", (http, _, _) => Results.Ok(new
+        // The other open drawers a refund's cash may come from: not the caller's own, which is the one that is short.
+        On("GET", "/register/open-sessions", (http, login, _) => Results.Ok(new
         {
-            sessions = state.Registers.Where(r => r.ClosedAt is null && r.StoreId == Q(http, "store_id")).Select(r => new
+            sessions = state.Registers.Where(r => r.ClosedAt is null && r.StoreId == Q(http, "store_id") && r.UserId != login.UserId).Select(r => new
             {
                 r.Id, user_name = state.NameOf(r.UserId),
                 terminal_name = state.Terminals.FirstOrDefault(t => t.Code == r.RegisterCode && t.StoreId == r.StoreId)?.Name ?? r.RegisterCode,

@@ -148,11 +148,50 @@ public class ReportsTests
             Assert.True(insights.IsInsights);
             Assert.Contains(insights.Insights, i => i.Title.StartsWith(L.T("ins.top_title", ""), StringComparison.Ordinal));
             await Till.Until(() => insights.Insights.Any(i => i.Title == L.T("ins.fc_title", 30)));
+            Assert.Contains(insights.Insights, i => i.Title == L.T("ins.ai_title") && i.Detail.Contains("Rp"));
         }
         finally
         {
             lock (api.Gate) api.Entitlements.Clear();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task The_z_reports_method_table_sums_to_its_paid_figure_after_a_due_is_settled()
+    {
+        var api = await SignedIn();
+        await Services.Api.Post("/sales/sale2/payments", new JsonObject { ["method"] = "qris", ["amount"] = 45_000_00, ["client_ref"] = Guid.NewGuid().ToString("N") });
+        try
+        {
+            var page = await Open(false, "z");
+            Assert.Equal(page.Widgets.Single(w => w.Label == L.T("ins.z_paid")).Value, page.Tables[0].Totals!.Cells[^1].Text);
+            Assert.Contains(page.Tables[0].Rows, r => r.Cells[^1].Text == InsightFormat.Money(45_000_00));
+        }
+        finally
+        {
+            lock (api.Gate)
+            {
+                api.Sales.Single(s => s.Id == "sale2").Paid = 30_000_00;
+                api.Settlements.RemoveAll(p => p["sale_id"]?.ToString() == "sale2");
+            }
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Net_profit_after_a_sale_returned_in_full_is_the_profit_of_the_sales_kept()
+    {
+        var api = await SignedIn();
+        using var kept = await Sold.Of(api, 1);
+        var page = await Open(true, "pnl");
+        string Widget(string label) => page.Widgets.Single(w => w.Label == L.T(label)).Value;
+        var (net, income) = (Widget("ins.w_net_profit"), Widget("ins.w_income"));
+        using var back = await Sold.Of(api, 2);
+        string id;
+        lock (api.Gate) id = api.Sales.Last().Id;
+        await Services.Api.Post($"/sales/{id}/refund", new JsonObject { ["reason"] = "Returned", ["cash_outside"] = true });
+        await page.Load();
+        Assert.NotEqual(income, Widget("ins.w_income"));
+        Assert.Equal(net, Widget("ins.w_net_profit"));
     }
 
     [AvaloniaFact]
