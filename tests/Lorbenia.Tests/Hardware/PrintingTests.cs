@@ -12,7 +12,7 @@ public class PrintingTests
 {
     static Receipt Sale(string method) => new("Toko Maju", "Cabang Utama", "Jl. Merdeka 1", "021-555", "Sampai jumpa", "TM-000042",
         "2026-12-10 10:00", "Ani", "", "",
-        [new ReceiptLine("Kopi Susu Gula Aren", 2, "", 18000, 36000, 0, "", [new ReceiptMod("Extra shot", 5000)])],
+        [new ReceiptLine("Kopi Susu Gula Aren", 2, "", 18000, 36000, 0, "", [new ReceiptMod("Extra shot", 5000)], Serials: ["IMEI351234560001"])],
         36000, 0, 0, 0, 36000, 50000, 14000, [new ReceiptPayment(method, 50000)], "IDR", false);
 
     static string Money(long v) => "Rp" + v.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
@@ -31,6 +31,7 @@ public class PrintingTests
         Assert.Equal(0, Find(bytes, 0x1B, 0x40));
         Assert.True(Find(bytes, 0x1D, 0x76, 0x30, 0x00, 2, 0, 2, 0, 0xFF, 0x00, 0x81, 0x7E) > 0);
         Assert.Contains("TM-000042", text);
+        Assert.Contains("    SN IMEI351234560001\n", text);
         // 58 mm rows are 32 columns, the amount on the right edge.
         Assert.Contains("\n  + Extra shot" + new string(' ', 32 - 14 - 7) + "Rp5,000\n", text);
         Assert.True(Find(bytes, 0x1B, 0x70, 0x00) > 0);

@@ -185,6 +185,7 @@ public static class ReceiptRenderer
             {
                 Mod(e, mod.Name, mod.Price > 0 ? money(mod.Price) : "", w);
             }
+            if (ln.Serials is { Count: > 0 } serials) Lines(e, L.T("pos.serial.line", string.Join(", ", serials)), w, "    ");
             if (ln.Discount > 0) e.Row("    " + L.T("receipt.discount"), "-" + money(ln.Discount));
             Lines(e, ln.Note, w, "    ");
         }
