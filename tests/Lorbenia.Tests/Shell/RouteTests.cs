@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Markup.Xaml;
 using Lorbenia.Api;
 using Lorbenia.Core.Auth;
+using Lorbenia.Core.Text;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
 using Lorbenia.Tests.Driver;
@@ -55,6 +56,13 @@ public class RouteTests
         return (root, (WorkspaceViewModel)root.Page);
     }
 
+    /// <summary>Types <paramref name="digits"/> on a PIN pad and presses ✓.</summary>
+    static void Type(PinEntry pin, string digits)
+    {
+        foreach (var digit in digits) pin.PressCommand.Execute(digit.ToString());
+        pin.SubmitCommand.Execute(null);
+    }
+
     [AvaloniaFact]
     public Task The_root_routes_each_stage_and_the_workspace_follows_the_role() => Headless(async () =>
         {
@@ -66,9 +74,19 @@ public class RouteTests
             ((OnboardingViewModel)root.Page).SkipCommand.Execute(null);
             ((OnboardingViewModel)root.Page).NextCommand.Execute(null);
             await Until(() => root.Page is ActivationViewModel);
+            // Sign-in mistakes read what went wrong, not that a session ended.
+            var activation = (ActivationViewModel)root.Page;
+            (activation.Identity, activation.Password) = ("andi@sinarjaya.test", "wrong");
+            await activation.SignInCommand.ExecuteAsync(null);
+            Assert.Equal(L.T("code.invalid_credentials"), activation.Error);
 
             await Services.Session.PairWithCode("ABCD2345", "terminal");
             await Until(() => root.Page is OperatorViewModel);
+            var picker = (OperatorViewModel)root.Page;
+            await Until(() => picker.HasOperators);
+            picker.Selected = picker.Operators.First(o => o.Name == "Sari");
+            Type(picker.Pin, "111111");
+            await Until(() => picker.Error == L.T("code.pin_invalid"));
             await Services.Session.LoginPin("123456", "u2");
             await Until(() => root.Page is EulaViewModel or WorkspaceViewModel);
             if (root.Page is EulaViewModel eula) eula.AcceptCommand.Execute(null);
@@ -90,6 +108,8 @@ public class RouteTests
             // Ctrl+L locks the workspace; the server forgetting the device ends on its notice.
             Services.Session.LockScreen();
             await Until(() => workspace.Locked);
+            Type(workspace.Lock.Pin, "999999");
+            await Until(() => workspace.Lock.Error == L.T("code.pin_invalid"));
             lock (state.Gate) state.Devices.RemoveAll(d => d.Token == Services.Session.Binding!.Token);
             await Services.Session.RefreshTenant();
             await Services.Fleet.Beat();

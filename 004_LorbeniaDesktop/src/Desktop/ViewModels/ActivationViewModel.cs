@@ -69,7 +69,7 @@ public sealed partial class ActivationViewModel : ViewModelBase
         }
         catch (ApiException failure)
         {
-            Error = failure.Code == "terminal_unavailable" ? L.T("activation.terminal.refused") : failure.Message;
+            Error = failure.Code == "terminal_unavailable" ? L.T("activation.terminal.refused") : failure.Friendly;
         }
         finally
         {

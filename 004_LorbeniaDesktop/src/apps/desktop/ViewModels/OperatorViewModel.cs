@@ -94,7 +94,7 @@ public sealed partial class OperatorViewModel : ViewModelBase
             await work();
             tick.Stop();
         }
-        catch (ApiException ex) { Error = ex.Message; Online = !ex.Offline; }
+        catch (ApiException ex) { Error = ex.Friendly; Online = !ex.Offline; }
         finally
         {
             Pin.Busy = false;

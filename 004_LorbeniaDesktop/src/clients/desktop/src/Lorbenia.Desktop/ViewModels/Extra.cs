@@ -44,7 +44,7 @@ public sealed partial class LockViewModel : ViewModelBase
         Pin.Busy = true;
         Error = "";
         try { await work(); }
-        catch (ApiException e) { Error = e.Message; }
+        catch (ApiException e) { Error = e.Friendly; }
         finally { Pin.Busy = false; Pin.ClearCommand.Execute(null); }
     }
 
