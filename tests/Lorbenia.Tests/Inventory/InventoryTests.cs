@@ -123,7 +123,10 @@ public class InventoryTests : IAsyncLifetime
         var row = Assert.Single(takes.Rows, r => r.Tag.Text == L.T("stock.take.status.draft"));
         takes.OpenCommand.Execute(row);
         count = takes.Count!;
-        await Until(() => count.IsDraft && count.Lines.Any(l => l.ProductId == "p5" && l.Count == counted));
+        // The Post button shows once the draft status arrives after the page is bound.
+        var shown = false;
+        count.PropertyChanged += (_, e) => shown |= e.PropertyName == nameof(count.CanPost) && count.CanPost;
+        await Until(() => shown && count.Lines.Any(l => l.ProductId == "p5" && l.Count == counted));
         await count.PostTakeCommand.ExecuteAsync(null);
         Assert.Equal(counted, Qty("s1", "p5"));
         Assert.Equal(0, takes.Rows.Count(r => r.Tag.Text == L.T("stock.take.status.draft")));

@@ -54,7 +54,7 @@ public sealed partial class TakeCountViewModel : DocForm {
   public bool IsDraft => Status == "draft";
   public bool CanPost => IsDraft && Services.Can("inventory.post", "edit");
   string store = "";
-  [ObservableProperty, NotifyPropertyChangedFor(nameof(IsDraft))] string status = "";
+  [ObservableProperty, NotifyPropertyChangedFor(nameof(IsDraft), nameof(CanPost))] string status = "";
   [ObservableProperty] string title = "";
   [ObservableProperty] string summary = "";
 
