@@ -9,6 +9,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Lorbenia.Core.Chat;
 using Lorbenia.Desktop.Infrastructure;
 using Lorbenia.Desktop.ViewModels;
@@ -387,6 +388,12 @@ public partial class ThreadView : UserControl
         attach.Bind(IsEnabledProperty, new Binding("Writable"));
         attach.Bind(ToolTip.TipProperty, new Binding("Limits"));
         Localize(attach, AutomationProperties.NameProperty, "chat.tip.attach");
+        attach.Click += async (_, _) =>
+        {
+            if (attach.DataContext is ThreadViewModel thread && TopLevel.GetTopLevel(attach) is { } top)
+                await thread.Attach((await top.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = true }))
+                    .Select(file => file.TryGetLocalPath()).OfType<string>().ToList());
+        };
         grid.Children.Add(attach);
 
         var composer = new TextBox
