@@ -67,10 +67,10 @@ public class DevicesTests(PrinterStand printer) : IClassFixture<PrinterStand>
         await PrinterStand.With(new HardwareConfig(), async () =>
         {
             page.SaveCommand.Execute(null);
-            await Till.Until(() => page.Weight == L.T("devices.scale.reading", 1.25.ToString("0.000", Fmt.Culture)), 60);
-            await Till.Until(() => page.LastScan == "8991234567895" && page.ProbeSource == L.T("devices.probe.serial"), 60);
+            await Till.Until(() => page.Weight == L.T("devices.scale.reading", 1.25.ToString("0.000", Fmt.Culture)));
+            await Till.Until(() => page.LastScan == "8991234567895" && page.ProbeSource == L.T("devices.probe.serial"));
             Services.Devices.ShowQris("qris", 1500000);
-            await Till.Until(() => File.ReadAllText(shown).StartsWith("QRIS\n"), 60);
+            await Till.Until(() => File.ReadAllText(shown).StartsWith("QRIS\n"));
         });
     }
 
