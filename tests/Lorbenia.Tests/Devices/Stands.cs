@@ -59,7 +59,7 @@ public sealed class SerialStand : IDisposable
         socat = Process.Start("socat", [$"pty,raw,echo=0,link={Port}", $"pty,raw,echo=0,link={dir}/device"]);
         for (var i = 0; i < 100 && !File.Exists(dir + "/device"); i++) Thread.Sleep(50);
         device = Process.Start(new ProcessStartInfo("dotnet",
-            [Path.Combine(AppContext.BaseDirectory, "SerialStandIn.dll"), kind, dir + "/device", arg]) { RedirectStandardOutput = true })!;
+            [Path.Combine(AppContext.BaseDirectory, "SerialStandIn.dll"), kind, dir + "/device", arg]) { RedirectStandardOutput = true, RedirectStandardInput = true })!;
         device.StandardOutput.ReadLine();   // its end is open
     }
 
