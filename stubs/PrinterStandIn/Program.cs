@@ -41,7 +41,10 @@ while (true)
             catch (IOException) { }
             if (status || data.Length == 0) return;
             var file = Path.Combine(folder, $"job-{DateTime.Now:yyyyMMdd-HHmmss}-{Interlocked.Increment(ref jobs):0000}.bin");
-            await File.WriteAllBytesAsync(file, data.ToArray());
+            // Written aside and moved in whole, so a reader of the folder never sees a job half written.
+            var part = Path.GetTempFileName();
+            await File.WriteAllBytesAsync(part, data.ToArray());
+            File.Move(part, file);
             Console.WriteLine($"job of {data.Length} bytes -> {file}");
         }
     });
