@@ -130,6 +130,8 @@ public class TillTests
         var pos = till.Pos;
         Assert.True(pos.Scan("IMEI351234560003"));
         Assert.Equal(["IMEI351234560003"], pos.Lines.Single().Serials!);
+        Assert.True(pos.Scan("IMEI351234560003"));   // already in the cart: said on a toast, the line untouched
+        Assert.Single(pos.Lines.Single().Serials!);
         Assert.Null(await pos.Pay("card", pos.Total, [], "", ""));
         Assert.Equal("sold", till.Server.SerialUnits.Single(u => u.Number == "IMEI351234560003").Status);
 
