@@ -325,7 +325,7 @@ public static class ReportEndpoints
             summary = new
             {
                 transactions = f.Sales.Count, gross = f.Lines.Sum(l => l.Revenue), discount = f.Sales.Sum(s => s.Discount), tax = f.Sales.Sum(s => s.Tax),
-                net = f.Total, paid = Tenders(state, f).Sum(t => t.Amount) + f.Sales.Sum(s => s.Change), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
+                net = f.Total, paid = Tenders(state, f).Sum(t => t.Amount), change = f.Sales.Sum(s => s.Change), refunds = f.Refunds,
             },
             methods = Methods(state, f),
         });
