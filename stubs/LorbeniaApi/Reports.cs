@@ -307,12 +307,13 @@ public static class ReportEndpoints
         {
             widgets = new
             {
-                income = f.Lines.Sum(l => l.Revenue), cogs = f.Lines.Sum(l => l.Cost), gross_profit = f.Profit,
-                // Expenses are the petty cash paid out of the drawers; net profit is what refunds and returns (their value,
-                // less the cost of the goods back in stock) and expenses leave.
-                expenses = Petty(f), refunds = f.Refunds, net_profit = f.Profit - f.Returns.Sum(r => r.Refund.Total) + f.CostBack - Petty(f),
+                // The cost of sales leaves out the goods that came back into stock; expenses are the petty cash paid out
+                // of the drawers; net profit is what the value of refunds and returns and the expenses leave.
+                income = f.Lines.Sum(l => l.Revenue), cogs = f.Lines.Sum(l => l.Cost) - f.CostBack, gross_profit = f.Profit + f.CostBack,
+                expenses = Petty(f), refunds = f.Returns.Sum(r => r.Refund.Total), net_profit = f.Profit + f.CostBack - f.Returns.Sum(r => r.Refund.Total) - Petty(f),
             },
-            rows = Days(state, f, d => new { date = Iso(d.From), income = d.Lines.Sum(l => l.Revenue), cogs = d.Lines.Sum(l => l.Cost), gross = d.Profit }, d => d.Sales.Count > 0),
+            rows = Days(state, f, d => new { date = Iso(d.From), income = d.Lines.Sum(l => l.Revenue), cogs = d.Lines.Sum(l => l.Cost) - d.CostBack, gross = d.Profit + d.CostBack },
+                d => d.Sales.Count > 0 || d.CostBack > 0),
         });
 
         Report("/reports/products", (_, f) => Items(f, l => l.Name));

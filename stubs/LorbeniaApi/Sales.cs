@@ -346,7 +346,7 @@ public static class SalesEndpoints
             var closing = state.Closings.GetValueOrDefault(s.Id);
             var cash = new JsonObject
             {
-                ["tendered"] = d.Tendered, ["change"] = d.Change, ["settled"] = d.Settled, ["added"] = d.Added, ["removed"] = d.Removed,
+                ["tendered"] = d.Tendered, ["change"] = d.Change, ["settled"] = d.Settled, ["added"] = d.Added, ["removed"] = d.Removed + d.Refunded,
                 ["petty"] = d.Petty, ["expected"] = d.Expected,
             };
             if (closing is not null)

@@ -178,7 +178,7 @@ public class ReportsTests
     }
 
     [AvaloniaFact]
-    public async Task Net_profit_after_a_sale_returned_in_full_is_the_profit_of_the_sales_kept()
+    public async Task Net_profit_after_a_sale_returned_in_full_is_the_profit_of_the_sales_kept_and_the_widgets_add_up_to_it()
     {
         var api = await SignedIn();
         using var kept = await Sold.Of(api, 1);
@@ -192,6 +192,9 @@ public class ReportsTests
         await page.Load();
         Assert.NotEqual(income, Widget("ins.w_income"));
         Assert.Equal(net, Widget("ins.w_net_profit"));
+        long Rp(string label) => (Widget(label).Contains('-') ? -1 : 1) * long.Parse(string.Concat(Widget(label).Where(char.IsDigit)));
+        Assert.Equal(Rp("ins.w_income") - Rp("ins.w_cogs"), Rp("ins.w_gross_profit"));
+        Assert.Equal(Rp("ins.w_gross_profit") - Rp("ins.w_refund_return") - Rp("ins.w_expenses"), Rp("ins.w_net_profit"));
     }
 
     [AvaloniaFact]

@@ -83,6 +83,8 @@ public class SalesRulesTests
             var cash = Json.Obj(report, "cash");
             Assert.Equal((20_000_00L, 5_000_00L, 50_000_00L + 15_000_00 + 7_000_00 + 20_000_00 - 3_000_00 - 1_000_00 - 4_000_00),
                 (Json.Long(cash, "tendered"), Json.Long(cash, "change"), Json.Long(cash, "expected")));
+            Assert.Equal(Json.Long(cash, "expected"), Json.Long(report, "opening_balance") + Json.Long(cash, "tendered") - Json.Long(cash, "change")
+                + Json.Long(cash, "settled") + Json.Long(cash, "added") - Json.Long(cash, "removed") - Json.Long(cash, "petty"));
             Assert.Equal((1L, 4_000_00L), (Json.Long(Json.Obj(report, "refunds"), "count"), Json.Long(Json.Obj(report, "refunds"), "total")));
 
             // A pay-out larger than the drawer holds is refused; closing counts against what it should hold.
