@@ -94,12 +94,14 @@ public sealed class CatalogStore
     public static void MergePage(JsonObject all, JsonObject page)
     {
         if (all["products"] is JsonArray ap && page["products"] is JsonArray pp) foreach (var p in pp) ap.Add(p?.DeepClone());
-        foreach (var name in new[] { "qty_tiers", "units", "barcodes", "batches", "product_modifiers" })
+        foreach (var name in new[] { "qty_tiers", "units", "barcodes", "batches", "serials", "product_modifiers" })
             if (page[name] is JsonObject po)
             {
                 var ao = all[name] as JsonObject ?? (JsonObject)(all[name] = new JsonObject());
                 foreach (var (k, v) in po) ao[k] = v?.DeepClone();
             }
+        if (page["serials_truncated"] is JsonArray pt)
+            foreach (var id in pt) (all["serials_truncated"] ??= new JsonArray()).AsArray().Add(id?.DeepClone());
         if (page["modifier_groups"] is not JsonArray pg) return;
         var aag = all["modifier_groups"] as JsonArray;
         if (aag is null) all["modifier_groups"] = aag = new JsonArray();
