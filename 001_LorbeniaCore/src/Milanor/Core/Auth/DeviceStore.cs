@@ -51,11 +51,19 @@ public sealed class DeviceStore(string? root = null)
     {
         Directory.CreateDirectory(directory);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(binding with { Origin = Endpoint.Origin });
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
         if (OperatingSystem.IsWindows())
             bytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
+        else
+        {
+            // Without DPAPI the file is readable by its owner only.
+            System.IO.File.Delete(File + ".tmp");
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        }
         // write-then-rename: a crash mid-write must not leave a torn file
         // in place of the previous binding.
-        System.IO.File.WriteAllBytes(File + ".tmp", bytes);
+        using (var stream = new FileStream(File + ".tmp", options))
+            stream.Write(bytes);
         System.IO.File.Move(File + ".tmp", File, overwrite: true);
     }
 
