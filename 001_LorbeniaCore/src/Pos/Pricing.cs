@@ -83,6 +83,7 @@ public static class Pricing
             if (promo.BuyQty <= 0 || promo.GetQty <= 0)
                 return null;
             double cycle = promo.BuyQty + promo.GetQty;
+            Dictionary<int, double> freeTaken = new();
             for (int i = 0; i < lines.Count; i++)
             {
                 var line = lines[i];
@@ -90,9 +91,10 @@ public static class Pricing
                     continue;
                 if (promo.GetProductId == "" || promo.GetProductId == line.ProductId)
                 {
-                    double free = Math.Floor(line.Qty / cycle) * promo.GetQty;
+                    double free = Math.Min(Math.Floor(line.Qty / cycle) * promo.GetQty, line.Qty - freeTaken.GetValueOrDefault(i));
+                    freeTaken[i] = freeTaken.GetValueOrDefault(i) + Math.Max(free, 0);
                     if (free > 0)
-                        perLine[i] = (long)(free * line.UnitPrice * pct / 100.0);
+                        perLine[i] = perLine.GetValueOrDefault(i) + (long)(free * line.UnitPrice * pct / 100.0);
                     continue;
                 }
                 double sets = Math.Floor(line.Qty / promo.BuyQty);
@@ -101,7 +103,8 @@ public static class Pricing
                 int freeIndex = lines.ToList().FindIndex(l => l.ProductId == promo.GetProductId);
                 if (freeIndex < 0)
                     continue;
-                double freeQty = Math.Min(sets * promo.GetQty, lines[freeIndex].Qty);
+                double freeQty = Math.Min(sets * promo.GetQty, lines[freeIndex].Qty - freeTaken.GetValueOrDefault(freeIndex));
+                freeTaken[freeIndex] = freeTaken.GetValueOrDefault(freeIndex) + Math.Max(freeQty, 0);
                 if (freeQty > 0)
                     perLine[freeIndex] = perLine.GetValueOrDefault(freeIndex)
                         + (long)(freeQty * lines[freeIndex].UnitPrice * pct / 100.0);
