@@ -81,7 +81,7 @@ namespace Lorbenia.Driver.Views
                 var formatList = new ListBox();
                 formatList.Classes.Add("segmented");
                 formatList.SelectedValueBinding = new Binding("Id");
-                formatList.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("CurrentPrinter"));
+                formatList.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("Format"));
                 formatList.Bind(ItemsControl.ItemsSourceProperty, ParentBinding("Formats"));
                 formatList.ItemTemplate = new FuncDataTemplate<Choice>((_, _) => (Control)Build_10(provider));
 
