@@ -383,7 +383,7 @@ public partial class LabelsView : UserControl
 
         var actionsRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,12,Auto") };
         products.Children.Add(actionsRow);
-        actionsRow.Bind(Visual.IsVisibleProperty, new Binding("HasNoProducts"));
+        actionsRow.IsVisible = true;
 
         var info = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
         actionsRow.Children.Add(info);
