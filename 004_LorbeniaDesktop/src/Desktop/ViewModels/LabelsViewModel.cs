@@ -139,7 +139,7 @@ public sealed partial class LabelsViewModel : ViewModelBase
         PreviewMore = rows.Count > 4 ? L.T("labels.preview.more", rows.Count - 4) : "";
 
         var label = Services.Devices.Config.Label;
-        var plain = label.Kind == "none" || label.Language == "escpos";
+        var plain = label is null || label.Kind == "none" || label.Language == "escpos";
 
         PreviewInfo = plain
             ? L.T("labels.preview.plain")
