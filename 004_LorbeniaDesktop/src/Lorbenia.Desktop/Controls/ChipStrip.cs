@@ -27,6 +27,15 @@ public sealed class ChipStrip : ContentControl
 	private double startOffset;
 	private bool dragging;
 
+	public ChipStrip()
+	{
+		AddHandler(PointerPressedEvent, OnPressed, RoutingStrategies.Tunnel);
+		AddHandler(PointerMovedEvent, OnMoved, RoutingStrategies.Tunnel);
+		AddHandler(PointerReleasedEvent, OnReleased, RoutingStrategies.Tunnel);
+		AddHandler(PointerWheelChangedEvent, OnWheel, RoutingStrategies.Tunnel);
+		PointerCaptureLost += OnCaptureLost;
+	}
+
 	private double Max => scroller is null
 		? 0
 		: Math.Max(0, scroller.Extent.Width - scroller.Viewport.Width);
