@@ -22,6 +22,7 @@ public sealed class ChatSocket : IDisposable
     private readonly ChatClient api;
     private CancellationTokenSource? stop;
     private ClientWebSocket? current;
+    private static readonly SemaphoreSlim sending = new(1, 1);
 
     public ChatSocket(ChatClient client) => this.api = client;
 
@@ -65,6 +66,7 @@ public sealed class ChatSocket : IDisposable
     /// </summary>
     private static async Task Push(ClientWebSocket socket, string text)
     {
+        await sending.WaitAsync();
         try
         {
             await socket.SendAsync(Encoding.UTF8.GetBytes(text),
@@ -73,6 +75,10 @@ public sealed class ChatSocket : IDisposable
         catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException)
         {
             // Closed under us.
+        }
+        finally
+        {
+            sending.Release();
         }
     }
 
