@@ -51,7 +51,23 @@ public sealed partial class DevicesViewModel : ViewModelBase, IDisposable
 
     public FailedQueue? Failed { get; }
 
-    public void Dispose() => db?.Dispose();
+    public void Dispose()
+    {
+        devices.Scanned -= OnScanned;
+        devices.PropertyChanged -= OnDevicesChanged;
+        db?.Dispose();
+    }
+
+    private void OnScanned(string code) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+        LastScan = code;
+        Finish(probe.Serial(code));
+    });
+
+    private void OnDevicesChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == "LastWeight") OnPropertyChanged(nameof(Weight));
+    }
 
     public Choice[] Kinds { get; }
     public Choice[] Widths { get; }
@@ -203,12 +219,8 @@ public sealed partial class DevicesViewModel : ViewModelBase, IDisposable
         LabelLanguage = config.Label.Language switch { "tspl" => "TSPL", "escpos" => "ESC/POS", _ => "ZPL" };
         LabelWidth = config.Label.WidthMm.ToString(CultureInfo.InvariantCulture);
         LabelHeight = config.Label.HeightMm.ToString(CultureInfo.InvariantCulture);
-        devices.Scanned += code => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-        {
-            LastScan = code;
-            Finish(probe.Serial(code));
-        });
-        devices.PropertyChanged += (_, e) => { if (e.PropertyName == "LastWeight") OnPropertyChanged(nameof(Weight)); };
+        devices.Scanned += OnScanned;
+        devices.PropertyChanged += OnDevicesChanged;
     }
 
     private int PaperWidth => PrinterConfig.Choice(int.TryParse(Width, out var typed) ? typed : 0);
