@@ -141,8 +141,8 @@ public sealed partial class KdsViewModel : ViewModelBase
             // rather than dropping and re-polling.
             if (next == "served")
                 tickets.Remove(t.Id);
-            else
-                tickets[t.Id]["status"] = Json.Str(r, "status");
+            else if (tickets.TryGetValue(t.Id, out var cur))
+                cur["status"] = Json.Str(r, "status");
             Fill();
         }
         catch (ApiException ex) { Error = ex.Message; }
