@@ -138,7 +138,8 @@ public sealed partial class LineSheet : ObservableObject
     [RelayCommand] private void UseWholesale(string value) => Wholesale = value == true.ToString();
     [RelayCommand] private void Weigh()
     {
-        if (Devices.LastWeight is { } kg) Qty = kg.ToString("0.###", CultureInfo.InvariantCulture);
+        if (Devices.LastWeight is { } kg)
+            Qty = Weighing.Qty(kg, line.Unit).ToString("0.###", CultureInfo.InvariantCulture);
         else Error = L.T("pos.scale.none");
     }
 
