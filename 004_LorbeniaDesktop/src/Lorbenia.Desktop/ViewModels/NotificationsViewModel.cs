@@ -110,7 +110,7 @@ public sealed partial class NotificationsViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     void Clear()
     {
-        Status = "all"; From = null; To = null; Search = ""; Marks();
+        Status = "all"; From = null; To = null; Search = ""; Marks(); _ = Load();
     }
 
     [RelayCommand]
