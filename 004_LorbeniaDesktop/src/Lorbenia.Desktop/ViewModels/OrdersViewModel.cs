@@ -130,6 +130,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
         try
         {
             var detail = await api.Get($"/shop/orders/{row.Id}");
+            if (Selected?.Id != row.Id) return;
             order = Json.Obj(detail, "order");
             Lines.Clear();
             foreach (var line in Json.List(detail, "lines")) Lines.Add(OrderLine.From(line));
@@ -146,9 +147,9 @@ public sealed partial class OrdersViewModel : ViewModelBase
         await Change(next, "");
     }
 
-    private async Task Change(string next, string approval)
+    private async Task Change(string next, string approval, OrderRow? target = null)
     {
-        var row = Selected;
+        var row = target ?? Selected;
         if (row is null) return;
         Busy = true;
         Error = "";
@@ -225,7 +226,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
                 catch (ApiException) { next = "pending"; }
                 if (next == "pending" && DateTime.UtcNow < until) { poll.Start(); return; }
                 Waiting = false;
-                if (next == "approved") await Change("canceled", id);
+                if (next == "approved") await Change("canceled", id, row);
                 else Error = L.T(next == "rejected" ? "pos.approval.rejected" : "pos.approval.expired");
             };
             poll.Start();
