@@ -76,7 +76,7 @@ public sealed partial class PurchaseListViewModel : PagedViewModel<PurchaseRow>
         Payable = L.T("buy.kpi", Fmt.Money(Json.Long(w, "amount")), Fmt.Money(Json.Long(w, "paid")));
     }
 
-    [RelayCommand] private void Back() { Mode = "list"; Detail = null; Form = null; }
+    [RelayCommand] private void Back() { Mode = "list"; Detail = null; Form = null; Paying = false; }
 
     /// web's `detail($id)`: the purchase and its payments and returns {PurchasePage}.
     [RelayCommand] private async Task Open(PurchaseRow row) => await OpenId(row.Id);
