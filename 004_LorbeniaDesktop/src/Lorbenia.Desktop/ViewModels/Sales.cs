@@ -486,10 +486,11 @@ public sealed partial class SalesViewModel : ViewModelBase
             var id = Json.Str(Json.Obj(created, "approval"), "id");
             Waiting = true;
             var until = DateTime.UtcNow.AddMinutes(5);
-            poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            poll.Tick += async (_, _) =>
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            poll = timer;
+            timer.Tick += async (_, _) =>
             {
-                poll.Stop();
+                timer.Stop();
                 string status;
                 try
                 {
@@ -501,7 +502,7 @@ public sealed partial class SalesViewModel : ViewModelBase
                 }
                 if (status == "pending" && DateTime.UtcNow < until)
                 {
-                    poll.Start();
+                    timer.Start();
                     return;
                 }
 
