@@ -167,7 +167,9 @@ public sealed partial class SerialSheet : ObservableObject
     // Enter adds what the search already names - a barcode scanner ends its
     // burst with Enter, so it needs no button among the fingers.
     [RelayCommand]
-    void Scan()
+    void Scan() => _ = Scanning();
+
+    async Task Scanning()
     {
         var numbers = Serials.Split(Search);
         if (numbers.Count is 0) return;
@@ -175,6 +177,15 @@ public sealed partial class SerialSheet : ObservableObject
         // Judge each number by the shelf; the valid ones go in and the rest
         // are reported by kind.
         var stock = known.Keys.ToHashSet(StringComparer.Ordinal);
+        if (remote is not null)
+        {
+            try
+            {
+                foreach (var number in numbers.Where(n => !stock.Contains(n)))
+                    stock.UnionWith(await remote(number, CancellationToken.None));
+            }
+            catch (ApiException x) { Error = x.Offline ? L.T("serial.err.offline") : x.Friendly; return; }
+        }
         var mistakes = new List<(string Key, string Number)>();
         foreach (var number in numbers)
         {
