@@ -90,7 +90,7 @@ public partial class CashView : UserControl
     value.FontSize = 13;
     grid.Children.Add(value);
 
-    var panel = new Panel();
+    var panel = new StackPanel();
     panel.Children.Add(divider);
     panel.Children.Add(grid);
     return panel;
