@@ -15,7 +15,11 @@ public sealed class HeatGrid : ChartBase
     public HeatData? Data { get => GetValue(DataProperty); set => SetValue(DataProperty, value); }
 
     const double Gap = 3, Label = 38, Foot = 18;
-    static HeatGrid() => AffectsRender<HeatGrid>(DataProperty);
+    static HeatGrid()
+    {
+        AffectsRender<HeatGrid>(DataProperty);
+        AffectsMeasure<HeatGrid>(DataProperty);
+    }
 
     double Cell(double width) => Data is not { } d ? 0 : Math.Min(30, (width - Label - Gap * (d.Cols.Length - 1)) / d.Cols.Length);
 
