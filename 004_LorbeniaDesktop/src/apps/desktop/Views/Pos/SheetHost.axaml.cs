@@ -24,7 +24,7 @@ public partial class SheetHost : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
         title.Classes.Add("h2");
-        title.Bind(TextBlock.TextProperty, new Binding("Photo"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         root.Children.Add(title);
 
         // modifier groups
