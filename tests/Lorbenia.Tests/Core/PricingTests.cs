@@ -34,6 +34,22 @@ public class PricingTests
     }
 
     [Fact]
+    public void Buy_x_get_y_frees_no_more_than_the_free_line_in_any_order()
+    {
+        var shop = Shop with
+        {
+            Promotions = [new Promo("g", "Cookie free", "bxgy", "item", BuyQty: 1, GetQty: 1, GetProductId: "cookie",
+                ProductIds: ["tea", "juice", "cookie"], Status: true)],
+        };
+        CartLine[] lines = [new("a", "tea", "Tea", 10000, Qty: 2), new("b", "juice", "Juice", 12000, Qty: 2), new("c", "cookie", "Cookie", 5000, Qty: 2)];
+        foreach (var cart in new[] { lines, [.. lines.Reverse()] })
+        {
+            var priced = CartEngine.PriceLines(shop, cart, 0, 0, TimeZoneInfo.Utc);
+            Assert.Equal(10000, priced.Price.Lines.Sum(l => l.PromoDiscount)); // both cookies, once each
+        }
+    }
+
+    [Fact]
     public void Line_discount_switches_the_automatic_promotion_off_and_one_above_the_line_is_an_error()
     {
         CartLine[] lines = [new("b", "coffee", "Coffee", 20000, Qty: 2, Discount: 1000)];

@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Lorbenia.Core.Pos;
+using Lorbenia.Desktop.ViewModels;
 using Xunit;
 
 namespace Lorbenia.Tests.Core;
@@ -40,5 +42,24 @@ public class SerialTests
         var hit = Serials.Find(cat, " ab2 ", taken);
         Assert.Equal(("ph", "AB2", false), (hit!.Product.Id, hit.Number, hit.Taken));
         Assert.True(Serials.Find(cat, "AB1", taken)!.Taken);
+    }
+
+    [Fact]
+    public void A_later_catalog_page_brings_its_serials_and_their_cut_off()
+    {
+        var all = JsonNode.Parse("""{"products":[{"id":"a"}],"serials":{"a":[{"number":"A1"}]},"serials_truncated":[]}""")!.AsObject();
+        CatalogStore.MergePage(all, JsonNode.Parse("""{"products":[{"id":"b"}],"serials":{"b":[{"number":"B1"}]},"serials_truncated":["b"]}""")!.AsObject());
+        Assert.Equal(["a", "b"], all["serials"]!.AsObject().Select(e => e.Key));
+        Assert.Equal("b", all["serials_truncated"]![0]!.ToString());
+    }
+
+    [Fact]
+    public void A_scanned_serial_is_looked_up_before_its_search_answers()
+    {
+        var sheet = new SerialSheet("Phone", [], [], [], new SerialRules(1, false, new HashSet<string>(), null), _ => Task.FromResult(""),
+            (term, _) => Task.FromResult<IReadOnlyList<string>>(term == "SN9" ? ["SN9"] : ["SN1"]));
+        sheet.Search = "sn9";
+        sheet.ScanCommand.Execute(null);
+        Assert.Equal(("SN9", ""), (Assert.Single(sheet.Picked).Number, sheet.Error));
     }
 }
