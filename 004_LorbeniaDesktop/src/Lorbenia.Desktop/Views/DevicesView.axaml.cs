@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using WpfKey = Avalonia.Input.Key;
 using Lorbenia.Desktop.ViewModels;
 
 namespace Lorbenia.Desktop.Views;
@@ -38,25 +37,25 @@ public partial class DevicesView : UserControl
 
         switch (e.Key)
         {
-            case WpfKey.Enter:
+            case Key.Enter:
                 vm.ProbeEnter();
                 e.Handled = true;
                 break;
-            case WpfKey.Tab:
+            case Key.Tab:
                 vm.ProbeControl('\t');
                 vm.ProbeEnter();
                 e.Handled = true;
                 break;
             default:
                 if (e.KeyModifiers == KeyModifiers.Control
-                    && e.Key >= WpfKey.A && e.Key <= WpfKey.Z)   // Ctrl+A..Z
+                    && e.Key >= Key.A && e.Key <= Key.Z)   // Ctrl+A..Z
                 {
-                    vm.ProbeControl((char)(e.Key - WpfKey.A + 1));
+                    vm.ProbeControl((char)(e.Key - Key.A + 1));
                     e.Handled = true;
                 }
                 break;
         }
-        if (e.Key == WpfKey.Escape)        // hard rescan from a clean state
+        if (e.Key == Key.Escape)        // hard rescan from a clean state
         {
             vm.ProbeResetCommand.Execute(null);
             e.Handled = true;
