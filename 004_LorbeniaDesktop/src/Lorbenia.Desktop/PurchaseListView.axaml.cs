@@ -13,10 +13,10 @@ public partial class PurchaseListView : UserControl
     public PurchaseListView() => InitializeComponent();
 
     /// <summary>A purchased line of the detail.</summary>
-    public static readonly FuncDataTemplate<object> ItemTemplate = new((_, _) => (Control)XamlClosure_50.Build_2(null!));
+    public static readonly FuncDataTemplate<object> ItemTemplate = new((_, _) => (Control)DetailTemplates.PurchasedLine(null!));
 
     /// <summary>A payment or return line of the detail.</summary>
-    public static readonly FuncDataTemplate<object> LineTemplate = new((_, _) => (Control)XamlClosure_50.Build_3(null!));
+    public static readonly FuncDataTemplate<object> LineTemplate = new((_, _) => (Control)DetailTemplates.PaymentLine(null!));
 
     /// <summary>Purchase row: the whole row is a ghost button that runs the
     /// list's open command with the row itself as the parameter.</summary>

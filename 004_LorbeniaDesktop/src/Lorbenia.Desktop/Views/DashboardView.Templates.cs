@@ -13,9 +13,9 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class DashboardView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class DashboardTemplates
     {
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object KpiItem(IServiceProvider serviceProvider)
         {
             var card = new Border
             {
@@ -81,14 +81,14 @@ public partial class DashboardView : UserControl
             return card;
         }
 
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object LowStockPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.SpacingProperty, 10.0, BindingPriority.Template);
             return panel;
         }
 
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object LowStockItem(IServiceProvider serviceProvider)
         {
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
@@ -115,7 +115,7 @@ public partial class DashboardView : UserControl
             return row;
         }
 
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object ActivityPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.SpacingProperty, 10.0, BindingPriority.Template);

@@ -11,9 +11,9 @@ namespace Lorbenia.Desktop.Views
 {
     public partial class DashboardView : UserControl
     {
-        private partial class XamlClosure_19
+        private partial class DashboardTemplates
         {
-            public static object Build_1(IServiceProvider _)
+            public static object StatusChip(IServiceProvider _)
             {
                 var border = new Border { VerticalAlignment = VerticalAlignment.Center };
                 border.Classes.Add("chip");
@@ -26,7 +26,7 @@ namespace Lorbenia.Desktop.Views
                 return border;
             }
 
-            public static object Build_2(IServiceProvider _)
+            public static object LegendPanel(IServiceProvider _)
             {
                 return new StackPanel
                 {
@@ -35,7 +35,7 @@ namespace Lorbenia.Desktop.Views
                 };
             }
 
-            public static object Build_3(IServiceProvider _)
+            public static object LegendItem(IServiceProvider _)
             {
                 var panel = new StackPanel
                 {
@@ -59,7 +59,7 @@ namespace Lorbenia.Desktop.Views
                 return panel;
             }
 
-            public static object Build_4(IServiceProvider _)
+            public static object KpiPanel(IServiceProvider _)
             {
                 return new UniformGrid
                 {

@@ -54,7 +54,7 @@ public partial class OrdersView : UserControl
 
         var notes = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_32.Build_5(services)),
+            ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)OrderLineTemplates.ModifierNote(services)),
         };
         notes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Mods"));
         notes.Bind(IsVisibleProperty, new Binding("HasMods"));

@@ -10,9 +10,9 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class PurchaseListView : UserControl
 {
-    private partial class XamlClosure_50
+    private partial class DetailTemplates
     {
-        public static object Build_2(IServiceProvider _)
+        public static object PurchasedLine(IServiceProvider _)
         {
             var border = new Border() { Margin = new Thickness(0, 0, 0, 8) };
             border.Classes.Add("subrow");
@@ -73,7 +73,7 @@ public partial class PurchaseListView : UserControl
             return border;
         }
 
-        public static object Build_3(IServiceProvider _)
+        public static object PaymentLine(IServiceProvider _)
         {
             var panel = new Grid() { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             panel.Margin = new Thickness(0.0, 3.0, 0.0, 3.0);

@@ -16,9 +16,9 @@ namespace Lorbenia.Desktop.Views;
 
 public partial class ThreadView : UserControl
 {
-    private partial class XamlClosure_81
+    private partial class MessageTemplates
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object Message(IServiceProvider serviceProvider)
         {
             var root = new Panel();
 
@@ -194,8 +194,8 @@ public partial class ThreadView : UserControl
 
             var suggestions = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_4(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<Suggestion>((_, _) => (Control)Build_5(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)TopicChipsPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<Suggestion>((_, _) => (Control)TopicChip(serviceProvider))
             };
             suggestions.Bind(ItemsControl.ItemsSourceProperty, Bound("Choices"));
             suggestions.Bind(Visual.IsVisibleProperty, Bound("HasChoices"));
@@ -203,7 +203,7 @@ public partial class ThreadView : UserControl
 
             var articles = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<Article>((_, _) => (Control)Build_6(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<Article>((_, _) => (Control)ArticleRow(serviceProvider))
             };
             articles.Bind(ItemsControl.ItemsSourceProperty, Bound("Articles"));
             articles.Bind(Visual.IsVisibleProperty, Bound("HasArticles"));
@@ -212,8 +212,8 @@ public partial class ThreadView : UserControl
             var quickReplies = new ItemsControl
             {
                 Margin = new Thickness(0, 6, 0, 0),
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_8(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)QuickRepliesPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)QuickReply(serviceProvider))
             };
             quickReplies.Bind(ItemsControl.ItemsSourceProperty, Bound("Replies"));
             quickReplies.Bind(Visual.IsVisibleProperty, Bound("HasReplies"));
@@ -251,11 +251,11 @@ public partial class ThreadView : UserControl
         }
 
         // The choices and quick replies are chips of the topic and reply templates; an article opens in the reader.
-        private static object Build_4(IServiceProvider _) => TopicChipsPanelTemplate.Build()!;
+        private static object TopicChipsPanel(IServiceProvider _) => TopicChipsPanelTemplate.Build()!;
 
-        private static object Build_5(IServiceProvider _) => TopicChipTemplate.Build(null)!;
+        private static object TopicChip(IServiceProvider _) => TopicChipTemplate.Build(null)!;
 
-        private static object Build_6(IServiceProvider _)
+        private static object ArticleRow(IServiceProvider _)
         {
             var button = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 2, 0, 2) };
             button.Classes.Add("chatrow");
@@ -274,9 +274,9 @@ public partial class ThreadView : UserControl
             return button;
         }
 
-        private static object Build_7(IServiceProvider _) => QuickRepliesPanelTemplate.Build()!;
+        private static object QuickRepliesPanel(IServiceProvider _) => QuickRepliesPanelTemplate.Build()!;
 
-        private static object Build_8(IServiceProvider _) => QuickReplyTemplate.Build(null)!;
+        private static object QuickReply(IServiceProvider _) => QuickReplyTemplate.Build(null)!;
 
         private static Binding Bound(string path) => new Binding(path);
 

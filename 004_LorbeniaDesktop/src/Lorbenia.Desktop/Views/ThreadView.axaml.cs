@@ -477,7 +477,7 @@ public partial class ThreadView : UserControl
     private static Control CreateSuggestionItem(Suggestion item, INameScope _) => TopicChipTemplate.Build(item)!;
 
     private Control CreateMessageItem(MessageRow item, INameScope _) =>
-        (Control)XamlClosure_81.Build_3(new ValueTarget(this, DataContextProperty));
+        (Control)MessageTemplates.Message(new ValueTarget(this, DataContextProperty));
 
     private static Panel? CreateRatingStarsPanel() => RatingPanelTemplate.Build();
 

@@ -8,10 +8,10 @@ namespace Lorbenia.Desktop.Views {
     public partial class OrdersView : global::Avalonia.Controls.UserControl
     {
         
-        private partial class XamlClosure_32
+        private partial class OrderLineTemplates
         {
             
-            public static object Build_5(global::System.IServiceProvider p)
+            public static object ModifierNote(global::System.IServiceProvider p)
             {
                 global::Avalonia.Controls.TextBlock obj = new global::Avalonia.Controls.TextBlock();
                 ((global::Avalonia.StyledElement)obj).Classes.Add("caption");

@@ -404,19 +404,19 @@ namespace Lorbenia.Desktop.Views
             return chip;
         }
 
-        private static Panel BuildLegendPanel() => (Panel)XamlClosure_19.Build_2(null!);
+        private static Panel BuildLegendPanel() => (Panel)DashboardTemplates.LegendPanel(null!);
 
-        private static Control BuildLegendItem() => (Control)XamlClosure_19.Build_3(null!);
+        private static Control BuildLegendItem() => (Control)DashboardTemplates.LegendItem(null!);
 
-        private static Panel BuildKpiPanel() => (Panel)XamlClosure_19.Build_4(null!);
+        private static Panel BuildKpiPanel() => (Panel)DashboardTemplates.KpiPanel(null!);
 
-        private static Control BuildKpiItem() => (Control)XamlClosure_19.Build_5(null!);
+        private static Control BuildKpiItem() => (Control)DashboardTemplates.KpiItem(null!);
 
-        private static Panel BuildLowStockPanel() => (Panel)XamlClosure_19.Build_6(null!);
+        private static Panel BuildLowStockPanel() => (Panel)DashboardTemplates.LowStockPanel(null!);
 
-        private static Control BuildLowStockItem() => (Control)XamlClosure_19.Build_7(null!);
+        private static Control BuildLowStockItem() => (Control)DashboardTemplates.LowStockItem(null!);
 
-        private static Panel BuildActivityPanel() => (Panel)XamlClosure_19.Build_8(null!);
+        private static Panel BuildActivityPanel() => (Panel)DashboardTemplates.ActivityPanel(null!);
 
         private static Control BuildActivityItem()
         {
