@@ -15,7 +15,7 @@ public static class Hub
     public static Updater Updater { get; private set; } = null;
 
     // background:false では背景の処理を起動しない。handler は通信の差し込み口。
-    public static void Init(int port = 37410, bool background = true, HttpMessageHandler handler = null)
+    public static void Init(int port = AgentApi.Port, bool background = true, HttpMessageHandler handler = null)
     {
         Log.Prune(14);
         Settings = new Settings();
