@@ -106,7 +106,7 @@ public partial class ChatWindow : Window
         var scale = Settings.Scale;
         var size = owner.ClientSize;
         Width = Wide * scale;
-        Height = Math.Max(240, Math.Min(Tall * scale, size.Height - (Top + 16) * scale));
+        Height = Math.Max(240, Math.Min(Tall * scale, size.Height - (Top + Gap) * scale));
         Scaler.LayoutTransform = new ScaleTransform(scale, scale);
         Position = owner.PointToScreen(new Avalonia.Point(size.Width - Gap * scale - Width, size.Height - Gap * scale - Height));
     }

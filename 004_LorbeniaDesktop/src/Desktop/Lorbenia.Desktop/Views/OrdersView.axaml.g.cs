@@ -14,7 +14,7 @@ namespace Lorbenia.Desktop.Views {
             public static object ModifierNote(global::System.IServiceProvider p)
             {
                 global::Avalonia.Controls.TextBlock obj = new global::Avalonia.Controls.TextBlock();
-                ((global::Avalonia.StyledElement)obj).Classes.Add("caption");
+                obj.Classes.Add("caption");
                 obj.Bind(global::Avalonia.Controls.TextBlock.TextProperty, new global::Avalonia.Data.Binding());
                 obj.TextWrapping = global::Avalonia.Media.TextWrapping.Wrap;
                 return obj;

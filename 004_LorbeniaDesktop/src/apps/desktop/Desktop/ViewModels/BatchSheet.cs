@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lorbenia.Core;
 using Lorbenia.Core.Pos;
-using B = Lorbenia.Core.Pos.CartEngine;
 using Lorbenia.Core.Text;
 
 namespace Lorbenia.Desktop.ViewModels;
@@ -64,7 +63,7 @@ public sealed partial class BatchSheet : ObservableObject
     private void Add()
     {
         if (Selected is null) { Error = L.T("pos.err.qty"); return; }
-        if (B.ParseQty(Qty) is not { } entered || entered <= 0)
+        if (CartEngine.ParseQty(Qty) is not { } entered || entered <= 0)
         {
             Error = L.T("pos.err.qty");
             return;
