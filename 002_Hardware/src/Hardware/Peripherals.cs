@@ -15,7 +15,7 @@ public static class LogoRaster
     public static ReceiptLogo? From(byte[] bgra, int width, int height, int stride)
     {
         var total = Math.Min(height, MaxHeight);
-        var rows = new int[width * total];
+        var pixels = new int[width * total];
         var levels = new int[256];
         var visible = 0;
 
@@ -25,7 +25,7 @@ public static class LogoRaster
             {
                 var i = y * stride + x * 4;
                 var level = Light(bgra[i], bgra[i + 1], bgra[i + 2], bgra[i + 3]);
-                rows[y * width + x] = level;
+                pixels[y * width + x] = level;
                 if (level < 0)
                     continue;
 
@@ -34,23 +34,23 @@ public static class LogoRaster
             }
         }
 
-        if (Threshold(levels, visible, rows.Length) is not { } limit)
+        if (Threshold(levels, visible, pixels.Length) is not { } limit)
             return null;
 
-        var row = (width + 7) / 8;
-        var dots = new byte[row * total];
+        var rowBytes = (width + 7) / 8;
+        var dots = new byte[rowBytes * total];
         var inked = false;
 
-        for (var index = 0; index < rows.Length; index++)
-            if (rows[index] is >= 0 and <= int.MaxValue && rows[index] <= limit)
+        for (var index = 0; index < pixels.Length; index++)
+            if (pixels[index] is >= 0 and <= int.MaxValue && pixels[index] <= limit)
             {
                 var y = index / width;
                 var x = index % width;
-                dots[y * row + x / 8] |= (byte)(0x80 >> x % 8);
+                dots[y * rowBytes + x / 8] |= (byte)(0x80 >> x % 8);
                 inked = true;
             }
 
-        return inked ? new ReceiptLogo(dots, row, total) : null;
+        return inked ? new ReceiptLogo(dots, rowBytes, total) : null;
     }
 
     /// <summary>Perceived brightness; -1 when transparent. Transparent pixels are printer stock.</summary>

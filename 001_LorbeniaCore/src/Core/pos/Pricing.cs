@@ -23,7 +23,7 @@ public sealed record TaxRule(
         if (discount < 0) throw new PricingError("line discount cannot be negative");
         var qtyMicro = Pricing.GoRound(qty * 1e6);
         if (qtyMicro <= 0) throw new PricingError("qty must be greater than zero");
-        var gross = Pricing.DivRound(unitPrice * qtyMicro, 1_000_000, Rounding) - discount;
+        var gross = Pricing.DivRound(unitPrice * qtyMicro, Pricing.QtyScale, Rounding) - discount;
         if (gross < 0) throw new PricingError($"line discount {discount} exceeds the line amount");
         return gross;
     }

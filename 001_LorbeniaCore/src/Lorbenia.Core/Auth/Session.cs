@@ -193,9 +193,9 @@ public sealed partial class Session : ObservableObject
             ["store"] = new JsonObject {
                 ["id"] = Json.Str(terminal, "store_id"),
                 ["name"] = Json.Str(ctx, "store_name") is { Length: > 0 } storeName ? storeName
-                    : await StoreName(Json.Str(terminal, "store_id"), "store_name", token),
+                    : await StoreField(Json.Str(terminal, "store_id"), "store_name", token),
                 ["code"] = Json.Str(ctx, "store_code") is { Length: > 0 } storeCode ? storeCode
-                    : await StoreName(Json.Str(terminal, "store_id"), "store_code", token) },
+                    : await StoreField(Json.Str(terminal, "store_id"), "store_code", token) },
             ["tenant"] = new JsonObject {
                 ["id"] = Json.Str(ctx, "tenant_id"),
                 ["name"] = Json.Str(ctx, "tenant_name"),
@@ -207,7 +207,7 @@ public sealed partial class Session : ObservableObject
         Bind(Read(combined, role));
     }
 
-    async Task<string> StoreName(string storeId, string field, CancellationToken token)
+    async Task<string> StoreField(string storeId, string field, CancellationToken token)
     {
         try
         {

@@ -173,7 +173,7 @@ public sealed class ChatClient
     {
         var ticket = await Ticket("file", key, token);
         await this.api.Download(
-            $"/support/chat/file?key={Uri.EscapeDataString(key)}"
+            $"{Root}file?key={Uri.EscapeDataString(key)}"
             + $"&ticket={Uri.EscapeDataString(ticket)}",
             into, token);
     }

@@ -78,7 +78,7 @@ public static partial class Serials
     {
         var n = Normalize(code);
         if (n.Length == 0) return null;
-        SerialHit? taken1 = null;
+        SerialHit? firstTaken = null;
         foreach (var (productId, all) in cat.Serials)
         {
             var hit = all.FirstOrDefault(s => s.Number == n);
@@ -89,9 +89,9 @@ public static partial class Serials
             if (hit.VariantId.Length > 0 && v is null) continue;
             var found = new SerialHit(p, v, n, taken.Contains(n));
             if (!found.Taken) return found;
-            taken1 ??= found;
+            firstTaken ??= found;
         }
-        return taken1;
+        return firstTaken;
     }
 
     public static IReadOnlyList<string> Refused(ApiException e)

@@ -27,7 +27,7 @@ public sealed class ScanProbe
     {
         if (string.IsNullOrEmpty(text)) return;
         detector.Add(text);
-        if (raw.Length == 0 || detector.LastGap > 400) Reset();
+        if (raw.Length == 0 || detector.LastGap > WedgeDetector.Burst) Reset();
         else gaps.Add(detector.LastGap);
         raw.Append(string.Concat(text.Select(Show)));
         foreach (var c in text.Where(c => !WedgeDetector.Mapped(c))) unmapped.Add(c);

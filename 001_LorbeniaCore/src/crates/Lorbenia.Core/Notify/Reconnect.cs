@@ -11,14 +11,14 @@ public static class Reconnect
         TimeSpan.FromSeconds(Math.Min(30, Math.Pow(2, Math.Clamp(attempt - 1, 0, 5))));
 
     /// <summary>WebSocket URL from the API base plus the short-lived ticket.</summary>
-    public static Uri Url(string baseUrl, string token)
+    public static Uri Url(string baseUrl, string ticket)
     {
         var b = baseUrl.TrimEnd('/');
-        var scheme =
+        var root =
             b.StartsWith("https://", StringComparison.Ordinal) ? "wss://" +
             b[8..] :
             b.StartsWith("http://", StringComparison.Ordinal) ? "ws://" +
             b[7..] : b;
-        return new Uri(scheme + "/notifications/ws?ticket=" + Uri.EscapeDataString(token));
+        return new Uri(root + "/notifications/ws?ticket=" + Uri.EscapeDataString(ticket));
     }
 }

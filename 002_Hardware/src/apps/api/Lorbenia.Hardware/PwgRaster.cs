@@ -212,12 +212,12 @@ public static class PwgRaster
         var paper = Papers.MinBy(p => Math.Abs(p.Paper - mm))!;     // the nearest paper width decides; the list is never empty
         int use = Math.Abs(paper.Paper - mm) <= 3 ? Math.Min(paper.Dots, width) : width;
         int left = (width - use) / 2;
-        int top = Math.Max(0, (dots - use) / 2);                    // first head dot when the used width is narrower than the head
+        int offset = Math.Max(0, (dots - use) / 2);                 // first head dot when the used width is narrower than the head
         var map = new (int, int)[dots];
         for (int n = 0; n < dots; n++)
             map[n] = use > dots
                 ? (left + (int)((long)n * use / dots), left + (int)((long)(n + 1) * use / dots))
-                : n >= top && n - top < use ? (left + n - top, left + n - top + 1) : (0, 0);
+                : n >= offset && n - offset < use ? (left + n - offset, left + n - offset + 1) : (0, 0);
         return map;
     }
 

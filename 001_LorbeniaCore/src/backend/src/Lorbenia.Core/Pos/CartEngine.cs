@@ -88,7 +88,7 @@ public static class CartEngine
         var deals = voucher is null
             ? cat.Promotions
             : (cat.PromotionsOn ? cat.Promotions : Array.Empty<Promo>()).Concat([voucher]).ToArray();
-        var free = (cat.PromotionsOn || voucher is not null) && !orderDiscountApplied
+        var deal = (cat.PromotionsOn || voucher is not null) && !orderDiscountApplied
             ? Pricing.BestPromo(deals, cat.StoreId,
                 lines.Select((l, i) => new PromoLine(l.ProductId, l.VariantId, l.CategoryId,
                     l.BrandId, unit[i], l.Qty)).ToList(), Clock(zone, now))
@@ -98,7 +98,7 @@ public static class CartEngine
         try
         {
             return new Priced(unit, tier,
-                Pricing.PriceCart(inputs, free, orderDiscount, 0L, redeemValue, null, 0L, service,
+                Pricing.PriceCart(inputs, deal, orderDiscount, 0L, redeemValue, null, 0L, service,
                     rounding), null);
         }
         catch (PricingError e)

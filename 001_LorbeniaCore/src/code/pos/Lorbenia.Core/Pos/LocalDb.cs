@@ -155,7 +155,7 @@ public sealed class LocalDb : IDisposable
 
     public void Set<T>(string key, T value) => Set(key, JsonSerializer.Serialize(value, Wire.Options));
 
-    // Atomic increment-and-return - the terminal's sale-local counter (v7).
+    // Atomic increment-and-return - the terminal's sale-local counter.
     public long NextSeq(string terminal) =>
         Convert.ToInt64(Query(
             "INSERT INTO seq(terminal, n) VALUES(@p0, 1) ON CONFLICT(terminal) DO UPDATE SET n = n + 1 RETURNING n",
@@ -175,14 +175,14 @@ public sealed class LocalDb : IDisposable
         "SELECT id, client_ref, body, error, status, created_at, conflict_id, code FROM failed ORDER BY created_at DESC, rowid DESC",
         r => new FailedSale(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetInt32(4), r.GetString(5), r.GetString(6), r.GetString(7)));
 
-    // Move back to the outbox (INSERT OR IGNORE: a retry racing the flusher queues once, v7).
+    // Move back to the outbox (INSERT OR IGNORE: a retry racing the flusher queues once).
     public void Retry(string id) => Atomic(
         ("INSERT OR IGNORE INTO outbox(client_ref, body, created_at) SELECT client_ref, body, @p1 FROM failed WHERE id = @p0", [id, Now()]),
         ("DELETE FROM failed WHERE id = @p0", [id]));
 
     public void Discard(string id) => Exec("DELETE FROM failed WHERE id = @p0", id);
 
-    // The oldest unsent record: by rowid, not the uuid (list order is append order, v7).
+    // The oldest unsent record: by rowid, not the uuid (list order is append order).
     internal OutboxRow? Next() => this.Rows("SELECT client_ref, body FROM outbox ORDER BY rowid LIMIT 1",
         r => new OutboxRow(r.GetString(0), r.GetString(1))).FirstOrDefault();
 
