@@ -34,8 +34,8 @@ public static class CartWire
         ["product_id"] = l.ProductId, ["variant_id"] = l.VariantId, ["batch_id"] = l.BatchId,
         ["qty"] = l.Qty, ["unit_id"] = l.UnitId.Length > 0 ? l.UnitId : null,
         ["price_tier"] = l.Wholesale ? "wholesale" : "retail", ["discount"] = l.Discount,
-        ["modifiers"] = new System.Text.Json.Nodes.JsonArray([.. l.Chosen.Select(p => (System.Text.Json.Nodes.JsonNode)p.Id)]),
-        ["serials"] = l.HasSerial ? new System.Text.Json.Nodes.JsonArray([.. l.Serials!.Select(n => (System.Text.Json.Nodes.JsonNode)n)]) : null,
+        ["modifiers"] = new System.Text.Json.Nodes.JsonArray([.. l.Chosen.Select(p => p.Id)]),
+        ["serials"] = l.HasSerial ? new System.Text.Json.Nodes.JsonArray([.. l.Serials!]) : null,
         ["manual_price"] = l.ManualPrice,
         ["price_reason"] = l.ManualPrice is null ? null : l.PriceReason,
     };
@@ -43,10 +43,10 @@ public static class CartWire
     public static System.Text.Json.Nodes.JsonObject Kitchen(CartLine l) => new()
     {
         ["product_id"] = l.ProductId, ["name"] = l.Name, ["qty"] = l.Qty, ["note"] = l.Note,
-        ["modifiers"] = new System.Text.Json.Nodes.JsonArray([.. l.Chosen.Select(p => (System.Text.Json.Nodes.JsonNode)p.Name)]),
+        ["modifiers"] = new System.Text.Json.Nodes.JsonArray([.. l.Chosen.Select(p => p.Name)]),
     };
 
-    public static System.Text.Json.Nodes.JsonArray Picks(CartLine l) => new([.. l.Chosen.Select(p => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject
+    public static System.Text.Json.Nodes.JsonArray Picks(CartLine l) => new([.. l.Chosen.Select(p => new System.Text.Json.Nodes.JsonObject
     {
         ["id"] = p.Id, ["name"] = p.Name, ["price"] = p.Price,
     })]);

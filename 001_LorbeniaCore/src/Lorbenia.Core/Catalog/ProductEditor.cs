@@ -242,8 +242,8 @@ public sealed partial class ProductDraft : ObservableObject {
     {
         var tiers = new JsonArray([.. (TiersOn ? Tiers : Enumerable.Empty<TierRow>())
             .Where(t => Num(t.MinQty) >= 1 && t.Price.Trim().Length > 0 && read(t.Price) > 0)
-            .Select(t => (JsonNode?)new JsonObject { ["variant_id"] = t.VariantId, ["min_qty"] = (int) Num(t.MinQty), ["unit_price"] = read(t.Price) }),
-            .. KeptTiers.Select(t => (JsonNode?)t!.DeepClone())]);
+            .Select(t => new JsonObject { ["variant_id"] = t.VariantId, ["min_qty"] = (int) Num(t.MinQty), ["unit_price"] = read(t.Price) }),
+            .. KeptTiers.Select(t => t!.DeepClone())]);
         return new JsonObject { ["tiers"] = tiers };
     }
 }

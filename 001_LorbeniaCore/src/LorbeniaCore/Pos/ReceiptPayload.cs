@@ -70,7 +70,7 @@ public static class ReceiptPayload
             r.Footer,
         }.Where(n => n.Length > 0));
         var method = r.Payments.Count switch { 0 => "", 1 => r.Payments[0].Method, _ => "split" };
-        var rows = new JsonArray([.. r.Lines.Select(l => (JsonNode)new JsonObject
+        var rows = new JsonArray([.. r.Lines.Select(l => new JsonObject
         {
             // Notes ride parenthesised after the name.
             ["name"] = l.Note.Length > 0 ? $"{l.Name} ({l.Note})" : l.Name,
@@ -80,8 +80,8 @@ public static class ReceiptPayload
             ["price"] = l.UnitPrice,
             ["total"] = l.Total,
             ["discount"] = l.Discount,
-            ["modifiers"] = new JsonArray([.. (l.Mods ?? []).Select(m => (JsonNode)new JsonObject { ["name"] = m.Name, ["price"] = m.Price })]),
-            ["serials"] = new JsonArray([.. (l.Serials ?? []).Select(n => (JsonNode)n)]),
+            ["modifiers"] = new JsonArray([.. (l.Mods ?? []).Select(m => new JsonObject { ["name"] = m.Name, ["price"] = m.Price })]),
+            ["serials"] = new JsonArray([.. (l.Serials ?? [])]),
             ["course"] = "",
         })]);
         return new JsonObject
@@ -99,7 +99,7 @@ public static class ReceiptPayload
                 ["service_label"] = r.ServiceLabel, ["rounding"] = r.Rounding,
                 ["total"] = r.Total, ["paid"] = r.Paid, ["change"] = r.Change,
                 ["method"] = method,
-                ["payments"] = new JsonArray([.. r.Payments.Select(p => (JsonNode)new JsonObject { ["method"] = p.Method, ["amount"] = p.Amount })]),
+                ["payments"] = new JsonArray([.. r.Payments.Select(p => new JsonObject { ["method"] = p.Method, ["amount"] = p.Amount })]),
                 ["note"] = note, ["quote"] = false,
             },
             ["style"] = new JsonObject

@@ -128,7 +128,7 @@ public static class PurchasePayload {
             item["expires_at"] = expires.ToString("yyyy-MM-dd");
         }
         if (l.HasSerial) {
-            item["serials"] = new JsonArray([.. l.Serials.Select(s => (JsonNode?)s)]);
+            item["serials"] = new JsonArray([.. l.Serials]);
         }
         return item;
     }
@@ -182,9 +182,9 @@ public static class PurchasePayload {
                     };
                     // An unserialised item sends no serials at all.
                     if (p.Serials.Count > 0) {
-                        item["serials"] = new JsonArray([.. p.Serials.Select(s => (JsonNode?)s)]);
+                        item["serials"] = new JsonArray([.. p.Serials]);
                     }
-                    return (JsonNode?)item;
+                    return item;
                 })]),
         };
 

@@ -69,7 +69,7 @@ public sealed partial class Overrides(Lang[] languages, Dictionary<string, Pack>
 
         return new JsonObject
         {
-            ["languages"] = new JsonArray([.. Languages.Select(l => (JsonNode)new JsonObject { ["code"] = l.Code, ["name"] = l.Name })]),
+            ["languages"] = new JsonArray([.. Languages.Select(l => new JsonObject { ["code"] = l.Code, ["name"] = l.Name })]),
             ["locales"] = locales,
         }.ToJsonString();
     }
