@@ -486,11 +486,10 @@ public sealed partial class SalesViewModel : ViewModelBase
             var id = Json.Str(Json.Obj(created, "approval"), "id");
             Waiting = true;
             var until = DateTime.UtcNow.AddMinutes(5);
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            poll = timer;
-            timer.Tick += async (_, _) =>
+            var poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            poll.Tick += async (_, _) =>
             {
-                timer.Stop();
+                poll.Stop();
                 string status;
                 try
                 {
@@ -502,7 +501,7 @@ public sealed partial class SalesViewModel : ViewModelBase
                 }
                 if (status == "pending" && DateTime.UtcNow < until)
                 {
-                    timer.Start();
+                    poll.Start();
                     return;
                 }
 
@@ -517,8 +516,6 @@ public sealed partial class SalesViewModel : ViewModelBase
             Error = e.Message;
         }
     }
-
-    DispatcherTimer? poll;
 
     public bool CanVoid => Json.Str(sale, "status") == "completed" && Services.ModeOf("pos.void") != Level.Deny;
     public bool CanRefund => Services.ModeOf("pos.refund") != Level.Deny;
