@@ -66,7 +66,7 @@ namespace Lorbenia.Driver.Views
                 var alignBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
                 alignBox.SelectedValueBinding = new Binding("Id");
                 alignBox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("Align"));
-                alignBox.Bind(ItemsControl.ItemsSourceProperty, ParentBinding("Printers"));
+                alignBox.Bind(ItemsControl.ItemsSourceProperty, ParentBinding("Aligns"));
                 alignBox.ItemTemplate = new FuncDataTemplate<Choice>((_, _) => (Control)Build_9(provider));
                 textGrid.Children.Add(Field(2, Caption(provider, "driver.label.align"), alignBox));
 
