@@ -98,7 +98,7 @@ public partial class MarketLayout : Avalonia.Controls.UserControl
             {
                 [Grid.ColumnProperty] = 2,
                 Classes = { "linebtn" },
-                [!Button.CommandProperty] = PosBinding("DecrementCommand"),
+                [!Button.CommandProperty] = PosBinding("EditCommand"),
                 [!Button.CommandParameterProperty] = new Binding("Product"),
             };
 
